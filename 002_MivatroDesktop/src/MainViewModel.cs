@@ -1,0 +1,8 @@
+using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.Input;
+using Microsoft.Extensions.Hosting;
+using Mivatro.Application;
+using Mivatro.Desktop.Localization.Generated;
+using Serilog;
+
+namespace Mivatro.Desktop;

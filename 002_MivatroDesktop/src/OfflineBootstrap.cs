@@ -1,0 +1,8 @@
+using Mivatro.Application;
+using Mivatro.Desktop.Localization.Generated;
+using Mivatro.KeyboardProtocol;
+using Mivatro.Windows.KeyboardProtocol;
+using Mivatro.Windows.Platform;
+using Serilog;
+
+namespace Mivatro.Desktop;

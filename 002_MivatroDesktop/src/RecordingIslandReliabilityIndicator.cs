@@ -1,0 +1,23 @@
+using System.Windows.Threading;
+using Mivatro.Application;
+using DrawingPoint = System.Drawing.Point;
+using DrawingRectangle = System.Drawing.Rectangle;
+using DrawingColor = System.Drawing.Color;
+using DrawingPen = System.Drawing.Pen;
+using DrawingSolidBrush = System.Drawing.SolidBrush;
+using DrawingBitmap = System.Drawing.Bitmap;
+using DrawingGraphics = System.Drawing.Graphics;
+using DrawingFontFamily = System.Drawing.FontFamily;
+using DrawingFont = System.Drawing.Font;
+using DrawingStringFormat = System.Drawing.StringFormat;
+using DrawingSmoothingMode = System.Drawing.Drawing2D.SmoothingMode;
+using DrawingInterpolationMode = System.Drawing.Drawing2D.InterpolationMode;
+using DrawingGraphicsPath = System.Drawing.Drawing2D.GraphicsPath;
+using DrawingRectangleF = System.Drawing.RectangleF;
+using Color = System.Windows.Media.Color;
+using Colors = System.Windows.Media.Colors;
+using Brush = System.Windows.Media.Brush;
+using WpfColorConverter = System.Windows.Media.ColorConverter;
+using WpfBrushes = System.Windows.Media.Brushes;
+
+namespace Mivatro.Desktop;

@@ -1,0 +1,3 @@
+using Mivatro.Application.Localization;
+
+namespace Mivatro.Desktop;

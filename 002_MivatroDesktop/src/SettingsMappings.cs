@@ -1,0 +1,5 @@
+using Mivatro.Application;
+using Mivatro.Infrastructure.Configuration;
+using Serilog;
+
+namespace Mivatro.Desktop;

@@ -1,0 +1,150 @@
+using System.Buffers.Binary;
+using System.Diagnostics.CodeAnalysis;
+using System.Text.Json;
+using Mivatro.Domain;
+
+namespace Mivatro.Windows.KeyboardProtocol;
+
+/// <summary>
+/// Members have no explicit values, so their ordinals follow declaration order; add new kinds only
+/// at the end, or a peer on the same version number reads shifted kinds.
+/// </summary>
+public enum KeyboardHelperMessageType
+{
+    Hello,
+    HelloAck,
+    ControlUpdate,
+    ControlAppliedAcknowledgement,
+    RuntimeCommand,
+    RuntimeAcknowledgement,
+    SemanticEvent,
+    CaptureCandidate,
+    ResyncRequest,
+    ResyncSnapshot,
+    PhysicalReconcileRequest,
+    PhysicalStateSnapshot,
+    Ready,
+    Fault,
+    Stop,
+    StopAck,
+    Ping,
+    Pong,
+    RuntimeCandidate,
+    LearningSubscription,
+    LearningActivity,
+    LearningActivityFault,
+    OverlayDismiss,
+    OverlayDismissRejected,
+    OverlayControlUpdate
+}
+
+public static class KeyboardHelperProtocolVersion
+{
+    /// <summary>
+    /// Protocol version carried in the handshake; raise it whenever a message kind, enum value or
+    /// payload shape changes so both ends detect a mismatch.
+    /// </summary>
+    public const int Current = 8;
+    /// <summary>
+    /// Largest accepted message in bytes: 64 * 1024 = 65536.
+    /// </summary>
+    public const int MaxMessageLength = 64 * 1024;
+}
+
+public enum RuntimeKeyboardGestureKind
+{
+    PressToggle,
+    HoldToTalk
+}
+
+public enum RuntimeKeyboardAction
+{
+    Start,
+    Finish,
+    Cancel
+}
+
+public enum RuntimeKeyboardAcknowledgementOutcome
+{
+    Applied,
+    RejectedStale,
+    RejectedState,
+    Failed
+}
+
+public enum OverlayDismissOutcome
+{
+    Rejected,
+    Accepted,
+    Committed,
+    NotExecuted,
+    NoEffect,
+    Failed
+}
+
+public enum KeyboardPlatformLifecycleEventKind
+{
+    Locked,
+    Suspended,
+    SessionDisconnected,
+    DefaultInputDesktopUnavailable,
+    Resumed,
+    SessionConnected,
+    DefaultInputDesktopAvailable,
+    MessageLoopExited
+}
+
+public enum KeyboardRejectionReason
+{
+    /// <summary>
+    /// None comes first so a default-initialized value means no rejection.
+    /// </summary>
+    None,
+    InvalidIdentity,
+    HelperChanged,
+    EngineChanged,
+    KeyboardChanged,
+    ConsumerChanged,
+    PolicyChanged,
+    LifetimeExpired,
+    ControlChanged,
+    RuntimeChanged,
+    SequenceStale,
+    DeadlineExpired,
+    StateUnavailable,
+    TargetChanged,
+    InFlight,
+    AlreadyConsumed,
+    CleanupUnconfirmed,
+    QueueOverflow,
+    CallbackReturnedFalse,
+    CallbackFailed,
+    CancellationScopeChanged,
+    SessionChanged
+}
+
+public enum KeyboardInteractionMode
+{ Runtime, SettingsCapture, OnboardingCapture, OnboardingTest, Disabled }
+
+public interface IKeyboardRuntimeCommandResultSink
+{ ValueTask<RuntimeKeyboardAcknowledgement> HandleRuntimeCommandAsync(KeyboardRuntimeCommandEvent command, CancellationToken cancellationToken); }
+
+public interface IWindowsKeyboardInjectionIdentity
+{ nuint SelfInjectionNonce { get; } }
+
+/// <summary>
+/// Same members and order as RuntimeKeyboardAction; keep the two in step if values are converted by
+/// ordinal.
+/// </summary>
+public enum KeyboardHelperRuntimeAction
+{
+    Start,
+    Finish,
+    Cancel,
+}
+
+public enum KeyboardHelperGestureKind
+{
+    PressToggle,
+    HoldToTalk,
+}

@@ -1,0 +1,7 @@
+using Mivatro.Windows.KeyboardProtocol;
+using Mivatro.Application.Domain.Analytics;
+namespace Mivatro.Infrastructure;
+/// <summary>
+/// Stored as JSON under the "scheduler" metadata key by AnalyticsOutbox.Retry.
+/// </summary>
+public sealed record AnalyticsSchedulerState(long CooldownUntil,string? LastFailed);

@@ -1,0 +1,9 @@
+namespace Mivatro.Windows.Platform;
+
+/// <summary>
+/// Reports whether the default input desktop is currently reachable.
+/// </summary>
+internal interface IInputDesktopProbe
+{
+    bool IsDefaultInputDesktopAvailable();
+}

@@ -1,0 +1,9 @@
+namespace Mivatro.Windows.Platform;
+
+/// <summary>
+/// A hit-test region together with its bounding rectangle.
+/// </summary>
+public interface IIslandWindowRegionMask : IIslandWindowHitTest
+{
+    IslandPixelRect Bounds { get; }
+}

@@ -1,0 +1,5 @@
+namespace Mivatro.Application;
+
+public sealed record AuthenticationCallback(
+    AuthenticationProvider Provider,
+    AuthenticationSession Session);

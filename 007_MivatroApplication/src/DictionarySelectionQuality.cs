@@ -1,0 +1,11 @@
+namespace Mivatro.Application;
+
+/// <summary>
+/// Unknown is the default, zero.
+/// </summary>
+public enum DictionarySelectionQuality
+{
+    Unknown,
+    Available,
+    Unavailable
+}

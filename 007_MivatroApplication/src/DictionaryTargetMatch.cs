@@ -1,0 +1,11 @@
+namespace Mivatro.Application;
+
+/// <summary>
+/// The default is Same, the first member.
+/// </summary>
+public enum DictionaryTargetMatch
+{
+    Same,
+    Missing,
+    Changed
+}

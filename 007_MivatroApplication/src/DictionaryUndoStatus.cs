@@ -1,0 +1,12 @@
+namespace Mivatro.Application;
+
+/// <summary>
+/// The default is Deleted. NotAttempted is separate from Failed.
+/// </summary>
+public enum DictionaryUndoStatus
+{
+    Deleted,
+    AlreadyAbsent,
+    Failed,
+    NotAttempted
+}

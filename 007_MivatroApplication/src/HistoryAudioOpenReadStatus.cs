@@ -1,0 +1,12 @@
+namespace Mivatro.Application;
+
+/// <summary>
+/// The default is Opened, the first member.
+/// </summary>
+public enum HistoryAudioOpenReadStatus
+{
+    Opened,
+    Missing,
+    Rejected,
+    Unavailable
+}

@@ -1,0 +1,10 @@
+namespace Mivatro.Application;
+
+/// <summary>
+/// The default is Retry, the first member.
+/// </summary>
+public enum HistoryAudioReadPurpose
+{
+    Retry,
+    WavExport
+}

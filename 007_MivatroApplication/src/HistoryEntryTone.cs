@@ -1,0 +1,11 @@
+namespace Mivatro.Application;
+
+/// <summary>
+/// The default is Normal, the first member.
+/// </summary>
+public enum HistoryEntryTone
+{
+    Normal,
+    Secondary,
+    Error
+}

@@ -1,0 +1,12 @@
+namespace Mivatro.Application;
+
+/// <summary>
+/// The default is Success. Interrupted is separate from Failed.
+/// </summary>
+public enum HistoryPresentationStatus
+{
+    Success,
+    Cancelled,
+    Failed,
+    Interrupted
+}

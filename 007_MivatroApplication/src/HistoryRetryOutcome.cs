@@ -1,0 +1,18 @@
+namespace Mivatro.Application;
+
+/// <summary>
+/// The last five failure names match HistoryStage6FailureCode, but the numbers differ, so map by
+/// name.
+/// </summary>
+public enum HistoryRetryOutcome
+{
+    Rewritten,
+    RawFallback,
+    EmptyTranscript,
+    AuthenticationRequired,
+    MembershipQuotaExceeded,
+    StreamFailed,
+    AudioIntegrityFailure,
+    TranscriptionFinishTimeout,
+    TranscriptionRewriteFailed
+}

@@ -1,0 +1,11 @@
+namespace Mivatro.Application;
+
+/// <summary>
+/// The default is Available, the first member.
+/// </summary>
+public enum HistoryStorageCapability
+{
+    Available,
+    ReadOnly,
+    Unavailable
+}

@@ -1,0 +1,6 @@
+namespace Mivatro.Application;
+
+public interface ILocalDiagnostics
+{
+    void Record(LocalDiagnosticEvent value);
+}

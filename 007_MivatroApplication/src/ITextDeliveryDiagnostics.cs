@@ -1,0 +1,6 @@
+namespace Mivatro.Application;
+
+public interface ITextDeliveryDiagnostics
+{
+    void Record(TextDeliveryDiagnosticEvent diagnostic);
+}

@@ -1,0 +1,6 @@
+namespace Mivatro.Application;
+
+public interface IVoiceAttemptSnapshotPublisher
+{
+    bool TryPublish(VoiceAttemptSnapshot snapshot);
+}

@@ -1,0 +1,6 @@
+namespace Mivatro.Application;
+
+public interface IVoiceDeliveryResultSink
+{
+    bool TryReportDeliveryResult(VoiceDeliveryResult result);
+}

@@ -1,0 +1,44 @@
+namespace Mivatro.Application;
+
+using Mivatro.Domain;
+using System.Threading.Tasks;
+
+/// <summary>
+/// Serialized events observed by the single voice-engine owner loop.
+/// Capture and transcription events carry their stale-detection connection
+/// generation.
+/// </summary>
+internal abstract record VoiceEngineEvent(
+    VoiceOperationIdentity Identity,
+    long ConnectionGeneration);
+
+/// <summary>
+/// Wraps a capture event, taking its identity and connection generation so stale captures can be
+/// recognized.
+/// </summary>
+internal sealed record VoiceEngineCaptureEvent(
+    VoiceCaptureEvent Capture) : VoiceEngineEvent(
+        Capture.Identity,
+        Capture.ConnectionGeneration);
+
+/// <summary>
+/// Carries generation 0, since an overflow is keyed only by operation identity.
+/// </summary>
+internal sealed record VoiceEngineCaptureOverflowEvent(
+    VoiceOperationIdentity Identity) : VoiceEngineEvent(Identity, 0);
+
+/// <summary>
+/// Identity is derived from the transcription event, pairing it with the operation it belongs to.
+/// </summary>
+internal sealed record VoiceEngineTranscriptionEvent(
+    TranscriptionEvent Event) : VoiceEngineEvent(
+        Event.ToOperationIdentity(),
+        Event.ConnectionGeneration);
+
+/// <summary>
+/// The loop completes Completion once it reaches this event, so every event queued earlier has been
+/// handled.
+/// </summary>
+internal sealed record VoiceEngineBarrierEvent(
+    VoiceOperationIdentity Identity,
+    TaskCompletionSource<bool> Completion) : VoiceEngineEvent(Identity, 0);

@@ -1,0 +1,6 @@
+namespace Mivatro.Application;
+
+public interface IVoiceFinalTextPublisher
+{
+    bool TryPublish(VoiceFinalTextCommit commit);
+}

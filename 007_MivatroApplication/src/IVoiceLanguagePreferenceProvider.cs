@@ -1,0 +1,7 @@
+namespace Mivatro.Application;
+
+public interface IVoiceLanguagePreferenceProvider
+{
+    Task<VoiceLanguagePreferenceSnapshot> GetCurrentAsync(
+        CancellationToken cancellationToken);
+}

@@ -1,0 +1,6 @@
+namespace Mivatro.Application;
+
+public interface IVoiceRecoveryClipboard
+{
+    Task<bool> CopyAsync(string text, CancellationToken cancellationToken);
+}

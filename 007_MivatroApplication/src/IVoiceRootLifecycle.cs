@@ -1,0 +1,6 @@
+namespace Mivatro.Application;
+
+public interface IVoiceRootLifecycle
+{
+    void SetMainActive(bool active);
+}

@@ -1,0 +1,5 @@
+namespace Mivatro.Application;
+
+public sealed partial class OnboardingCoordinator : IOnboardingCoordinator, IAsyncDisposable
+{
+}

@@ -1,0 +1,224 @@
+namespace Mivatro.Application;
+
+public enum OnboardingBlockerOwner
+{
+    Stage3,
+    Stage4,
+    SettingsStore
+}
+
+public enum OnboardingCheckTrigger
+{
+    FirstUse,
+    UserRetry,
+    SettingsReturn
+}
+
+public enum OnboardingCommandResult
+{
+    Accepted,
+    RejectedUnavailable,
+    RejectedStale
+}
+
+public enum OnboardingCompletionReason
+{
+    AllRequiredStagesSatisfied
+}
+
+/// <summary>
+/// Buckets are half-open: under 5 s, 5 s up to but not including 30 s, then 30 s and above. For
+/// example, 4.9 s is LessThanFiveSeconds, 5.0 s is FiveToThirtySeconds and 30.0 s is
+/// AtLeastThirtySeconds.
+/// </summary>
+public enum OnboardingElapsedBucket
+{
+    LessThanFiveSeconds,
+    FiveToThirtySeconds,
+    AtLeastThirtySeconds
+}
+
+public enum OnboardingEntrypoint
+{
+    Startup,
+    Authentication,
+    ExternalActivation
+}
+
+public enum OnboardingExternalReturnResult
+{
+    PublishedChanged,
+    PublishedUnchanged,
+    Superseded,
+    Failed
+}
+
+public enum OnboardingFailureCode
+{
+    SystemRestricted,
+    AccessDenied,
+    DevicesMissing,
+    DevicesUnavailable,
+    DeviceSelectionRequired,
+    ProbeUnavailable,
+    ProbeTimedOut,
+    CheckFailed,
+    StaleRevision,
+    NotReady,
+    PreferenceWriteFailed,
+    SettingsLaunchUnsupported,
+    SettingsLaunchFailed,
+    KeyboardBusy,
+    HookThreadStartFailed,
+    HookThreadStartTimedOut,
+    HookInstallFailed,
+    MessageLoopUnresponsive,
+    MessageLoopExited,
+    HookUninstallFailed,
+    HookUninstallTimedOut,
+    HookRebuildExhausted,
+    UnexpectedPlatformFailure,
+    ConfigurationRepairPending,
+    ConfigurationResetRequired,
+    UnsupportedDocumentSchema,
+    InvalidSessionRequest,
+    QueueOverflow,
+    SettingsRevisionConflict,
+    SettingsWriteFailed,
+    SessionCancelled,
+    SessionInvalidated,
+    ReplaceFailed,
+    LockUnavailable,
+    VoiceTutorialCleanupTimedOut,
+    SerializationFailed,
+    TemporaryWriteFailed,
+    FlushFailed,
+    AtomicReplaceFailed,
+    BackupFailed,
+    StorageUnavailable,
+    UnexpectedStorageFailure,
+    CompletionLoadFailed,
+    CompletionCommitFailed
+}
+
+public enum OnboardingLifecycleEvent
+{
+    WindowShownAndActivated,
+    WindowDeactivated,
+    WindowMinimized,
+    WindowHidden,
+    OnboardingPageReplaced,
+    ApplicationActivated,
+    ExitRequested
+}
+
+/// <summary>
+/// Unknown is value 0, so a permission state that was never set reads as Unknown, not Allowed.
+/// </summary>
+public enum OnboardingPermissionState
+{
+    Unknown,
+    Allowed,
+    Denied,
+    SystemRestricted,
+    NotObserved,
+    CheckFailed
+}
+
+public enum OnboardingRecoveryAction
+{
+    UserRetry,
+    OpenPrivacySettings,
+    OpenSoundSettings,
+    RestartKeyboardListener,
+    ResetKeyboardSettings,
+    RestartApplication,
+    Logout,
+    CloseApplication
+}
+
+public enum OnboardingRecoveryActionResult
+{
+    Accepted,
+    Succeeded,
+    Failed
+}
+
+public enum OnboardingResumeKind
+{
+    FirstRun,
+    Resume
+}
+
+public enum OnboardingShortcutCaptureAction
+{
+    Opened,
+    CandidateReady,
+    Changed,
+    Cancelled
+}
+
+/// <summary>
+/// Checking is value 0, so a default stage status reads as Checking.
+/// </summary>
+public enum OnboardingStageStatus
+{
+    Checking,
+    Ready,
+    Blocked,
+    Completing
+}
+
+/// <summary>
+/// Steps are numbered 0 to 3 in declaration order. Any integer comparison between steps depends on
+/// this order.
+/// </summary>
+public enum OnboardingStep
+{
+    Permissions,
+    MicrophoneCheck,
+    ShortcutCheck,
+    Completing
+}
+
+public enum OnboardingTransitionReason
+{
+    Continue,
+    ReadinessChanged,
+    CaptureCommitted,
+    CompletionCommitted,
+    Recovery
+}
+
+public enum OnboardingVoiceTutorialFailureKind
+{
+    NoSpeech,
+    Generic,
+    CopiedToClipboard,
+    InsertionUnverified
+}
+
+public enum OnboardingVoiceTutorialPhase
+{
+    Waiting,
+    Starting,
+    Recording,
+    Processing,
+    Success,
+    RetryableFailure,
+    QuotaExceeded
+}
+
+public enum RootRecoveryAction
+{
+    RetryRootResolution,
+    Logout,
+    CloseApplication
+}
+
+public enum RootResolutionFailureCode
+{
+    CompletionLoadFailed,
+    UnsupportedDocumentSchema,
+    CompletionCommitFailed
+}

@@ -1,0 +1,521 @@
+using Mivatro.Domain;
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using Mivatro.Windows.KeyboardProtocol;
+
+namespace Mivatro.Application;
+public sealed partial class VoiceAttemptCoordinator : IRuntimeKeyboardIntentSink, IRuntimeKeyboardCommandIdentitySink,
+    IVoiceAttemptStateSource, IVoiceAttemptCommands, IVoiceAttemptLifecycle, IVoiceRootLifecycle, IVoiceDeliveryResultSink,
+    IVoiceOverlayKeyboardBridge, IRuntimeKeyboardCandidateSink, IAsyncDisposable, IOverlayDismissRequestSink
+{
+    /// <summary>
+    /// Applies one keyboard command to the coordinator state while the caller holds the lock. Work
+    /// that must run outside the lock is handed back through the ref outputs instead of being run
+    /// here: an attempt to finish, a cancellation, or a candidate promotion. The same goes for a
+    /// hold lease that was opened and a pending-restart hold that the caller should close. Returns
+    /// PreconditionFail whenever the command does not match any current state.
+    /// </summary>
+    private RuntimeKeyboardAcknowledgementOutcome ApplyExplicitRuntimeCommandLocked(RuntimeKeyboardCommandEnvelope envelope, RuntimeKeyboardAction action, RuntimeKeyboardGestureKind gestureKind, CancellationToken generationLifetimeCancellation, ref VoiceAttemptCoordinator.AttemptRuntime? admitted, ref VoiceAttemptCoordinator.AttemptRuntime? finish, ref bool holdLeaseEstablished, ref VoiceAttemptCoordinator.AttemptRuntime? deferredCancel, ref VoiceAttemptCoordinator.SpeculativeCaptureRuntime? deferredPromotion, ref Guid? pendingHoldToClose)
+    {
+        VoiceAttemptCoordinator.AttemptRuntime? attempt = _activeAttempt;
+        // Only non-start commands aimed at an existing attempt are logged here. A start command
+        // may be creating a new attempt, so it has no attempt identity to log against.
+        if (attempt != null && action != RuntimeKeyboardAction.DictationStart)
+        {
+            ILocalDiagnostics localDiagnostics = this._localDiagnostics;
+            var diagnosticSubject = new DiagnosticContext(attempt.Identity.AttemptId.Value, default(Guid?), new Guid?(envelope.GestureId), new Guid?(envelope.CommandId), new long?(attempt.Identity.OwnerGeneration), new long?(envelope.HelperInstanceGeneration), new long?(envelope.CommandSequence), default(DiagnosticStage?), DiagnosticAction.Unspecified, default(SettingsPreference?), default(OnboardingStep?));
+            var reason = DiagnosticReason.None;
+            LocalDiagnosticEvent diagnosticEvent = new LocalDiagnosticEvent(DiagnosticFeature.Voice, DiagnosticStage.KeyboardCommand, DiagnosticKind.CommandReceived, diagnosticSubject, reason, new long?(), new long?(), default(int?), DiagnosticCode.None, default(uint?), default(uint?), default(uint?), default(uint?), (string)null, null, default(DiagnosticFeature?), (string)null, LocalDiagnosticLevel.Information, DiagnosticExceptionKind.None, DiagnosticComponent.None, default(EngineFailureCode?), default(DiagnosticDeliveryStep?), default(DiagnosticDeliveryResult?), default(MembershipFailure?), default(DictionaryLearningEndReason?), default(DictionaryCandidateDecision?), default(DictionaryCompositionState?), default(DictionaryTargetMatch?), default(DictionaryTextCompleteness?), (KeyboardDiagnosticDetails)null, (ContextDiagnosticDetails)null, (ContextDiagnosticContent)null);
+            LocalDiagnosticExtensions.TryRecord(localDiagnostics, diagnosticEvent);
+        }
+        VoiceAttemptCoordinator.SpeculativeCaptureRuntime? runtime;
+        VoiceAttemptCoordinator.PendingStart? pendingStart;
+        switch (action)
+        {
+            case RuntimeKeyboardAction.DictationStart:
+                switch (gestureKind)
+                {
+                    case RuntimeKeyboardGestureKind.Press:
+                        if (_activeAttempt != null)
+                        {
+                            // Press while an attempt is active is accepted only as a queued
+                            // restart. That needs a restart to be allowed for the current attempt
+                            // and no restart already pending, and TryConfirmPendingRestartLocked
+                            // must succeed. Every other case fails the precondition.
+                            if (!(!this.CanQueueRestartLocked(this._activeAttempt) || this._pendingRestart != null) || !(this.CanQueueRestartLocked(this._activeAttempt) && this.TryConfirmPendingRestartLocked(this._activeAttempt, envelope, new Guid?(), false)))
+                            {
+                                return RuntimeKeyboardAcknowledgementOutcome.PreconditionFail;
+                            }
+                            return RuntimeKeyboardAcknowledgementOutcome.Success;
+                        }
+                        // With no active attempt, a press can only confirm a speculative capture
+                        // that was keyed by this gesture. A press for an unknown gesture never
+                        // starts a new attempt here.
+                        if (!this._speculativeCandidates.TryGetValue(envelope.GestureId, out runtime) || !this.CanConfirmCandidateLocked(runtime))
+                        {
+                            return RuntimeKeyboardAcknowledgementOutcome.PreconditionFail;
+                        }
+                        // A plain press promotes without a hold, so any earlier hold id or finish
+                        // request is cleared before promotion. Otherwise a stale hold or finish
+                        // would carry into the new attempt.
+                        runtime.PromotionHoldGestureId = new Guid?();
+                        runtime.PromotionFinishRequested = false;
+                        runtime.GestureConfirmed = true;
+                        // GestureSettled is completed with TrySetResult, so a second confirmation
+                        // of the same candidate leaves it as it was.
+                        runtime.GestureSettled.TrySetResult();
+                        // The indexer is used rather than TryGetValue, so every confirmable
+                        // candidate must already have an analytics flow. A missing entry throws
+                        // while the lock is held.
+                        this._analyticsFlows[runtime.Operation.AttemptId].Confirm();
+                        this.RefreshRuntimeGateLocked();
+                        // Promotion is deferred to the caller so that it runs after the lock is
+                        // released.
+                        deferredPromotion = runtime;
+                        return RuntimeKeyboardAcknowledgementOutcome.Success;
+
+                    case RuntimeKeyboardGestureKind.Held:
+                        if (_activeAttempt == null)
+                        {
+                            if (!this._speculativeCandidates.TryGetValue(envelope.GestureId, out runtime) || !this.CanConfirmCandidateLocked(runtime))
+                            {
+                                return RuntimeKeyboardAcknowledgementOutcome.PreconditionFail;
+                            }
+                            // Held records the gesture as the promotion's hold owner. A later
+                            // Finish/Held with this same gesture id can then end the hold.
+                            runtime.PromotionHoldGestureId = new Guid?(envelope.GestureId);
+                            runtime.PromotionFinishRequested = false;
+                            runtime.GestureConfirmed = true;
+                            runtime.GestureSettled.TrySetResult();
+                            this._analyticsFlows[runtime.Operation.AttemptId].Confirm();
+                            holdLeaseEstablished = true;
+                            this.RefreshRuntimeGateLocked();
+                            deferredPromotion = runtime;
+                            return RuntimeKeyboardAcknowledgementOutcome.Success;
+                        }
+                        // When an attempt is active, a held start becomes a pending restart that
+                        // owns this gesture's hold. A hold lease is reported only if that restart
+                        // is confirmed.
+                        if (this.CanQueueRestartLocked(this._activeAttempt) && this.TryConfirmPendingRestartLocked(this._activeAttempt, envelope, new Guid?(envelope.GestureId), false))
+                        {
+                            holdLeaseEstablished = true;
+                            return RuntimeKeyboardAcknowledgementOutcome.Success;
+                        }
+                        return RuntimeKeyboardAcknowledgementOutcome.PreconditionFail;
+                }
+                return RuntimeKeyboardAcknowledgementOutcome.PreconditionFail;
+
+            case RuntimeKeyboardAction.DictationFinish:
+                switch (gestureKind)
+                {
+                    case RuntimeKeyboardGestureKind.Press:
+                        attempt = _activeAttempt;
+                        if (attempt != null && this.CanRequestFinishLocked(attempt))
+                        {
+                            this.MarkFinishRequestedLocked(attempt);
+                            finish = attempt;
+                            return RuntimeKeyboardAcknowledgementOutcome.Success;
+                        }
+                        return RuntimeKeyboardAcknowledgementOutcome.PreconditionFail;
+
+                    case RuntimeKeyboardGestureKind.Held:
+                        // A release arriving before the active attempt exists applies to the
+                        // candidate. If the gesture was never confirmed, the candidate is
+                        // cancelled. If it was confirmed, the candidate is still promoted, but
+                        // with finish already requested and the hold lease dropped.
+                        if (_activeAttempt == null && this._speculativeCandidates.TryGetValue(envelope.GestureId, out runtime))
+                        {
+                            if (!runtime.GestureConfirmed)
+                            {
+                                this.ScheduleSpeculativeCancellationLocked(runtime, DiagnosticCode.CandidatePhysicalCancellation, null);
+                                return RuntimeKeyboardAcknowledgementOutcome.Success;
+                            }
+                            runtime.PromotionFinishRequested = true;
+                            runtime.PromotionHoldLeaseActive = false;
+                            this.RefreshRuntimeGateLocked();
+                            deferredPromotion = runtime;
+                            return RuntimeKeyboardAcknowledgementOutcome.Success;
+                        }
+                        // Order matters in this chain. First comes the finishable hold owner, then
+                        // a hold owner that can no longer finish, which only releases the hold.
+                        // After those comes the original hold gesture of an attempt that is
+                        // already ending, and last the pending restart's hold. Reordering them
+                        // would send a release to the wrong target.
+                        if (this._activeAttempt?.ActiveHoldGestureId == envelope.GestureId && this.CanRequestFinishLocked(this._activeAttempt))
+                        {
+                            this.MarkFinishRequestedLocked(this._activeAttempt);
+                            this._activeAttempt.ActiveHoldGestureId = new Guid?();
+                            this.RefreshRuntimeGateLocked();
+                            finish = this._activeAttempt;
+                            return RuntimeKeyboardAcknowledgementOutcome.Success;
+                        }
+                        // The attempt cannot accept a finish here, but the hold must still be
+                        // released. Otherwise the runtime gate would keep treating the key as
+                        // held.
+                        if (this._activeAttempt?.ActiveHoldGestureId == envelope.GestureId)
+                        {
+                            this._activeAttempt.ActiveHoldGestureId = new Guid?();
+                            this.RefreshRuntimeGateLocked();
+                            return RuntimeKeyboardAcknowledgementOutcome.Success;
+                        }
+                        if (this._activeAttempt?.HoldGestureId == envelope.GestureId)
+                        {
+                            // A late release for an attempt that already has an outcome, or that
+                            // is recovering from cancellation, is acknowledged as Success. It is
+                            // not sent on as a failure, and nothing changes.
+                            if (this._activeAttempt.Snapshot.Outcome != null || this._activeAttempt.Snapshot.Phase == VoiceAttemptPhase.CancellationRecovery)
+                            {
+                                return RuntimeKeyboardAcknowledgementOutcome.Success;
+                            }
+                        }
+                        // Releasing the hold of a pending restart does not finish anything yet. It
+                        // records that finish is requested, so the restart ends as soon as it
+                        // becomes active.
+                        if (this._pendingRestart?.HoldGestureId == envelope.GestureId)
+                        {
+                            this._pendingRestart.FinishRequested = true;
+                            this._pendingRestart.ActiveHoldGestureId = new Guid?();
+                            this.RefreshRuntimeGateLocked();
+                            return RuntimeKeyboardAcknowledgementOutcome.Success;
+                        }
+                        return RuntimeKeyboardAcknowledgementOutcome.PreconditionFail;
+                }
+                return RuntimeKeyboardAcknowledgementOutcome.PreconditionFail;
+
+            case RuntimeKeyboardAction.DictationCancel:
+                switch (gestureKind)
+                {
+                    case RuntimeKeyboardGestureKind.Press:
+                        pendingStart = _pendingRestart;
+                        // A pending restart is cancelled only after its gesture has been
+                        // confirmed. An unconfirmed one falls through and cancels the active
+                        // attempt instead. The restart's active hold id is handed back so the
+                        // caller can close that hold.
+                        if (pendingStart != null && pendingStart.GestureConfirmed)
+                        {
+                            pendingHoldToClose = pendingStart.ActiveHoldGestureId;
+                            this.ClearPendingRestartLocked(DiagnosticCode.CandidatePhysicalCancellation);
+                            this.RefreshRuntimeGateLocked();
+                            return RuntimeKeyboardAcknowledgementOutcome.Success;
+                        }
+                        attempt = _activeAttempt;
+                        if (attempt != null)
+                        {
+                            bool cancelled = this.TryCancelLocked(attempt, true);
+                            if (cancelled)
+                            {
+                                deferredCancel = attempt;
+                            }
+                            if (!cancelled)
+                            {
+                                return RuntimeKeyboardAcknowledgementOutcome.PreconditionFail;
+                            }
+                            return RuntimeKeyboardAcknowledgementOutcome.Success;
+                        }
+                        // With no attempt and no confirmed pending restart, cancel targets the
+                        // first confirmed candidate that has not yet been scheduled for
+                        // cancellation. If several are eligible, the choice follows dictionary
+                        // enumeration order.
+                        runtime = this._speculativeCandidates.Values.FirstOrDefault((VoiceAttemptCoordinator.SpeculativeCaptureRuntime candidate) => candidate.GestureConfirmed && !candidate.CancellationScheduled);
+                        if (runtime != null)
+                        {
+                            this.ScheduleSpeculativeCancellationLocked(runtime, DiagnosticCode.CandidatePhysicalCancellation, null);
+                            return RuntimeKeyboardAcknowledgementOutcome.Success;
+                        }
+                        return RuntimeKeyboardAcknowledgementOutcome.PreconditionFail;
+
+                    case RuntimeKeyboardGestureKind.Held:
+                        if (_activeAttempt == null && this._speculativeCandidates.TryGetValue(envelope.GestureId, out runtime))
+                        {
+                            this.ScheduleSpeculativeCancellationLocked(runtime, DiagnosticCode.CandidatePhysicalCancellation, null);
+                            return RuntimeKeyboardAcknowledgementOutcome.Success;
+                        }
+                        if (this._activeAttempt?.ActiveHoldGestureId == envelope.GestureId && this._activeAttempt.Snapshot.Outcome == null)
+                        {
+                            VoiceAttemptCoordinator.AttemptRuntime holdAttempt = this._activeAttempt;
+                            // An attempt already in CancellationRecovery counts as cancelled
+                            // without a second TryCancelLocked call. Its cancel is still deferred
+                            // so the caller handles it in the same way.
+                            bool cancelled = holdAttempt.Snapshot.Phase == VoiceAttemptPhase.CancellationRecovery || this.TryCancelLocked(holdAttempt, true);
+                            if (cancelled)
+                            {
+                                deferredCancel = holdAttempt;
+                            }
+                            // The hold is released whether or not the cancel succeeded, so that a
+                            // failed cancel does not leave the key latched.
+                            holdAttempt.ActiveHoldGestureId = new Guid?();
+                            this.RefreshRuntimeGateLocked();
+                            if (!cancelled)
+                            {
+                                return RuntimeKeyboardAcknowledgementOutcome.PreconditionFail;
+                            }
+                            return RuntimeKeyboardAcknowledgementOutcome.Success;
+                        }
+                        if (this._activeAttempt?.HoldGestureId == envelope.GestureId)
+                        {
+                            if (this._activeAttempt.Snapshot.Outcome != null || this._activeAttempt.Snapshot.Phase == VoiceAttemptPhase.CancellationRecovery)
+                            {
+                                return RuntimeKeyboardAcknowledgementOutcome.Success;
+                            }
+                        }
+                        if (this._pendingRestart?.HoldGestureId == envelope.GestureId)
+                        {
+                            this.ClearPendingRestartLocked(DiagnosticCode.CandidatePhysicalCancellation);
+                            this.RefreshRuntimeGateLocked();
+                            return RuntimeKeyboardAcknowledgementOutcome.Success;
+                        }
+                        return RuntimeKeyboardAcknowledgementOutcome.PreconditionFail;
+                }
+                return RuntimeKeyboardAcknowledgementOutcome.PreconditionFail;
+        }
+        return RuntimeKeyboardAcknowledgementOutcome.PreconditionFail;
+    }
+    public ValueTask<bool> RequestFinishAsync(VoiceAttemptId attemptId, CancellationToken cancellationToken = default) => PostOperationAsync(attemptId, VoiceEngineOperationKind.Finish, cancellationToken);
+    public ValueTask<bool> RequestCancelAsync(VoiceAttemptId attemptId, CancellationToken cancellationToken = default) => PostOperationAsync(attemptId, VoiceEngineOperationKind.Cancel, cancellationToken);
+    public ValueTask<bool> RequestUndoAsync(VoiceAttemptId attemptId, CancellationToken cancellationToken = default) => PostOperationAsync(attemptId, VoiceEngineOperationKind.Undo, cancellationToken);
+    /// <summary>
+    /// Sends a finish, cancel or undo through the event engine for the current attempt only.
+    /// Returns false if the id does not match the active attempt or the post is rejected. Cancel
+    /// alone may also reach a speculative candidate, and that path completes synchronously with
+    /// true.
+    /// </summary>
+    private async ValueTask<bool> PostOperationAsync(VoiceAttemptId attemptId, VoiceEngineOperationKind kind, CancellationToken cancellationToken)
+    {
+        cancellationToken.ThrowIfCancellationRequested();
+        VoiceOperationIdentity? operation;
+        bool candidateCancelled = false;
+        lock (_sync)
+        {
+            VoiceAttemptCoordinator.AttemptRuntime? activeAttempt = _activeAttempt;
+            // The identity is captured under the lock. The engine event then carries this exact
+            // identity, even if the active attempt changes before the event runs.
+            operation = (activeAttempt != null && activeAttempt.Identity.AttemptId == attemptId) ? activeAttempt.Identity : null;
+            if (operation == null && kind == VoiceEngineOperationKind.Cancel)
+            {
+                VoiceAttemptCoordinator.SpeculativeCaptureRuntime? candidate = _speculativeCandidates.Values.FirstOrDefault((VoiceAttemptCoordinator.SpeculativeCaptureRuntime value) => value.Operation.AttemptId == attemptId);
+                if (candidate != null)
+                {
+                    this.ScheduleSpeculativeCancellationLocked(candidate, DiagnosticCode.CandidatePhysicalCancellation, null);
+                    candidateCancelled = true;
+                }
+            }
+        }
+        if (candidateCancelled)
+        {
+            return true;
+        }
+        if (operation == null)
+        {
+            return false;
+        }
+        // RunContinuationsAsynchronously stops the engine thread that completes this source from
+        // running the caller's continuation inline.
+        var completion = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
+        if (!await _eventEngine.PostAsync(new VoiceEngineOperationEvent(operation, kind, completion), cancellationToken).ConfigureAwait(false))
+        {
+            return false;
+        }
+        // WaitAsync only stops this wait when the token fires. The posted operation may still run
+        // and complete the source afterwards.
+        return await completion.Task.WaitAsync(cancellationToken).ConfigureAwait(false);
+    }
+    private bool RequestFinishCore(VoiceAttemptId attemptId)
+    {
+        lock (_sync)
+        {
+            VoiceAttemptCoordinator.AttemptRuntime attempt = this._activeAttempt;
+            if (attempt == null || attempt.Identity.AttemptId != attemptId || !this.CanRequestFinishLocked(attempt))
+            {
+                return false;
+            }
+            this.MarkFinishRequestedLocked(attempt);
+            // The finish is marked requested before finishing starts, so that
+            // EnsureFinishStartedLocked sees the request.
+            this.EnsureFinishStartedLocked(attempt);
+            return true;
+        }
+    }
+    private bool RequestCancelCore(VoiceAttemptId attemptId)
+    {
+        lock (_sync)
+        {
+            VoiceAttemptCoordinator.AttemptRuntime attempt = this._activeAttempt;
+            return attempt != null && attempt.Identity.AttemptId == attemptId && this.TryCancelLocked(attempt, false);
+        }
+    }
+    /// <summary>
+    /// Undo is accepted only once, only during CancellationRecovery and only before an outcome
+    /// exists. The follow-up work runs after the lock is released.
+    /// </summary>
+    private bool RequestUndoCore(VoiceAttemptId attemptId)
+    {
+        VoiceAttemptCoordinator.AttemptRuntime? activeFlow = null;
+        VoiceAttemptFailureReason? recoveryFailure = null;
+        VoiceAttemptCoordinator.AttemptRuntime? activeWork = null;
+        VoiceAttemptCoordinator.AttemptRuntime? attempt;
+        lock (_sync)
+        {
+            attempt = this._activeAttempt;
+            if (attempt == null || attempt.Identity.AttemptId != attemptId || attempt.Snapshot.Phase != VoiceAttemptPhase.CancellationRecovery || attempt.UndoAccepted || attempt.Snapshot.Outcome != null)
+            {
+                return false;
+            }
+            attempt.UndoAccepted = true;
+            activeWork = attempt;
+            // Cancelling the undo token stops the pending cancellation from completing. The
+            // attempt then goes back to Processing with its flags reset.
+            attempt.UndoCancellation?.Cancel();
+            this.UpdateSnapshotLocked(attempt, new VoiceAttemptPhase?(VoiceAttemptPhase.Processing), null, default(double?), new bool?(false), new bool?(false), new bool?(false));
+            recoveryFailure = attempt.RecoveryFailure;
+            // If recovery already failed, that failure is claimed. If the attempt completed
+            // cleanly while in recovery, completion processing is restarted. If it has not
+            // completed yet, nothing more is needed now.
+            if (attempt.HasCompleted && !recoveryFailure.HasValue)
+            {
+                activeFlow = attempt;
+            }
+        }
+        if (recoveryFailure.HasValue)
+        {
+            ClaimFailed(activeWork, recoveryFailure.Value);
+        }
+        else if (activeFlow != null)
+        {
+            EnsureCompletionProcessingStarted(activeFlow);
+        }
+        return true;
+    }
+    /// <summary>
+    /// Accepts a delivery result only when it matches the pending barrier on attempt id, owner
+    /// generation and delivery generation. Results that are stale or duplicated return false and
+    /// change nothing. This is because the barrier is cleared on the first match.
+    /// </summary>
+    public bool TryReportDeliveryResult(VoiceDeliveryResult result)
+    {
+        ArgumentNullException.ThrowIfNull(result, "result");
+        VoiceDeliveryPendingBarrier pendingBarrier;
+        bool flag;
+        lock (_sync)
+        {
+            pendingBarrier = _deliveryBarrier;
+            if (pendingBarrier == null || !(pendingBarrier.AttemptId == result.AttemptId) || pendingBarrier.OwnerGeneration != result.OwnerGeneration || pendingBarrier.DeliveryGeneration != result.DeliveryGeneration)
+            {
+                flag = false;
+            }
+            else
+            {
+                this._deliveryBarrier = null;
+                ILocalDiagnostics localDiagnostics = this._localDiagnostics;
+                var diagnosticSubject = new DiagnosticContext(result.AttemptId.Value, default(Guid?), default(Guid?), default(Guid?), new long?(result.OwnerGeneration), new long?(result.DeliveryGeneration), default(long?), default(DiagnosticStage?), DiagnosticAction.Unspecified, default(SettingsPreference?), default(OnboardingStep?));
+                DiagnosticReason reason;
+                switch (result.Outcome)
+                {
+                    case VoiceDeliveryOutcomeKind.Inserted:
+                        reason = DiagnosticReason.InsertedConfirmed;
+                        break;
+                    case VoiceDeliveryOutcomeKind.DispatchedUnverified:
+                        reason = DiagnosticReason.DispatchedUnverified;
+                        break;
+                    case VoiceDeliveryOutcomeKind.Copied:
+                        reason = DiagnosticReason.CopiedToClipboard;
+                        break;
+                    case VoiceDeliveryOutcomeKind.CopyFailed:
+                        reason = DiagnosticReason.CopyFailed;
+                        break;
+                    case VoiceDeliveryOutcomeKind.Empty:
+                        reason = DiagnosticReason.Empty;
+                        break;
+                    default:
+                        reason = DiagnosticReason.Unknown;
+                        break;
+                }
+                LocalDiagnosticEvent diagnosticEvent = new LocalDiagnosticEvent(DiagnosticFeature.Voice, DiagnosticStage.DeliveryResult, DiagnosticKind.Completed, diagnosticSubject, reason, new long?(), new long?(), default(int?), DiagnosticCode.None, default(uint?), default(uint?), default(uint?), default(uint?), (string)null, null, default(DiagnosticFeature?), (string)null, LocalDiagnosticLevel.Information, DiagnosticExceptionKind.None, DiagnosticComponent.None, default(EngineFailureCode?), default(DiagnosticDeliveryStep?), default(DiagnosticDeliveryResult?), default(MembershipFailure?), default(DictionaryLearningEndReason?), default(DictionaryCandidateDecision?), default(DictionaryCompositionState?), default(DictionaryTargetMatch?), default(DictionaryTextCompleteness?), (KeyboardDiagnosticDetails)null, (ContextDiagnosticDetails)null, (ContextDiagnosticContent)null);
+                LocalDiagnosticExtensions.TryRecord(localDiagnostics, diagnosticEvent);
+                ILocalDiagnostics localDiagnostics2 = this._localDiagnostics;
+                var diagnosticSubject2 = new DiagnosticContext(result.AttemptId.Value, default(Guid?), default(Guid?), default(Guid?), new long?(result.OwnerGeneration), new long?(result.DeliveryGeneration), default(long?), default(DiagnosticStage?), DiagnosticAction.Unspecified, default(SettingsPreference?), default(OnboardingStep?));
+                var reason2 = DiagnosticReason.None;
+                LocalDiagnosticEvent localDiagnosticEvent = new LocalDiagnosticEvent(DiagnosticFeature.Voice, DiagnosticStage.DeliveryBarrierReleased, DiagnosticKind.Completed, diagnosticSubject2, reason2, new long?(), new long?(), default(int?), DiagnosticCode.None, default(uint?), default(uint?), default(uint?), default(uint?), (string)null, null, default(DiagnosticFeature?), (string)null, LocalDiagnosticLevel.Information, DiagnosticExceptionKind.None, DiagnosticComponent.None, default(EngineFailureCode?), default(DiagnosticDeliveryStep?), default(DiagnosticDeliveryResult?), default(MembershipFailure?), default(DictionaryLearningEndReason?), default(DictionaryCandidateDecision?), default(DictionaryCompositionState?), default(DictionaryTargetMatch?), default(DictionaryTextCompleteness?), (KeyboardDiagnosticDetails)null, (ContextDiagnosticDetails)null, (ContextDiagnosticContent)null);
+                LocalDiagnosticExtensions.TryRecord(localDiagnostics2, localDiagnosticEvent);
+                VoiceAttemptCoordinator.AttemptRuntime? attempt = _activeAttempt;
+                // The attempt may have moved from active to _lastAttempt before delivery reported
+                // back. Both are checked, with the same owner generation, so that analytics and
+                // the snapshot still reach it.
+                VoiceAttemptCoordinator.AttemptRuntime? matchedAttempt = (attempt != null && attempt.Identity.AttemptId == result.AttemptId && attempt.Identity.OwnerGeneration == result.OwnerGeneration) ? attempt : null;
+                VoiceAttemptId? analyticsAttemptId = matchedAttempt?.Identity.AttemptId;
+                // The barrier's own SessionId is the fallback when the attempt is no longer
+                // active.
+                string? analyticsSessionId = matchedAttempt?.SessionId ?? pendingBarrier.SessionId;
+                if (!analyticsAttemptId.HasValue)
+                {
+                    VoiceAttemptSnapshot? lastAttempt = _lastAttempt;
+                    if (lastAttempt != null && lastAttempt.AttemptId == result.AttemptId && lastAttempt.OwnerGeneration == result.OwnerGeneration)
+                    {
+                        analyticsAttemptId = new VoiceAttemptId?(lastAttempt.AttemptId);
+                    }
+                }
+                if (analyticsAttemptId.HasValue)
+                {
+                    VoiceAttemptId value = analyticsAttemptId.GetValueOrDefault();
+                    if (analyticsSessionId != null)
+                    {
+                        TextDeliveryTelemetry telemetry = result.Telemetry;
+                        VoiceAnalyticsTimeline? timeline;
+                        if (telemetry != null && this._analyticsFlows.TryGetValue(value, out timeline))
+                        {
+                            timeline.DeliveryEvidence(telemetry);
+                        }
+                        // Outcomes map to labels as follows: Inserted gives "success", Empty gives
+                        // "empty", Copied and DispatchedUnverified both give "clipboard_fallback",
+                        // and everything else gives "failed".
+                        this.RecordDeliveryFinishedAnalytics(value, analyticsSessionId, (result.Outcome == VoiceDeliveryOutcomeKind.Inserted) ? "success" : ((result.Outcome == VoiceDeliveryOutcomeKind.Empty) ? "empty" : ((result.Outcome == VoiceDeliveryOutcomeKind.Copied || result.Outcome == VoiceDeliveryOutcomeKind.DispatchedUnverified) ? "clipboard_fallback" : "failed")));
+                    }
+                }
+                VoiceAttemptCoordinator.PendingAttemptFinishedAnalytics pendingAttemptFinishedAnalytics = this._pendingAttemptFinishedAnalytics;
+                // The attempt-finished analytics were held back until delivery. They are sent
+                // once, and only for the exact delivery generation.
+                if (pendingAttemptFinishedAnalytics != null && pendingAttemptFinishedAnalytics.AttemptId == result.AttemptId && pendingAttemptFinishedAnalytics.OwnerGeneration == result.OwnerGeneration && pendingAttemptFinishedAnalytics.DeliveryGeneration == result.DeliveryGeneration)
+                {
+                    this._pendingAttemptFinishedAnalytics = null;
+                    this.RecordDeliveredAttemptFinishedAnalytics(pendingAttemptFinishedAnalytics, result.Outcome);
+                }
+                VoiceAttemptCoordinator.AttemptRuntime attemptRuntime = _activeAttempt;
+                if (attemptRuntime != null && attemptRuntime.Identity.AttemptId == result.AttemptId && attemptRuntime.Identity.OwnerGeneration == result.OwnerGeneration)
+                {
+                    this.UpdateSnapshotLocked(attemptRuntime, null, null, default(double?), default(bool?), default(bool?), default(bool?), new bool?(false));
+                    attemptRuntime.DeliveryCompletion?.TrySetResult();
+                }
+                else
+                {
+                    VoiceAttemptSnapshot? lastAttempt2 = _lastAttempt;
+                    if (lastAttempt2 != null && lastAttempt2.AttemptId == result.AttemptId && lastAttempt2.OwnerGeneration == result.OwnerGeneration)
+                    {
+                        // A snapshot that is already retired gets a new revision number when
+                        // DeliveryPending is cleared. Observers that compare revisions then see
+                        // the change.
+                        this._lastAttempt = lastAttempt2 with { Revision = lastAttempt2.Revision + 1, DeliveryPending = false };
+                        this.PublishSnapshotLocked(_lastAttempt);
+                        this.RefreshRuntimeGateLocked();
+                    }
+                    else
+                    {
+                        // The gate is refreshed even when no attempt matches, because clearing the
+                        // barrier alone can change it.
+                        this.RefreshRuntimeGateLocked();
+                    }
+                }
+                // The tutorial observer is notified through TryPublish and not called directly
+                // while the lock is held.
+                this.TryPublish(delegate
+                {
+                    this._tutorialObserver?.ObserveDeliveryResult(result);
+                    return true;
+                });
+                flag = true;
+            }
+        }
+        return flag;
+    }
+}

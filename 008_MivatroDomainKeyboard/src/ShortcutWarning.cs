@@ -1,0 +1,6 @@
+namespace Mivatro.Domain.Keyboard;
+
+/// <summary>
+/// Record equality on Code lets warnings de-duplicate by code.
+/// </summary>
+public sealed record ShortcutWarning(ShortcutWarningCode Code);
