@@ -48,7 +48,9 @@ public enum KeyboardRecognitionMode
     Runtime,
     OnboardingTest,
     SettingsCapture,
-    OnboardingCapture
+    OnboardingCapture,
+    Blocked,
+    Suspended
 }
 
 public enum KeyboardTransition
