@@ -981,13 +981,13 @@ internal sealed class KeyboardHelperHost
     /// </summary>
     private async Task WriteMessageAsync(KeyboardHelperMessage message)
     {
-        await _wireWrite.WaitAsync(_shutdown.Token).ConfigureAwait(false);
+        await _wireWrite.WaitAsync(CancellationToken.None).ConfigureAwait(false);
         try
         {
             await KeyboardHelperProtocolCodec.WriteAsync(
                 _pipe!,
                 message,
-                _shutdown.Token).ConfigureAwait(false);
+                CancellationToken.None).ConfigureAwait(false);
         }
         finally
         {

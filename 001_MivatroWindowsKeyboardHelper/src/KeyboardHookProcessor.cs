@@ -314,7 +314,7 @@ internal sealed class KeyboardHookProcessor
                 var candidateEvent = new KeyboardCaptureCandidateEvent(
                     sessionHandle,
                     candidate,
-                    CleanBeforeCandidate: !captureResult.RequiresPhysicalCleanup &&
+                    PhysicalCleanupComplete: !captureResult.RequiresPhysicalCleanup &&
                                           _physicalDown.Count == 0,
                     ObservedAtMonotonic: keyboardEvent.ObservedAtMonotonic);
                 if (!_sink.TryWriteCaptureCandidate(ref candidateEvent))
@@ -621,7 +621,7 @@ internal sealed class KeyboardHookProcessor
                 gestureId,
                 gestureKind,
                 ready.ObservedAtMonotonic,
-                Cancel: false);
+                Cancelled: false);
             _runtimeCandidateGestureId = gestureId;
             _runtimeCandidateKind = gestureKind;
             _runtimeCandidatePromoted = false;
@@ -660,7 +660,7 @@ internal sealed class KeyboardHookProcessor
             gestureId,
             _runtimeCandidateKind.GetValueOrDefault(),
             observedAtMonotonic,
-            Cancel: true);
+            Cancelled: true);
         _ = _sink.TryWriteRuntimeCandidate(ref runtimeEvent);
         _runtimeCandidateGestureId = null;
         _runtimeCandidateKind = null;

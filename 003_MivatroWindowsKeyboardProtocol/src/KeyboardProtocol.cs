@@ -35,7 +35,12 @@ public enum KeyboardHelperMessageType
     LearningActivityFault,
     OverlayDismiss,
     OverlayDismissRejected,
-    OverlayControlUpdate
+    OverlayControlUpdate,
+    ControlApplied = ControlAppliedAcknowledgement,
+    Shutdown = Stop,
+    LearningFault = LearningActivityFault,
+    OverlayDismissRequest = OverlayDismiss,
+    OverlayDismissCapabilityRejected = OverlayDismissRejected
 }
 
 public static class KeyboardHelperProtocolVersion
@@ -54,14 +59,30 @@ public static class KeyboardHelperProtocolVersion
 public enum RuntimeKeyboardGestureKind
 {
     PressToggle,
-    HoldToTalk
+    HoldToTalk,
+    Press = PressToggle,
+    PressedWhileIdle = PressToggle,
+    ModifierRelease = PressToggle,
+    Hold = HoldToTalk,
+    PressHold = HoldToTalk,
+    Held = HoldToTalk,
+    ChordTriggerKeyDown = HoldToTalk
 }
 
 public enum RuntimeKeyboardAction
 {
     Start,
     Finish,
-    Cancel
+    Cancel,
+    Toggle,
+    PressToggleHoldStart = Start,
+    DictationStart = Start,
+    StartShortcutHold = Start,
+    PressToggleHoldFinish = Finish,
+    DictationFinish = Finish,
+    Stop = Finish,
+    CancelFromCurrentGate = Cancel,
+    DictationCancel = Cancel
 }
 
 public enum RuntimeKeyboardAcknowledgementOutcome
@@ -69,7 +90,17 @@ public enum RuntimeKeyboardAcknowledgementOutcome
     Applied,
     RejectedStale,
     RejectedState,
-    Failed
+    Failed,
+    Rejected,
+    Busy,
+    Blocked,
+    Accepted,
+    Unavailable,
+    Conflicted,
+    Success = Applied,
+    Succeeded = Applied,
+    Stale = RejectedStale,
+    PreconditionFail = RejectedState
 }
 
 public enum OverlayDismissOutcome
@@ -79,7 +110,16 @@ public enum OverlayDismissOutcome
     Committed,
     NotExecuted,
     NoEffect,
-    Failed
+    Failed,
+    Cancelled,
+    RetainedTrusted,
+    CleanCommit,
+    UnsafePreCommit,
+    AlreadyDismissed,
+    NotPresented,
+    Applied,
+    Skipped,
+    Duplicate
 }
 
 public enum KeyboardPlatformLifecycleEventKind
@@ -91,7 +131,14 @@ public enum KeyboardPlatformLifecycleEventKind
     Resumed,
     SessionConnected,
     DefaultInputDesktopAvailable,
-    MessageLoopExited
+    MessageLoopExited,
+    SessionLock = Locked,
+    Suspend = Suspended,
+    SessionDisconnect = SessionDisconnected,
+    DesktopUnavailable = DefaultInputDesktopUnavailable,
+    Resume = Resumed,
+    DesktopChange = SessionConnected,
+    DesktopAvailable = DefaultInputDesktopAvailable
 }
 
 public enum KeyboardRejectionReason
@@ -120,11 +167,60 @@ public enum KeyboardRejectionReason
     CallbackReturnedFalse,
     CallbackFailed,
     CancellationScopeChanged,
-    SessionChanged
+    SessionChanged,
+    DismissTargetChanged,
+    RuntimePolicyChanged,
+    EngineEpochChanged,
+    BindingChanged,
+    ScopeRestarted,
+    RuntimeDisabled,
+    DeadlineExceeded,
+    TimeInvalid,
+    HelperGenerationChanged,
+    OverlayAuthorityLost,
+    Invalid,
+    Late,
+    Busy,
+    Duplicate,
+    Unconfirmed,
+    BufferOverflow,
+    Unavailable,
+    ShutdownRequired,
+    Unknown,
+    InvalidContract,
+    StaleHelper,
+    StaleEngine,
+    StaleKeyboardRevision,
+    StaleConsumer,
+    PolicyMismatch,
+    Cancelled,
+    PreconditionChanged,
+    StaleMonotonic,
+    ListenerUnavailable,
+    StaleGeneration,
+    OldEngineEpoch,
+    StaleHelperInstance,
+    StaleControl,
+    RecordingRejected,
+    ConsumerInvalidated,
+    ConsumerReplaced,
+    ConsumerMismatch,
+    EngineEpochMismatch,
+    PolicyRevisionMismatch,
+    HelperInstanceMismatch,
+    ProtocolIdentityMismatch,
+    RuntimeRevisionStale,
+    Stale
 }
 
 public enum KeyboardInteractionMode
-{ Runtime, SettingsCapture, OnboardingCapture, OnboardingTest, Disabled }
+{
+    Runtime, SettingsCapture, OnboardingCapture, OnboardingTest, Disabled,
+    Normal = Runtime, NormalSession = Runtime, General = Runtime, KeyIn = Runtime, Inert = Disabled,
+    ModifierCapture = SettingsCapture, VoiceShortcutCapture = SettingsCapture, VoiceCapture = SettingsCapture,
+    ShortcutCapture = OnboardingCapture, CaptureBinding = OnboardingCapture, Capture = OnboardingCapture, ShortcutCapturePreview = OnboardingCapture,
+    ShortcutTest = OnboardingTest, TestInteraction = OnboardingTest, VoiceExecution = OnboardingTest
+}
 
 public interface IKeyboardRuntimeCommandResultSink
 { ValueTask<RuntimeKeyboardAcknowledgement> HandleRuntimeCommandAsync(KeyboardRuntimeCommandEvent command, CancellationToken cancellationToken); }
@@ -141,10 +237,14 @@ public enum KeyboardHelperRuntimeAction
     Start,
     Finish,
     Cancel,
+    PressToggleHoldStart = Start,
+    PressToggleHoldFinish = Finish,
+    CancelFromCurrentGate = Cancel,
 }
 
 public enum KeyboardHelperGestureKind
 {
     PressToggle,
     HoldToTalk,
+    Hold = HoldToTalk,
 }

@@ -11,13 +11,16 @@ public enum BindingRejectionCode
     BarePrimaryKeyNotAllowed,
     BareModifierNotAllowed,
     MultiplePrimaryKeys,
-    ReservedShortcut
+    ReservedShortcut,
+    InvalidContract,
+    StaleRevision
 }
 
 public enum KeyConsumption
 {
     PassThrough,
-    Consume
+    Consume,
+    Pass = PassThrough
 }
 
 public enum KeyboardGestureIntent
@@ -27,7 +30,18 @@ public enum KeyboardGestureIntent
     HoldFinished,
     HoldAborted,
     CancelRequested,
-    DismissOverlayRequested
+    DismissOverlayRequested,
+    PressToggle = PressToggleActivated,
+    StartRecording = PressToggleActivated,
+    Hold = HoldStarted,
+    StartHoldRecording = HoldStarted,
+    Release = HoldFinished,
+    EndHoldRecording = HoldFinished,
+    Press = HoldAborted,
+    CancelHoldRecording = HoldAborted,
+    Cancel = CancelRequested,
+    DismissOverlay = DismissOverlayRequested,
+    OverlayDismiss = DismissOverlayRequested
 }
 
 /// <summary>
@@ -39,7 +53,9 @@ public enum KeyboardInputSourceClassification
     PhysicalOrUnmarked,
     InjectedSameOrHigherIntegrity,
     InjectedLowerIntegrity,
-    SelfInjected
+    SelfInjected,
+    BelowTargetInjected = InjectedLowerIntegrity,
+    TrustedAppInjected = SelfInjected
 }
 
 public enum KeyboardRecognitionMode
@@ -50,13 +66,17 @@ public enum KeyboardRecognitionMode
     SettingsCapture,
     OnboardingCapture,
     Blocked,
-    Suspended
+    Suspended,
+    Normal = Runtime,
+    Suppressed = Disabled
 }
 
 public enum KeyboardTransition
 {
     Down,
-    Up
+    Up,
+    KeyDown = Down,
+    KeyUp = Up
 }
 
 /// <summary>
@@ -69,7 +89,9 @@ public enum PhysicalModifier
     LeftAlt,
     RightAlt,
     LeftShift,
-    RightShift
+    RightShift,
+    LeftControl = LeftCtrl,
+    RightControl = RightCtrl
 }
 
 public enum ReservedShortcutRuleId
@@ -86,11 +108,20 @@ public enum ShortcutWarningCode
     PotentialInputMethodConflict,
     PotentialApplicationShortcutConflict,
     LayoutDependentOemIdentity,
-    DisplayUnavailableForLayout
+    DisplayUnavailableForLayout,
+    SystemMenuConflict = PotentialSystemMenuConflict,
+    AltGrConflict = PotentialAltGrOrInputMethodConflict,
+    InputMethodConflict = PotentialInputMethodConflict,
+    ApplicationConflict = PotentialApplicationShortcutConflict,
+    LayoutDependentKey = LayoutDependentOemIdentity,
+    DisplayUnavailable = DisplayUnavailableForLayout
 }
 
 public enum VoiceShortcutTriggerMode
 {
     PressToggle,
-    HoldToTalk
+    HoldToTalk,
+    PressHold = HoldToTalk,
+    PressOnce = PressToggle,
+    Hold = HoldToTalk
 }
