@@ -3,7 +3,8 @@ namespace Mivatro.Application;
 public enum LoginFailureCode
 {
     UnableToOpenSignIn,
-    AuthenticationFailed
+    AuthenticationFailed,
+    SignInDidNotComplete
 }
 
 public enum LoginOperationState

@@ -54,7 +54,7 @@ public sealed class AnalyticsAutomaticDictionaryService(IAutomaticDictionaryServ
         }
         catch
         {
-            telemetry.Finish("mivatro.dictionary.auto_capture_submission", AnalyticsOutcomes.Failed, AnalyticsTelemetry.Failure(feature: AnalyticsFeatures.Dictionary));
+            telemetry.Finish("mivatro.dictionary.auto_capture_submission", AnalyticsOutcomes.Failed, AnalyticsTelemetry.Failure(null, AnalyticsFeatures.Dictionary));
             throw;
         }
     }

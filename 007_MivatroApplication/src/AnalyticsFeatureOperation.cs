@@ -83,7 +83,7 @@ public static class AnalyticsFeatureOperation
         catch (Exception exception)
         {
             localOperation.Fail(exception);
-            context.Finish($"mivatro.{family}.operation_finished", AnalyticsOutcomes.Failed, AnalyticsTelemetry.Failure(feature: family));
+            context.Finish($"mivatro.{family}.operation_finished", AnalyticsOutcomes.Failed, AnalyticsTelemetry.Failure(null, family));
             throw;
         }
     }

@@ -62,6 +62,7 @@ public void Freeze(){lock(_sync){if(_released||_frozen is not null)return;_froze
 /// Suppressed.
 /// </summary>
 public void Suppress(){lock(_sync){if(_released)return;_clear=true;_material=ContextMaterialSnapshot.Empty;_version++;State=ContextSessionState.Suppressed;var changed=PublicationChanged;if(changed is not null)changed();}}
+private ContextPublication Project()=>new(_version,_completed,_material,_frozen is not null,_clear,_released);
 public void Cancel(){lock(_sync){_released=true;_material=ContextMaterialSnapshot.Empty;_accepted.Clear();_version++;State=ContextSessionState.Released;var changed=PublicationChanged;if(changed is not null)changed();}}public void ReleaseCollection()=>Freeze();public void Dispose()=>Cancel();}
 public sealed record ContextSourceOrigin(ContextCaptureStage CaptureStage,long CapturedElapsedMilliseconds);
 /// <summary>

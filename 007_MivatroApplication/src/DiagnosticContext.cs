@@ -17,4 +17,6 @@ public sealed record DiagnosticContext(
 	DiagnosticStage? EntryStage = null,
 	DiagnosticAction Action = DiagnosticAction.Unspecified,
 	SettingsPreference? Setting = null,
-	OnboardingStep? OnboardingStep = null);
+	OnboardingStep? OnboardingStep = null,
+	long? HelperInstanceGeneration = null,
+	DiagnosticStage? EffectiveTopic = null);

@@ -65,5 +65,19 @@ public enum DiagnosticDeliveryResult
     BaselineInputUnverified,
     BaselineInputChanged,
     BaselinePostInsertionReady,
-    BaselineInsertionNotObserved
+    BaselineInsertionNotObserved,
+    LearningDictionaryUnavailable = BaselineTargetUnavailable,
+    LearningConcurrentEdit = BaselineInputChanged,
+    LearningNoPreInsertionBaseline = BaselineRangeUnavailable,
+    LearningBaselineCaptured = BaselineReady,
+    LearningWriteStartUnavailable = BaselineWriteTimeUnavailable,
+    LearningSelectionMismatch = BaselineSelectionMismatch,
+    LearningOldTextUnavailable = BaselineBeforeUnavailable,
+    LearningOldTextIncomplete = BaselineBeforeIncomplete,
+    LearningOldSelectionUnavailable = BaselineBeforeSelectionUnavailable,
+    LearningNewTextUnavailable = BaselineAfterUnavailable,
+    LearningNewTextIncomplete = BaselineAfterIncomplete,
+    LearningNewSelectionUnavailable = BaselineAfterSelectionUnavailable,
+    LearningUnsupportedMutation = BaselineContentMismatch,
+    LearningReadFailed = BaselineReadFailed
 }

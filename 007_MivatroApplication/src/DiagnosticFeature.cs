@@ -15,5 +15,22 @@ public enum DiagnosticFeature
     Membership,
     Settings,
     Update,
-    Diagnostics
+    Diagnostics,
+    Api,
+    CloudSync,
+    Context,
+    ContextHost,
+    Dictation,
+    DictionaryImport,
+    Gesture,
+    Home,
+    Interaction,
+    LocalDiagnostics,
+    None,
+    OpenMivatroDelivery,
+    Runtime,
+    Shutdown,
+    System,
+    VoiceSettings,
+    VoiceTransfer
 }

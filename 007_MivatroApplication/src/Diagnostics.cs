@@ -59,9 +59,9 @@ public static class ContextDiagnostics
         // The attempt id and owner generation come from the owning voice operation, so events from
         // a superseded owner can be told apart.
         var context = new DiagnosticContext(
-            AttemptId: owner.AttemptId.Value,
+            owner.AttemptId.Value,
             OwnerGeneration: owner.OwnerGeneration,
-            ConnectionGeneration: connectionGeneration);
+            Generation: connectionGeneration);
         // Only the three origin success stages map to ContextContentCaptured; every other stage,
         // including any added later, is reported as ContextContentFailed.
         var code = content.Stage is
@@ -79,6 +79,6 @@ public static class ContextDiagnostics
             Context: context,
             Code: code,
             ContextDetails: details,
-            Content: content));
+            ContextContent: content));
     }
 }

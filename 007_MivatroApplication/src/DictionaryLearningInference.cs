@@ -29,7 +29,7 @@ public sealed class DictionaryLearningReceipt
         // Every created entry must pass, or the whole receipt is refused; a receipt with nothing
         // created or no match cannot be built.
         if (!result.Matched || result.CreatedEntries.Count == 0 || result.CreatedEntries.Any(entry => entry is null
-            || entry.Id == Guid.Empty || !ids.Add(entry.Id) || entry.Source != DictionarySource.Automatic
+            || entry.Id == Guid.Empty || !ids.Add(entry.Id) || entry.Source != DictionaryEntrySource.Auto
             || string.IsNullOrWhiteSpace(entry.Term) || entry.Term.Trim() != entry.Term || entry.Term.Length > 300
             || entry.Term.IndexOfAny(['\r', '\n', '\0']) >= 0 || entry.CreatedAt.Offset != TimeSpan.Zero))
             throw new ArgumentException("Only a complete validated creation receipt may be undone.", nameof(result));
@@ -127,7 +127,7 @@ public sealed class DictionaryLearningSession
         if (snapshot.Faulted || snapshot.ReadStartedAt < _establishedAt || snapshot.ReadStartedAt > snapshot.ReadCompletedAt || snapshot.ReadCompletedAt > now)
             return Discard(DictionaryLearningEndReason.ObservationFault);
         // A changed target ends observation but still settles whatever text was last accepted.
-        if (snapshot.TargetMatch != DictionaryKnownState.Yes) return Finish(DictionaryLearningEndReason.TargetChanged);
+        if (snapshot.TargetMatch != DictionaryTargetMatch.Same) return Finish(DictionaryLearningEndReason.TargetChanged);
         if (snapshot.Completeness == DictionaryTextCompleteness.Incomplete) return Discard(DictionaryLearningEndReason.IncompleteText);
         if (snapshot.Sensitive == DictionaryKnownState.Yes) return Discard(DictionaryLearningEndReason.AdmissionRejected);
         if (snapshot.FullText is null) return Discard(DictionaryLearningEndReason.ObservationFault);

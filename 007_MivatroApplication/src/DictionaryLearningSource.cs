@@ -11,5 +11,8 @@ public enum DictionaryLearningSource
     CommandTextReplacement,
     Answer,
     ExternalAction,
-    HistoryReinsertion
+    HistoryReinsertion,
+    Rewrite,
+    Tutorial,
+    Voice = Dictation
 }

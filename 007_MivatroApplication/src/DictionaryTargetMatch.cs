@@ -7,5 +7,8 @@ public enum DictionaryTargetMatch
 {
     Same,
     Missing,
-    Changed
+    Changed,
+    Current = Same,
+    Different = Changed,
+    Unavailable = Missing
 }

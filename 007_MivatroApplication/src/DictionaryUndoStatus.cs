@@ -8,5 +8,11 @@ public enum DictionaryUndoStatus
     Deleted,
     AlreadyAbsent,
     Failed,
-    NotAttempted
+    NotAttempted,
+    Unavailable,
+    Removed = Deleted,
+    Complete = Deleted,
+    Succeeded = Deleted,
+    AlreadyMissing = AlreadyAbsent,
+    NotFound = AlreadyAbsent
 }

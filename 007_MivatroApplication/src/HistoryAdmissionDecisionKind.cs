@@ -12,5 +12,9 @@ public enum HistoryAdmissionDecisionKind
     LowSpace,
     CapacityExceeded,
     ProductRootUnavailable,
-    Stale
+    Stale,
+    NotSaved = DoNotSave,
+    Unavailable = StorageUnavailable,
+    FreeSpaceLow = LowSpace,
+    UnavailableForRecording = Stale
 }

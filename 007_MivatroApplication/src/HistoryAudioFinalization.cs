@@ -1,4 +1,3 @@
-using Mivatro.Application.Ports;
 using Mivatro.Domain;
 
 namespace Mivatro.Application;

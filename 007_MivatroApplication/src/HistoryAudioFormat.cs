@@ -6,5 +6,7 @@ namespace Mivatro.Application;
 /// </summary>
 public enum HistoryAudioFormat
 {
-    PcmS16Le16000MonoV1
+    PcmS16Le16000MonoV1,
+    PcmS16Le16000Mono = PcmS16Le16000MonoV1,
+    Pcm16MonoWav = PcmS16Le16000MonoV1
 }

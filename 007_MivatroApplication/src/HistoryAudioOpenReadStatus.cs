@@ -8,5 +8,9 @@ public enum HistoryAudioOpenReadStatus
     Opened,
     Missing,
     Rejected,
-    Unavailable
+    Unavailable,
+    Succeeded = Opened,
+    Success = Opened,
+    IntegrityFailure = Rejected,
+    AudioUnavailable = Missing
 }

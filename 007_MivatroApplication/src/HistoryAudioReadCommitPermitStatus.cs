@@ -10,5 +10,9 @@ public enum HistoryAudioReadCommitPermitStatus
     RecordChanged,
     AccountChanged,
     ReadOnly,
-    Unavailable
+    Unavailable,
+    Acquired = Granted,
+    Success = Granted,
+    Stale = RecordChanged,
+    StorageUnavailable = Unavailable
 }

@@ -11,5 +11,7 @@ public enum HistoryAudioReadLeaseStatus
     Rejected,
     AccountChanged,
     ReadOnly,
-    Unavailable
+    Unavailable,
+    Acquired = Granted,
+    Success = Granted
 }

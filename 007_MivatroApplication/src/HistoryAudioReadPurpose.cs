@@ -6,5 +6,8 @@ namespace Mivatro.Application;
 public enum HistoryAudioReadPurpose
 {
     Retry,
-    WavExport
+    WavExport,
+    RetryProtection,
+    Playback = Retry,
+    UserExport = WavExport
 }

@@ -7,5 +7,7 @@ public enum HistoryAudioStartResult
 {
     Started,
     Rejected,
-    Failed
+    Failed,
+    NotAdmitted = Rejected,
+    StorageUnavailable = Failed
 }

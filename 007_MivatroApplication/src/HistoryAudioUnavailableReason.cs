@@ -17,5 +17,14 @@ public enum HistoryAudioUnavailableReason
     MissingFile,
     LengthMismatch,
     HashMismatch,
-    InvalidFormat
+    InvalidFormat,
+    CaptureFailed = SequenceGap,
+    TooShort = BelowMinimumLength,
+    RecordingInterrupted = WriteFailed,
+    FreeSpaceLow = WriteFailed,
+    Abandoned = MissingEnd,
+    ContainerInvalid = InvalidFormat,
+    DecodeUnsupported = InvalidFormat,
+    DescriptorChanged = LengthMismatch,
+    TerminalReadFailure = MissingFile
 }

@@ -10,5 +10,15 @@ public enum HistoryChangeKind
     Removed,
     QueryMembershipChanged,
     StorageCapabilityChanged,
-    PolicyChanged
+    PolicyChanged,
+    PurgeRequested,
+    RecordAdded = Added,
+    Created = Added,
+    Visible = Added,
+    RecordDeleted = Removed,
+    DeletePending = Removed,
+    HistoryRefreshRequired = QueryMembershipChanged,
+    RetentionSweepScheduled = QueryMembershipChanged,
+    RetentionPolicyChanged = PolicyChanged,
+    CommandCommitted = Updated
 }

@@ -19,5 +19,13 @@ public enum HistoryCommandStatus
     RefreshRequired,
     ReadOnly,
     Unavailable,
-    ExportTooLarge
+    ExportTooLarge,
+    Failed,
+    Succeeded = Completed,
+    CopyUnavailable = Unavailable,
+    CopyGenerationSuperseded = Superseded,
+    StaleLease = RecordChanged,
+    Changed = RecordChanged,
+    LocalDeletionSucceeded = Completed,
+    ValidationFailed = Rejected
 }

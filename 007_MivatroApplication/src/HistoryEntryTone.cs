@@ -7,5 +7,7 @@ public enum HistoryEntryTone
 {
     Normal,
     Secondary,
-    Error
+    Error,
+    Primary = Normal,
+    Accent = Error
 }

@@ -9,5 +9,20 @@ public enum HistoryFactWriteResult
     Duplicate,
     Stale,
     Rejected,
-    Unavailable
+    Unavailable,
+    Conflict,
+    StorageFault,
+    Persisted = Applied,
+    Saved = Applied,
+    Inserted = Applied,
+    Updated = Applied,
+    AlreadyPersisted = Duplicate,
+    AlreadySaved = Duplicate,
+    Idempotent = Duplicate,
+    NoOp = Duplicate,
+    StaleGeneration = Stale,
+    RejectedInvalidOperation = Rejected,
+    InvalidRequest = Rejected,
+    RejectedConflict = Conflict,
+    ConflictPreserved = Conflict
 }

@@ -6,5 +6,7 @@ namespace Mivatro.Application;
 public enum HistoryOperationAbandonReason
 {
     DeliveryObserverUnavailable,
-    DoNotSave
+    DoNotSave,
+    ForgetRequested,
+    Timeout
 }

@@ -8,5 +8,7 @@ public enum HistoryPresentationStatus
     Success,
     Cancelled,
     Failed,
-    Interrupted
+    Interrupted,
+    DeliveryUnknown,
+    RetryNeedsReview
 }

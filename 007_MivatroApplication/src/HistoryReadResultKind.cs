@@ -11,5 +11,7 @@ public enum HistoryReadResultKind
     InvalidQuery,
     ReadOnly,
     Unavailable,
-    AccountChanged
+    AccountChanged,
+    Succeeded = Success,
+    Found = Success
 }

@@ -15,5 +15,7 @@ public enum HistoryRetentionPolicy
     Never = DoNotSave,
     OneWeek = SevenDays,
     OneMonth = OneCalendarMonth,
-    NeverExpire = Forever
+    NeverExpire = Forever,
+    Nothing = DoNotSave,
+    NeverDelete = DoNotSave
 }

@@ -14,5 +14,8 @@ public enum HistoryRetryOutcome
     StreamFailed,
     AudioIntegrityFailure,
     TranscriptionFinishTimeout,
-    TranscriptionRewriteFailed
+    TranscriptionRewriteFailed,
+    Replaced = Rewritten,
+    Completed = Rewritten,
+    RecoveryCleared = RawFallback
 }

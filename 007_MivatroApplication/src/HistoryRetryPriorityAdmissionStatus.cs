@@ -7,5 +7,6 @@ public enum HistoryRetryPriorityAdmissionStatus
 {
     Granted,
     VoiceActive,
-    Shutdown
+    Shutdown,
+    Acquired = Granted
 }

@@ -7,5 +7,7 @@ public enum HistoryStorageCapability
 {
     Available,
     ReadOnly,
-    Unavailable
+    Unavailable,
+    Normal = Available,
+    Enabled = Available
 }

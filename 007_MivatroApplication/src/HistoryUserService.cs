@@ -51,12 +51,6 @@ public sealed record HistoryEntry(
         return new(id, text, createdAt, status, summary.CanRetry, summary.CanExportWav);
     }
 }
-public enum HistoryEntryStatus {
-    Success,
-    Failed,
-    Cancelled
-}
-
 public sealed record HistoryOperationResult(bool Succeeded, string? ErrorCode) {
     public static HistoryOperationResult Success() => new(true, null);
     /// <summary>

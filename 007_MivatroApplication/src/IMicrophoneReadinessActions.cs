@@ -14,6 +14,12 @@ public interface IMicrophoneReadinessActions
         long expectedRevision,
         CancellationToken cancellationToken);
 
+    /// <summary>
+    /// Writes the microphone preference in use back to the preference store once setup has
+    /// completed, so the preference the finished setup relied on becomes the stored one.
+    /// </summary>
+    Task CommitRecoveredPreferenceAuthorityAsync(CancellationToken cancellationToken);
+
     Task<OpenSystemSettingsResult> OpenSystemSettingsAsync(
         SettingsDestination destination,
         CancellationToken cancellationToken);

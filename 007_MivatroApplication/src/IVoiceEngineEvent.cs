@@ -9,8 +9,8 @@ using System.Threading.Tasks;
 /// generation.
 /// </summary>
 internal abstract record VoiceEngineEvent(
-    VoiceOperationIdentity Identity,
-    long ConnectionGeneration);
+    VoiceOperationIdentity? Identity = null,
+    long ConnectionGeneration = 0);
 
 /// <summary>
 /// Wraps a capture event, taking its identity and connection generation so stale captures can be
@@ -18,8 +18,8 @@ internal abstract record VoiceEngineEvent(
 /// </summary>
 internal sealed record VoiceEngineCaptureEvent(
     VoiceCaptureEvent Capture) : VoiceEngineEvent(
-        Capture.Identity,
-        Capture.ConnectionGeneration);
+        Capture.Identity.Operation,
+        0);
 
 /// <summary>
 /// Carries generation 0, since an overflow is keyed only by operation identity.
@@ -32,7 +32,7 @@ internal sealed record VoiceEngineCaptureOverflowEvent(
 /// </summary>
 internal sealed record VoiceEngineTranscriptionEvent(
     TranscriptionEvent Event) : VoiceEngineEvent(
-        Event.ToOperationIdentity(),
+        Event.Identity,
         Event.ConnectionGeneration);
 
 /// <summary>

@@ -1085,9 +1085,9 @@ public sealed class IslandPresentationCoordinator(TimeProvider? timeProvider = n
         return new IslandSceneSnapshot(
             ++_nextSceneRevision,
             presentationGeneration,
-            IsVisible: true,
-            IsExpanded: ShouldExpand(request),
-            IsDismissible: CanDismiss(request.Content),
+            isVisible: true,
+            isExpanded: ShouldExpand(request),
+            canDismiss: CanDismiss(request.Content),
             presentation,
             actions);
     }

@@ -30,7 +30,7 @@ public sealed class KeyboardCapabilityCoordinator
     {
         _engine = engine ?? new KeyboardEngineStopped(KeyboardEngineStopReason.NoDemand);
         _configuration = configuration ??
-            new KeyboardConfigurationReady(ShortcutBindingSet.Default, AppliedConfigurationRevision: 0);
+            new KeyboardConfigurationReady(ShortcutBindingSet.Default, Revision: 0);
         _baseMode = KeyboardRuntimeBaseMode.Disabled;
         _current = CreateSnapshot(revision: 0);
     }

@@ -69,7 +69,7 @@ internal static class KeyboardDiagnosticRecorder
                 DiagnosticKind.Rejected,
                 context,
                 Reason: DiagnosticReason.None,
-                KeyboardDetails: details));
+                Keyboard: details));
         }
         foreach (DiagnosticStage stage in new[] { DiagnosticStage.Apply, DiagnosticStage.Operation })
         {
@@ -79,7 +79,7 @@ internal static class KeyboardDiagnosticRecorder
                 DiagnosticKind.Failed,
                 context,
                 Reason(rejection.Reason),
-                KeyboardDetails: details));
+                Keyboard: details));
         }
     }
 
@@ -129,7 +129,7 @@ internal static class KeyboardDiagnosticRecorder
                 EffectiveTopic: DiagnosticStage.Apply,
                 Action: DiagnosticAction.DismissOverlay),
             Reason(result?.Reason ?? KeyboardRejectionReason.None),
-            KeyboardDetails: new KeyboardDiagnosticDetails(
+            Keyboard: new KeyboardDiagnosticDetails(
                 result?.Reason ?? KeyboardRejectionReason.None,
                 request.ConsumerId,
                 request.ConsumerGeneration,

@@ -10,7 +10,8 @@ public enum KeyboardConfigurationApplyResult
     Applied,
     DeferredNoDemand,
     Recovering,
-    EngineUnavailable
+    EngineUnavailable,
+    None
 }
 
 public enum KeyboardConfigurationCommitKind
@@ -19,7 +20,9 @@ public enum KeyboardConfigurationCommitKind
     StaleRevision,
     ValidationFailed,
     WriteFailed,
-    ResetRequired
+    ResetRequired,
+    RejectedInvalid = ValidationFailed,
+    SaveFailed = WriteFailed
 }
 
 /// <summary>
@@ -29,7 +32,8 @@ public enum KeyboardEngineStopReason
 {
     NoDemand,
     ConfigurationUnavailable,
-    Shutdown
+    Shutdown,
+    NoBindingSet = ConfigurationUnavailable
 }
 
 public enum KeyboardRecoveryAction
@@ -48,7 +52,9 @@ public enum KeyboardRecoveryAction
 public enum KeyboardRuntimeBaseMode
 {
     Runtime,
-    Disabled
+    Disabled,
+    KeyIn = Runtime,
+    Listening = Runtime
 }
 
 public enum KeyboardSessionCancellationReason
@@ -85,7 +91,13 @@ public enum KeyboardSessionProgressKind
     CandidatePreview,
     CandidateRejected,
     PhysicalCleanupPending,
-    CandidateReady
+    CandidateReady,
+    Conflicting,
+    Listening = Armed,
+    Capturing = KeyPressed,
+    Invalid = CandidateRejected,
+    Confirmable = CandidateReady,
+    CapturePendingCommit = PhysicalCleanupPending
 }
 
 public enum RuntimeKeyboardConsumerRegistrationKind
@@ -103,7 +115,9 @@ public enum RuntimeKeyboardSubmissionKind
     ConsumerUnavailable,
     GateRejected,
     QueueOverflow,
-    CleanupUnconfirmed
+    CleanupUnconfirmed,
+    Rejected,
+    Accepted = Queued
 }
 
 public enum RuntimeDeliveryFailureCode
@@ -113,5 +127,7 @@ public enum RuntimeDeliveryFailureCode
     ConsumerAcknowledgementTimedOut,
     QueueOverflow,
     ConsumerFailed,
-    CleanupUnconfirmed
+    CleanupUnconfirmed,
+    CommitUnsupported,
+    TranslationFailed
 }

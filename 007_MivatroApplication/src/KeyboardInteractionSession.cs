@@ -10,18 +10,21 @@ namespace Mivatro.Application;
 public sealed class KeyboardInteractionSession
 {
     private readonly ChannelReader<KeyboardSessionProgress> _progress;
+    private readonly Func<ShortcutBinding, CancellationToken, Task<bool>>? _commitCapture;
 
     internal KeyboardInteractionSession(
         KeyboardSessionHandle handle,
         ShortcutBindingSet frozenBindingSnapshot,
         ChannelReader<KeyboardSessionProgress> progress,
-        Task<KeyboardSessionCompletion> completion
+        Task<KeyboardSessionCompletion> completion,
+        Func<ShortcutBinding, CancellationToken, Task<bool>>? commitCapture = null
     )
     {
         Handle = handle;
         FrozenBindingSnapshot = frozenBindingSnapshot;
         _progress = progress;
         Completion = completion;
+        _commitCapture = commitCapture;
     }
 
     public KeyboardSessionHandle Handle { get; }
@@ -40,4 +43,18 @@ public sealed class KeyboardInteractionSession
     public IAsyncEnumerable<KeyboardSessionProgress> WatchProgressAsync(
         CancellationToken cancellationToken
     ) => _progress.ReadAllAsync(cancellationToken);
+
+    /// <summary>
+    /// Asks the owning coordinator to commit the captured candidate; false from it means the
+    /// session no longer accepts a commit.
+    /// </summary>
+    public async Task<KeyboardCaptureCommitResult> ConfirmCaptureAsync(
+        ShortcutBinding candidate,
+        CancellationToken cancellationToken)
+    {
+        if (_commitCapture is null || candidate is null) return KeyboardCaptureCommitResult.InvalidRequest;
+        return await _commitCapture(candidate, cancellationToken).ConfigureAwait(false)
+            ? KeyboardCaptureCommitResult.Requested
+            : KeyboardCaptureCommitResult.InvalidRequest;
+    }
 }

@@ -786,7 +786,7 @@ public sealed class KeyboardInteractionSessionCoordinator : IKeyboardInteraction
                 KeyboardConfigurationCommitKind.RejectedInvalid,
                 _capabilities.Current.Configuration,
                 KeyboardConfigurationApplyResult.None,
-                RejectionCode: BindingRejectionCode.InvalidContract);
+                ValidationFailure: BindingRejectionCode.InvalidContract);
         }
 
         // Asking for the mode already stored succeeds without writing, reporting the current
@@ -1034,7 +1034,8 @@ public sealed class KeyboardInteractionSessionCoordinator : IKeyboardInteraction
                 handle,
                 snapshot,
                 progress.Reader,
-                state.Completion.Task));
+                state.Completion.Task,
+                (candidate, token) => CommitCaptureCandidateAsync(handle, candidate, token)));
     }
 
     private static BeginKeyboardSessionResult? GetSessionCreationFailure(

@@ -82,7 +82,7 @@ public sealed class KeyboardSubsystemCoordinator :
         _healthKey = key;
         // One incident id groups every change until the monitor is available again, which closes
         // the incident.
-        _healthIncident ??= AnalyticsTelemetry.Begin(_analytics, correlationId: null, parent: null);
+        _healthIncident ??= AnalyticsTelemetry.Begin(_analytics, startedEvent: null);
         var properties = AnalyticsProperties.Strings(
             ("incident_id", _healthIncident.OperationId),
             ("monitor_state", monitor),
@@ -403,13 +403,13 @@ public sealed class KeyboardSubsystemCoordinator :
         // mode completes the test. Other start or stop gestures are rejected and are not reported
         // as progress.
         if (activeHandle.Mode == KeyboardInteractionMode.ShortcutTest &&
-            keyboardEvent.Intent is KeyboardGestureIntent.RecordingStart or KeyboardGestureIntent.RecordingStop)
+            keyboardEvent.Intent is KeyboardGestureIntent.HoldStarted or KeyboardGestureIntent.PressToggleActivated)
         {
             return IsActivationForTriggerMode(keyboardEvent.Intent, bindingSet.TriggerMode) &&
                 _sessions.CompleteTest(activeHandle, keyboardEvent.GestureId);
         }
 
-        if (keyboardEvent.Intent == KeyboardGestureIntent.Cancel)
+        if (keyboardEvent.Intent == KeyboardGestureIntent.CancelRequested)
         {
             return _sessions.CancelSession(activeHandle, KeyboardSessionCancellationReason.EscapePressed);
         }
@@ -448,7 +448,7 @@ public sealed class KeyboardSubsystemCoordinator :
 
         var current = _capabilities.Current;
         if (current.Engine is not KeyboardEngineAvailable ||
-            current.BaseMode != KeyboardInteractionMode.NormalSession ||
+            current.BaseMode != KeyboardRuntimeBaseMode.KeyIn ||
             current.EffectiveMode != KeyboardInteractionMode.NormalSession)
         {
             return false;
@@ -714,15 +714,15 @@ public sealed class KeyboardSubsystemCoordinator :
             command.KeyboardRevision == bindingSet.KeyboardRevision &&
             CommandMatchesTriggerMode(in command, bindingSet.TriggerMode) &&
             _capabilities.Current.Engine is KeyboardEngineAvailable &&
-            _capabilities.Current.BaseMode == KeyboardInteractionMode.NormalSession &&
+            _capabilities.Current.BaseMode == KeyboardRuntimeBaseMode.KeyIn &&
             _capabilities.Current.EffectiveMode == expectedMode;
     }
 
     private static bool IsActivationForTriggerMode(KeyboardGestureIntent intent, VoiceShortcutTriggerMode triggerMode) =>
         triggerMode switch
         {
-            VoiceShortcutTriggerMode.PushAndHold => intent == KeyboardGestureIntent.RecordingStart,
-            VoiceShortcutTriggerMode.Toggle => intent == KeyboardGestureIntent.RecordingStop,
+            VoiceShortcutTriggerMode.HoldToTalk => intent == KeyboardGestureIntent.HoldStarted,
+            VoiceShortcutTriggerMode.PressToggle => intent == KeyboardGestureIntent.PressToggleActivated,
             _ => false
         };
 
@@ -731,12 +731,12 @@ public sealed class KeyboardSubsystemCoordinator :
         VoiceShortcutTriggerMode triggerMode) =>
         (command.Action == RuntimeKeyboardAction.Toggle &&
          command.GestureKind == RuntimeKeyboardGestureKind.ChordTriggerKeyDown &&
-         triggerMode is VoiceShortcutTriggerMode.PushAndHold or VoiceShortcutTriggerMode.Toggle) ||
+         triggerMode is VoiceShortcutTriggerMode.HoldToTalk or VoiceShortcutTriggerMode.PressToggle) ||
         triggerMode switch
         {
-            VoiceShortcutTriggerMode.PushAndHold =>
+            VoiceShortcutTriggerMode.HoldToTalk =>
                 command.GestureKind == RuntimeKeyboardGestureKind.ChordTriggerKeyDown,
-            VoiceShortcutTriggerMode.Toggle =>
+            VoiceShortcutTriggerMode.PressToggle =>
                 command.GestureKind == RuntimeKeyboardGestureKind.ModifierRelease,
             _ => false
         };
@@ -827,7 +827,7 @@ public sealed class KeyboardSubsystemCoordinator :
                         candidateEvent.SessionHandle,
                         new KeyboardSessionProgress(
                             KeyboardSessionProgressKind.CandidateRejected,
-                            RejectionCode: candidateEvent.Candidate.Validation.RejectionCode));
+                            Rejection: candidateEvent.Candidate.Validation.RejectionCode));
                     continue;
                 }
 
@@ -926,7 +926,7 @@ public sealed class KeyboardSubsystemCoordinator :
                         KeyboardPlatformLifecycleEventKind.Locked or
                         KeyboardPlatformLifecycleEventKind.Suspended or
                         KeyboardPlatformLifecycleEventKind.SessionDisconnected or
-                        KeyboardPlatformLifecycleEventKind.DefaultInputDesktopChanged)
+                        KeyboardPlatformLifecycleEventKind.DefaultInputDesktopUnavailable)
                     {
                         _diagnostics?.Warning(
                             "Keyboard subsystem invalidating active session because input context is unavailable. Kind: {Kind}; LifecycleGeneration: {LifecycleGeneration}",
@@ -936,8 +936,8 @@ public sealed class KeyboardSubsystemCoordinator :
                         await SuspendForLifecycleAsync(lifecycleEvent.Kind, _shutdown.Token).ConfigureAwait(false);
                     }
                     else if (lifecycleEvent.Kind is
-                        KeyboardPlatformLifecycleEventKind.RemoteDesktopDisconnected or
-                        KeyboardPlatformLifecycleEventKind.Unlocked or
+                        KeyboardPlatformLifecycleEventKind.DefaultInputDesktopAvailable or
+                        KeyboardPlatformLifecycleEventKind.SessionConnected or
                         KeyboardPlatformLifecycleEventKind.Resumed)
                     {
                         await ResumeForLifecycleAsync(lifecycleEvent.Kind, _shutdown.Token).ConfigureAwait(false);
@@ -1292,7 +1292,7 @@ public sealed class KeyboardSubsystemCoordinator :
         // Any latched platform reason removes demand, whatever the mode or session.
         return _lifecycleUnavailableReasons == LifecycleUnavailableReasons.None &&
             snapshot.Configuration.TrustedBindingSet is not null &&
-            (snapshot.BaseMode == KeyboardInteractionMode.NormalSession || _sessions.HasListenerDemand);
+            (snapshot.BaseMode == KeyboardRuntimeBaseMode.KeyIn || _sessions.HasListenerDemand);
     }
 
     private bool EngineRequiresApplicationRestart() =>
@@ -1324,7 +1324,7 @@ public sealed class KeyboardSubsystemCoordinator :
                 LifecycleUnavailableReasons.Suspended | LifecycleUnavailableReasons.DefaultInputDesktopUnavailable,
             KeyboardPlatformLifecycleEventKind.SessionDisconnected =>
                 LifecycleUnavailableReasons.SessionDisconnected | LifecycleUnavailableReasons.DefaultInputDesktopUnavailable,
-            KeyboardPlatformLifecycleEventKind.DefaultInputDesktopChanged =>
+            KeyboardPlatformLifecycleEventKind.DefaultInputDesktopUnavailable =>
                 LifecycleUnavailableReasons.DefaultInputDesktopUnavailable,
             _ => LifecycleUnavailableReasons.None
         };
@@ -1338,9 +1338,9 @@ public sealed class KeyboardSubsystemCoordinator :
         var cleared = lifecycleEvent switch
         {
             KeyboardPlatformLifecycleEventKind.Resumed => LifecycleUnavailableReasons.Suspended,
-            KeyboardPlatformLifecycleEventKind.Unlocked =>
+            KeyboardPlatformLifecycleEventKind.SessionConnected =>
                 LifecycleUnavailableReasons.Locked | LifecycleUnavailableReasons.SessionDisconnected,
-            KeyboardPlatformLifecycleEventKind.RemoteDesktopDisconnected =>
+            KeyboardPlatformLifecycleEventKind.DefaultInputDesktopAvailable =>
                 LifecycleUnavailableReasons.DefaultInputDesktopUnavailable,
             _ => LifecycleUnavailableReasons.None
         };

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Frozen;
 using System.Text.Json;
-using Mivatro.Domain.Analytics;
 
 namespace Mivatro.Application;
 

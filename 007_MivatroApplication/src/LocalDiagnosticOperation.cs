@@ -13,7 +13,7 @@ public sealed class LocalDiagnosticOperation:IDisposable{
         // A null recorder falls back to the null instance so every later Record call can run
         // without a null check.
         _diagnostics=diagnostics ?? NullLocalDiagnostics.Instance; _feature=feature; _stage=stage; _time=time ?? TimeProvider.System; _start=_time.GetTimestamp();
-        Context=new DiagnosticContext(Guid.NewGuid(),parent,Stage:stage,Action:action,Setting:setting,OnboardingStep:onboardingStep);
+        Context=new DiagnosticContext(Guid.NewGuid(),parent,EntryStage:stage,Action:action,Setting:setting,OnboardingStep:onboardingStep);
         // Operation is started first and the named stage only when it differs, so an
         // Operation-stage instance emits a single start event instead of a duplicate.
         Record(DiagnosticStage.Operation,DiagnosticKind.Started); if(stage!=DiagnosticStage.Operation)Record(stage,DiagnosticKind.Started);

@@ -8,4 +8,4 @@ namespace Mivatro.Application;
 public sealed record Login(
     long Generation,
     LoginFlowSnapshot Flow
-) : AppRootState(Generation);
+) : AppRootState(Generation, null!);

@@ -23,7 +23,9 @@ public enum MicrophoneAccessKind
     Denied,
     SystemRestricted,
     NotObserved,
-    CheckFailed
+    CheckFailed,
+    Permitted = Allowed,
+    Available = Allowed
 }
 
 public enum MicrophoneAccessNotObservedReason
@@ -55,13 +57,6 @@ public enum MicrophoneProbePlatformResultKind
     Unavailable,
     TimedOut,
     CheckFailed
-}
-
-public enum MicrophoneProbeTargetKind
-{
-    CurrentPreference,
-    SystemDefault,
-    Endpoint
 }
 
 /// <summary>
@@ -112,7 +107,10 @@ public enum ReadinessBlocker
     DeviceSelectionRequired,
     ProbeUnavailable,
     ProbeTimedOut,
-    CheckFailed
+    CheckFailed,
+    NoCandidate,
+    Unknown,
+    ExactSelectionFailed
 }
 
 public enum ReadinessFailureCode
@@ -140,12 +138,6 @@ public enum ReadinessRefreshTrigger
     PowerResumed,
     SessionChanged,
     RemoteSessionChanged
-}
-
-public enum RunFullCheckResultKind
-{
-    Published,
-    Superseded
 }
 
 public enum RuntimeCapabilityFailure

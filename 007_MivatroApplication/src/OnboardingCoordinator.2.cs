@@ -1,5 +1,4 @@
 using System.Collections.Immutable;
-using Mivatro.Application.Diagnostics;
 using Mivatro.Domain.Keyboard;
 using Mivatro.Windows.KeyboardProtocol;
 
@@ -63,13 +62,13 @@ public sealed partial class OnboardingCoordinator : IOnboardingCoordinator, IAsy
         var activation = _activationGeneration;
         var token = _activationCancellation.Token;
         var preferenceParent = _localStep?.Context.OperationId;
-        _ = Launch(async () =>
+        Launch(async () =>
         {
             CommitProbedPreferenceResult result;
             try
             {
                 result = await _readinessActions.CommitProbedPreferenceAsync(
-                    new CommitProbedPreferenceRequest(_contextId, expectedRevision),
+                    expectedRevision,
                     token).ConfigureAwait(false);
             }
             catch (OperationCanceledException) when (token.IsCancellationRequested)
@@ -82,7 +81,7 @@ public sealed partial class OnboardingCoordinator : IOnboardingCoordinator, IAsy
             {
                 // Any other exception is reported as a write failure, which maps to
                 // PreferenceWriteFailed below.
-                result = new CommitProbedPreferenceWriteFailed();
+                result = CommitProbedPreferenceResult.WriteFailed(PreferenceWriteFailureCode.UnexpectedWriteFailure);
             }
 
             await EnqueueInternal(() => ApplyPreferenceCommit(root, activation, expectedRevision, result))
@@ -153,7 +152,7 @@ public sealed partial class OnboardingCoordinator : IOnboardingCoordinator, IAsy
         // Without an activation token the launch is tied to shutdown, so it still ends when the
         // coordinator is disposed.
         var token = _activationCancellation?.Token ?? _shutdown.Token;
-        _ = Launch(async () =>
+        Launch(async () =>
         {
             OpenSystemSettingsResult result;
             try { result = await _readinessActions.OpenSystemSettingsAsync(destination, token).ConfigureAwait(false); }
@@ -313,7 +312,7 @@ public sealed partial class OnboardingCoordinator : IOnboardingCoordinator, IAsy
             "Onboarding keyboard test begin requested. Root: {Root}; Activation: {Activation}; Engine: {Engine}; BaseMode: {BaseMode}; EffectiveMode: {EffectiveMode}; CanStart: {CanStart}",
             [root, activation, _keyboardCapability.Engine, _keyboardCapability.BaseMode, _keyboardCapability.EffectiveMode,
                 _keyboardCapability.CanStartOnboardingTest]);
-        _ = Launch(async () =>
+        Launch(async () =>
         {
             try
             {
@@ -449,7 +448,7 @@ public sealed partial class OnboardingCoordinator : IOnboardingCoordinator, IAsy
         var root = _rootGeneration;
         var activation = _activationGeneration;
         var token = _activationCancellation?.Token ?? _shutdown.Token;
-        _ = Launch(async () =>
+        Launch(async () =>
         {
             try
             {
@@ -465,7 +464,7 @@ public sealed partial class OnboardingCoordinator : IOnboardingCoordinator, IAsy
             {
             }
         });
-        _ = Launch(async () =>
+        Launch(async () =>
         {
             KeyboardSessionCompletion completion;
             try
@@ -615,7 +614,7 @@ public sealed partial class OnboardingCoordinator : IOnboardingCoordinator, IAsy
         _runtimeEligibility?.SetOnboardingKeyboardTestActive(true);
         // Capture takes over the keyboard, so the tutorial is turned off without being restored,
         // and any earlier pass is dropped because the shortcut may change.
-        DeactivateVoiceTutorial(restore: false);
+        DeactivateVoiceTutorial(preserveSnapshot: false);
         _passed = null;
         _captureCandidate = null;
         var request = new OnboardingCaptureRequest(_contextId, CaptureControlId);
@@ -641,7 +640,7 @@ public sealed partial class OnboardingCoordinator : IOnboardingCoordinator, IAsy
         var captureBeginCancellation = CancellationTokenSource.CreateLinkedTokenSource(_activationCancellation.Token);
         _captureBeginCancellation = captureBeginCancellation;
         var token = captureBeginCancellation.Token;
-        _ = Launch(async () =>
+        Launch(async () =>
         {
             try
             {
@@ -732,7 +731,7 @@ public sealed partial class OnboardingCoordinator : IOnboardingCoordinator, IAsy
         var root = _rootGeneration;
         var activation = _activationGeneration;
         var token = _activationCancellation.Token;
-        _ = Launch(async () =>
+        Launch(async () =>
         {
             // Requested marks a commit that is still in progress; success is reported by session
             // completion (KeyboardCaptureCommitted), so this handler leaves busy set and does

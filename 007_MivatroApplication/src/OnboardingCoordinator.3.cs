@@ -404,13 +404,7 @@ public sealed partial class OnboardingCoordinator : IOnboardingCoordinator, IAsy
                         operationGeneration)).ConfigureAwait(false) is not true)
                     return;
 
-                var result = await _completionCommit.CompleteAsync(
-                    CompletionContext.FromSnapshot(snapshot),
-                    DeviceOnboardingRequirements.CurrentCompleted,
-                    completionParent,
-                    token).ConfigureAwait(false);
-                await EnqueueInternal(() =>
-                    ApplyCompletionCommit(root, operationGeneration, result))
+                await RunCompletionCommitAsync(tutorialAttempt, token, root, operationGeneration, completionParent)
                     .ConfigureAwait(false);
             }
             catch (OperationCanceledException)
@@ -877,7 +871,7 @@ public sealed partial class OnboardingCoordinator : IOnboardingCoordinator, IAsy
         {
             // With no completion snapshot, Main and root-failure states are rebuilt under the new
             // generation; otherwise the state falls back to onboarding or to ResolvingRoot.
-            var recovered = previousRoot is Main mainCurrent
+            AppRootState recovered = previousRoot is Main mainCurrent
                 ? new Main(
                     _rootGeneration,
                     previousSession.User,

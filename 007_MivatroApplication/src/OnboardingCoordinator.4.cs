@@ -1,8 +1,6 @@
 using System.Runtime.CompilerServices;
 using System.Threading.Channels;
 using Mivatro.Domain;
-using Mivatro.Domain.Audio;
-using Mivatro.Domain.Configuration;
 using Mivatro.Domain.Keyboard;
 using Mivatro.Windows.KeyboardProtocol;
 
@@ -102,10 +100,10 @@ public sealed partial class OnboardingCoordinator : IOnboardingCoordinator, IAsy
                 }
                 && readySnapshot.LocalProbe is
                 {
-                    Kind: LocalProbeStatusKind.NotRun,
+                    Kind: LocalProbeKind.NotRun,
                     NotRunReason: ProbeNotRunReason.PassiveRefreshAfterDeviceChange
                 }
-                && readySnapshot.CaptureDevices is { Kind: CaptureDevicesStatusKind.Observed }
+                && readySnapshot.CaptureDevices is { Kind: CaptureDevicesKind.Available }
                 && readySnapshot.CheckReason is null
                 && notObservedSnapshot.EffectiveCaptureTarget is not null
                 && notObservedSnapshot.EffectiveCaptureTarget.Equals(readySnapshot.EffectiveCaptureTarget))
@@ -171,7 +169,7 @@ public sealed partial class OnboardingCoordinator : IOnboardingCoordinator, IAsy
         // current attempt other than a commit with a revision drops the attempt, so no completion
         // event is sent for it.
         if (attempt?.RootGeneration != root || attempt.Value.OperationGeneration != operationGeneration) return;
-        if (result.Kind == DeviceOnboardingCompletionCommitResultKind.Committed &&
+        if (result.Kind == DeviceOnboardingCompletionCommitKind.Committed &&
             result.DocumentRevision is { } revision)
         {
             _completionAnalyticsAttempt = attempt.Value with { CommittedRevision = revision };
@@ -330,7 +328,7 @@ public sealed partial class OnboardingCoordinator : IOnboardingCoordinator, IAsy
             {
                 _localStep?.Finish(DiagnosticKind.Cancelled, DiagnosticReason.Stale, DiagnosticExceptionKind.None);
                 _localStep = new LocalDiagnosticOperation(_localDiagnostics, DiagnosticFeature.Onboarding,
-                    DiagnosticStage.LocalReceiver, OnboardingStep: _step);
+                    DiagnosticStage.LocalReceiver, onboardingStep: _step);
             }
         }
         else if (_localStep is not null)

@@ -896,7 +896,7 @@ public sealed partial class OnboardingCoordinator :
 
             {
 
-                await using (local.ConfigureAwait(false))
+                using (local)
 
                 {
 
@@ -934,11 +934,7 @@ public sealed partial class OnboardingCoordinator :
 
                         completion.TrySetException(exception);
 
-                        local.Finish(
-
-                            DiagnosticKind.Failure,
-
-                            exception: exception);
+                        local.Fail(exception);
 
                     }
 

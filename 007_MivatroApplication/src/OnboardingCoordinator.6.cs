@@ -1,4 +1,3 @@
-using Mivatro.Application.Keyboard;
 using Mivatro.Domain.Keyboard;
 using Mivatro.Windows.KeyboardProtocol;
 
@@ -15,7 +14,7 @@ public sealed partial class OnboardingCoordinator : IOnboardingCoordinator, IAsy
         long? CommittedRevision = null,
         long? PublishedRevision = null);
 
-    private sealed record CompletionAnalyticsAttempt(
+    private readonly record struct CompletionAnalyticsAttempt(
         long RootGeneration,
         long ActivationGeneration,
         long OperationGeneration,
@@ -53,7 +52,7 @@ public sealed partial class OnboardingCoordinator : IOnboardingCoordinator, IAsy
                 DiagnosticFeature.Onboarding,
                 DiagnosticStage.CommitPreferences,
                 () => _readinessActions.CommitProbedPreferenceAsync(expectedRevision, token),
-                value => value.Kind == PreferenceCommitKind.Committed
+                value => value.Kind == CommitProbedPreferenceResultKind.Committed
                     ? (DiagnosticKind.Completed, DiagnosticReason.None)
                     : (DiagnosticKind.Failed, DiagnosticReason.Storage),
                 preferenceParent).ConfigureAwait(false);
@@ -123,20 +122,19 @@ public sealed partial class OnboardingCoordinator : IOnboardingCoordinator, IAsy
                 DiagnosticFeature.Onboarding,
                 DiagnosticStage.CompleteOnboarding,
                 () => _completionStore.MarkCompletedAsync(token),
-                value => value.Kind == OnboardingCompletionCommitKind.Committed
+                value => value.Kind == DeviceOnboardingCompletionCommitKind.Committed
                     ? (DiagnosticKind.Completed, DiagnosticReason.None)
                     : (DiagnosticKind.Failed, DiagnosticReason.Storage),
                 completionParent).ConfigureAwait(false);
             await EnqueueInternal(() => ApplyCompletionCommit(
                 root,
                 operationGeneration,
-                result,
-                tutorialAttempt)).ConfigureAwait(false);
+                result)).ConfigureAwait(false);
             // Runs only after ApplyCompletionCommit has been queued, and only when the completion
             // write succeeded and the token is still live, so recovered preference authority never
             // commits for a failed or cancelled completion.
             if (!token.IsCancellationRequested
-                && result.Kind == OnboardingCompletionCommitKind.Committed)
+                && result.Kind == DeviceOnboardingCompletionCommitKind.Committed)
                 await _readinessActions.CommitRecoveredPreferenceAuthorityAsync(
                     token).ConfigureAwait(false);
         }

@@ -450,7 +450,8 @@ public sealed partial class OnboardingCoordinator : IOnboardingCoordinator, IAsy
             DeviceOnboardingCompletionState state;
             try
             {
-                state = await _completionStore.LoadAsync(token).ConfigureAwait(false);
+                await _completionStore.LoadAsync(token).ConfigureAwait(false);
+                state = _completionStore.Current;
             }
             catch (OperationCanceledException) when (token.IsCancellationRequested)
             {
@@ -460,7 +461,7 @@ public sealed partial class OnboardingCoordinator : IOnboardingCoordinator, IAsy
             {
                 // Any load error other than our own cancellation maps to LoadFailed, which the
                 // switch below routes to a failure screen offering a retry.
-                state = DeviceOnboardingCompletionState.LoadFailed;
+                state = DeviceOnboardingCompletionState.LoadFailed(SettingsWriteFailureCode.UnexpectedStorageFailure);
             }
 
             await EnqueueInternal(() => ApplyCompletionAfterLoad(generation, entrypoint, state))
@@ -567,7 +568,7 @@ public sealed partial class OnboardingCoordinator : IOnboardingCoordinator, IAsy
             : LoginFailureCode.SignInDidNotComplete;
         Publish(new Login(
             _rootGeneration,
-            new LoginFlowSnapshot(LoginOperationState.Failed, FailureCode: failure)));
+            new LoginFlowSnapshot(LoginOperationState.Failed, Failure: failure)));
     }
 
     private void EnterLogin()
@@ -590,7 +591,7 @@ public sealed partial class OnboardingCoordinator : IOnboardingCoordinator, IAsy
         // A first run resets readiness to Checking so the permissions step does not show a stale
         // result before the first full check returns.
         var firstRun = _completionSnapshot.EntryKind == DeviceOnboardingEntryKind.FirstRun;
-        if (firstRun) _readiness = EnvironmentReadinessState.Checking();
+        if (firstRun) _readiness = EnvironmentReadinessState.Checking(null);
         _analytics?.Capture(new OnboardingStartedAnalytics(
             _step, entrypoint,
             firstRun ? OnboardingResumeKind.Fresh : OnboardingResumeKind.ExistingSetup, firstRun));

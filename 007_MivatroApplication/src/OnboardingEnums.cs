@@ -50,7 +50,10 @@ public enum OnboardingExternalReturnResult
     PublishedChanged,
     PublishedUnchanged,
     Superseded,
-    Failed
+    Failed,
+    Unavailable,
+    Succeeded = PublishedChanged,
+    StatusUnchanged = PublishedUnchanged
 }
 
 public enum OnboardingFailureCode
@@ -98,7 +101,12 @@ public enum OnboardingFailureCode
     StorageUnavailable,
     UnexpectedStorageFailure,
     CompletionLoadFailed,
-    CompletionCommitFailed
+    CompletionCommitFailed,
+    StaleCaptureCandidate,
+    ConfigurationUnavailable,
+    SettingsUnsupported = SettingsLaunchUnsupported,
+    OpenPrivacySettingsFailed,
+    OpenSoundSettingsFailed
 }
 
 public enum OnboardingLifecycleEvent
@@ -122,7 +130,8 @@ public enum OnboardingPermissionState
     Denied,
     SystemRestricted,
     NotObserved,
-    CheckFailed
+    CheckFailed,
+    NotDetermined = Unknown
 }
 
 public enum OnboardingRecoveryAction
@@ -134,7 +143,11 @@ public enum OnboardingRecoveryAction
     ResetKeyboardSettings,
     RestartApplication,
     Logout,
-    CloseApplication
+    CloseApplication,
+    OpenMicrophonePrivacy = OpenPrivacySettings,
+    Retry = UserRetry,
+    KeyboardReset = ResetKeyboardSettings,
+    KeyboardRestart = RestartKeyboardListener
 }
 
 public enum OnboardingRecoveryActionResult
@@ -147,7 +160,9 @@ public enum OnboardingRecoveryActionResult
 public enum OnboardingResumeKind
 {
     FirstRun,
-    Resume
+    Resume,
+    Fresh = FirstRun,
+    ExistingSetup = Resume
 }
 
 public enum OnboardingShortcutCaptureAction
@@ -166,7 +181,10 @@ public enum OnboardingStageStatus
     Checking,
     Ready,
     Blocked,
-    Completing
+    Completing,
+    Failed = Blocked,
+    Opening = Checking,
+    Presented = Ready
 }
 
 /// <summary>
@@ -178,7 +196,14 @@ public enum OnboardingStep
     Permissions,
     MicrophoneCheck,
     ShortcutCheck,
-    Completing
+    Completing,
+    Privacy = Permissions,
+    Microphone = MicrophoneCheck,
+    Binding = ShortcutCheck,
+    Test = ShortcutCheck,
+    ShortcutRecord = ShortcutCheck,
+    CaptureUniverse = ShortcutCheck,
+    ShortcutFailure = ShortcutCheck
 }
 
 public enum OnboardingTransitionReason
@@ -206,7 +231,12 @@ public enum OnboardingVoiceTutorialPhase
     Processing,
     Success,
     RetryableFailure,
-    QuotaExceeded
+    QuotaExceeded,
+    Hands,
+    Listening = Recording,
+    Holding = Recording,
+    Ready = Waiting,
+    Failure = RetryableFailure
 }
 
 public enum RootRecoveryAction

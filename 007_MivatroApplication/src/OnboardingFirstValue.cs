@@ -1,4 +1,3 @@
-using Mivatro.Telemetry;
 
 namespace Mivatro.Application;
 

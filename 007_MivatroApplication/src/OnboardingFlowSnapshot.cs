@@ -1,5 +1,3 @@
-using Mivatro.Application.Abstractions;
-using Mivatro.Domain.Actions;
 using Mivatro.Domain.Keyboard;
 using Mivatro.Windows.KeyboardProtocol;
 using System.Collections.ObjectModel;

@@ -1,4 +1,3 @@
-using Mivatro.Ui.EnvironmentReadiness;
 
 namespace Mivatro.Application;
 
@@ -21,7 +20,7 @@ public static class OnboardingPermissionProbeAnalytics
     {
         if (cancelled) return Result("cancelled");
         if (faulted) return Result("failed");
-        if (result is null || result.Kind != FullCheckResultKind.Published) return Result("superseded");
+        if (result is null || result.Kind != RunFullCheckResultKind.Published) return Result("superseded");
 
         if (state is EnvironmentReadinessState.RefreshFailedState) return Result("failed");
         // A published receipt counts only when the current ready snapshot carries its revision;

@@ -63,7 +63,7 @@ internal static class OverlayDismissValidation
             return KeyboardRejectionReason.Cancelled;
         }
         // Dismissal is allowed only while both base and effective modes are General.
-        if (capability.BaseMode != KeyboardInteractionMode.General ||
+        if (capability.BaseMode != KeyboardRuntimeBaseMode.KeyIn ||
             capability.EffectiveMode != KeyboardInteractionMode.General)
         {
             return KeyboardRejectionReason.PreconditionChanged;

@@ -11,7 +11,8 @@ public sealed record DiagnosticCausalEdge(
     DiagnosticStage Before,
     DiagnosticStage After,
     DiagnosticCausalBoundary Boundary = DiagnosticCausalBoundary.Completion,
-    bool MatchGeneration = false)
+    bool MatchGeneration = false,
+    bool ExemptFromCloseAttempt = false)
 {
     /// <summary>後段の事象か。完了は常に一致し、EntryOrSuccess 境界では入口とスキップも一致とみなす。</summary>
     public bool MatchesAfter(LocalDiagnosticEvent value)

@@ -42,7 +42,7 @@ public sealed class RuntimeKeyboardConsumerLease
     public CancellationToken LifetimeCancellation { get; }
     public bool TryGetCurrentRuntimePolicy(out long generation, out CancellationToken lifetime) =>
         _owner.TryGetCurrentRuntimePolicy(Token, out generation, out lifetime);
-    public bool PublishGateSnapshot(Mivatro.Windows.KeyboardProtocol.RuntimeKeyboardGateSnapshot snapshot) => _owner.PublishGateSnapshot(Token, snapshot);
+    public bool PublishGate(Mivatro.Windows.KeyboardProtocol.RuntimeKeyboardGateSnapshot snapshot) => _owner.PublishGateSnapshot(Token, snapshot);
     public bool ConfirmHoldLeaseClosed(Guid gestureId) => _owner.ConfirmHoldLeaseClosed(Token, gestureId);
     /// <summary>
     /// Detaching goes through the coordinator; the result reports success as a bool rather than

@@ -1,18 +1,5 @@
 namespace Mivatro.Application;
 
-public enum LaunchAtLoginAvailability
-{
-    Available,
-    Unavailable
-}
-
-public enum LaunchAtLoginUpdateKind
-{
-    Applied,
-    Unavailable,
-    Failed
-}
-
 public enum LocalDiagnosticExportStatus
 {
     SavedComplete,
@@ -33,14 +20,9 @@ public enum LocalDiagnosticLevel
     Information,
     Warning,
     Error,
-    Fatal
-}
-
-public enum OpenSystemSettingsResultKind
-{
-    Opened,
-    Unsupported,
-    LaunchFailed
+    Fatal,
+    Stopped,
+    Blocked
 }
 
 /// <summary>
@@ -52,7 +34,9 @@ public enum PreferenceWriteFailureCode
     SerializationFailed,
     AtomicReplaceFailed,
     StorageUnavailable,
-    UnexpectedWriteFailure
+    UnexpectedWriteFailure,
+    UnexpectedStorageFailure = UnexpectedWriteFailure,
+    Unknown
 }
 
 public enum RecordingIndicatorPosition
@@ -65,14 +49,19 @@ public enum RecordingIndicatorPosition
 public enum SettingsDestination
 {
     MicrophonePrivacy,
-    SoundInput
+    SoundInput,
+    PrivacyMicrophone = MicrophonePrivacy,
+    Microphone = MicrophonePrivacy,
+    Sound = SoundInput
 }
 
 public enum SettingsLaunchFailureCode
 {
     ShellDenied,
     NoHandler,
-    PlatformCallFailed
+    PlatformCallFailed,
+    AccessDenied = ShellDenied,
+    Unexpected = PlatformCallFailed
 }
 
 /// <summary>
@@ -102,7 +91,8 @@ public enum SettingsWriteFailureCode
     BackupFailed,
     StorageUnavailable,
     UnsupportedDocumentSchema,
-    UnexpectedStorageFailure
+    UnexpectedStorageFailure,
+    Unknown
 }
 
 public enum UiSessionFailureCode

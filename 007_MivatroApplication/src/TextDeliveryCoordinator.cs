@@ -1285,10 +1285,11 @@ public sealed class TextDeliveryCoordinator : IVoiceFinalTextPublisher, IVoiceFi
         result = result with
         {
             Telemetry = (result.Telemetry ?? new TextDeliveryTelemetry(
-                TargetWriteIssued: false,
-                PasteConfirmed: false,
-                AttemptedPasteMethod: "none",
-                Failure: result.Failure))
+                AutomaticInsertionAttempted: false,
+                AutomaticInsertionSucceeded: false,
+                EvidenceSource: "none",
+                Failure: result.Failure,
+                InsertedLength: null))
                 with
             {
                 ObservationAccepted = observationAccepted

@@ -3,7 +3,9 @@ namespace Mivatro.Application;
 public enum TextDeliveryClipboardPreparationKind
 {
     Prepared,
-    Failed
+    Failed,
+    Lease = Prepared,
+    Unavailable = Failed
 }
 
 /// <summary>
@@ -36,7 +38,8 @@ public enum TextDeliveryInputResult
 {
     FullyAccepted,
     PartiallyAccepted,
-    Rejected
+    Rejected,
+    Dispatched = FullyAccepted
 }
 
 /// <summary>
@@ -56,26 +59,36 @@ public enum TextDeliveryPasteGateResult
     Allowed,
     ModifierStillPressed,
     InputStateUnknown,
-    ImeCompositionActive
+    ImeCompositionActive,
+    Ready = Allowed
 }
 
 public enum TextDeliveryPostValidationResult
 {
     Confirmed,
-    Unconfirmed
+    Unconfirmed,
+    InvalidTarget,
+    Verified = Confirmed,
+    NotVerifiable = Unconfirmed
 }
 
 public enum TextDeliveryRevalidationMode
 {
     TargetOnly,
-    TargetAndBoundary
+    TargetAndBoundary,
+    TargetAndDocument = TargetAndBoundary,
+    NativeContinuity = TargetOnly,
+    Strict = TargetAndBoundary
 }
 
 public enum TextDeliveryTargetCaptureKind
 {
     Captured,
     CopyOnly,
-    Failed
+    Failed,
+    PasteCandidate = Captured,
+    Available = Captured,
+    Unavailable = Failed
 }
 
 /// <summary>

@@ -1,4 +1,3 @@
-using Mivatro.Domain.Models;
 
 namespace Mivatro.Application;
 

@@ -113,7 +113,7 @@ public sealed class TypelessDictionaryImportCoordinator
             DiagnosticStage.Validation,
             DiagnosticKind.Completed,
             DiagnosticReason.None,
-            value: candidates.Count);
+            count: candidates.Count);
         if (processed > 0)
         {
             progress?.Report(new(processed, total));
@@ -170,7 +170,7 @@ public sealed class TypelessDictionaryImportCoordinator
             DiagnosticStage.Write,
             DiagnosticKind.Observed,
             DiagnosticReason.None,
-            value: added);
+            count: added);
         return new(total, added, skipped, failed);
     }
 

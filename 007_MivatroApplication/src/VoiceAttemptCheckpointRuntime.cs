@@ -1,6 +1,3 @@
-using Mivatro.Domain.Results;
-using Mivatro.Domain.Terminology;
-
 namespace Mivatro.Application;
 
 /// <summary>
@@ -51,19 +48,6 @@ public sealed class VoiceAttemptDeadlineOptions
             throw new ArgumentOutOfRangeException(parameterName);
         }
     }
-}
-
-public interface IVoiceAttemptDeadline : IDisposable
-{
-    CancellationToken Cancellation { get; }
-}
-
-public interface IVoiceAttemptDeadlineFactory
-{
-    IVoiceAttemptDeadline Create(
-        VoiceOperationIdentity identity,
-        VoiceAttemptDeadlineKind kind,
-        CancellationToken attemptCancellation);
 }
 
 public sealed class VoiceAttemptDeadlineFactory : IVoiceAttemptDeadlineFactory

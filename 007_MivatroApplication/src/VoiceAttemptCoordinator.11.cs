@@ -21,7 +21,7 @@ public sealed partial class VoiceAttemptCoordinator :
     private static bool CanRequestFinishLocked(AttemptRuntime attempt) =>
         attempt.Snapshot.Outcome is null
             && !attempt.FinishRequested
-            && attempt.Snapshot.Phase is VoiceAttemptPhase.Listening or VoiceAttemptPhase.Suspended or VoiceAttemptPhase.Recovering;
+            && attempt.Snapshot.Phase is VoiceAttemptPhase.Listening or VoiceAttemptPhase.Priming or VoiceAttemptPhase.RecordingHold or VoiceAttemptPhase.Recording or VoiceAttemptPhase.Suspended or VoiceAttemptPhase.Recovering;
 
     /// <summary>
     /// Both reference and identity must match, so a runtime whose identity was reassigned is
@@ -235,6 +235,10 @@ public sealed partial class VoiceAttemptCoordinator :
             // TryWrite result is ignored; a subscriber whose channel refuses the write misses this
             // snapshot.
             subscriber.Writer.TryWrite(snapshot);
+        }
+        if (_stateObservers.Count > 0)
+        {
+            _stateObserverSignal.TryWrite(true);
         }
         // The startup trace is recorded only when the platform publisher accepts a Listening
         // snapshot.

@@ -149,6 +149,13 @@ public sealed partial class VoiceAttemptCoordinator :
         }
     }
 
+    /// <summary>
+    /// A rewrite generation, once one has started, names the event; otherwise the connection
+    /// generation does.
+    /// </summary>
+    private DiagnosticContext LocalContext(VoiceAttemptId id, long? connectionGeneration, long? rewriteGeneration) =>
+        LocalContext(id) with { Generation = rewriteGeneration is > 0 ? rewriteGeneration : connectionGeneration };
+
     private void RecordLocalAudio(
         VoiceAttemptId id,
         int bytes,
@@ -372,7 +379,7 @@ public sealed partial class VoiceAttemptCoordinator :
             envelope.CommandId,
             GestureId: envelope.GestureId,
             CommandId: envelope.CommandId,
-            HelperInstanceGeneration: envelope.HelperInstanceGeneration,
+            Generation: envelope.HelperInstanceGeneration,
             CommandSequence: envelope.CommandSequence);
         // Commands dedupe on command id and kind, sharing the 256-entry window with attempts.
         if (!FirstLocal(envelope.CommandId, kind.ToString()))

@@ -247,7 +247,7 @@ public sealed partial class VoiceAttemptCoordinator :
             // attemptId.
             var context = LocalContext(
                 attemptId,
-                connectionGeneration ?? _activeAttempt?.Session?.ConnectionGeneration,
+                connectionGeneration ?? _activeAttempt?.ConnectionGeneration,
                 rewriteGeneration ?? _activeAttempt?.RewriteGeneration
             );
             _localDiagnostics.TryRecord(new LocalDiagnosticEvent(
@@ -390,7 +390,7 @@ public sealed partial class VoiceAttemptCoordinator :
                 runtime.HelperInstanceGeneration, lease.ConsumerId,
                 lease.ConsumerGeneration, gate.RuntimeRevision, generation,
                 policy, TimeSpan.FromSeconds(startedAt / (double)_timeProvider.TimestampFrequency),
-                PhysicalModifierHold: false);
+                Cancelled: false);
             var operationIdentity = NewOperationIdentityLocked(
                 account, gestureId, false, VoiceAttemptStartSource.Manual,
                 command.Request.SourceAttemptId

@@ -53,8 +53,7 @@ public sealed partial class VoiceAttemptCoordinator
         /// A capture identity exists up front only if capture was already ready at creation.
         /// Otherwise it stays null until set later.
         /// </summary>
-        internal VoiceCaptureIdentity? CaptureIdentity { get; set; } =
-            captureWasReady ? new VoiceCaptureIdentity() : null;
+        internal VoiceCaptureIdentity? CaptureIdentity { get; set; }
         internal IVoiceCaptureSession? CaptureSession { get; set; }
         internal Task? CaptureStopTask { get; set; }
         internal bool PresentationStarted { get; set; }
@@ -63,7 +62,7 @@ public sealed partial class VoiceAttemptCoordinator
         internal CancellationTokenRegistration GenerationInvalidation { get; set; }
         internal CancellationTokenRegistration RuntimePolicyInvalidation { get; set; }
         internal CancellationToken RuntimePolicyLifetimeCancellation { get; } =
-            input.RuntimePolicyReservation.LifetimeCancellation;
+            input.RuntimePolicyLifetimeCancellation;
         internal CancellationTokenRegistration AccountInvalidation { get; set; }
         /// <summary>
         /// When a context attempt exists, PCM is refused until something enables it. Without a
@@ -86,8 +85,7 @@ public sealed partial class VoiceAttemptCoordinator
         internal TaskCompletionSource CompletedSignal { get; } =
             new(TaskCreationOptions.RunContinuationsAsynchronously);
         internal TaskCompletionSource<bool> CloseAck { get; } = new(
-            TaskCreationOptions.RunContinuationsAsynchronously |
-            TaskCreationOptions.DenyAttach);
+            TaskCreationOptions.RunContinuationsAsynchronously);
         internal TimeSpan CloseAckTimeout { get; } = input.CloseAckTimeout;
         internal TimeSpan CleanupTimeout { get; } = input.CleanupTimeout;
         internal Task? CompletionProcessingTask { get; set; }
@@ -106,7 +104,7 @@ public sealed partial class VoiceAttemptCoordinator
         internal Guid? DeferredHoldGestureId { get; set; }
         internal bool FinishRequested { get; set; }
         internal VoiceFinishSendState FinishSendState { get; set; } =
-            VoiceFinishSendState.NotSent;
+            VoiceFinishSendState.NotStarted;
         internal TranscriptionCompletedEvent? PendingCompleted { get; set; }
         internal List<TranscriptionEvent> PendingCompletionEvents { get; } = [];
         internal bool PendingCompletionReplayInProgress { get; set; }
@@ -179,6 +177,57 @@ public sealed partial class VoiceAttemptCoordinator
         internal CancellationTokenSource? UndoCancellation { get; set; }
         internal Task? UndoTask { get; set; }
         internal CancellationTokenSource WorkCancellation { get; } = new();
+
+        /// <summary>
+        /// A promoted attempt: its connection generation is the owner generation, and the hold is
+        /// active only while the promoting gesture still holds its lease.
+        /// </summary>
+        internal AttemptRuntime(
+            VoiceOperationIdentity identity,
+            string sessionId,
+            long runtimeConsumerGeneration,
+            Guid? holdGestureId,
+            CancellationToken generationLifetime,
+            CancellationToken runtimePolicyLifetime,
+            CancellationToken accountLifetime,
+            VoiceAttemptOptions options,
+            long startedTimestamp,
+            DateTimeOffset startedAtUtc,
+            bool holdLeaseActive)
+            : this(
+                new AttemptRuntimeInput(
+                    runtimePolicyLifetime,
+                    options.CloseAckTimeout,
+                    options.CleanupTimeout,
+                    identity.OwnerGeneration,
+                    startedTimestamp,
+                    startedAtUtc),
+                identity,
+                sessionId,
+                DictionaryLearningSource.Voice,
+                null,
+                holdGestureId,
+                VoiceAttemptInternalPhase.FormalRecording,
+                false)
+        {
+            ActiveHoldGestureId = holdLeaseActive ? holdGestureId : null;
+            Snapshot = new VoiceAttemptSnapshot(
+                identity.AttemptId,
+                identity.OwnerGeneration,
+                1,
+                runtimeConsumerGeneration,
+                identity.AccountBinding,
+                VoiceAttemptPhase.Starting,
+                string.Empty,
+                0,
+                false,
+                true,
+                false,
+                false,
+                null!,
+                false,
+                false);
+        }
 
         public void Dispose()
         {

@@ -42,9 +42,10 @@ public sealed partial class VoiceAttemptCoordinator :
                     // deadline 2 s after formal recording begins. If the result is already due, no
                     // delay is awaited.
                     var deadline = DateTimeOffset.UtcNow + VoiceAttemptCoordinator.FirstCanonicalPcmAnchor - VoiceAttemptCoordinator.FirstCanonicalPcmWatchdog;
-                    var result = Task.WhenAny(attempt.FirstCanonicalPcm.Task, attempt.WorkCancellation.Token.AsTask());
+                    var cancelled = Task.Delay(Timeout.Infinite, attempt.WorkCancellation.Token);
+                    var result = Task.WhenAny(attempt.FirstCanonicalPcm.Task, cancelled);
                     if (deadline > DateTimeOffset.UtcNow) await Task.WhenAny(result, Task.Delay(deadline - DateTimeOffset.UtcNow)).ConfigureAwait(false);
-                    if (await result.ConfigureAwait(false) == attempt.WorkCancellation.Token.AsTask()) return;
+                    if (await result.ConfigureAwait(false) == cancelled) return;
                     bool failed;
                     lock (_sync)
                     {
@@ -61,12 +62,12 @@ public sealed partial class VoiceAttemptCoordinator :
             var profile = await _languagePreferenceProvider.GetCurrentAsync(attempt.WorkCancellation.Token).ConfigureAwait(false);
             // A null preference throws, which reaches the general catch and fails the attempt as a
             // startup failure.
-            lock (_sync) { if (!CanContinueLocked(attempt)) return; attempt.LanguagePreference = profile ?? throw new InvalidOperationException("The voice language preference is unavailable."); if (_analyticsFlows.TryGetValue(attempt.Identity.AttemptId, out var flow)) { if (profile.TranscriptionLanguage is not null) flow.SetSummary("source_language", AnalyticsValue.Text(profile.TranscriptionLanguage)); if (profile.RewriteTargetLanguage is not null) flow.SetSummary("target_language", AnalyticsValue.Text(profile.RewriteTargetLanguage)); } }
-            TryPublish(() => _publish(new VoiceAttemptPresentation(VoiceAttemptPresentationKind.Prepared, attempt.CurrentSnapshot(), RequestId: attempt.Identity.AttemptId.ToString("D"), TranscriptionLanguage: attempt.LanguagePreference.TranscriptionLanguage, RewriteTargetLanguage: attempt.LanguagePreference.RewriteTargetLanguage)));
-            RecordLocal(attempt.Identity.AttemptId, DiagnosticStage.Connection, DiagnosticKind.Started, connectionGeneration: attempt.ConnectionGeneration);
+            lock (_sync) { if (!CanContinueLocked(attempt)) return; attempt.LanguagePreference = profile ?? throw new InvalidOperationException("The voice language preference is unavailable."); TryPublish(() => _historyPublisher.TryPublish(new VoiceAttemptHistoryAdmission(attempt.Identity, attempt.StartedAtUtc, profile) { SessionId = attempt.SessionId })); if (_analyticsFlows.TryGetValue(attempt.Identity.AttemptId, out var flow)) { if (profile.TranscriptionLanguage is not null) flow.SetSummary("source_language", AnalyticsValue.Text(profile.TranscriptionLanguage)); if (profile.RewriteTargetLanguage is not null) flow.SetSummary("target_language", AnalyticsValue.Text(profile.RewriteTargetLanguage)); } }
+            TryPublish(() => _publish(new VoiceAttemptPresentation(VoiceAttemptPresentationKind.Prepared, attempt.Snapshot, RequestId: attempt.Identity.AttemptId.Value.ToString("D"), TranscriptionLanguage: attempt.LanguagePreference.TranscriptionLanguage, RewriteTargetLanguage: attempt.LanguagePreference.RewriteTargetLanguage)));
+            RecordLocal(attempt.Identity.AttemptId, DiagnosticStage.Connection, DiagnosticKind.Started, generation: attempt.ConnectionGeneration);
             var connectionTask = _connectionFactory.ConnectAsync(new TranscriptionConnectionRequest(attempt.Identity, attempt.ConnectionGeneration, attempt.LanguagePreference.TranscriptionLanguage, attempt.SessionId, attempt.UpgradeRequestId, false, attempt.FinishRequestId, attempt.LanguagePreference.RewriteAcceptLanguage, attempt.LanguagePreference.RewriteSourceLanguage, attempt.LanguagePreference.RewriteTargetLanguage) { Context = attempt.Context }, attempt.WorkCancellation.Token);
             TranscriptionConnectionOpenResult? connection = null;
-            try { await connectionTask.WaitAsync(attempt.WorkCancellation.Token).ConfigureAwait(false); } catch (Exception exception) { RecordLocal(attempt.Identity.AttemptId, DiagnosticStage.Connection, exception is OperationCanceledException ? DiagnosticKind.Aborted : DiagnosticKind.Failed, DiagnosticReasons.FromException(exception), connectionGeneration: attempt.ConnectionGeneration); throw; }
+            try { await connectionTask.WaitAsync(attempt.WorkCancellation.Token).ConfigureAwait(false); } catch (Exception exception) { RecordLocal(attempt.Identity.AttemptId, DiagnosticStage.Connection, exception is OperationCanceledException ? DiagnosticKind.Aborted : DiagnosticKind.Failed, DiagnosticReasons.FromException(exception), generation: attempt.ConnectionGeneration); throw; }
             finally
             {
                 if (connectionTask.IsCompletedSuccessfully)
@@ -75,7 +76,7 @@ public sealed partial class VoiceAttemptCoordinator :
                     if (attempt.Connection is { }) _localDiagnostics.TryRecord(new LocalDiagnosticEvent(DiagnosticFeature.Voice, DiagnosticStage.Connection, DiagnosticKind.Observed, LocalContext(attempt.Identity.AttemptId) with { Generation = attempt.ConnectionGeneration }, DiagnosticReason.None, null, null, null, DiagnosticCode.ConnectionOwned));
                     attempt.AutoRewriteSelected = connection.Connection?.AutoRewriteSelected ?? false;
                 }
-                else if (!connectionTask.IsCompleted) _ = Task.Run(async () => { try { await (await connectionTask.ConfigureAwait(false)).DisposeAsync().ConfigureAwait(false); } catch { } });
+                else if (!connectionTask.IsCompleted) _ = QuarantineLateConnectionAsync(connectionTask);
             }
             if (connection is null || !connection.Opened || !attempt.AutoRewriteSelected)
             {
@@ -83,21 +84,21 @@ public sealed partial class VoiceAttemptCoordinator :
                 // negotiation failure and recorded as a protocol error rather than a connection
                 // error.
                 var negotiationFailure = connection?.FailureReason == TranscriptionConnectionFailureReason.AutoRewriteNegotiationFailed || connection?.Opened == true;
-                RecordLocal(attempt.Identity.AttemptId, DiagnosticStage.Connection, DiagnosticKind.Failed, negotiationFailure ? DiagnosticReason.Protocol : DiagnosticReason.Connection, connectionGeneration: attempt.ConnectionGeneration);
+                RecordLocal(attempt.Identity.AttemptId, DiagnosticStage.Connection, DiagnosticKind.Failed, negotiationFailure ? DiagnosticReason.Protocol : DiagnosticReason.Connection, generation: attempt.ConnectionGeneration);
                 if (negotiationFailure) _localDiagnostics.TryRecord(new LocalDiagnosticEvent(DiagnosticFeature.Voice, DiagnosticStage.Connection, DiagnosticKind.Observed, LocalContext(attempt.Identity.AttemptId) with { Generation = attempt.ConnectionGeneration }, DiagnosticReason.Protocol, null, null, null, DiagnosticCode.AutoRewriteNegotiationFailed));
                 ClaimFailed(attempt, VoiceAttemptFailureReason.StreamFailed);
                 return;
             }
-            RecordLocal(attempt.Identity.AttemptId, DiagnosticStage.Connection, DiagnosticKind.Completed, connectionGeneration: attempt.ConnectionGeneration);
+            RecordLocal(attempt.Identity.AttemptId, DiagnosticStage.Connection, DiagnosticKind.Completed, generation: attempt.ConnectionGeneration);
             var sendFinish = false;
             lock (_sync)
             {
                 // A superseded attempt, or one that already has an outcome, must not start sender
                 // or receiver loops.
                 if (!IsCurrentLocked(attempt) || attempt.Snapshot.Outcome is not null) return;
-                attempt.SenderTask = Task.Run(() => SenderLoopAsync(attempt));
+                attempt.SenderTask = Task.Run(() => RunSenderAsync(attempt));
                 RecordAnalytics("mivatro.voice.stream_connected", attempt);
-                attempt.ReceiverTask = Task.Run(() => ReceiverLoopAsync(attempt));
+                attempt.ReceiverTask = Task.Run(() => RunReceiverAsync(attempt));
                 attempt.SenderReady = true;
                 attempt.InternalPhase = VoiceAttemptInternalPhase.WaitingForAudio;
                 // Pre-roll is drained under the same lock that sets SenderReady, so buffered audio
@@ -111,7 +112,7 @@ public sealed partial class VoiceAttemptCoordinator :
                     // while _sync is held. The flush stops at the first chunk the sender rejects.
                     if (!AcceptSenderPcmLocked(attempt, pcm)) { _ = Task.Run(() => ClaimFailed(attempt, VoiceAttemptFailureReason.StreamFailed)); break; }
                 }
-                if (attempt.PresentationStarted) UpdateSnapshotLocked(attempt, phase: attempt.FinishRequested ? VoiceAttemptPhase.Finishing : VoiceAttemptPhase.Recording, canFinish: !attempt.FinishRequested, overlayVisible: true, controlsEnabled: false);
+                if (attempt.PresentationStarted) UpdateSnapshotLocked(attempt, phase: attempt.FinishRequested ? VoiceAttemptPhase.Finishing : VoiceAttemptPhase.Recording, canFinish: !attempt.FinishRequested);
                 sendFinish = attempt.FinishRequested;
             }
             // A finish requested before the connection opened is started only now that the sender
@@ -135,7 +136,7 @@ public sealed partial class VoiceAttemptCoordinator :
     }
     public async IAsyncEnumerable<VoiceAttemptSnapshot> ObserveAsync([EnumeratorCancellation] CancellationToken cancellationToken = default)
     {
-        Core.Assert(Environment.CurrentManagedThreadId == _dispatcherThreadId, "Voice attempt state is observed from the main thread.");
+        System.Diagnostics.Debug.Assert(Environment.CurrentManagedThreadId == _dispatcherThreadId, "Voice attempt state is observed from the main thread.");
         // Capacity one with DropOldest means a slow observer sees only the latest snapshot, never
         // a backlog.
         var channel = Channel.CreateBounded<VoiceAttemptSnapshot>(new BoundedChannelOptions(1) { SingleReader = true, SingleWriter = false, FullMode = BoundedChannelFullMode.DropOldest });

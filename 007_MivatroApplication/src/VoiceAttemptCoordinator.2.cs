@@ -1,5 +1,3 @@
-using Mivatro.Domain.Contracts;
-using Mivatro.Domain.Text;
 using Mivatro.Windows.KeyboardProtocol;
 
 namespace Mivatro.Application;
@@ -52,7 +50,7 @@ public sealed partial class VoiceAttemptCoordinator :
             _localContexts[operation.AttemptId.Value] = LocalContext(operation.AttemptId) with { GestureId = candidate.GestureId };
         }
         _localDiagnostics.TryRecord(new LocalDiagnosticEvent(DiagnosticFeature.Runtime, DiagnosticStage.Intake, DiagnosticKind.RuntimeAdmission,
-            new DiagnosticContext(operation.AttemptId.Value, GestureId: candidate.GestureId, GatewayToken: operation.OwnerGeneration, ExpectedGatewayToken: candidate.HelperInstanceGeneration)));
+            new DiagnosticContext(operation.AttemptId.Value, GestureId: candidate.GestureId, OwnerGeneration: operation.OwnerGeneration, Generation: candidate.HelperInstanceGeneration)));
         // The gesture id must not already be registered, because Dictionary.Add throws on a
         // duplicate key.
         _speculativeCandidates.Add(candidate.GestureId, runtime);

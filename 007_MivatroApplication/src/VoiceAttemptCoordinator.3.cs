@@ -113,7 +113,7 @@ public sealed partial class VoiceAttemptCoordinator : IRuntimeKeyboardIntentSink
                 {
                     case RuntimeKeyboardGestureKind.Press:
                         attempt = _activeAttempt;
-                        if (attempt != null && this.CanRequestFinishLocked(attempt))
+                        if (attempt != null && CanRequestFinishLocked(attempt))
                         {
                             this.MarkFinishRequestedLocked(attempt);
                             finish = attempt;
@@ -144,7 +144,7 @@ public sealed partial class VoiceAttemptCoordinator : IRuntimeKeyboardIntentSink
                         // After those comes the original hold gesture of an attempt that is
                         // already ending, and last the pending restart's hold. Reordering them
                         // would send a release to the wrong target.
-                        if (this._activeAttempt?.ActiveHoldGestureId == envelope.GestureId && this.CanRequestFinishLocked(this._activeAttempt))
+                        if (this._activeAttempt?.ActiveHoldGestureId == envelope.GestureId && CanRequestFinishLocked(this._activeAttempt))
                         {
                             this.MarkFinishRequestedLocked(this._activeAttempt);
                             this._activeAttempt.ActiveHoldGestureId = new Guid?();
@@ -327,7 +327,7 @@ public sealed partial class VoiceAttemptCoordinator : IRuntimeKeyboardIntentSink
         lock (_sync)
         {
             VoiceAttemptCoordinator.AttemptRuntime attempt = this._activeAttempt;
-            if (attempt == null || attempt.Identity.AttemptId != attemptId || !this.CanRequestFinishLocked(attempt))
+            if (attempt == null || attempt.Identity.AttemptId != attemptId || !CanRequestFinishLocked(attempt))
             {
                 return false;
             }
@@ -508,7 +508,7 @@ public sealed partial class VoiceAttemptCoordinator : IRuntimeKeyboardIntentSink
                 }
                 // The tutorial observer is notified through TryPublish and not called directly
                 // while the lock is held.
-                this.TryPublish(delegate
+                TryPublish(delegate
                 {
                     this._tutorialObserver?.ObserveDeliveryResult(result);
                     return true;

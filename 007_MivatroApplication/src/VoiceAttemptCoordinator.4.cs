@@ -2,7 +2,6 @@ using System.Security.Cryptography;
 using System.Runtime.CompilerServices;
 using System.Text.Json;
 using System.Threading.Channels;
-using Mivatro.Domain.Voice;
 using Mivatro.Windows.KeyboardProtocol;
 
 namespace Mivatro.Application;
@@ -36,7 +35,7 @@ public sealed partial class VoiceAttemptCoordinator :
             ClearPendingRestartLocked(DiagnosticCode.CandidateShutdown);
             if (attempt?.Snapshot is { Outcome: null })
             {
-                BeginTerminalLocked(attempt!, new VoiceAttemptCancelled(), recordAbandonment: false, publish: false);
+                BeginTerminalLocked(attempt!, new VoiceAttemptCancelled());
             }
             RefreshRuntimeGateLocked();
         }
@@ -74,7 +73,7 @@ public sealed partial class VoiceAttemptCoordinator :
                 ClearPendingRestartLocked(DiagnosticCode.CandidatePolicyInvalidated);
                 if (attempt?.Snapshot is { Outcome: null })
                 {
-                    BeginTerminalLocked(attempt!, new VoiceAttemptCancelled(), recordAbandonment: false, publish: false);
+                    BeginTerminalLocked(attempt!, new VoiceAttemptCancelled());
                 }
             }
             RefreshRuntimeGateLocked();
@@ -285,7 +284,7 @@ public sealed partial class VoiceAttemptCoordinator :
 
     private void StartAttempt(AttemptRuntime attempt)
     {
-        if (_membershipQuotaState?.GetState(attempt.AccountBinding) == MembershipQuotaState.Exceeded)
+        if (_membershipQuotaState?.GetState(attempt.AccountBinding) == MembershipQuotaPreflightState.Exhausted)
         {
             attempt.StartupCompleted.TrySetResult();
             _ = Task.Run(() => ClaimFailed(attempt, VoiceAttemptFailureReason.MembershipQuotaExceeded));
@@ -311,7 +310,7 @@ public sealed partial class VoiceAttemptCoordinator :
             cachedReadiness.TryAcquireCachedLease(out readiness))
         {
             hasCachedReadiness = true;
-            if (readiness.Kind != VoiceReadinessAcquisitionResultKind.Success)
+            if (readiness.Kind != AcquireVoiceReadinessResultKind.Granted)
             {
                 await CancelSpeculativeCaptureAsync(
                     candidate,
@@ -352,7 +351,7 @@ public sealed partial class VoiceAttemptCoordinator :
             return;
         }
         VoiceReadinessLease? speculatedLease = readiness?.Lease;
-        if (readiness?.Kind != VoiceReadinessAcquisitionResultKind.Success || speculatedLease is null)
+        if (readiness?.Kind != AcquireVoiceReadinessResultKind.Granted || speculatedLease is null)
         {
             await CancelSpeculativeCaptureAsync(
                 candidate,

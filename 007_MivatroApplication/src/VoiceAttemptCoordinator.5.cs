@@ -4,14 +4,6 @@ using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Threading.Channels;
 using Mivatro.Windows.KeyboardProtocol;
-using DomainVoiceMode = Mivatro.Domain.VoiceMode;
-using DomainOrganizationContext = Mivatro.Domain.OrganizationContext;
-using DomainVoiceDecisionContext = Mivatro.Domain.VoiceDecisionContext;
-using DomainVoiceStreamingDecision = Mivatro.Domain.VoiceStreamingDecision;
-using DomainTranscriptionLanguageSelection = Mivatro.Domain.TranscriptionLanguageSelection;
-using DomainWindowsTextProcessingSelection = Mivatro.Domain.WindowsTextProcessingSelection;
-using DomainDiagnosticCode = Mivatro.Domain.DiagnosticCode;
-using DomainVoiceStreamingDecisionReason = Mivatro.Domain.VoiceStreamingDecisionReason;
 
 namespace Mivatro.Application;
 

@@ -35,7 +35,7 @@ public sealed partial class VoiceAttemptCoordinator : IRuntimeKeyboardIntentSink
                 // The first accepted PCM starts presentation once. If finish was already
                 // requested, the snapshot goes straight to Stopping and does not transition into
                 // RecordingHold.
-                if (!attempt.PresentationStarted) { attempt.PresentationStarted = true; UpdateSnapshotLocked(attempt, phase: attempt.FinishRequested ? VoiceAttemptPhase.Stopping : VoiceAttemptPhase.RecordingHold, shouldTransition: !attempt.FinishRequested, isTransitioning: true, isErrored: false); }
+                if (!attempt.PresentationStarted) { attempt.PresentationStarted = true; UpdateSnapshotLocked(attempt, phase: attempt.FinishRequested ? VoiceAttemptPhase.Stopping : VoiceAttemptPhase.RecordingHold); }
                 UpdateVoiceLevelLocked(attempt, pcm);
                 var gateResult = attempt.AudioStartupGate.Process(pcm);
                 // Recording starts only when the startup gate opens. Until then, the gate decides
@@ -51,7 +51,7 @@ public sealed partial class VoiceAttemptCoordinator : IRuntimeKeyboardIntentSink
                     else { attempt.Diagnostics.Add(VoiceCaptureDiagnosticCode.BufferCapacityExceeded.ToString()); activeAttempt = attempt; break; }
                 break;
             case VoiceCaptureLevelEvent levelEvent:
-                UpdateSnapshotLocked(attempt, normalizedLevel: Math.Clamp(levelEvent.NormalizedLevel, 0d, 1d));
+                UpdateSnapshotLocked(attempt, normalizedVoiceLevel: Math.Clamp(levelEvent.NormalizedLevel, 0d, 1d));
                 break;
             case VoiceCaptureFailedEvent failedEvent:
                 attempt.Diagnostics.Add(failedEvent.Diagnostic.ToString()); captureReadinessFailure = failedEvent.ReadinessFeedback; captureFailure = failedEvent.Diagnostic; captureReadinessLease = attempt.ReadinessLease; activeAttempt = attempt;
@@ -102,7 +102,7 @@ public sealed partial class VoiceAttemptCoordinator : IRuntimeKeyboardIntentSink
                 sendingAudio = true;
                 await connection.SendAudioAsync(pcm, attempt.WorkCancellation.Token).ConfigureAwait(false);
                 sendingAudio = false;
-                RecordLocalAudio(attempt.Identity.AttemptId, pcm.Length, sourceWasSent: true);
+                RecordLocalAudio(attempt.Identity.AttemptId, pcm.Length, sent: true);
                 lock (_sync)
                 {
                     if (CanContinueLocked(attempt))

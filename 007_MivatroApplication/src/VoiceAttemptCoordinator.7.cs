@@ -1,4 +1,3 @@
-using Mivatro.Contracts;
 using Mivatro.Domain;
 using Mivatro.Windows.KeyboardProtocol;
 using System.Runtime.CompilerServices;
@@ -88,7 +87,7 @@ public sealed partial class VoiceAttemptCoordinator : IRuntimeKeyboardIntentSink
                         attempt.HasTranscriptionContent = true;
                         attempt.CancellationRecoveryPreviewText = attempt.Transcript.PreviewText;
                     }
-                    if (attempt.Snapshot.Phase != VoiceAttemptPhase.CancellationRecovery) UpdateSnapshotLocked(attempt, text: attempt.Transcript.PreviewText);
+                    if (attempt.Snapshot.Phase != VoiceAttemptPhase.CancellationRecovery) UpdateSnapshotLocked(attempt, previewText: attempt.Transcript.PreviewText);
                     break;
                 case TranscriptionFinalEvent final:
                     if (attempt.HasCompleted) { attempt.Diagnostics.Add("late_final"); break; }
@@ -104,7 +103,7 @@ public sealed partial class VoiceAttemptCoordinator : IRuntimeKeyboardIntentSink
                         attempt.HasTranscriptionContent = true;
                         attempt.CancellationRecoveryPreviewText = attempt.Transcript.PreviewText;
                     }
-                    if (attempt.Snapshot.Phase != VoiceAttemptPhase.CancellationRecovery) UpdateSnapshotLocked(attempt, text: attempt.Transcript.PreviewText);
+                    if (attempt.Snapshot.Phase != VoiceAttemptPhase.CancellationRecovery) UpdateSnapshotLocked(attempt, previewText: attempt.Transcript.PreviewText);
                     break;
                 case TranscriptionCompletedEvent completed:
                     if (attempt.HasCompleted) { attempt.Diagnostics.Add("late_completed"); break; }
@@ -112,7 +111,7 @@ public sealed partial class VoiceAttemptCoordinator : IRuntimeKeyboardIntentSink
                     // or failed while still waiting for the server's completion. If it carries a
                     // request id, that id must match the finish request.
                     if (attempt.FinishSendState != VoiceFinishSendState.InFlight
-                    && attempt.FinishSendState != VoiceFinishSendState.FinishSentAccepted
+                    && attempt.FinishSendState != VoiceFinishSendState.Succeeded
                     && attempt.FinishSendState != VoiceFinishSendState.FailedAwaitingAuthoritativeCompletion
                     || !string.IsNullOrEmpty(completed.RequestId)
                         && !string.Equals(completed.RequestId, attempt.FinishRequestId, StringComparison.Ordinal))

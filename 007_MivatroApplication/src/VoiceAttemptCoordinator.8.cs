@@ -166,7 +166,7 @@ public sealed partial class VoiceAttemptCoordinator
         {
             attempt.Context?.Suppress();
             attempt.DeliveryCancellationTask = attempt.UserCancellation.CancelAsync();
-            UpdateSnapshotLocked(attempt, rewriting: false, presentationDismissed: true);
+            UpdateSnapshotLocked(attempt, presentationDismissed: true);
             return true;
         }
         if (!CanContinueLocked(attempt)) return false;
@@ -180,7 +180,7 @@ public sealed partial class VoiceAttemptCoordinator
         _analyticsFlows[attempt.Identity.AttemptId].CancelReason = "user_cancelled";
         attempt.Context?.Suppress();
         var closingHoldGestureId = attempt.ActiveHoldGestureId;
-        CloseActiveHoldLeaseLocked(attempt, dispatchInput: !deferSideEffects);
+        CloseActiveHoldLeaseLocked(attempt, confirmRuntime: !deferSideEffects);
         if (deferSideEffects) attempt.DeferredHoldGestureId = closingHoldGestureId;
         // With no transcription content there is nothing to restore, so the undo window is
         // skipped.
@@ -203,8 +203,7 @@ public sealed partial class VoiceAttemptCoordinator
         attempt.UndoCancellation = new CancellationTokenSource();
         attempt.UndoTask = null;
         UpdateSnapshotLocked(attempt, phase: VoiceAttemptPhase.CancellationRecovery,
-            previewText: attempt.CancellationRecoveryPreviewText,
-            overlaySizeTransition: false, rewriting: false, refreshSticky: true);
+            previewText: attempt.CancellationRecoveryPreviewText, canUndo: true);
         // FinishRequested is set at most once, so Freeze runs only on the first request.
         if (!attempt.FinishRequested)
         {
@@ -242,7 +241,7 @@ public sealed partial class VoiceAttemptCoordinator
             if (attempt.DeferredTerminalEffects)
             {
                 attempt.DeferredTerminalEffects = false;
-                UpdateSnapshotLocked(attempt, sticky: true);
+                UpdateSnapshotLocked(attempt);
                 if (attempt.Snapshot.Outcome is { } outcome)
                 {
                     StartTerminalEffectsLocked(attempt, outcome, attempt.Snapshot.DeliveryPending);
@@ -349,8 +348,7 @@ public sealed partial class VoiceAttemptCoordinator
             }
             rawTranscript = attempt.Transcript.RawCommittedText;
             UpdateSnapshotLocked(attempt, VoiceAttemptPhase.Processing,
-                attempt.Transcript.CommittedText, overlaySizeTransition: false,
-                rewriting: !isCancellationRecovery, refreshSticky: false);
+                attempt.Transcript.CommittedText);
             attempt.InternalPhase = VoiceAttemptInternalPhase.Rewriting;
         }
         var emptyTranscript = string.IsNullOrWhiteSpace(rawTranscript);

@@ -502,7 +502,7 @@ public sealed partial class VoiceAttemptCoordinator : IRuntimeKeyboardIntentSink
             RecordLocalOutcomeFailure(
                 attempt.Identity.AttemptId,
                 outcome,
-                activeCapture: attempt.CaptureSession is not null);
+                captureOpened: attempt.CaptureSession is not null);
         }
         attempt.InternalPhase = outcome switch
         {
@@ -521,7 +521,7 @@ public sealed partial class VoiceAttemptCoordinator : IRuntimeKeyboardIntentSink
         {
             attempt.Context?.Cancel();
         }
-        CloseActiveHoldLeaseLocked(attempt, sendCapabilityPresent: !deferSideEffects);
+        CloseActiveHoldLeaseLocked(attempt, confirmRuntime: !deferSideEffects);
         UpdateSnapshotLocked(attempt, VoiceAttemptPhase.Terminal, null, null, false, false, false, deliveryPending, outcome, !deferSideEffects);
         if (deferSideEffects)
         {

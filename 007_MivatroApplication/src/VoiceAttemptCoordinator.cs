@@ -55,7 +55,7 @@ public sealed partial class VoiceAttemptCoordinator :
     private readonly Queue<Guid> _localOrder = new();
     private readonly Dictionary<Guid, DiagnosticContext> _localContexts = new();
     private readonly Dictionary<Guid, Dictionary<DiagnosticCode, long>> _localNoteCounts = new();
-    private readonly Dictionary<Guid, (long, long)> _localAudioBytes = new();
+    private readonly Dictionary<Guid, (long CapturedBytes, long SentBytes)> _localAudioBytes = new();
     private readonly ILocalDiagnostics _localDiagnostics;
     private AnalyticsClock? _analyticsClock;
     private AttemptRuntime? _activeAttempt;

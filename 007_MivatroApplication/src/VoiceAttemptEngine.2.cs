@@ -1,3 +1,5 @@
+using Mivatro.Windows.KeyboardProtocol;
+
 namespace Mivatro.Application;
 
 /// <summary>

@@ -22,7 +22,8 @@ public enum IslandActionKind
     Copy,
     History,
     Microphone,
-    RecordAgain
+    RecordAgain,
+    UpdateNow
 }
 
 /// <summary>
@@ -116,7 +117,8 @@ public enum IslandSubmissionKind
     RejectedInactive,
     RejectedStale,
     RejectedConsumed,
-    RejectedInvalid
+    RejectedInvalid,
+    Replaced
 }
 
 /// <summary>
@@ -142,5 +144,6 @@ public enum IslandTerminalState
     EmptyTranscript,
     Error,
     MicrophoneUnavailable,
-    DispatchedUnverified
+    DispatchedUnverified,
+    ActivationRaceSuppressed
 }

@@ -1,4 +1,3 @@
-using Mivatro.Domain.Results;
 
 namespace Mivatro.Application;
 

@@ -1,4 +1,3 @@
-using Mivatro.Domain.Voice;
 
 namespace Mivatro.Application;
 

@@ -1,5 +1,3 @@
-using Mivatro.Domain.Results;
-using Mivatro.Domain.Terminology;
 
 namespace Mivatro.Application;
 

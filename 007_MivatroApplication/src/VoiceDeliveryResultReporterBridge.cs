@@ -90,6 +90,6 @@ public sealed class VoiceDeliveryResultReporterBridge : ITextDeliveryResultRepor
             identity.AttemptId,
             identity.OwnerGeneration,
             identity.DeliveryGeneration,
-            OutcomeKind: null));
+            Outcome: null));
     }
 }

@@ -1,6 +1,5 @@
 using System.Security.Cryptography;
 using System.Threading.Channels;
-using Mivatro.Domain.Voice;
 
 namespace Mivatro.Application;
 

@@ -29,12 +29,6 @@ public enum TranscriptionRequestSource
     HistoryRetry
 }
 
-public enum VoiceAttemptDeadlineKind
-{
-    TranscriptionFinish,
-    Rewrite
-}
-
 public enum VoiceAttemptFailureReason
 {
     AuthenticationRequired,
@@ -43,11 +37,16 @@ public enum VoiceAttemptFailureReason
     TranscriptionFinishTimeout,
     TranscriptionRewriteFailed,
     NoAudioBuffersProducedDuringStartup,
-    CaptureStopTimeout
+    CaptureStopTimeout,
+    NoAccurateSpeechStarted,
+    NoSpeech,
+    TranscriptionCancelled,
+    SessionSuperseded,
+    AudioChanged
 }
 
 /// <summary>
-/// Internal, so it is visible only within this assembly. Members are numbered 0 to 18 in
+/// Internal, so it is visible only within this assembly. Members are numbered 0 to 22 in
 /// declaration order, so Terminal has the highest value.
 /// </summary>
 internal enum VoiceAttemptInternalPhase
@@ -70,6 +69,10 @@ internal enum VoiceAttemptInternalPhase
     DeliveryPending,
     Delivering,
     Cleanup,
+    EndingCapture,
+    EndingCancellationCapture,
+    TerminalDeliveryPending,
+    TerminalNoDelivery,
     Terminal
 }
 
@@ -83,6 +86,16 @@ public enum VoiceAttemptPhase
     Listening,
     Processing,
     CancellationRecovery,
+    Priming,
+    Recording,
+    RecordingCandidate,
+    RecordingHold,
+    Finishing,
+    Stopping,
+    Suspended,
+    Recovering,
+    EndingCapture,
+    EndingActionCapture,
     Terminal
 }
 
@@ -90,13 +103,6 @@ public enum VoiceAttemptStartSource
 {
     Shortcut,
     Manual
-}
-
-public enum VoiceAudioStartupGateResultKind
-{
-    Gated,
-    Opened,
-    Passthrough
 }
 
 public enum VoiceCaptureDiagnosticCode
@@ -113,7 +119,9 @@ public enum VoiceCaptureDiagnosticCode
     EmptyPcmFrame,
     InvalidPcmFrame,
     NoAudioBuffersProducedDuringStartup,
-    CaptureStopTimeout
+    CaptureStopTimeout,
+    CaptureEmpty,
+    CaptureContractViolation
 }
 
 /// <summary>
@@ -165,7 +173,10 @@ public enum VoiceFinalTextSource
 {
     Rewritten,
     RawFallback,
-    EmptyTranscript
+    EmptyTranscript,
+    Rewrite,
+    RemoteRewrite,
+    FallbackAfterRewriteError
 }
 
 public enum VoiceInsertionBoundaryPlan
@@ -243,7 +254,8 @@ public enum VoiceRecoveryTitle
     Unverified,
     CopyFailed,
     TextReady,
-    Retrying
+    Retrying,
+    Retried
 }
 
 public enum VoiceRewriteFallbackReason

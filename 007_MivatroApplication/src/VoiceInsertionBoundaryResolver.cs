@@ -82,7 +82,7 @@ public sealed class VoiceInsertionBoundaryResolver
 			AllEditorPadding(left) &&
 			ContainsEffectiveContent(right))
 		{
-			return evidence.FieldKind != TextBoundaryFieldKind.SingleLine
+			return evidence.FieldKind != TextDeliveryFieldKind.SingleLine
 				? MultiLineStart(right)
 				: SingleLineStart(right);
 		}
@@ -94,7 +94,7 @@ public sealed class VoiceInsertionBoundaryResolver
 			AllEditorPadding(right) &&
 			ContainsEffectiveContent(left))
 		{
-			return evidence.FieldKind != TextBoundaryFieldKind.SingleLine
+			return evidence.FieldKind != TextDeliveryFieldKind.SingleLine
 				? MultiLineEnd(left)
 				: SingleLineEnd(left);
 		}

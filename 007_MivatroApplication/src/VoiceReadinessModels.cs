@@ -1,5 +1,4 @@
 using System.Collections.ObjectModel;
-using Mivatro.Domain.Voice.Insertion;
 
 namespace Mivatro.Application;
 
@@ -61,7 +60,8 @@ public enum MicrophoneProbeTargetKind
     /// <summary>
     /// A specific endpoint selected from the availability snapshot.
     /// </summary>
-    Endpoint
+    Endpoint,
+    Unavailable
 }
 
 /// <summary>
@@ -134,7 +134,8 @@ public enum RunFullCheckResultKind
     /// <summary>
     /// A newer preference or manual check superseded the attempt.
     /// </summary>
-    Superseded
+    Superseded,
+    Started = Published
 }
 
 /// <summary>

@@ -29,7 +29,7 @@ public sealed class VoiceRecoveryHistoryReader : IVoiceRecoveryHistoryReader
             HistoryDetailResult result = await _history
                 .GetDetailByIdAsync(account, recordId, cancellationToken)
                 .ConfigureAwait(false);
-            if(result.Kind is HistoryReadResultKind.Succeeded &&
+            if(result.Kind is HistoryReadResultKind.Success &&
                result.Detail is { } record)
             {
                 /// <summary>

@@ -91,7 +91,9 @@ public enum PhysicalModifier
     LeftShift,
     RightShift,
     LeftControl = LeftCtrl,
-    RightControl = RightCtrl
+    RightControl = RightCtrl,
+    LeftAlternate = LeftAlt,
+    RightAlternate = RightAlt
 }
 
 public enum ReservedShortcutRuleId
@@ -114,7 +116,8 @@ public enum ShortcutWarningCode
     InputMethodConflict = PotentialInputMethodConflict,
     ApplicationConflict = PotentialApplicationShortcutConflict,
     LayoutDependentKey = LayoutDependentOemIdentity,
-    DisplayUnavailable = DisplayUnavailableForLayout
+    DisplayUnavailable = DisplayUnavailableForLayout,
+    WindowsDisplayNameUnavailable = DisplayUnavailableForLayout
 }
 
 public enum VoiceShortcutTriggerMode

@@ -1,0 +1,11 @@
+namespace Mivatro.Application;
+
+/// <summary>Page of the main workspace.</summary>
+public enum AppMainRoute
+{
+    Home,
+    Dictation,
+    History,
+    Dictionary,
+    Settings
+}

@@ -1,0 +1,8 @@
+namespace Mivatro.Application;
+
+/// <summary>Whether listing the recording endpoints succeeded.</summary>
+public enum CaptureDeviceEnumerationResultKind
+{
+    Succeeded,
+    Failed
+}

@@ -1,0 +1,8 @@
+namespace Mivatro.Application;
+
+public enum DeviceOnboardingCompletionCommitKind
+{
+    Committed,
+    Failed,
+    UnsupportedDocumentSchema
+}

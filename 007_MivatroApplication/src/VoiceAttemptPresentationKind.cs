@@ -1,0 +1,6 @@
+namespace Mivatro.Application;
+
+public enum VoiceAttemptPresentationKind
+{
+    Prepared
+}
