@@ -1,6 +1,6 @@
 namespace Mivatro.Windows.KeyboardProtocol;
 /// <summary>Bounded worker-thread failure class owned by the helper platform layer.</summary>
-public enum EngineFailureCode { HookThreadStartFailed, HookThreadStartTimedOut, HookInstallFailed, MessageLoopUnresponsive, MessageLoopExited, HookUninstallFailed, HookUninstallTimedOut, HookRebuildExhausted, UnexpectedPlatformFailure, RuntimeDispatchFailed, MessageLoopExitedWhileRunning = MessageLoopExited, CommandRejected, AttachFailed, TrustFailed, BindingFailed, StartTimedOut, HookInstallationConflicted, HeartbeatTimedOut, TeardownTimedOut, HelperNotConfirmed, WorkerExited, RetryExhausted }
+public enum EngineFailureCode { HookThreadStartFailed, HookThreadStartTimedOut, HookInstallFailed, MessageLoopUnresponsive, MessageLoopExited, HookUninstallFailed, HookUninstallTimedOut, HookRebuildExhausted, UnexpectedPlatformFailure, RuntimeDispatchFailed, CommandRejected, AttachFailed, TrustFailed, BindingFailed, StartTimedOut, HookInstallationConflicted, HeartbeatTimedOut, TeardownTimedOut, HelperNotConfirmed, WorkerExited, RetryExhausted, MessageLoopExitedWhileRunning = MessageLoopExited }
 /// <summary>Current helper generation acquired with an engine driver utilization; no process global is necessary.</summary>
 public interface IKeyboardHelperGenerationSource
 {

@@ -479,7 +479,7 @@ internal sealed class WindowsContextStageReader : IDisposable
 				ContextSelectionTrimmer.Trim(
 					selected,
 					origin,
-					allowTrailingTranscript: false));
+					more: false));
 		}
 		finally
 		{

@@ -12,4 +12,6 @@ internal enum ContextIpcKind
     ReadEnded = 4,
     Exit = 8,
     StageEnded = 11,
+    Start = Read,
+    Cancel = CancelRead,
 }

@@ -63,12 +63,12 @@ internal sealed class ContextWorkerSupervisor : IAsyncDisposable
             DiagnosticFeature.None,
             DiagnosticStage.WorkerLifecycle,
             DiagnosticKind.Lifecycle,
-            DiagnosticContext.Empty with { RootId = _diagnosticId }));
+            new DiagnosticContext(_diagnosticId)));
         _diagnostics.TryRecord(new LocalDiagnosticEvent(
             DiagnosticFeature.None,
             DiagnosticStage.WorkerReady,
             DiagnosticKind.ComponentBoundary,
-            DiagnosticContext.Empty with { RootId = _diagnosticId }));
+            new DiagnosticContext(_diagnosticId)));
         _timer = _time.CreateTimer(_ => Signal(), null, Timeout.InfiniteTimeSpan, Timeout.InfiniteTimeSpan);
         _driver = Task.Run(DriveAsync);
     }
@@ -182,12 +182,12 @@ internal sealed class ContextWorkerSupervisor : IAsyncDisposable
                             DiagnosticFeature.None,
                             DiagnosticStage.WorkerStopped,
                             DiagnosticKind.ComponentBoundary,
-                            DiagnosticContext.Empty with { RootId = _diagnosticId }));
+                            new DiagnosticContext(_diagnosticId)));
                         _diagnostics.TryRecord(new LocalDiagnosticEvent(
                             DiagnosticFeature.None,
                             DiagnosticStage.WorkerLifecycle,
                             DiagnosticKind.ComponentBoundary,
-                            DiagnosticContext.Empty with { RootId = _diagnosticId }));
+                            new DiagnosticContext(_diagnosticId)));
                         _stopped.TrySetResult();
                         return;
                     }
@@ -311,7 +311,7 @@ internal sealed class ContextWorkerSupervisor : IAsyncDisposable
             default,
             default,
             default,
-            state: _state switch
+            WorkerState: _state switch
             {
                 ContextWorkerState.Absent => ContextDiagnosticWorkerState.Absent,
                 ContextWorkerState.Starting => ContextDiagnosticWorkerState.Starting,
@@ -323,17 +323,17 @@ internal sealed class ContextWorkerSupervisor : IAsyncDisposable
                 ContextWorkerState.Backoff => ContextDiagnosticWorkerState.Backoff,
                 _ => throw new InvalidOperationException("Unknown owned worker state.")
             },
-            processPresent: _process is not null,
-            workerCallPresent: _active is { Dispatched: true, NativeCallCompleted: false },
-            stopReason: _stopReason,
-            exitCode: _exitCode);
+            ProcessOwned: _process is not null,
+            NativeReadActive: _active is { Dispatched: true, NativeCallCompleted: false },
+            WorkerStopReason: _stopReason,
+            WorkerExitCode: _exitCode);
         if (diagnostic == _lastDiagnostic) return;
         _lastDiagnostic = diagnostic;
         _diagnostics.TryRecord(new LocalDiagnosticEvent(
             DiagnosticFeature.None,
             DiagnosticStage.ContextWorkerState,
             DiagnosticKind.State,
-            DiagnosticContext.Empty with { RootId = _diagnosticId, WorkerGeneration = _generation },
+            new DiagnosticContext(_diagnosticId, Generation: _generation),
             ElapsedMilliseconds: Now,
             ContextDetails: diagnostic));
     }
@@ -455,7 +455,7 @@ internal sealed class ContextWorkerSupervisor : IAsyncDisposable
                             fault = ContextWorkerStopReason.InvalidSequence;
                         else if (observed.Materials is null || observed.Materials.Stage !=
                                  (active.Request.Identity.Purpose == ContextRequestPurpose.Permission
-                                     ? ContextObservationStage.Core : ContextObservationStage.Detail))
+                                     ? ContextCaptureStage.Base : ContextCaptureStage.Page))
                             fault = ContextWorkerStopReason.MissingMaterials;
                         else if (observed.CapturedElapsedMilliseconds != observed.Materials.CapturedElapsedMilliseconds ||
                             observed.CapturedElapsedMilliseconds < active.Request.StartedElapsedMilliseconds ||

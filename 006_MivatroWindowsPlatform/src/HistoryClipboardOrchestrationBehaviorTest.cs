@@ -50,12 +50,7 @@ internal interface IWindowsTextDeliveryTargetService
         new(
             Validate(context, target, clipboard, cancellationToken),
             "legacy",
-            "legacy-result",
-            TargetFrameMilliseconds: null,
-            ClipboardMilliseconds: null,
-            UiaMilliseconds: null,
-            SynchronizedDocumentMilliseconds: null,
-            TotalMilliseconds: null);
+            "legacy-result");
 }
 
 internal interface IWindowsTextDeliveryClipboardService

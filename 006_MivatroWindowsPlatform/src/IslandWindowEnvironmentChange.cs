@@ -10,4 +10,5 @@ public enum IslandWindowEnvironmentChange
     Dpi = 1,
     DisplayTopology = 2,
     WorkArea = 4,
+    ForceCursorMonitor = 8,
 }

@@ -4,15 +4,6 @@ using Mivatro.Application;
 
 namespace Mivatro.Windows.Platform;
 
-internal interface IWindowsRunRegistry
-{
-    string? GetValue(string valueName);
-
-    void SetValue(string valueName, string value);
-
-    void DeleteValue(string valueName);
-}
-
 /// <summary>
 /// Per-user Run key, so no administrator rights are needed and only the current user is affected.
 /// </summary>

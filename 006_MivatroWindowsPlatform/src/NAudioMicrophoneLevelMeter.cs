@@ -17,7 +17,7 @@ public sealed class NAudioMicrophoneLevelMeterFactory : IMicrophoneLevelMeterFac
 /// Live microphone loudness for the preview. Device creation and stopping run outside the lock;
 /// _captureRevision decides whether a finished startup may still attach.
 /// </summary>
-public sealed class NAudioMicrophoneLevelMeter : IOnboardingMicrophonePreviewMeter
+public sealed class NAudioMicrophoneLevelMeter : IOnboardingMicrophonePreviewMeter, IMicrophoneLevelMeter
 {
     private readonly object _gate = new();
     private MMDevice? _endpoint;

@@ -2,11 +2,6 @@ using System.Diagnostics;
 
 namespace Mivatro.Windows.Platform;
 
-internal interface IProcessLauncher
-{
-    bool Start(ProcessStartInfo startInfo);
-}
-
 internal sealed class ProcessLauncher : IProcessLauncher
 {
     private readonly Func<ProcessStartInfo, Process?> _start;

@@ -36,7 +36,17 @@ public enum MembershipFailure
     QuotaExceeded,
     UpgradeRequired,
     TooManyRequests,
-    Unknown
+    Unknown,
+    OperationAlreadyInProgress,
+    CodeFormatInvalid = InvalidFormat,
+    CodeInvalid = InvalidCode,
+    CodeAlreadyUsed = AlreadyUsed,
+    CodeExpired = Expired,
+    CodeUnavailable = Unavailable,
+    PlanUnavailable = PlanNotAvailable,
+    MembershipQuotaExceeded = QuotaExceeded,
+    MembershipUpgradeRequired = UpgradeRequired,
+    AccountUnavailable = SessionExpired
 }
 
 /// <summary>
@@ -47,7 +57,8 @@ public enum MembershipQuotaPreflightState
 {
     Unknown,
     Available,
-    Exhausted
+    Exhausted,
+    NotExhausted = Available
 }
 
 /// <summary>
@@ -71,7 +82,8 @@ public enum MembershipTier
 {
     Free,
     TrialPro,
-    Pro
+    Pro,
+    Trial = TrialPro
 }
 
 public enum UpgradeBillingPeriod

@@ -1,15 +1,15 @@
 namespace Mivatro.Application;
 
 /// <summary>
-/// What a context worker request reads. The second-stroke purposes ask for the same stage reads as
-/// BaseStage and PageStage.
+/// What a context worker request reads. The supervisor's Permission and DiagnosticDetail and the
+/// second-stroke purposes ask for the same stage reads as BaseStage and PageStage.
 /// </summary>
 public enum ContextRequestPurpose
 {
     BaseStage = 1,
     PageStage = 2,
-    Permission = 3,
-    DiagnosticDetail = 4,
+    Permission = BaseStage,
+    DiagnosticDetail = PageStage,
     SecondStrokeBackground = BaseStage,
     SecondStrokeEnrich = PageStage
 }

@@ -31,5 +31,14 @@ public enum DiagnosticAction
     Continue,
     Cancel,
     Reset,
-    DismissOverlay
+    DismissOverlay,
+    Open,
+    DiagnosticCleanup,
+    SignOut = Logout,
+    Read = Load,
+    Query = Load,
+    CreateInvite = Invite,
+    OverlayDismiss = DismissOverlay,
+    HistoryRetry = Retry,
+    Test = Check
 }

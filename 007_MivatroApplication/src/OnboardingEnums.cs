@@ -104,9 +104,9 @@ public enum OnboardingFailureCode
     CompletionCommitFailed,
     StaleCaptureCandidate,
     ConfigurationUnavailable,
-    SettingsUnsupported = SettingsLaunchUnsupported,
     OpenPrivacySettingsFailed,
-    OpenSoundSettingsFailed
+    OpenSoundSettingsFailed,
+    SettingsUnsupported = SettingsLaunchUnsupported
 }
 
 public enum OnboardingLifecycleEvent

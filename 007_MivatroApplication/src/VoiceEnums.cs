@@ -2,7 +2,8 @@ namespace Mivatro.Application;
 
 public enum TranscriptionConnectionFailureReason
 {
-    AutoRewriteNegotiationFailed
+    AutoRewriteNegotiationFailed,
+    ProtocolError
 }
 
 /// <summary>
@@ -26,7 +27,8 @@ public enum TranscriptionReceiveFailureKind
 public enum TranscriptionRequestSource
 {
     Live,
-    HistoryRetry
+    HistoryRetry,
+    Vocal = Live
 }
 
 public enum VoiceAttemptFailureReason
