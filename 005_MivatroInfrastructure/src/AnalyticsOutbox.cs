@@ -2,7 +2,6 @@ using System.Collections.Concurrent;
 using System.Text;
 using System.Text.Json;
 using Microsoft.Data.Sqlite;
-using Mivatro.Application.Domain.Analytics;
 namespace Mivatro.Infrastructure;
 /// <summary>
 /// Queues analytics events in SQLite with payloads encrypted by the protector. Every public member

@@ -1,5 +1,4 @@
 using Mivatro.Windows.KeyboardProtocol;
-using Mivatro.Application.Domain.Analytics;
 namespace Mivatro.Infrastructure;
 /// <summary>
 /// Stored as JSON under the "scheduler" metadata key by AnalyticsOutbox.Retry.

@@ -3,8 +3,6 @@ using System.Net.Http.Headers;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using Microsoft.Data.Sqlite;
-using Mivatro.Application.Abstractions;
-using Mivatro.Domain.Enums;
 using Mivatro.Windows.KeyboardProtocol;
 /// <summary>
 /// Only the first TryUse call succeeds, across all threads. Every later call returns false.

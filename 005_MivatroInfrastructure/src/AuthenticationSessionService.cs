@@ -168,7 +168,7 @@ public sealed partial class AuthenticationSessionService : IAuthenticationSessio
     }
 
     public Task<AuthenticationSession?> LoadAsync(CancellationToken cancellationToken) =>
-        _localDiagnostics.ObserveAsync(
+        LocalDiagnosticRunner.ObserveAsync(_localDiagnostics,
             DiagnosticFeature.Authentication,
             DiagnosticStage.Recovery,
             DiagnosticAction.Load,
@@ -218,11 +218,11 @@ public sealed partial class AuthenticationSessionService : IAuthenticationSessio
     }
 
     public Task UpdateAsync(AuthenticationSession session, CancellationToken cancellationToken) =>
-        _localDiagnostics.RunAsync(
+        LocalDiagnosticRunner.RunAsync(_localDiagnostics,
             DiagnosticFeature.Authentication,
             DiagnosticStage.AccountAdmission,
             () => UpdateCoreAsync(session, cancellationToken),
-            action: DiagnosticAction.Update);
+            diagnosticAction: DiagnosticAction.Update);
 
     /// <summary>
     /// The new state is computed under the lock, saved, and only then published, so a failed save
@@ -281,7 +281,7 @@ public sealed partial class AuthenticationSessionService : IAuthenticationSessio
                     {
                         Session = session,
                         PendingRefresh = reacceptedJournal ?? (_adoptedRefresh ? null : _state.PendingRefresh),
-                        LogoutQueue = _state.LogoutQueue.Where(x =>
+                        PendingLogouts = _state.LogoutQueue.Where(x =>
                             reacceptedJournal is null ||
                             x.RefreshToken != session.RefreshToken ||
                             x.AttemptId != reacceptedJournal.AttemptId ||
@@ -293,7 +293,7 @@ public sealed partial class AuthenticationSessionService : IAuthenticationSessio
                     {
                         Session = session,
                         PendingRefresh = reacceptedJournal,
-                        LogoutQueue = RetireCurrentLoginLocked(session),
+                        PendingLogouts = RetireCurrentLoginLocked(session),
                         AccountRestriction = null,
                         RefreshIdempotencyUnconfirmed = refusedKnownSource,
                         RefreshLineage = _state.RefreshLineage,
@@ -368,11 +368,11 @@ public sealed partial class AuthenticationSessionService : IAuthenticationSessio
     }
 
     public Task SignOutAsync(string? expectedUserId, CancellationToken cancellationToken) =>
-        _localDiagnostics.RunAsync(
+        LocalDiagnosticRunner.RunAsync(_localDiagnostics,
             DiagnosticFeature.Authentication,
             DiagnosticStage.Recovery,
             () => SignOutCoreAsync(expectedUserId, cancellationToken),
-            action: DiagnosticAction.SignOut);
+            diagnosticAction: DiagnosticAction.SignOut);
 
     /// <summary>
     /// Unlike UpdateAsync, the account is cleared in memory before the save, so watchers see the
@@ -758,7 +758,7 @@ public sealed partial class AuthenticationSessionService : IAuthenticationSessio
 
     private Task<AuthenticationSession> RefreshAndCommitCoreAsync(
         AuthenticationSession source, long generation, CredentialLineage lineage) =>
-        _localDiagnostics.ObserveAsync(
+        LocalDiagnosticRunner.ObserveAsync(_localDiagnostics,
             DiagnosticFeature.Authentication,
             DiagnosticStage.TokenRefresh,
             DiagnosticAction.Refresh,
@@ -1367,7 +1367,7 @@ public sealed partial class AuthenticationSessionService : IAuthenticationSessio
         lock (_stateLock) if (_loaded) return;
         try
         {
-            await _localDiagnostics.ObserveAsync(
+            await LocalDiagnosticRunner.ObserveAsync(_localDiagnostics,
                 DiagnosticFeature.Authentication,
                 DiagnosticStage.Recovery,
                 DiagnosticAction.Load,

@@ -120,7 +120,7 @@ public sealed class FileLocalDiagnostics : ILocalDiagnostics, IDisposable, IAsyn
     private static bool SafeContent(ContextDiagnosticContent content) =>
         Enum.IsDefined(content.Stage) && Defined(content.Protocol) &&
         (content.StageMaterial is null || ContextStageRules.Unicode(content.StageMaterial.Value.GetRawText())) &&
-        (content.WireContextJson is null || content.Stage == ContextContentStage.BrokerRequest && ContextMaterialRules.ValidText(content.WireContextJson, 64 * 1024, allowNewlines: false)) &&
+        (content.WireContextJson is null || content.Stage == ContextContentStage.BrokerRequest && ContextMaterialRules.ValidText(content.WireContextJson, 64 * 1024, false) && content.WireContextJson.IndexOfAny(['\r', '\n']) < 0) &&
         content.HistoricalContent is null && ContentCharacters(content) <= 640 * 1024;
 
     private static long ContentCharacters(ContextDiagnosticContent? content) => content == null ? 0 : (content.WireContextJson?.Length ?? 0) + (content.StageMaterial?.GetRawText().Length ?? 0);

@@ -1,3 +1,5 @@
+using Mivatro.Application;
+
 namespace Mivatro.Infrastructure;
 
 /// <summary>

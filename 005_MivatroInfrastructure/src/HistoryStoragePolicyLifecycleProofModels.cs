@@ -1,3 +1,5 @@
+using Mivatro.Application;
+
 namespace Mivatro.Infrastructure;
 
 public sealed record HistoryStorageActiveDeletionTarget(
@@ -11,7 +13,7 @@ public sealed record HistoryStorageActiveDeletionTarget(
 /// Record equality compares ActiveTargets by reference, not by contents, so two requests listing
 /// the same targets in separate list instances are unequal.
 /// </summary>
-public sealed record HistoryStoragePolicyChangeRequest(
+public sealed partial record HistoryStoragePolicyChangeRequest(
     string UserId,
     HistoryRetentionPolicy NewPolicy,
     bool ShorteningConfirmed,

@@ -1,3 +1,5 @@
+using Mivatro.Application;
+
 namespace Mivatro.Infrastructure;
 
 /// <summary>Storage capability plus whether this storage may write new history.</summary>

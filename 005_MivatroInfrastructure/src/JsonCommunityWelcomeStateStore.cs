@@ -36,9 +36,9 @@ public sealed class JsonCommunityWelcomeStateStore(ISettingsStore settingsStore)
         try
         {
             var result = await _settingsStore.UpdateAsync(
-                    expectedRevision: null,
-                    sections: SettingsSection.Settings,
-                    update: document =>
+                    expectedDocumentRevision: null,
+                    section: SettingsSection.Settings,
+                    mutate: document =>
                     {
                         var hadWelcomeState = document.TryGetPropertyValue(WelcomeShownPropertyName, out var existingValue);
                         // The same boolean already stored leaves the document untouched.

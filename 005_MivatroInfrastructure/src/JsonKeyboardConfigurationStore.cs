@@ -307,7 +307,7 @@ public sealed class JsonKeyboardConfigurationStore : IKeyboardConfigurationStore
         KeyboardConfigurationState configuration,
         Mivatro.Application.SettingsWriteFailureCode? writeFailure = null,
         BindingRejectionCode? validationFailure = null) =>
-        new(kind, configuration, writeFailure:writeFailure, validationFailure:validationFailure);
+        new(kind, configuration, KeyboardConfigurationApplyResult.None, WriteFailure: writeFailure, ValidationFailure: validationFailure);
 
     private static KeyboardConfigurationState ProjectSnapshot(
         SettingsDocumentSnapshot snapshot,

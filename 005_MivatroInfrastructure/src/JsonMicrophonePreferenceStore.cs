@@ -38,7 +38,7 @@ public sealed class JsonMicrophonePreferenceStore : IMicrophonePreferenceStore
         // Loading goes through UpdateAsync so a damaged entry can be rewritten in the same pass;
         // the callback returns true only when it replaced a damaged entry.
         await _settingsStore.UpdateAsync(
-                expectedVersion: null,
+                expectedDocumentRevision: null,
                 SettingsSection.Microphone,
                 document =>
                 {
@@ -84,7 +84,7 @@ public sealed class JsonMicrophonePreferenceStore : IMicrophonePreferenceStore
         }
 
         var result = await _settingsStore.UpdateAsync(
-                expectedVersion: null,
+                expectedDocumentRevision: null,
                 SettingsSection.Microphone,
                 document =>
                 {

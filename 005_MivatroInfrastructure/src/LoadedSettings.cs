@@ -1,3 +1,4 @@
+using Mivatro.Application;
 using System.Text.Json.Nodes;
 
 namespace Mivatro.Infrastructure;

@@ -8,7 +8,7 @@ namespace Mivatro.Infrastructure;
 /// System.Text.Json reads and writes this type only through the named converter.
 /// </summary>
 [JsonConverter(typeof(LocalDiagnosticRecordJsonConverter))]
-public sealed record LocalDiagnosticRecord(
+public sealed partial record LocalDiagnosticRecord(
     int SchemaVersion,
     Guid InstanceId,
     Guid SessionId,

@@ -10,7 +10,7 @@ internal static class LocalDiagnosticUpdateConfirmation
         {
             var directory = logs.DirectoryPath;
             var result = LocalDiagnosticQuery.Read(directory, new DiagnosticQuery(
-                Until: logs.Health.StartedAt.AddTicks(-1),
+                To: logs.Health.StartedAt.AddTicks(-1),
                 Feature: DiagnosticFeature.LocalDiagnostics));
             // Latest handoff process start, taken from other sessions whose handoff operation
             // completed.
@@ -40,7 +40,7 @@ internal static class LocalDiagnosticUpdateConfirmation
                 logs,
                 DiagnosticFeature.LocalDiagnostics,
                 DiagnosticStage.StatusConfirm,
-                parentOperationId: handoff.Event.Context.OperationId,
+                parent: handoff.Event.Context.OperationId,
                 action: DiagnosticAction.DiagnosticCleanup);
             // When the app version does not parse, the checkpoint carries no version and the check
             // below fails.
@@ -50,9 +50,9 @@ internal static class LocalDiagnosticUpdateConfirmation
                 DiagnosticStage.StatusConfirm,
                 DiagnosticKind.Checkpoint,
                 operation.Context,
-                reason: DiagnosticReason.None,
-                code: DiagnosticCode.UpdateStatusProcessCompleted,
-                version: parsed ? actual!.ToString() : null));
+                Reason: DiagnosticReason.None,
+                Code: DiagnosticCode.UpdateStatusProcessCompleted,
+                Version: parsed ? actual!.ToString() : null));
             var confirmed = actual is not null && Version.TryParse(handoff.Event.Version, out var candidate)
                 && actual.Major == candidate.Major
                 && actual.Minor == candidate.Minor

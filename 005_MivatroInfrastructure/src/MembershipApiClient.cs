@@ -143,7 +143,7 @@ public sealed class MembershipApiClient(
             DiagnosticFeature.Membership,
             DiagnosticStage.MembershipHttp,
             () => GetUpgradePlansCoreAsync(cancellationToken),
-            action: DiagnosticAction.Read);
+            diagnosticAction: DiagnosticAction.Read);
 
     private async Task<IReadOnlyList<UpgradePlanOption>> GetUpgradePlansCoreAsync(CancellationToken cancellationToken)
     {
@@ -381,7 +381,7 @@ public sealed class MembershipApiClient(
             stage: DiagnosticStage.MembershipSnapshotChanged,
             kind: DiagnosticKind.Info,
             reason: Classify(result).Item2,
-            failure: result.Failure);
+            membershipFailure: result.Failure);
 
     private static (DiagnosticKind Kind, DiagnosticReason Reason) Classify(
         MembershipOperationResult result)
@@ -516,7 +516,7 @@ public sealed class MembershipApiClient(
                     account,
                     RequestFactory,
                     cancellationToken,
-                    authenticationBudget: authenticationBudget
+                    budget: authenticationBudget
                 ).ConfigureAwait(false);
             }
             else

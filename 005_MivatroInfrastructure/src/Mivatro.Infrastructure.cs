@@ -102,7 +102,7 @@ namespace Mivatro.Infrastructure
                 SqliteConnection writer = await OpenConnectionAsync(
                     fullPath,
                     SqliteOpenMode.ReadWriteCreate,
-                    enableWriteAheadLog: true,
+                    writable: true,
                     cancellationToken).ConfigureAwait(false);
                 try
                 {
@@ -154,7 +154,7 @@ namespace Mivatro.Infrastructure
                     await using SqliteConnection reader = await OpenConnectionAsync(
                         fullPath,
                         SqliteOpenMode.ReadOnly,
-                        enableWriteAheadLog: false,
+                        writable: false,
                         cancellationToken).ConfigureAwait(false);
                     await ValidateExistingAsync(reader, cancellationToken).ConfigureAwait(false);
                     return new SqliteHistoryStore(
@@ -267,7 +267,7 @@ namespace Mivatro.Infrastructure
                         {
                             return new HistoryStorageWriteResult(
                                 HistoryStorageWriteResultKind.Rejected,
-                                reasonCode: "AdmissionRejected");
+                                FailureCode: "AdmissionRejected");
                         }
                         await InsertRecordAsync(connection, transaction, request.Record, token).ConfigureAwait(false);
                         await InsertAudioAsync(connection, transaction, request.Audio, token).ConfigureAwait(false);
@@ -317,7 +317,7 @@ namespace Mivatro.Infrastructure
                             request.Record.RowVersion,
                             resultPolicy?.PolicyGeneration,
                             resultPolicy?.QueryRevision,
-                            reasonCode: null);
+                            FailureCode: null);
                     }
                     catch (SqliteException exception) when (IsConstraint(exception))
                     {
@@ -326,7 +326,7 @@ namespace Mivatro.Infrastructure
                         // this runs, which rolls it back.
                         return new HistoryStorageWriteResult(
                             HistoryStorageWriteResultKind.Rejected,
-                            reasonCode: "ConstraintRejected");
+                            FailureCode: "ConstraintRejected");
                     }
                 },
                 cancellationToken).ConfigureAwait(false);
@@ -504,7 +504,7 @@ namespace Mivatro.Infrastructure
                         {
                             return new HistoryStorageWriteResult(
                                 HistoryStorageWriteResultKind.Rejected,
-                                reasonCode: "RecordChanged");
+                                FailureCode: "RecordChanged");
                         }
                         await TransitionRecordToDeletePendingAsync(
                             connection,
@@ -525,7 +525,7 @@ namespace Mivatro.Infrastructure
                             expectedRowVersion + 1,
                             policy?.PolicyGeneration,
                             policy?.QueryRevision,
-                            reasonCode: null);
+                            FailureCode: null);
                     },
                     cancellationToken).ConfigureAwait(false);
             }
@@ -575,7 +575,7 @@ namespace Mivatro.Infrastructure
                         {
                             return new HistoryStorageWriteResult(
                                 HistoryStorageWriteResultKind.Stale,
-                                reasonCode: "PolicyConflict");
+                                FailureCode: "PolicyConflict");
                         }
                         // The new generation must be exactly one past the expected one; for
                         // example, expected 7 requires new 8. When the expected generation is
@@ -587,7 +587,7 @@ namespace Mivatro.Infrastructure
                         {
                             return new HistoryStorageWriteResult(
                                 HistoryStorageWriteResultKind.Rejected,
-                                reasonCode: "InvalidPolicyGeneration");
+                                FailureCode: "InvalidPolicyGeneration");
                         }
                         // Every active target is re-verified inside the transaction. A single
                         // stale target aborts the whole policy change.
@@ -604,7 +604,7 @@ namespace Mivatro.Infrastructure
                             {
                                 return new HistoryStorageWriteResult(
                                     HistoryStorageWriteResultKind.Stale,
-                                    reasonCode: "ActiveTargetStale");
+                                    FailureCode: "ActiveTargetStale");
                             }
                         }
                         await using (SqliteCommand update = connection.CreateCommand())
@@ -630,7 +630,7 @@ namespace Mivatro.Infrastructure
                             {
                                 return new HistoryStorageWriteResult(
                                     HistoryStorageWriteResultKind.Stale,
-                                    reasonCode: "PolicyConflict");
+                                    FailureCode: "PolicyConflict");
                             }
                         }
                         // A deletion job for in-flight targets is queued only when the new policy
@@ -658,9 +658,9 @@ namespace Mivatro.Infrastructure
                         await transaction.CommitAsync(token).ConfigureAwait(false);
                         return new HistoryStorageWriteResult(
                             HistoryStorageWriteResultKind.Committed,
-                            generation: current?.PolicyGeneration,
-                            queryRevision: current?.QueryRevision,
-                            reasonCode: null);
+                            PolicyGeneration: current?.PolicyGeneration,
+                            QueryRevision: current?.QueryRevision,
+                            FailureCode: null);
                     },
                     cancellationToken).ConfigureAwait(false);
             }

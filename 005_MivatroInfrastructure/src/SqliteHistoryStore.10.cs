@@ -28,7 +28,7 @@ public sealed partial class SqliteHistoryStore : IHistoryRepository, IHistoryAud
             // sweep, nothing is written and the caller sees JobChanged.
             if (attemptIdentity is null || attemptIdentity.Scope == HistoryStorageDeletionScope.RetentionSweep)
             {
-                return new HistoryStorageWriteResult(HistoryStorageWriteResultKind.Stale, detail: "JobChanged");
+                return new HistoryStorageWriteResult(HistoryStorageWriteResultKind.Stale, FailureCode: "JobChanged");
             }
 
             await using (var deleteJob = connection.CreateCommand())

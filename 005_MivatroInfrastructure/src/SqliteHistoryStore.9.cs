@@ -13,7 +13,7 @@ public sealed partial class SqliteHistoryStore : IHistoryRepository, IHistoryAud
     /// Every early return and the constraint catch leave the transaction uncommitted, so disposing
     /// it rolls back any target upserts already made.
     /// </summary>
-    public async Task<HistoryStorageWriteResult> ApplyRetentionPolicyAsync(HistoryRetentionPolicyWriteRequest request, CancellationToken token)
+    public async Task<HistoryStorageWriteResult> ApplyRetentionPolicyAsync(HistoryStoragePolicyChangeRequest request, CancellationToken token)
     {
         await using SqliteConnection connection = await OpenOrCreateConnectionAsync(token);
 
@@ -28,7 +28,7 @@ public sealed partial class SqliteHistoryStore : IHistoryRepository, IHistoryAud
                 .ConfigureAwait(false);
             if (policy is null)
             {
-                return new HistoryStorageWriteResult(HistoryStorageWriteResultKind.Conflict, ReasonCode: "AccountMissing");
+                return new HistoryStorageWriteResult(HistoryStorageWriteResultKind.Conflict, FailureCode: "AccountMissing");
             }
 
             // A null expected generation skips the staleness check.
@@ -37,9 +37,9 @@ public sealed partial class SqliteHistoryStore : IHistoryRepository, IHistoryAud
             {
                 return new HistoryStorageWriteResult(
                     HistoryStorageWriteResultKind.Conflict,
-                    CurrentPolicyGeneration: policy.PolicyGeneration,
-                    CurrentRevision: policy.QueryRevision,
-                    ReasonCode: "PolicyGenerationChanged");
+                    PolicyGeneration: policy.PolicyGeneration,
+                    QueryRevision: policy.QueryRevision,
+                    FailureCode: "PolicyGenerationChanged");
             }
 
             // An unchanged policy keeps its generation and revision, but NeverDelete still records
@@ -58,8 +58,8 @@ public sealed partial class SqliteHistoryStore : IHistoryRepository, IHistoryAud
                 await transaction.CommitAsync(token).ConfigureAwait(false);
                 return new HistoryStorageWriteResult(
                     HistoryStorageWriteResultKind.Success,
-                    CurrentPolicyGeneration: policy.PolicyGeneration,
-                    CurrentRevision: policy.QueryRevision);
+                    PolicyGeneration: policy.PolicyGeneration,
+                    QueryRevision: policy.QueryRevision);
             }
 
             bool shortening = IsPolicyShortening(policy.RetentionPolicy, request.NewPolicy);
@@ -67,7 +67,7 @@ public sealed partial class SqliteHistoryStore : IHistoryRepository, IHistoryAud
             {
                 return new HistoryStorageWriteResult(
                     HistoryStorageWriteResultKind.Conflict,
-                    ReasonCode: "ConfirmationRequired");
+                    FailureCode: "ConfirmationRequired");
             }
 
             // checked makes a generation at long.MaxValue throw OverflowException, which the
@@ -133,8 +133,8 @@ public sealed partial class SqliteHistoryStore : IHistoryRepository, IHistoryAud
             await transaction.CommitAsync(token).ConfigureAwait(false);
             return new HistoryStorageWriteResult(
                 HistoryStorageWriteResultKind.Success,
-                CurrentPolicyGeneration: nextGeneration,
-                CurrentRevision: nextRevision);
+                PolicyGeneration: nextGeneration,
+                QueryRevision: nextRevision);
         }
         catch (SqliteException exception) when (IsConstraint(exception))
         {
@@ -142,7 +142,7 @@ public sealed partial class SqliteHistoryStore : IHistoryRepository, IHistoryAud
             // is kept.
             return new HistoryStorageWriteResult(
                 HistoryStorageWriteResultKind.Conflict,
-                ReasonCode: "ConstraintRejected");
+                FailureCode: "ConstraintRejected");
         }
     }
 }

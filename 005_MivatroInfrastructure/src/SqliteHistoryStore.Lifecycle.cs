@@ -201,7 +201,7 @@ public sealed partial class SqliteHistoryStore
                 }
             };
 
-        var connection = await OpenConnectionAsync(cancellationToken)
+        var connection = await OpenOrCreateConnectionAsync(cancellationToken)
             .ConfigureAwait(false);
         await using var _ = connection.ConfigureAwait(false);
         var outcome = await finalize(connection, cancellationToken)

@@ -71,7 +71,7 @@ AND NOT EXISTS (
         if (!status.CanSaveNewHistory)
             return new(HistoryAdmissionDecisionKind.FreeSpaceLow, null, null);
         var account = await EnsureAccountAsync(admission.Identity.UserId, admission.CreatedAtUtc, cancellationToken).ConfigureAwait(false);
-        if (account.RetentionPolicy == HistoryStorageRetentionPolicy.DoNotSave)
+        if (account.RetentionPolicy == HistoryRetentionPolicy.DoNotSave)
             return new(HistoryAdmissionDecisionKind.NotSaved, null, null);
         // Suppression is checked again after the awaited account lookup, so a user suppressed
         // during that await is still refused.

@@ -111,7 +111,7 @@ public sealed class TranscriptionV1WebSocketClient : ITranscriptionConnectionFac
                     new DiagnosticContext(
                         connectRequest.Identity.AttemptId.Value,
                         OwnerGeneration: connectRequest.Identity.OwnerGeneration,
-                        ConnectionGeneration: connectRequest.ConnectionGeneration),
+                        Generation: connectRequest.ConnectionGeneration),
                     connectRequest.LocalDiagnosticFeature)
                 .ConfigureAwait(false);
         }
@@ -145,12 +145,12 @@ public sealed class TranscriptionV1WebSocketClient : ITranscriptionConnectionFac
             finishRequestId: finishRequestId,
             sessionId: connectRequest.SessionId,
             upgradeRequestId: connectRequest.UpgradeRequestId,
-            contextSnapshot: connectRequest.Source == TranscriptionRequestSource.Vocal
+            context: connectRequest.Source == TranscriptionRequestSource.Vocal
                 && _contextUploadPolicy.Allows(_apiBaseUri)
                     ? connectRequest.Context
                     : null,
             timeProvider: _timeProvider,
-            localDiagnostics: _localDiagnostics);
+            diagnostics: _localDiagnostics);
         // This runs for any request that carries context, whatever its Source. A non-Vocal request
         // whose context the policy allows drops that context without a record.
         if (connectRequest.Context is not null && !_contextUploadPolicy.Allows(_apiBaseUri))
@@ -177,7 +177,7 @@ public sealed class TranscriptionV1WebSocketClient : ITranscriptionConnectionFac
                 new DiagnosticContext(
                     connectRequest.Identity.AttemptId.Value,
                     OwnerGeneration: connectRequest.Identity.OwnerGeneration,
-                    ConnectionGeneration: connectRequest.ConnectionGeneration),
+                    Generation: connectRequest.ConnectionGeneration),
                 DiagnosticReason.InvalidResponse,
                 Code: DiagnosticCode.ProtocolRetryableFailure));
             return TranscriptionConnectionOpenResult.Failed(TranscriptionConnectionFailureReason.ProtocolError);
@@ -217,7 +217,7 @@ public sealed class TranscriptionV1WebSocketClient : ITranscriptionConnectionFac
                     DiagnosticKind.Integration,
                     diagnosticContext,
                     DiagnosticReason.Started,
-                    Attempt: attempt));
+                    Count: attempt));
                 return await _connector.ConnectAsync(
                     endpoint,
                     accessToken,
@@ -237,7 +237,7 @@ public sealed class TranscriptionV1WebSocketClient : ITranscriptionConnectionFac
                     DiagnosticKind.Integration,
                     diagnosticContext,
                     DiagnosticReason.Timeout,
-                    Attempt: attempt));
+                    Count: attempt));
             }
             catch (Exception exception)
                 when (!operationCancellation.IsCancellationRequested
@@ -250,7 +250,7 @@ public sealed class TranscriptionV1WebSocketClient : ITranscriptionConnectionFac
                     DiagnosticKind.Integration,
                     diagnosticContext,
                     DiagnosticReason.RetryablePreOpenFailure,
-                    Attempt: attempt));
+                    Count: attempt));
             }
             catch (Exception exception)
             {
@@ -260,7 +260,7 @@ public sealed class TranscriptionV1WebSocketClient : ITranscriptionConnectionFac
                     DiagnosticKind.Integration,
                     diagnosticContext,
                     DiagnosticReasons.FromException(exception),
-                    Attempt: attempt));
+                    Count: attempt));
                 throw;
             }
         }

@@ -34,6 +34,7 @@ public enum DiagnosticAction
     DismissOverlay,
     Open,
     DiagnosticCleanup,
+    StateChange,
     SignOut = Logout,
     Read = Load,
     Query = Load,

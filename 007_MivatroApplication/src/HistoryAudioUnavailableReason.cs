@@ -18,6 +18,7 @@ public enum HistoryAudioUnavailableReason
     LengthMismatch,
     HashMismatch,
     InvalidFormat,
+    StoreUnavailable,
     CaptureFailed = SequenceGap,
     TooShort = BelowMinimumLength,
     RecordingInterrupted = WriteFailed,

@@ -21,6 +21,7 @@ public enum HistoryCommandStatus
     Unavailable,
     ExportTooLarge,
     Failed,
+    AppliedMemoryOnly,
     Succeeded = Completed,
     CopyUnavailable = Unavailable,
     CopyGenerationSuperseded = Superseded,

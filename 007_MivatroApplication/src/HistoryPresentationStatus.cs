@@ -10,5 +10,6 @@ public enum HistoryPresentationStatus
     Failed,
     Interrupted,
     DeliveryUnknown,
-    RetryNeedsReview
+    RetryNeedsReview,
+    NoOperation
 }

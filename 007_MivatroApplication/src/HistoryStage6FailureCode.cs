@@ -9,5 +9,6 @@ public enum HistoryStage6FailureCode
     MembershipQuotaExceeded,
     StreamFailed,
     TranscriptionFinishTimeout,
-    TranscriptionRewriteFailed
+    TranscriptionRewriteFailed,
+    DiagnosticUnavailable
 }

@@ -243,12 +243,15 @@ public enum RootRecoveryAction
 {
     RetryRootResolution,
     Logout,
-    CloseApplication
+    CloseApplication,
+    Retry = RetryRootResolution,
+    Exit = CloseApplication
 }
 
 public enum RootResolutionFailureCode
 {
     CompletionLoadFailed,
     UnsupportedDocumentSchema,
-    CompletionCommitFailed
+    CompletionCommitFailed,
+    AppliedVoicesInvalid
 }

@@ -96,7 +96,8 @@ public enum IslandPresentationMode
     UpdateAvailable,
     UpdateReady,
     Terminal,
-    VoiceRecovery
+    VoiceRecovery,
+    Hidden
 }
 
 public enum IslandProcessingStage
@@ -145,5 +146,7 @@ public enum IslandTerminalState
     Error,
     MicrophoneUnavailable,
     DispatchedUnverified,
-    ActivationRaceSuppressed
+    ActivationRaceSuppressed,
+    Completed,
+    RetryAvailable
 }

@@ -175,7 +175,7 @@ internal static class Program
                 return new DictionaryLearningSnapshot(request,
                     DictionaryTargetMatch.Current, read.Text, read.Completeness,
                     read.Composition, started, WindowsDictionaryTextReader.Now,
-                    read.Text is null, Quality: default, KnownState: read.Sensitive);
+                    read.Text is null, SelectionQuality: default, Sensitive: read.Sensitive);
             }
             catch (ArgumentException)
             {
@@ -225,7 +225,7 @@ internal static class Program
             bool faulted = false)
         {
             return new DictionaryLearningSnapshot(request, match, null,
-                DictionaryTextCompleteness.None,
+                DictionaryTextCompleteness.Unknown,
                 DictionaryCompositionState.Unknown, started,
                 WindowsDictionaryTextReader.Now, faulted,
                 DictionarySelectionQuality.Unavailable,

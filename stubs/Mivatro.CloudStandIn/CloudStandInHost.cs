@@ -3,7 +3,6 @@
 // Sign-in and billing are not rebuilt: any e-mail signs in, every account is unpaid on the free quota,
 // checkout and portal answer pages of this stand-in, and redeem codes are refused.
 using System.Globalization;
-using System.Net;
 using System.Text.Json;
 
 namespace Mivatro.CloudStandIn;
@@ -30,11 +29,11 @@ public static class CloudStandInHost
         app.UseWebSockets();
 
         app.MapGet("/login/{provider}/", (string provider, HttpRequest request) =>
-            IsProvider(provider) ? Results.Content(LoginPage(provider, request.Query["return_to"].ToString()), "text/html") : Results.NotFound());
+            IsProvider(provider) ? Results.Content(LoginPage(provider), "text/html") : Results.NotFound());
         app.MapPost("/login/{provider}/", async (string provider, HttpRequest request) =>
         {
             var form = await request.ReadFormAsync();
-            string email = form["email"].ToString().Trim(), returnTo = form["return_to"].ToString();
+            string email = form["email"].ToString().Trim(), returnTo = request.Query["return_to"].ToString();
             if (!IsProvider(provider) || email.Length == 0 || returnTo.Length == 0) return Results.BadRequest();
             return Results.Redirect(WithQuery(returnTo, "session", CloudState.Base64Url(state.SignIn(email, provider))));
         });
@@ -228,10 +227,10 @@ public static class CloudStandInHost
     private static string Page(HttpContext context, string path) =>
         $"{context.Request.Scheme}://{context.Request.Host}/{path}";
 
-    private static string LoginPage(string provider, string returnTo) => $"""
+    // The form posts back to the same address, so return_to stays in the query.
+    private static string LoginPage(string provider) => $"""
         <!doctype html><title>Mivatro stand-in sign-in</title>
         <form method="post"><p>Sign in with {provider} (cloud stand-in: any e-mail signs in, nothing is checked).</p>
-        <input type="hidden" name="return_to" value="{WebUtility.HtmlEncode(returnTo)}">
         <label>E-mail <input name="email" type="email" required></label> <button>Sign in</button></form>
         """;
 }

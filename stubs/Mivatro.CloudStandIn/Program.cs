@@ -1,2 +1,7 @@
 // Entry point of the cloud stand-in: `dotnet run --project stubs/Mivatro.CloudStandIn -- --port 5080`.
-Mivatro.CloudStandIn.CloudStandInHost.Create(args).Run();
+namespace Mivatro.CloudStandIn;
+
+internal static class Program
+{
+    private static void Main(string[] args) => CloudStandInHost.Create(args).Run();
+}

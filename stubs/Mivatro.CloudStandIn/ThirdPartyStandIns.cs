@@ -1,6 +1,7 @@
-// Stands in for the two third-party services the app talks to: PostHog's capture API (analytics,
-// under Mivatro:Analytics:PostHogHost) and the Typeless dictionary API (dictionary import). Both accept
-// what the app's clients send and answer in the forms those clients read; nothing is analysed.
+// Stands in for the services beside the Mivatro API that the app talks to: PostHog's capture API
+// (Mivatro:Analytics:PostHogHost) and the Velopack update feed (Mivatro:Updates:FeedUrl). PostHog keeps
+// what the client sends and answers as PostHog does; the feed lists no release, so no update is offered.
+// (The Typeless import source contacts no service here, so nothing stands in for the Typeless API.)
 using System.Text.Json;
 
 namespace Mivatro.CloudStandIn;
@@ -24,5 +25,9 @@ public static class ThirdPartyStandIns
             }
             return Results.Json(new { status = 1 });
         });
+        app.MapGet("/updates/{feed}", (string feed) =>
+            feed.StartsWith("releases.", StringComparison.Ordinal) && feed.EndsWith(".json", StringComparison.Ordinal)
+                ? Results.Json(new Dictionary<string, object[]> { ["Assets"] = [] })
+                : Results.NotFound());
     }
 }
