@@ -1,10 +1,9 @@
-namespace Mivatro.Desktop;
+namespace Mivatro.Desktop.Views;
 
 using System.Windows;
 using System.Windows.Automation.Peers;
 using System.Windows.Controls;
 using System.Windows.Media;
-using Mivatro.Desktop.Views;
 
 internal sealed class AppOverlayPresenter : Border
 {

@@ -32,7 +32,15 @@ internal enum AppOverlay
     Redeem,
     Upgrade,
     MobileDownload,
-    Update
+    Update,
+    Confirmation,
+    AmbiguousMatch,
+    Voices,
+    Updates,
+    ToolLicense,
+    KeyboardHelper,
+    KeyboardCapture,
+    Profile
 }
 
 /// <summary>

@@ -97,7 +97,7 @@ internal sealed class BrowserAuthenticationService(IAuthenticationSessionService
             telemetry.Finish(
                 "mivatro.auth.session_restored",
                 "failed",
-                AnalyticsTelemetry.Failure(category: "session"));
+                AnalyticsTelemetry.Failure(null, stage: "session"));
             throw;
         }
     }
@@ -114,12 +114,13 @@ internal sealed class BrowserAuthenticationService(IAuthenticationSessionService
             provider,
             AnalyticsTelemetry.Begin(
                 _analyticsClient,
+                startedEvent: null,
                 properties: AnalyticsProperties.Strings(("provider", ProviderName(provider)), ("entrypoint", "interactive"))),
             new LocalDiagnosticOperation(
                 _localDiagnostics,
                 DiagnosticFeature.Authentication,
                 DiagnosticStage.Unknown,
-                action: DiagnosticAction.BeginAuthentication));
+                action: DiagnosticAction.Login));
         operation.Local.Record(DiagnosticStage.BrowserControl, DiagnosticKind.Attempt);
         LoginOperation? previous;
         lock (_stateLock)
@@ -262,11 +263,12 @@ internal sealed class BrowserAuthenticationService(IAuthenticationSessionService
                 _localDiagnostics,
                 DiagnosticFeature.Authentication,
                 DiagnosticStage.Unknown,
-                action: DiagnosticAction.BeginAuthentication);
+                action: DiagnosticAction.Login);
             callbackLocal.Record(DiagnosticStage.CallbackValidation, DiagnosticKind.Attempt);
             callbackLocal.Record(DiagnosticStage.CallbackHandling, DiagnosticKind.Attempt);
             var callbackAnalytics = operation?.Analytics ?? AnalyticsTelemetry.Begin(
                 _analyticsClient,
+                startedEvent: null,
                 properties: AnalyticsProperties.Strings(("provider", ProviderName(callback.Provider)), ("entrypoint", "protocol_callback")));
             try
             {
@@ -296,7 +298,7 @@ internal sealed class BrowserAuthenticationService(IAuthenticationSessionService
                 callbackAnalytics.Finish(
                     "mivatro.auth.failed",
                     "failed",
-                    AnalyticsTelemetry.Failure(category: "callback"));
+                    AnalyticsTelemetry.Failure(null, stage: "callback"));
 
                 lock (_stateLock)
                 {
@@ -386,7 +388,7 @@ internal sealed class BrowserAuthenticationService(IAuthenticationSessionService
             telemetry.Finish(
                 "mivatro.auth.logout_finished",
                 cancellationToken.IsCancellationRequested ? "cancelled" : "failed",
-                AnalyticsTelemetry.Failure(category: "logout"));
+                AnalyticsTelemetry.Failure(null, stage: "logout"));
             // If the session is already gone despite the error, analytics are still treated as an
             // account loss. If a session remains, its identity is restored.
             if (_sessionService.CurrentSession is null)
@@ -435,7 +437,7 @@ internal sealed class BrowserAuthenticationService(IAuthenticationSessionService
     {
         if (_analyticsClient is IAnalyticsAccountLifecycle lifecycle)
         {
-            lifecycle.AccountChanged();
+            lifecycle.AccountChanged(null);
             return;
         }
 

@@ -74,7 +74,7 @@ internal static class DesktopHostFactory
                 DiagnosticStage.BootstrapLogger,
                 DiagnosticKind.Installed,
                 new DiagnosticContext(diagnostics.SessionId),
-                level: LocalDiagnosticLevel.Information));
+                Level: LocalDiagnosticLevel.Information));
             // Serilog's own internal errors go only to the bootstrap log, never back through the
             // sink that may be failing.
             Serilog.Debugging.SelfLog.Enable(_ => BootstrapLogger.TryWrite("serilog_self_log", null, logDirectory));

@@ -75,6 +75,35 @@ internal sealed class DesktopHostLifetime : IDisposable
         }
     }
 
+    /// <summary>
+    /// Runs the shutdown participants, reports their outcome, then stops and disposes the host, all
+    /// within the one shutdown deadline.
+    /// </summary>
+    internal async Task<HostStopResult> StopAsync(Action<HostShutdownReport>? prepared = null)
+    {
+        RecordLocal(DiagnosticStage.Shutdown, DiagnosticKind.StageStarted);
+        using var deadline = new HostShutdownDeadline(_timeProvider, _options.Timeout, CancellationToken.None);
+        var report = await _orchestrator.BeginShutdown(deadline.Context).Completion;
+        prepared?.Invoke(report);
+        HostStopResult? result = null;
+        try
+        {
+            await _host.StopAsync(deadline.Context.CancellationToken);
+        }
+        catch (Exception exception)
+        {
+            result = deadline.DeadlineCancellationRequested ? HostStopResult.TimedOut : HostStopResult.Failed;
+            _logger.LogError(exception, "Application host stop failed. ExceptionType: {ExceptionType}", exception.GetType().FullName);
+            WriteBootstrap("host_stop_failed", exception);
+        }
+
+        result = await DisposeHostWithinDeadlineAsync(deadline.Context) ?? result ?? HostStopResult.Stopped;
+        RecordLocal(
+            DiagnosticStage.Shutdown,
+            result == HostStopResult.Stopped ? DiagnosticKind.StageCompleted : DiagnosticKind.StageFailed);
+        return result.Value;
+    }
+
     private void RecordLocal(
         DiagnosticStage stage,
         DiagnosticKind kind,

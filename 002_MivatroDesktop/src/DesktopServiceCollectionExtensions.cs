@@ -178,11 +178,11 @@ internal static class DesktopServiceCollectionExtensions
         services.AddSingleton(provider => new BrowserAuthenticationService(
             sessionService: provider.GetRequiredService<IAuthenticationSessionService>(),
             loginUriFactory: provider.GetRequiredService<AuthenticationLoginUriFactory>(),
-            systemBrowserLauncher: provider.GetRequiredService<ISystemBrowserLauncher>(),
+            browserLauncher: provider.GetRequiredService<ISystemBrowserLauncher>(),
             loginContextProvider: async cancellationToken => new AuthenticationLoginContext(
                 await provider.GetRequiredService<IInstallationIdentityStore>().GetOrCreateAppInstanceIdAsync(cancellationToken)),
-            analytics: provider.GetRequiredService<IAnalyticsClient>(),
-            diagnostics: provider.GetService<ILocalDiagnostics>()));
+            analyticsClient: provider.GetRequiredService<IAnalyticsClient>(),
+            localDiagnostics: provider.GetService<ILocalDiagnostics>()));
         services.AddSingleton<IAuthenticationService>(provider =>
             provider.GetRequiredService<BrowserAuthenticationService>());
         services.AddSingleton<IAuthenticationCallbackHandler>(provider =>
@@ -502,7 +502,7 @@ internal static class DesktopServiceCollectionExtensions
             CurrentUiLanguage,
             provider.GetRequiredService<ISystemBrowserLauncher>().Open,
             value => global::System.Windows.Clipboard.SetText(value),
-            diagnostics: provider.GetService<ILocalDiagnostics>()));
+            localDiagnostics: provider.GetService<ILocalDiagnostics>()));
         services.AddSingleton<IMembershipService>(provider => provider.GetRequiredService<MembershipApiClient>());
         services.AddSingleton<IMembershipQuotaStateSource>(provider => provider.GetRequiredService<MembershipApiClient>());
         services.AddSingleton<IExternalNavigationService, ExternalNavigationService>();

@@ -81,7 +81,7 @@ internal sealed class DesktopSettingsService : ISettingsService
             // The launch-at-login flag is written only when the OS change succeeded and now
             // reports enabled. On any other outcome LaunchAtLoginInitialized stays false, so the
             // next load tries again.
-            if (result.Kind == LaunchAtLoginUpdateKind.Success && result.Status.IsEnabled)
+            if (result.Kind == LaunchAtLoginUpdateKind.Applied && result.Status.IsEnabled)
             {
                 launchAtLogin = result.Status;
                 await _preferencesStore.UpdateAsync(current => current with
@@ -102,7 +102,7 @@ internal sealed class DesktopSettingsService : ISettingsService
     public async Task<SettingsUpdateResult> UpdateAsync(SettingsUpdate update, CancellationToken cancellationToken)
     {
         ArgumentNullException.ThrowIfNull(update);
-        using var local = new LocalDiagnosticOperation(_localDiagnostics, DiagnosticFeature.Settings, DiagnosticStage.SettingsSave, preference: update.Preference);
+        using var local = new LocalDiagnosticOperation(_localDiagnostics, DiagnosticFeature.Settings, DiagnosticStage.SettingsSave, setting: update.Preference);
         // Preferences without a category, including the development shortcut, get local
         // diagnostics only. No analytics operation is started for them.
         var category = update.Preference switch { SettingsPreference.InterfaceLanguage => "interface_language",
@@ -197,8 +197,8 @@ internal sealed class DesktopSettingsService : ISettingsService
         // The runtime is updated from the value the store returned, and only after the write
         // succeeded.
         _runtimeEligibility.SetDevelopmentVoiceShortcutListening(
-            available: true,
-            preferenceEnabled: result.Preferences.DevelopmentVoiceShortcutListeningEnabled);
+            isAvailable: true,
+            isEnabled: result.Preferences.DevelopmentVoiceShortcutListeningEnabled);
         return SettingsUpdateResult.Success();
     }
 
@@ -251,11 +251,11 @@ internal sealed class DesktopSettingsService : ISettingsService
 
         var launchResult = await local.StepAsync(DiagnosticStage.RuntimeApply,
             () => _launchAtLogin.SetEnabledAsync(enabled, cancellationToken),
-            value => value.Kind == LaunchAtLoginUpdateKind.Success && value.Status.IsEnabled == enabled
+            value => value.Kind == LaunchAtLoginUpdateKind.Applied && value.Status.IsEnabled == enabled
                 ? (DiagnosticKind.Succeeded, DiagnosticReason.None) : (DiagnosticKind.Failed, DiagnosticReason.OperationFailed)).ConfigureAwait(false);
         // Success requires the OS to report the requested state. A Success kind with a mismatched
         // status still counts as failure.
-        if (launchResult.Kind != LaunchAtLoginUpdateKind.Success || launchResult.Status.IsEnabled != enabled)
+        if (launchResult.Kind != LaunchAtLoginUpdateKind.Applied || launchResult.Status.IsEnabled != enabled)
         {
             return SettingsUpdateResult.Failure(launchResult.Kind == LaunchAtLoginUpdateKind.Unavailable
                 ? "settings_launch_at_login_unavailable" : "settings_launch_at_login_failed");
@@ -298,15 +298,15 @@ internal sealed class DesktopSettingsService : ISettingsService
         {
             var result = await local.StepAsync(DiagnosticStage.Commit,
                 () => _microphonePreferences.SaveAsync(MicrophoneSelection.SystemDefault(), cancellationToken),
-                value => value.Kind == MicrophonePreferenceWriteResultKind.Succeeded ? (DiagnosticKind.Succeeded, DiagnosticReason.None) : (DiagnosticKind.Failed, DiagnosticReason.PersistenceFailed)).ConfigureAwait(false);
-            return result.Kind == MicrophonePreferenceWriteResultKind.Succeeded
+                value => value.Kind == MicrophonePreferenceWriteResultKind.Written ? (DiagnosticKind.Succeeded, DiagnosticReason.None) : (DiagnosticKind.Failed, DiagnosticReason.PersistenceFailed)).ConfigureAwait(false);
+            return result.Kind == MicrophonePreferenceWriteResultKind.Written
                 ? SettingsUpdateResult.Success()
                 : SettingsUpdateResult.Failure("settings_microphone_write_failed");
         }
         // A specific endpoint is not saved directly. A full check is started against it first, and
         // only the revision that check produced is committed below.
         var check = await local.StepAsync(DiagnosticStage.LocalProbe,
-            () => _microphoneActions.RunFullCheckAsync(FullCheckReason.MicrophoneChange, target, cancellationToken),
+            () => _microphoneActions.RunFullCheckAsync(FullCheckReason.CandidateSelection, target, cancellationToken),
             value => value.Kind == RunFullCheckResultKind.Started ? (DiagnosticKind.Succeeded, DiagnosticReason.None) : (DiagnosticKind.Failed, DiagnosticReason.OperationFailed)).ConfigureAwait(false);
         // A check that started without a revision is treated like one that did not start, so
         // nothing is committed.
@@ -316,8 +316,8 @@ internal sealed class DesktopSettingsService : ISettingsService
         }
         var commit = await local.StepAsync(DiagnosticStage.Commit,
             () => _microphoneActions.CommitProbedPreferenceAsync(revision, cancellationToken),
-            value => value.Kind == CommitProbedPreferenceResultKind.Succeeded ? (DiagnosticKind.Succeeded, DiagnosticReason.None) : (DiagnosticKind.Failed, DiagnosticReason.PersistenceFailed)).ConfigureAwait(false);
-        return commit.Kind == CommitProbedPreferenceResultKind.Succeeded
+            value => value.Kind == CommitProbedPreferenceResultKind.Committed ? (DiagnosticKind.Succeeded, DiagnosticReason.None) : (DiagnosticKind.Failed, DiagnosticReason.PersistenceFailed)).ConfigureAwait(false);
+        return commit.Kind == CommitProbedPreferenceResultKind.Committed
             ? SettingsUpdateResult.Success()
             : SettingsUpdateResult.Failure("settings_microphone_reconfiguration_failed");
     }
@@ -340,7 +340,7 @@ internal sealed class DesktopSettingsService : ISettingsService
         return new SettingsSnapshot(InterfaceLanguages, preferences.InterfaceLanguageId, SpokenLanguages, preferences.SpokenLanguageId, CreateVariants(preferences),
             options, selected, preferences.InteractionSoundsEnabled, preferences.MuteDuringVoiceInput, launchAtLogin.IsEnabled,
             preferences.ShowInTaskbar,
-            preferences.RecordingIndicatorPosition, new SettingsCapabilities(Keyboard: true, Microphones: hasAvailableDevices, LaunchAtLogin: launchAtLogin.CanChange,
+            preferences.RecordingIndicatorPosition, new SettingsCapabilities(CanChangeShortcut: true, CanChangeMicrophone: hasAvailableDevices, CanChangeLaunchAtLogin: launchAtLogin.CanChange,
                 canChangeOwnPreferences, canChangeOwnPreferences, canChangeOwnPreferences, canChangeOwnPreferences),
             DevelopmentVoiceShortcutListeningSettings.IsAvailable,
             DevelopmentVoiceShortcutListeningSettings.IsRuntimeShortcutEnabled(

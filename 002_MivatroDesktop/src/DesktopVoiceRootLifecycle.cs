@@ -80,7 +80,7 @@ internal sealed class DesktopVoiceRootLifecycle(VoiceAttemptCoordinator voiceAtt
         {
             _lifetime?.Cancel();
         }
-        presentations.SetRootContext(active: false, authenticatedAccount: null);
+        presentations.SetRootContext(mainActive: false, accountBinding: null);
     }
 
     private async Task WatchAccountsAsync(CancellationToken cancellationToken)

@@ -1,5 +1,4 @@
 using Mivatro.Application;
-using Mivatro.Windows.Presentation;
 
 namespace Mivatro.Desktop;
 
@@ -60,7 +59,7 @@ internal sealed class DictionaryLearningPresentationAdapter : IDictionaryLearnin
             // button can no longer reach this adapter.
             _registration?.Dispose();
             _identity = new IslandPresentationIdentity(
-                IslandPresentationOwnerKind.Notice,
+                IslandPresentationOwnerKind.Dictionary,
                 Guid.NewGuid(),
                 ++_revision);
             _account = account;
@@ -73,7 +72,7 @@ internal sealed class DictionaryLearningPresentationAdapter : IDictionaryLearnin
             var registration = _registrations.RegisterActionHandler(_identity.Value, new UndoHandler(this, _capability));
             // On a failed registration every per-notice field is cleared, so a later
             // PublishUndoResult or HandleUndoAsync finds no identity and returns.
-            if (registration.Kind != IslandActionRegistrationKind.Active || registration.Lease is null)
+            if (registration.Kind != IslandActionRegistrationKind.Registered || registration.Lease is null)
             {
                 var failedIdentity = _identity.Value;
                 RecordNotice(failedIdentity.RequestId, DiagnosticCode.DictionaryNoticeFailed,
@@ -89,26 +88,25 @@ internal sealed class DictionaryLearningPresentationAdapter : IDictionaryLearnin
                 _identity.Value,
                 _revision,
                 account,
-                IslandPresentationPriority.Normal,
+                IslandPresentationPriority.Standard,
                 new IslandDictionaryAutoAddedContent(
                     entries[0].Term,
                     [.. entries.Select(static entry => entry.Term)]),
-                IslandAutoHidePolicy.AfterUndoAvailability,
+                IslandAutoHidePolicy.Dictionary,
                 [new IslandActionRequest(
                     _capability,
                     IslandActionKind.Undo,
-                    IsEnabled: true)],
-                ShowFeedback: false));
+                    IsEnabled: true)]));
             // Queued counts as accepted; any other kind releases the lease and clears state below
             // so the handler cannot outlive a notice that never appears.
-            var accepted = result.Kind is IslandSubmissionKind.Active or IslandSubmissionKind.Queued;
+            var accepted = result.Kind is IslandSubmissionKind.Accepted or IslandSubmissionKind.Updated;
             var identity = _identity.Value;
             RecordNotice(identity.RequestId,
                 accepted ? DiagnosticCode.DictionaryNoticeQueued :
-                result.Kind == IslandSubmissionKind.LowerPriority ? DiagnosticCode.DictionaryNoticeRejected :
+                result.Kind == IslandSubmissionKind.Busy ? DiagnosticCode.DictionaryNoticeRejected :
                 DiagnosticCode.DictionaryNoticeFailed,
                 accepted ? DiagnosticReason.None :
-                result.Kind == IslandSubmissionKind.LowerPriority ? DiagnosticReason.InvalidState :
+                result.Kind == IslandSubmissionKind.Busy ? DiagnosticReason.InvalidState :
                 DiagnosticReason.Conflict,
                 entries.Count);
             if (!accepted)
@@ -148,9 +146,9 @@ internal sealed class DictionaryLearningPresentationAdapter : IDictionaryLearnin
                 identity,
                 ++_revision,
                 account,
-                IslandPresentationPriority.Normal,
+                IslandPresentationPriority.Standard,
                 content,
-                IslandAutoHidePolicy.AfterUndoAvailability));
+                IslandAutoHidePolicy.Dictionary));
         }
     }
 
@@ -195,7 +193,7 @@ internal sealed class DictionaryLearningPresentationAdapter : IDictionaryLearnin
             new DiagnosticContext(operationId, Action: DiagnosticAction.StateChange),
             reason,
             Count: count,
-            DiagnosticCode: code));
+            Code: code));
     }
 
     /// <summary>

@@ -40,7 +40,7 @@ internal sealed class ExternalNavigationService : IExternalNavigationService
         // browser could not be opened.
         return Task.FromResult(_browserLauncher.Open(uri)
             ? MembershipOperationResult.Success() with { ExternalUri = uri }
-            : MembershipOperationResult.Failed(MembershipFailure.UnavailableDestination) with
+            : MembershipOperationResult.Failed(MembershipFailure.Unavailable) with
             {
                 ErrorCode = "external_open_failed",
                 ExternalUri = uri

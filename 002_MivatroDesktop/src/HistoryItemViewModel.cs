@@ -1,7 +1,6 @@
 using System.Linq;
 using CommunityToolkit.Mvvm.ComponentModel;
 using Mivatro.Application;
-using Mivatro.Desktop.Localization;
 using Mivatro.Desktop.Localization.Generated;
 
 namespace Mivatro.Desktop;
@@ -111,8 +110,8 @@ internal sealed partial class HistoryItemViewModel : ObservableObject
     public Guid Id => _summary.RecordId.Value;
 
     public bool IsFailed
-        => _summary.Status is HistoryPresentationStatus.FinalFailure
-            or HistoryPresentationStatus.PendingDelivery;
+        => _summary.Status is HistoryPresentationStatus.Failed
+            or HistoryPresentationStatus.DeliveryUnknown;
 
     public bool IsErrorTone
         => _summary.Tone == HistoryEntryTone.Error;
@@ -121,7 +120,7 @@ internal sealed partial class HistoryItemViewModel : ObservableObject
         => _summary.Tone == HistoryEntryTone.Secondary;
 
     public bool IsEmptyTranscript
-        => _summary.ContentState == HistoryEntryContentState.Empty;
+        => _summary.ContentState == HistoryEntryContentState.EmptyTranscript;
 
     public string MoreAutomationId
         => RowAutomationId + ".More";
@@ -180,9 +179,9 @@ internal sealed partial class HistoryItemViewModel : ObservableObject
                     => MivatroStrings.App.Desktop.History.NoSpeechDetected,
                 HistoryPresentationStatus.Cancelled
                     => MivatroStrings.App.Desktop.VoiceIsland.Cancelled,
-                HistoryPresentationStatus.FinalFailure
+                HistoryPresentationStatus.Failed
                     => MivatroStrings.App.Desktop.VoiceIsland.TranscriptionFailed,
-                HistoryPresentationStatus.PendingDelivery
+                HistoryPresentationStatus.DeliveryUnknown
                     => MivatroStrings.App.Desktop.VoiceIsland.TranscriptionFailed,
                 _ => MivatroStrings.App.Desktop.VoiceIsland.TranscriptionFailed
             };

@@ -87,6 +87,8 @@ internal sealed partial class HomeViewModel : ObservableObject, IAsyncDisposable
     public string PopularUseCasesText => MivatroStrings.App.Desktop.Home.PopularUseCases;
     public string PrivacyMessageText => MivatroStrings.App.Desktop.Home.PrivacyMessage;
     public string ShortcutHoldText => MivatroStrings.App.Desktop.Settings.VoiceInputHold;
+    public string HomeVoiceShortcutText => MivatroStrings.App.Desktop.Home.ShortcutHold;
+    public string HomeShortcutDescription => MivatroStrings.App.Desktop.Home.ShortcutInstruction;
     public string ShortcutInstructionText => MivatroStrings.App.Desktop.Home.ShortcutInstruction;
     public string ShortcutOrText => MivatroStrings.App.Desktop.Home.ShortcutOr;
     public string TimeSavedLabelText => MivatroStrings.App.Desktop.Home.TimeSaved;
@@ -171,7 +173,7 @@ internal sealed partial class HomeViewModel : ObservableObject, IAsyncDisposable
             return;
         }
 
-        var context = new DiagnosticContext(Guid.NewGuid(), Action: DiagnosticAction.Start);
+        var context = new DiagnosticContext(Guid.NewGuid(), Action: DiagnosticAction.Refresh);
         var started = Stopwatch.GetTimestamp();
         _diagnostics.TryRecord(new LocalDiagnosticEvent(
             DiagnosticFeature.Home,

@@ -4,7 +4,6 @@ using CommunityToolkit.Mvvm.Input;
 using Microsoft.Extensions.Logging;
 using Mivatro.Application;
 using Mivatro.Desktop.Localization.Generated;
-using Mivatro.Domain.Conversation;
 using Mivatro.Domain.Keyboard;
 using Mivatro.Infrastructure;
 using System.Text.Json.Nodes;
@@ -15,13 +14,6 @@ namespace Mivatro.Desktop;
 /// Persists whether the first-home shortcut reminder has already been shown, so it appears at most
 /// once per settings store.
 /// </summary>
-internal interface IHomepageShortcutReminderStore
-{
-    Task<bool> IsShownAsync();
-
-    Task MarkShownAsync();
-}
-
 internal sealed class HomepageShortcutReminderStore(ISettingsStore settings) : IHomepageShortcutReminderStore
 {
     private const string ShownKey = "onboarding_home_shortcut_reminder_shown";
@@ -243,7 +235,7 @@ internal sealed partial class HomepageShortcutReminder(
         // A fresh identity with a higher generation separates each showing from earlier, withdrawn
         // ones.
         IslandPresentationIdentity identity = new(
-            IslandPresentationOwnerKind.HomepageShortcutReminder,
+            IslandPresentationOwnerKind.ShortcutReminder,
             Guid.NewGuid(),
             ++_islandGeneration);
         IslandActionRegistrationResult registration = _actions.RegisterActionHandler(identity, this);
@@ -272,10 +264,10 @@ internal sealed partial class HomepageShortcutReminder(
             identity,
             ++_islandRevision,
             _authentication.CurrentAccount.AuthenticatedAccount,
-            IslandPresentationPriority.Ambient,
+            IslandPresentationPriority.Standard,
             new IslandShortcutReminderContent(_content.Highlight, _holdToTalk),
-            IslandAutoHidePolicy.Extended,
-            [new IslandActionRequest(Guid.NewGuid(), IslandActionKind.Activate, true)],
+            IslandAutoHidePolicy.ShortcutReminderAbsolute,
+            [new IslandActionRequest(Guid.NewGuid(), IslandActionKind.Close, true)],
             false));
     }
 

@@ -21,7 +21,9 @@ public enum HostShutdownStepStatus
     Completed,
     Failed,
     Cancelled,
-    DeadlineExceeded
+    DeadlineExceeded,
+    Canceled = Cancelled,
+    TimedOut = DeadlineExceeded
 }
 
 internal enum HostStopResult

@@ -1,7 +1,6 @@
 using System;
 using System.Windows;
 using Mivatro.Application;
-using Wpf.Ui.Tray.Controls;
 
 namespace Mivatro.Desktop;
 

@@ -4,7 +4,6 @@ using System.Windows;
 using System.Windows.Automation;
 using Mivatro.Desktop.Localization.Generated;
 using Mivatro.Desktop.Views;
-using ClipboardFormats = Mivatro.KeyboardProtocol.ClipboardFormats;
 
 namespace Mivatro.Desktop;
 

@@ -60,9 +60,9 @@ internal sealed class KeyboardSubsystemHostedService : IHostedService
         // Eligibility is set before the subsystem starts, so it starts with the application marked
         // as running.
         _eligibility.EvaluateInitial(
-            isSessionLocked: false,
-            isWorkstationLocked: false,
-            isApplicationRunning: true,
+            authenticated: false,
+            deviceOnboardingCompleted: false,
+            applicationRunning: true,
             isDevelopmentVoiceShortcutListeningAvailable: DevelopmentVoiceShortcutListeningSettings.IsAvailable,
             isDevelopmentVoiceShortcutListeningEnabled:
                 DevelopmentVoiceShortcutListeningSettings.IsRuntimeShortcutEnabled(

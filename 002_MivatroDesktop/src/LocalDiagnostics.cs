@@ -25,8 +25,8 @@ internal sealed class LocalDiagnosticExportService : ILocalDiagnosticExportServi
     public async Task<LocalDiagnosticExportResult> ExportAsync(string windowId, CancellationToken cancellationToken)
     {
         // The check runs before the dialog, so a cancelled request never shows it.
-        if (cancellationToken.IsCancellationRequested) return new(LocalDiagnosticExportStatus.Canceled);
-        string? destination = chooseDestination(); if (destination is null) return new(LocalDiagnosticExportStatus.Canceled);
+        if (cancellationToken.IsCancellationRequested) return new(LocalDiagnosticExportStatus.Cancelled);
+        string? destination = chooseDestination(); if (destination is null) return new(LocalDiagnosticExportStatus.Cancelled);
         // The work runs on the thread pool so the dialog thread is not blocked.
         // CancellationToken.None makes sure the delegate always starts, so cancellation comes back
         // as a Canceled result and never as a faulted task.
@@ -47,13 +47,13 @@ internal sealed class LocalDiagnosticExportService : ILocalDiagnosticExportServi
                     Issues = [.. result.Issues, "export_flush_unconfirmed"] };
                 // The operation is created only after the read, so a failure while flushing or
                 // querying is returned as Failed without being recorded through an operation.
-                operation = new LocalDiagnosticOperation(logs, DiagnosticFeature.Diagnostics, DiagnosticStage.DiagnosticExport, null, null, DiagnosticAction.ExportDiagnostics, null, null);
+                operation = new LocalDiagnosticOperation(logs, DiagnosticFeature.Diagnostics, DiagnosticStage.DiagnosticExport, null, null, DiagnosticAction.Export, null, null);
                 LocalDiagnosticArchive.Write(destination, result, query);
                 operation.Finish(DiagnosticKind.Success);
-                return new LocalDiagnosticExportResult(result.Integrity switch { DiagnosticIntegrity.Complete => LocalDiagnosticExportStatus.Complete,
-                    DiagnosticIntegrity.Unavailable => LocalDiagnosticExportStatus.Unavailable, _ => LocalDiagnosticExportStatus.Partial });
+                return new LocalDiagnosticExportResult(result.Integrity switch { DiagnosticIntegrity.Complete => LocalDiagnosticExportStatus.SavedComplete,
+                    DiagnosticIntegrity.Unavailable => LocalDiagnosticExportStatus.SavedUnknown, _ => LocalDiagnosticExportStatus.SavedPartial });
             }
-            catch (Exception exception) { operation?.Fail(exception); return new LocalDiagnosticExportResult(exception is OperationCanceledException ? LocalDiagnosticExportStatus.Canceled : LocalDiagnosticExportStatus.Failed); }
+            catch (Exception exception) { operation?.Fail(exception); return new LocalDiagnosticExportResult(exception is OperationCanceledException ? LocalDiagnosticExportStatus.Cancelled : LocalDiagnosticExportStatus.Failed); }
             finally { operation?.Dispose(); }
         }, CancellationToken.None);
     }
@@ -103,7 +103,7 @@ internal sealed class LocalDiagnosticSerilogSink(ILocalDiagnostics diagnostics, 
             // Only a finite, non-negative double is kept; the cast truncates, so 12.9 ms is stored
             // as 12. Any other type, NaN or a negative value leaves latency null.
             long? latency = logEvent.Properties.TryGetValue("ElapsedMilliseconds", out LogEventPropertyValue? elapsed) && elapsed is ScalarValue elapsedScalar && elapsedScalar.Value is double milliseconds && double.IsFinite(milliseconds) && milliseconds is >= 0 and <= long.MaxValue ? (long)milliseconds : null;
-            diagnostics.TryRecord(new LocalDiagnosticEvent(DiagnosticFeature.System, DiagnosticStage.LogEvent, DiagnosticKind.Logged, new DiagnosticContext(sessionOperation, null, null, null, null, null, null, null, DiagnosticAction.None, null, null), status >= 400 ? DiagnosticReason.ServiceDependency : DiagnosticReason.None, latency, null, status, status is null ? DiagnosticCode.HttpRequestFailed : DiagnosticCode.HttpResponseCompleted, null, null, null, null, null, null, service, null, LocalDiagnosticLevel.Information, DiagnosticExceptionKind.None, DiagnosticComponent.None));
+            diagnostics.TryRecord(new LocalDiagnosticEvent(DiagnosticFeature.System, DiagnosticStage.LogEvent, DiagnosticKind.Logged, new DiagnosticContext(sessionOperation, null, null, null, null, null, null, null, DiagnosticAction.Unspecified, null, null), status >= 400 ? DiagnosticReason.ServiceDependency : DiagnosticReason.None, latency, null, status, status is null ? DiagnosticCode.HttpRequestFailed : DiagnosticCode.HttpResponseCompleted, null, null, null, null, null, null, service, null, LocalDiagnosticLevel.Information, DiagnosticExceptionKind.None, DiagnosticComponent.None));
             return;
         }
         string template = logEvent.MessageTemplate.Text;
@@ -115,11 +115,11 @@ internal sealed class LocalDiagnosticSerilogSink(ILocalDiagnostics diagnostics, 
         {
             null => DiagnosticComponent.None,
             "stage-06-voice-attempt" => DiagnosticComponent.Voice,
-            "stage-08-text-delivery" => DiagnosticComponent.Text,
+            "stage-08-text-delivery" => DiagnosticComponent.TextDelivery,
             "stage-04-keyboard" => DiagnosticComponent.Keyboard,
             "stage-09-history" => DiagnosticComponent.History,
             "stage-10-dictionary" => DiagnosticComponent.Dictionary,
-            _ => DiagnosticComponent.Application
+            _ => DiagnosticComponent.Other
         };
         // Enum.IsDefined rejects numeric strings that parse into values the enum does not name.
         Mivatro.Windows.KeyboardProtocol.EngineFailureCode? fault = template.StartsWith("Keyboard helper reported a fault.", StringComparison.Ordinal) && Enum.TryParse(TextProperty(logEvent, "Code"), out Mivatro.Windows.KeyboardProtocol.EngineFailureCode parsed) && Enum.IsDefined(parsed) ? parsed : null;
@@ -146,7 +146,7 @@ internal sealed class LocalDiagnosticSerilogSink(ILocalDiagnostics diagnostics, 
         DiagnosticFeature feature = template.Contains("Keyboard", StringComparison.OrdinalIgnoreCase) ? DiagnosticFeature.Keyboard
             : template.StartsWith("Velopack", StringComparison.Ordinal) ? DiagnosticFeature.Update : DiagnosticFeature.System;
         diagnostics.TryRecord(new LocalDiagnosticEvent(DiagnosticFeature.System, DiagnosticStage.LogEvent, DiagnosticKind.Logged,
-            new DiagnosticContext(sessionOperation, null, null, null, null, null, null, null, DiagnosticAction.None, null, null),
+            new DiagnosticContext(sessionOperation, null, null, null, null, null, null, null, DiagnosticAction.Unspecified, null, null),
             logEvent.Level >= LogEventLevel.Warning ? logEvent.Exception is null ? DiagnosticReason.InternalInvalid : DiagnosticReasons.FromException(logEvent.Exception)
             : DiagnosticReason.None,
             null, null, null, code, null, null, null, null,

@@ -99,7 +99,7 @@ internal sealed partial class MainWindowViewModel : ObservableObject, IAsyncDisp
         _logger = logger ?? NullLogger<MainWindowViewModel>.Instance;
         // A zero-length transition with motion enabled is the default when no transition service
         // is injected.
-        _transitionService = transitionService ?? new AppTransitionService(TimeSpan.Zero, reduceMotion: false);
+        _transitionService = transitionService ?? new AppTransitionService(TimeSpan.Zero);
         _transitionService.VisibilityChanged += OnTransitionVisibilityChanged;
         _rootState = coordinator.Current;
         _rootDisplay = GetRootDisplay(_rootState);
@@ -115,11 +115,11 @@ internal sealed partial class MainWindowViewModel : ObservableObject, IAsyncDisp
         ApplyRootState(_rootState);
     }
 
-    public bool CanCloseAfterRootFailure => HasRootRecoveryAction(RootRecoveryAction.Exit);
+    public bool CanCloseAfterRootFailure => HasRootRecoveryAction(RootRecoveryAction.CloseApplication);
 
     public bool CanLogoutAfterRootFailure => HasRootRecoveryAction(RootRecoveryAction.Logout);
 
-    public bool CanRetryRootResolution => HasRootRecoveryAction(RootRecoveryAction.Retry);
+    public bool CanRetryRootResolution => HasRootRecoveryAction(RootRecoveryAction.RetryRootResolution);
 
     public string CloseText => MivatroStrings.Common.Action.Close;
 
@@ -187,7 +187,7 @@ internal sealed partial class MainWindowViewModel : ObservableObject, IAsyncDisp
 
     public string Title => _applicationName.Value;
 
-    internal async Task InitializeAsync(OnboardingEntrypoint entrypoint = OnboardingEntrypoint.Reopen)
+    internal async Task InitializeAsync(OnboardingEntrypoint entrypoint = OnboardingEntrypoint.Startup)
     {
         StartRootProjection();
         await _coordinator.StartAsync(entrypoint).ConfigureAwait(false);
@@ -212,7 +212,7 @@ internal sealed partial class MainWindowViewModel : ObservableObject, IAsyncDisp
         var result = await _coordinator.RecoverRootAsync(action).ConfigureAwait(false);
         // Only a successful Exit recovery closes the window; failed or other actions leave it
         // open.
-        if (result == OnboardingCommandResult.Succeeded && action == RootRecoveryAction.Exit)
+        if (result == OnboardingCommandResult.Accepted && action == RootRecoveryAction.CloseApplication)
         {
             _windowController.RequestExit();
         }

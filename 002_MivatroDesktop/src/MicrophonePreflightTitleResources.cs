@@ -3,7 +3,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Mivatro.Application;
 using Mivatro.Desktop.Localization.Generated;
-using Mivatro.KeyboardProtocol;
 using Serilog;
 
 namespace Mivatro.Desktop;

@@ -74,7 +74,7 @@ internal sealed class MockDictionaryService : IDictionaryService, IDictionaryRec
             _entries.Add(new DictionaryEntry(
                 Guid.Parse("aaaaaaaa-1111-4444-8888-aaaaaaaaaaaa"),
                 term,
-                DictionaryEntrySource.Custom,
+                DictionaryEntrySource.Manual,
                 ScenarioNow.AddMinutes(1)));
         }
 
@@ -163,12 +163,12 @@ internal sealed class MockDictionaryService : IDictionaryService, IDictionaryRec
             new DictionaryEntry(
                 Guid.Parse("10000001-3333-4444-8888-100000000001"),
                 "Mivatro",
-                DictionaryEntrySource.Custom,
+                DictionaryEntrySource.Manual,
                 ScenarioNow),
             new DictionaryEntry(
                 Guid.Parse("10000002-3333-4444-8888-100000000002"),
                 "Figma",
-                DictionaryEntrySource.Custom,
+                DictionaryEntrySource.Manual,
                 ScenarioNow.AddMinutes(-1))
         ]);
         return entries;

@@ -22,9 +22,9 @@ internal sealed class MockHistoryService : IHistoryService, IHistoryUserService
     internal HistoryRetentionPolicy RetentionPolicy { get; set; } = HistoryRetentionPolicy.Forever;
     internal Guid? LastDeletedEntryId { get; private set; }
     internal HistoryStorageCapabilitySnapshot Capability { get; set; } = new(
-        HistoryStorageCapability.Persistent,
-        CanPersistRecords: true,
-        HistoryGeneration: 1);
+        HistoryStorageCapability.Available,
+        CanSaveNewHistory: true,
+        Revision: 1);
     public HistoryStorageCapabilitySnapshot StorageCapability => Capability;
 
     internal HistoryOperationTarget? LastCopyTarget { get; private set; }
@@ -40,11 +40,11 @@ internal sealed class MockHistoryService : IHistoryService, IHistoryUserService
     internal Func<HistoryAccountScope, CancellationToken, Task<HistoryCommandResult>>? CancelRetryOperation { get; set; }
 
     public HistoryRetrySnapshot RetrySnapshot { get; internal set; } = new(
-        HistoryRetryState.None,
-        entryId: null,
-        recordId: null,
-        failureCode: null,
-        entries: null);
+        HistoryRetryState.Idle,
+        OperationId: null,
+        RecordId: null,
+        UserId: null,
+        Entries: null);
 
     internal HistoryOperationTarget? LastExportTarget { get; private set; }
     internal HistoryRecordDetail? NextDetail { get; set; }
@@ -167,7 +167,7 @@ internal sealed class MockHistoryService : IHistoryService, IHistoryUserService
         HistoryEntry? entry = _entries.FirstOrDefault(candidate => candidate.Id == target.RecordId!.Value);
         if (entry is null)
         {
-            return Task.FromResult(new HistoryDetailResult(HistoryReadResultKind.NotFound, detail: null));
+            return Task.FromResult(new HistoryDetailResult(HistoryReadResultKind.NotFound, Detail: null));
         }
 
         HistoryRecordSummary summary = ToSummary(entry);
@@ -185,23 +185,23 @@ internal sealed class MockHistoryService : IHistoryService, IHistoryUserService
                 summary,
                 entry.Status switch
                 {
-                    HistoryEntryStatus.Completed => HistoryStage6Outcome.Completed,
+                    HistoryEntryStatus.Success => HistoryStage6Outcome.Success,
                     HistoryEntryStatus.Failed => HistoryStage6Outcome.Failed,
-                    _ => HistoryStage6Outcome.Interrupted
+                    _ => HistoryStage6Outcome.Cancelled
                 },
                 entry.Status == HistoryEntryStatus.Failed ? HistoryStage6FailureCode.DiagnosticUnavailable : null,
-                failureCode: null,
-                textOrigin: HistoryTextOrigin.NativeDelivery,
-                actualTextSource: entry.Status == HistoryEntryStatus.Completed ? HistoryTextSource.Native : null,
-                deliveryOutcome: entry.Status == HistoryEntryStatus.Completed
-                    ? HistoryDeliveryOutcome.Pasted
-                    : HistoryDeliveryOutcome.NoDestinationSample,
-                deliveryFailureDetailCode: 0,
-                lastAttemptAt: null,
-                latestRetryOutcome: null,
-                audioState: entry.DownloadAudioAvailable
-                    ? HistoryAudioState.Available
-                    : HistoryAudioState.Missing)));
+                RecoveryCode: null,
+                TextOrigin: HistoryTextOrigin.InitialAttempt,
+                TextSource: entry.Status == HistoryEntryStatus.Success ? HistoryTextSource.Rewritten : null,
+                DeliveryOutcome: entry.Status == HistoryEntryStatus.Success
+                    ? HistoryDeliveryOutcome.InsertedConfirmed
+                    : HistoryDeliveryOutcome.DeliveryObservationUnavailable,
+                RetryCommittedCount: 0,
+                LastRetryCompletedAt: null,
+                LastRetryOutcome: null,
+                AudioState: entry.DownloadAudioAvailable
+                    ? HistoryAudioState.Ready
+                    : HistoryAudioState.Unavailable)));
     }
 
     public Task<HistoryRetentionResult> GetRetentionPolicyAsync(
@@ -212,7 +212,7 @@ internal sealed class MockHistoryService : IHistoryService, IHistoryUserService
         return Task.FromResult(new HistoryRetentionResult(
             HistoryReadResultKind.Found,
             RetentionPolicy,
-            HistoryGeneration: 1));
+            PolicyGeneration: 1));
     }
 
     public Task<HistoryCommandResult> CopyAsync(
@@ -270,13 +270,13 @@ internal sealed class MockHistoryService : IHistoryService, IHistoryUserService
         if (!NextOperationResult.Succeeded)
         {
             return Task.FromResult(new HistoryCommandResult(
-                HistoryCommandStatus.RetryableFailed,
-                current: null));
+                HistoryCommandStatus.Failed,
+                UpdatedRecord: null));
         }
 
         _entries.RemoveAll(entry => entry.Id == target.RecordId!.Value);
         LastDeletedEntryId = target.RecordId!.Value;
-        return Task.FromResult(new HistoryCommandResult(HistoryCommandStatus.Applied, current: null));
+        return Task.FromResult(new HistoryCommandResult(HistoryCommandStatus.Completed, UpdatedRecord: null));
     }
 
     public Task<HistoryCommandResult> SetRetentionPolicyAsync(
@@ -290,8 +290,8 @@ internal sealed class MockHistoryService : IHistoryService, IHistoryUserService
         if (!NextOperationResult.Succeeded)
         {
             return Task.FromResult(new HistoryCommandResult(
-                HistoryCommandStatus.RetryableFailed,
-                current: null));
+                HistoryCommandStatus.Failed,
+                UpdatedRecord: null));
         }
 
         RetentionPolicy = change.Policy;
@@ -299,10 +299,10 @@ internal sealed class MockHistoryService : IHistoryService, IHistoryUserService
         // Success reports AppliedMemoryOnly whenever the preset capability is anything other than
         // Persistent, letting tests drive the non-persistent path by changing Capability.
         return Task.FromResult(new HistoryCommandResult(
-            Capability.Capability == HistoryStorageCapability.Persistent
-                ? HistoryCommandStatus.Applied
+            Capability.Capability == HistoryStorageCapability.Available
+                ? HistoryCommandStatus.Completed
                 : HistoryCommandStatus.AppliedMemoryOnly,
-            current: null));
+            UpdatedRecord: null));
     }
 
     public async IAsyncEnumerable<HistoryChange> WatchChangesAsync(
@@ -338,9 +338,9 @@ internal sealed class MockHistoryService : IHistoryService, IHistoryUserService
         cancellationToken.ThrowIfCancellationRequested();
         return Task.FromResult(new HistoryCommandResult(
             NextOperationResult.Succeeded
-                ? HistoryCommandStatus.Applied
-                : HistoryCommandStatus.RetryableFailed,
-            current: null));
+                ? HistoryCommandStatus.Completed
+                : HistoryCommandStatus.Failed,
+            UpdatedRecord: null));
     }
 
     /// <summary>
@@ -350,21 +350,21 @@ internal sealed class MockHistoryService : IHistoryService, IHistoryUserService
     private static HistoryRecordSummary ToSummary(HistoryEntry entry) =>
         new(
             new HistoryRecordId(entry.Id),
-            HistoryGeneration: 1,
+            RowVersion: 1,
             entry.Text,
             entry.CreatedAt,
             entry.Status switch
             {
-                HistoryEntryStatus.Completed => HistoryPresentationStatus.Completed,
-                HistoryEntryStatus.Interrupted => HistoryPresentationStatus.Interrupted,
+                HistoryEntryStatus.Success => HistoryPresentationStatus.Success,
+                HistoryEntryStatus.Cancelled => HistoryPresentationStatus.Interrupted,
                 HistoryEntryStatus.Failed => HistoryPresentationStatus.Failed,
                 _ => throw new ArgumentOutOfRangeException(nameof(entry))
             },
             entry.DownloadAudioAvailable ? TimeSpan.FromSeconds(12) : null,
-            entry.Status == HistoryEntryStatus.Completed,
+            entry.Status == HistoryEntryStatus.Success,
             entry.RetryAvailable,
             entry.DownloadAudioAvailable,
-            IsCurrentHistoryGeneration: true);
+            CanDelete: true);
 
     /// <summary>
     /// The two newest entries share the phrase "Coffee order", so searching it returns two results,
@@ -376,7 +376,7 @@ internal sealed class MockHistoryService : IHistoryService, IHistoryUserService
             Guid.Parse("11111111-1111-1111-1111-111111111111"),
             "Coffee order: Two oat milk lattes and a double espresso for the design review.",
             ScenarioNow,
-            HistoryEntryStatus.Completed,
+            HistoryEntryStatus.Success,
             true,
             true),
         new(
@@ -390,28 +390,28 @@ internal sealed class MockHistoryService : IHistoryService, IHistoryUserService
             Guid.Parse("33333333-3333-3333-3333-333333333333"),
             "Send the revised launch checklist to marketing and support before noon.",
             ScenarioNow.AddHours(-1),
-            HistoryEntryStatus.Completed,
+            HistoryEntryStatus.Success,
             true,
             true),
         new(
             Guid.Parse("44444444-4444-4444-4444-444444444444"),
             "Follow up with legal about the data retention language.",
             ScenarioNow.AddDays(-1),
-            HistoryEntryStatus.Completed,
+            HistoryEntryStatus.Success,
             true,
             true),
         new(
             Guid.Parse("55555555-5555-5555-5555-555555555555"),
             "Confirm the localization handoff for Japanese and German.",
             ScenarioNow.AddDays(-1).AddMinutes(-20),
-            HistoryEntryStatus.Completed,
+            HistoryEntryStatus.Success,
             true,
             true),
         new(
             Guid.Parse("66666666-6666-6666-6666-666666666666"),
             "Prepare a quick summary of today's product decisions.",
             ScenarioNow.AddDays(-1).AddMinutes(-40),
-            HistoryEntryStatus.Completed,
+            HistoryEntryStatus.Success,
             true,
             true)
     ];

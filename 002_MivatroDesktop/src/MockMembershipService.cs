@@ -103,7 +103,8 @@ internal sealed class MockMembershipService : IMembershipService
                 "monthly",
                 UpgradeBillingPeriod.Monthly,
                 "$30 / Monthly",
-                "$30 / month")
+                "$30 / month",
+                null)
         ];
     }
 
@@ -113,7 +114,8 @@ internal sealed class MockMembershipService : IMembershipService
             "8829-X01-MNLTH",
             "user@mail.example",
             MembershipTier.Free,
-            new MembershipUsage(42, 200));
+            new MembershipUsage(42, 200),
+            null);
     }
 
     internal static AccountMembershipSnapshot CreateProSnapshot()

@@ -69,15 +69,15 @@ internal sealed class MockSettingsService : ISettingsService
                     group.LanguageId == update.ScopeId
                         ? group with { SelectedVariantId = update.Value }
                         : group).ToArray() },
-            SettingsPreference.MicrophoneSource when update.Value is not null
+            SettingsPreference.Microphone when update.Value is not null
                 => _snapshot with { MicrophoneId = update.Value },
-            SettingsPreference.Sound when update.IsEnabled is { } enabled
+            SettingsPreference.InteractionSounds when update.IsEnabled is { } enabled
                 => _snapshot with { InteractionSoundsEnabled = enabled },
-            SettingsPreference.MuteMedia when update.IsEnabled is { } enabled
+            SettingsPreference.MuteDuringVoiceInput when update.IsEnabled is { } enabled
                 => _snapshot with { MuteDuringVoiceInput = enabled },
             SettingsPreference.LaunchAtLogin when update.IsEnabled is { } enabled
                 => _snapshot with { LaunchAtLogin = enabled },
-            SettingsPreference.TaskbarIcon when update.IsEnabled is { } enabled
+            SettingsPreference.ShowInTaskbar when update.IsEnabled is { } enabled
                 => _snapshot with { ShowInTaskbar = enabled },
             SettingsPreference.DevelopmentVoiceShortcutListening when update.IsEnabled is { } enabled
                 => _snapshot with
@@ -127,7 +127,7 @@ internal sealed class MockSettingsService : ISettingsService
 
         // The positional arguments must follow the SettingsSnapshot constructor order. The four
         // trues in a row are easy to misassign.
-        RecordingIndicatorPosition position = RecordingIndicatorPosition.BottomRight;
+        RecordingIndicatorPosition position = RecordingIndicatorPosition.Bottom;
         return new SettingsSnapshot(
             interfaceLanguages,
             interfaceLanguageId,

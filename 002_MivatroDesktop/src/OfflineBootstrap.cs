@@ -1,6 +1,5 @@
 using Mivatro.Application;
 using Mivatro.Desktop.Localization.Generated;
-using Mivatro.KeyboardProtocol;
 using Mivatro.Windows.KeyboardProtocol;
 using Mivatro.Windows.Platform;
 using Serilog;

@@ -425,7 +425,7 @@ internal sealed partial class OnboardingViewModel : ObservableObject
             return _coordinator.RecoverOnboardingAsync(OnboardingRecoveryAction.Retry);
         }
 
-        return _coordinator.OpenSystemSettingsAsync(SettingsDestination.Permissions);
+        return _coordinator.OpenSystemSettingsAsync(SettingsDestination.MicrophonePrivacy);
     }
 
     [RelayCommand(CanExecute = nameof(CanRetryPrivacy))]
@@ -708,7 +708,7 @@ internal sealed partial class OnboardingViewModel : ObservableObject
     {
         // The meter is stopped before the lifecycle event is reported.
         StopMicrophoneLevelMeter();
-        return _coordinator.NotifyLifecycleAsync(OnboardingLifecycleEvent.PageReplaced);
+        return _coordinator.NotifyLifecycleAsync(OnboardingLifecycleEvent.OnboardingPageReplaced);
     }
 
     private bool CanContinuePrivacy() =>
@@ -856,7 +856,7 @@ internal sealed partial class OnboardingViewModel : ObservableObject
         // If the selected Id is not among the active devices, the selection becomes null.
         SelectedDevice = selectedId is null ? null : Devices.FirstOrDefault(device => string.Equals(device.Id, selectedId, StringComparison.Ordinal));
         CanSelectMicrophoneCandidate = snapshot.MicrophoneAccess.Kind == MicrophoneAccessKind.NotObserved &&
-                          snapshot.MicrophoneAccess.NotObservedReason == MicrophoneAccessNotObservedReason.DetachedProbeRouteUnavailable &&
+                          snapshot.MicrophoneAccess.NotObservedReason == MicrophoneAccessNotObservedReason.DeviceSelectionRequired &&
                           snapshot.CaptureDevices.Kind == CaptureDevicesKind.Devices &&
                           snapshot.CaptureDevices.ActiveDevices.Count > 0;
         PrivacyDisplay = snapshot.MicrophoneAccess.Kind switch
@@ -869,7 +869,7 @@ internal sealed partial class OnboardingViewModel : ObservableObject
         MicrophoneDisplay = snapshot.LocalProbe.Kind switch
         {
             LocalProbeKind.Succeeded => OnboardingMicrophoneDisplay.Success,
-            LocalProbeKind.Failed when snapshot.CaptureDevices.Kind is CaptureDevicesKind.Empty or CaptureDevicesKind.Unavailable => OnboardingMicrophoneDisplay.Disabled,
+            LocalProbeKind.CheckFailed when snapshot.CaptureDevices.Kind is CaptureDevicesKind.Empty or CaptureDevicesKind.Unavailable => OnboardingMicrophoneDisplay.Disabled,
             _ => OnboardingMicrophoneDisplay.Failed
         };
     }
@@ -1090,7 +1090,7 @@ internal sealed partial class OnboardingViewModel : ObservableObject
                 _keyboardDisplay.Project(frozenSnapshot.Binding),
                 UiCultureState.CurrentUICulture);
         // Any blocker owned by the keyboard shows the generic error text.
-        ShortcutError = snapshot.Blocker?.Owner == OnboardingBlockerOwner.Keyboard
+        ShortcutError = snapshot.Blocker?.Owner == OnboardingBlockerOwner.Stage4
             ? MivatroStrings.App.Desktop.VoiceIsland.Error
             : null;
         ShortcutDisplay = snapshot.VoiceTutorial.Phase switch
@@ -1105,7 +1105,7 @@ internal sealed partial class OnboardingViewModel : ObservableObject
             _ when snapshot.HasPassed => OnboardingShortcutDisplay.Ready,
             _ when snapshot.KeyboardProgress is KeyboardSessionProgressKind.Capturing or
                 KeyboardSessionProgressKind.Conflicting => OnboardingShortcutDisplay.Pressed,
-            _ when snapshot.Blocker?.Owner == OnboardingBlockerOwner.Keyboard ||
+            _ when snapshot.Blocker?.Owner == OnboardingBlockerOwner.Stage4 ||
                    snapshot.KeyboardProgress == KeyboardSessionProgressKind.Invalid =>
                 OnboardingShortcutDisplay.Invalid,
             _ => OnboardingShortcutDisplay.Ready

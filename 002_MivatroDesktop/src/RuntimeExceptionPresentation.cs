@@ -1,3 +1,2 @@
-using Mivatro.Application.Localization;
 
 namespace Mivatro.Desktop;

@@ -51,11 +51,11 @@ internal sealed class SettingsIslandPositionPreferenceSource :
     {
         var preference = position switch
         {
-            RecordingIndicatorPosition.TouchMargin =>
-                IslandPositionPreference.TouchMargin,
-            RecordingIndicatorPosition.TopRightMargin =>
-                IslandPositionPreference.TopRightMargin,
-            _ => IslandPositionPreference.TextFieldCaret
+            RecordingIndicatorPosition.Bottom =>
+                IslandPositionPreference.Bottom,
+            RecordingIndicatorPosition.Top =>
+                IslandPositionPreference.Top,
+            _ => IslandPositionPreference.Automatic
         };
         // Unknown positions fall back to the caret placement, matching the mapping used for the
         // loaded value.
@@ -151,11 +151,11 @@ internal sealed class SettingsIslandPositionPreferenceSource :
 
             var preference = loaded.Preferences.RecordingIndicatorPosition switch
             {
-                RecordingIndicatorPosition.TouchMargin =>
-                    IslandPositionPreference.TouchMargin,
-                RecordingIndicatorPosition.TopRightMargin =>
-                    IslandPositionPreference.TopRightMargin,
-                _ => IslandPositionPreference.TextFieldCaret
+                RecordingIndicatorPosition.Bottom =>
+                    IslandPositionPreference.Bottom,
+                RecordingIndicatorPosition.Top =>
+                    IslandPositionPreference.Top,
+                _ => IslandPositionPreference.Automatic
             };
             Channel<IslandPositionPreference>[] subscribers;
             lock (_gate)

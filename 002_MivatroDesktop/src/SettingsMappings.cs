@@ -1,5 +1,4 @@
 using Mivatro.Application;
-using Mivatro.Infrastructure.Configuration;
 using Serilog;
 
 namespace Mivatro.Desktop;

@@ -85,7 +85,7 @@ internal sealed partial class ShellExperienceViewModel : ObservableObject {
     private int _localizationVersion;
 
     [ObservableProperty]
-    public partial UpdateSnapshot Update { get; set; } = new(UpdateAvailability.Idle, IsSupported: false);
+    public partial UpdateSnapshot Update { get; set; } = new(UpdateAvailability.None, null, false);
 
     [ObservableProperty]
     public partial string? ToastMessage { get; set; }
@@ -227,7 +227,7 @@ internal sealed partial class ShellExperienceViewModel : ObservableObject {
 
     public bool IsToastVisible => !string.IsNullOrEmpty(ToastMessage);
 
-    public bool IsUpdateAvailable => _updateService is not null && Update.Availability != UpdateAvailability.Idle;
+    public bool IsUpdateAvailable => _updateService is not null && Update.Availability != UpdateAvailability.None;
 
     public bool IsUpdateOpen => Overlay == AppOverlay.Update;
 
@@ -302,17 +302,17 @@ internal sealed partial class ShellExperienceViewModel : ObservableObject {
         : ToastMessage;
 
     public string UpdateActionText => Update.Availability switch {
-        UpdateAvailability.ReadyToRestart => MivatroStrings.App.Desktop.AppChrome.RestartUpdate,
+        UpdateAvailability.Ready => MivatroStrings.App.Desktop.AppChrome.RestartUpdate,
         _ => MivatroStrings.App.Desktop.AppChrome.UpdateAction,
     };
 
     public string UpdateBodyText => Update.Availability switch {
-        UpdateAvailability.ReadyToRestart => MivatroStrings.App.Desktop.AppChrome.UpdateReadyBody,
+        UpdateAvailability.Ready => MivatroStrings.App.Desktop.AppChrome.UpdateReadyBody,
         _ => MivatroStrings.App.Desktop.AppChrome.UpdateAvailableBody,
     };
 
     public string UpdateTitleText => Update.Availability switch {
-        UpdateAvailability.ReadyToRestart => MivatroStrings.App.Desktop.AppChrome.UpdateReady,
+        UpdateAvailability.Ready => MivatroStrings.App.Desktop.AppChrome.UpdateReady,
         _ => MivatroStrings.App.Desktop.AppChrome.UpdateAvailable,
     };
 
@@ -458,7 +458,7 @@ internal sealed partial class ShellExperienceViewModel : ObservableObject {
     /// </summary>
     private async Task RefreshMembershipAfterExternalFlowCoreAsync(UserScopeOperation operation, bool immediate) {
         var refreshTelemetry = _purchaseAnalytics?.BeginRelated(AnalyticsKeys.PurchaseOperationId)
-            ?? _analytics?.Begin(userId: _authenticatedUserId, properties: AnalyticsProperties.Strings(("entrypoint", immediate ? "manual" : "external_return")));
+            ?? _analytics?.Begin(startedEvent: null, userId: _authenticatedUserId, properties: AnalyticsProperties.Strings(("entrypoint", immediate ? "manual" : "external_return")));
         var purchaseConfirmed = false;
         // Yields so the caller can store this task under the lock and leave before any of this
         // method's own work runs.
@@ -689,7 +689,7 @@ internal sealed partial class ShellExperienceViewModel : ObservableObject {
     /// </summary>
     private async Task LoadUpgradePlansAsync() {
         var operation = CurrentUserScope();
-        var priceTelemetry = _analytics?.Begin(userId: _authenticatedUserId, properties: AnalyticsProperties.Strings(("entrypoint", _upgradeEntrypoint)));
+        var priceTelemetry = _analytics?.Begin(startedEvent: null, userId: _authenticatedUserId, properties: AnalyticsProperties.Strings(("entrypoint", _upgradeEntrypoint)));
         IsUpgradeLoading = true;
         UpgradeError = null;
         try {
@@ -743,7 +743,7 @@ internal sealed partial class ShellExperienceViewModel : ObservableObject {
     private void SelectPlan(UpgradePlanOption? plan) {
         if (plan is not null && plan != SelectedPlan) {
             SelectedPlan = plan;
-            _analytics?.Begin(userId: _authenticatedUserId, properties: PlanAnalytics()).Capture("mivatro.subscription.plan_selected");
+            _analytics?.Begin(startedEvent: null, userId: _authenticatedUserId, properties: PlanAnalytics()).Capture("mivatro.subscription.plan_selected");
         }
     }
 
@@ -896,7 +896,7 @@ internal sealed partial class ShellExperienceViewModel : ObservableObject {
     /// </summary>
     private void ApplyUpdateSnapshot(UpdateSnapshot snapshot) {
         Update = snapshot;
-        if (snapshot.Availability != UpdateAvailability.ReadyToRestart ||
+        if (snapshot.Availability != UpdateAvailability.Ready ||
             string.IsNullOrWhiteSpace(snapshot.Version)) {
             _pendingReadyUpdatePromptVersion = null;
             return;
@@ -1042,7 +1042,7 @@ internal sealed partial class ShellExperienceViewModel : ObservableObject {
                 AppOverlayEntrypoint.Quota => "quota",
                 _ => "unknown",
             };
-            _analytics?.Begin(userId: _authenticatedUserId, properties: AnalyticsProperties.Strings(("entrypoint", _upgradeEntrypoint))).Capture("mivatro.subscription.screen_viewed");
+            _analytics?.Begin(startedEvent: null, userId: _authenticatedUserId, properties: AnalyticsProperties.Strings(("entrypoint", _upgradeEntrypoint))).Capture("mivatro.subscription.screen_viewed");
         }
         _analyticsUpgradeVisible = upgradeVisible;
         OnPropertyChanged(nameof(Overlay));
@@ -1056,11 +1056,11 @@ internal sealed partial class ShellExperienceViewModel : ObservableObject {
     }
 
     private static string RedeemFailureText(MembershipFailure failure) => failure switch {
-        MembershipFailure.InvalidToken => MivatroStrings.App.Desktop.Redeem.InvalidCode,
-        MembershipFailure.InvalidRequest => MivatroStrings.App.Desktop.Redeem.InvalidFormat,
-        MembershipFailure.AlreadyRedeemed => MivatroStrings.App.Desktop.Redeem.AlreadyUsedCode,
+        MembershipFailure.InvalidCode => MivatroStrings.App.Desktop.Redeem.InvalidCode,
+        MembershipFailure.InvalidFormat => MivatroStrings.App.Desktop.Redeem.InvalidFormat,
+        MembershipFailure.AlreadyUsed => MivatroStrings.App.Desktop.Redeem.AlreadyUsedCode,
         MembershipFailure.Expired => MivatroStrings.App.Desktop.Redeem.ExpiredCode,
-        MembershipFailure.Ineligible => MivatroStrings.App.Desktop.Redeem.UnavailableCode,
+        MembershipFailure.Unavailable => MivatroStrings.App.Desktop.Redeem.UnavailableCode,
         MembershipFailure.SessionExpired => MivatroStrings.App.Desktop.Redeem.SessionExpired,
         _ => MivatroStrings.App.Desktop.Redeem.Failure,
     };
@@ -1133,7 +1133,7 @@ internal sealed partial class ShellExperienceViewModel : ObservableObject {
             _membershipRefreshPending = false;
             _membershipRefreshTask = null;
         }
-        Membership = new("", "", MembershipTier.Free, new MembershipUsage(0, 0));
+        Membership = new("", "", MembershipTier.Free, new MembershipUsage(0, 0), null);
         AccountAvatarUrl = null;
         RedeemCode = string.Empty;
         RedeemFeedback = null;

@@ -3,7 +3,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 
-namespace Mivatro.Desktop;
+namespace Mivatro.Desktop.Views;
 
 /// <summary>
 /// TextBlock whose inter-character advance can be enlarged by a bounded factor. Per-glyph

@@ -61,12 +61,12 @@ internal sealed class VelopackUpdateService(
             {
                 // Ordinal comparison means a pending version that differs only in case or
                 // formatting is treated as new and saved again.
-                if (_current.Availability != UpdateAvailability.ReadyToRestart || !string.Equals(_current.Version, pending, StringComparison.Ordinal))
+                if (_current.Availability != UpdateAvailability.Ready || !string.Equals(_current.Version, pending, StringComparison.Ordinal))
                 {
                     await MarkReadyAsync(local, pending, cancellationToken).ConfigureAwait(false);
                 }
             }
-            else if (_current.Availability == UpdateAvailability.ReadyToRestart)
+            else if (_current.Availability == UpdateAvailability.Ready)
             {
                 await _recoveryStore.ClearAsync(cancellationToken).ConfigureAwait(false);
                 SetCurrent(None());
@@ -117,7 +117,7 @@ internal sealed class VelopackUpdateService(
             // an installed-but-unapplied update is never downloaded a second time.
             if (pending is not null)
             {
-                if (_current.Availability != UpdateAvailability.ReadyToRestart || _current.Version != pending)
+                if (_current.Availability != UpdateAvailability.Ready || _current.Version != pending)
                 {
                     local.Record(
                         DiagnosticStage.UpdateResultValidation,
@@ -139,7 +139,7 @@ internal sealed class VelopackUpdateService(
                 return;
             }
 
-            if (_current.Availability == UpdateAvailability.ReadyToRestart)
+            if (_current.Availability == UpdateAvailability.Ready)
             {
                 local.Record(
                     DiagnosticStage.UpdateResultValidation,
@@ -235,7 +235,7 @@ internal sealed class VelopackUpdateService(
             _localDiagnostics,
             DiagnosticFeature.Update,
             DiagnosticStage.UpdateApplyAndRestart,
-            action: DiagnosticAction.ApplyUpdate);
+            action: DiagnosticAction.Apply);
         AnalyticsOperationContext? apply = null;
         // Set once the installer is scheduled. The catch blocks check it so they never report
         // failed or cancelled after a scheduled outcome has already been sent.
@@ -276,8 +276,8 @@ internal sealed class VelopackUpdateService(
                  DiagnosticKind.Observed,
                  local.Context,
                  DiagnosticReason.PartialEvidence,
-                 code: DiagnosticCode.InstallerScheduled,
-                 candidateVersion: Version.TryParse(target, out var scheduledVersion)
+                 Code: DiagnosticCode.InstallerScheduled,
+                 Version: Version.TryParse(target, out var scheduledVersion)
                   ? scheduledVersion.ToString()
                   : null));
                 if (apply is not null)
@@ -398,7 +398,7 @@ internal sealed class VelopackUpdateService(
         // the client's current pending package, not from the stored string.
         if (markedVersion is not null && _client.PendingVersion is { } pending)
         {
-            SetCurrent(new UpdateSnapshot(UpdateAvailability.ReadyToRestart, pending, IsStartupCompatible: true));
+            SetCurrent(new UpdateSnapshot(UpdateAvailability.Ready, pending, CanPerformPrimaryAction: true));
         }
         else if (markedVersion is not null)
         {
@@ -418,7 +418,7 @@ internal sealed class VelopackUpdateService(
         await local.StepAsync(
             DiagnosticStage.UpdateRecoveryStateChange,
             () => _recoveryStore.SaveReadyVersionAsync(version, cancellationToken)).ConfigureAwait(false);
-        SetCurrent(new UpdateSnapshot(UpdateAvailability.ReadyToRestart, version, IsStartupCompatible: true));
+        SetCurrent(new UpdateSnapshot(UpdateAvailability.Ready, version, CanPerformPrimaryAction: true));
         _availableVersion = null;
     }
 
@@ -431,7 +431,7 @@ internal sealed class VelopackUpdateService(
         StateChanged?.Invoke(this, EventArgs.Empty);
     }
 
-    private static UpdateSnapshot None() => new(UpdateAvailability.None);
+    private static UpdateSnapshot None() => new(UpdateAvailability.None, null, false);
 }
 
 /// <summary>

@@ -22,6 +22,12 @@ using ListViewItem = System.Windows.Controls.ListViewItem;
 
 namespace Mivatro.Desktop;
 
+/// <summary>The island's content, hosted by VoiceIslandWindow.</summary>
+internal partial class VoiceIslandPanel : UserControl
+{
+    public VoiceIslandPanel() => InitializeComponent();
+}
+
 /// <summary>Stable Islands voice background: one attached top card.</summary>
 internal sealed class VoiceIslandBackgroundShape : Shape
 {
@@ -100,7 +106,7 @@ internal sealed class VoiceIslandBackgroundShape : Shape
 
     private static Geometry CreateFloatingGeometry(double width, double height)
     {
-        var visibleRect = VoiceIslandSurfacePresentationPolicy.VisibleSurfaceRect(width, height, floating: true);
+        var visibleRect = VoiceIslandSurfacePresentationPolicy.VisibleSurfaceRect(width, height, isFloating: true);
         var radius = Math.Min(20.0, visibleRect.Height / 2.0);
         return new RectangleGeometry(visibleRect, radius, radius);
     }

@@ -5,7 +5,6 @@ using System.Linq;
 using System.Text;
 using System.Windows;
 using Mivatro.Application;
-using Mivatro.Desktop.Localization;
 using MivatroStrings = Mivatro.Desktop.Localization.Generated.MivatroStrings;
 
 namespace Mivatro.Desktop;
@@ -31,9 +30,9 @@ internal static class VoiceIslandProjector
         var isCompact = !scene.IsExpanded && content is IslandListeningContent { ShowsFinishControl: false }
             or IslandProcessingContent
             or IslandCompletedContent;
-        var isError = content is IslandTerminalContent { State: IslandTerminalState.NotSignedIn
-            or IslandTerminalState.AccessibilityRequired
-            or IslandTerminalState.MicrophoneRequired
+        var isError = content is IslandTerminalContent { State: IslandTerminalState.AuthenticationRequired
+            or IslandTerminalState.AccessibilityUnavailable
+            or IslandTerminalState.MicrophoneDenied
             or IslandTerminalState.QuotaExceeded };
         var isCancellation = content is IslandCancellationRecoveryContent;
         var isListening = content is IslandListeningContent;
@@ -53,7 +52,7 @@ internal static class VoiceIslandProjector
         var brief = recoveryContent is not null && recoveryContent.IsBriefResult
             ? recoveryContent.Title switch
             {
-                VoiceRecoveryTitle.NoSpeech => new IslandTerminalContent(IslandTerminalState.EmptyTranscript),
+                VoiceRecoveryTitle.Empty => new IslandTerminalContent(IslandTerminalState.EmptyTranscript),
                 VoiceRecoveryTitle.Interrupted => new IslandTerminalContent(IslandTerminalState.NoAudioInput),
                 _ => null,
             }
@@ -118,7 +117,7 @@ internal static class VoiceIslandProjector
         var recoveryActions = recoveryContent is null
             ? Array.Empty<VoiceIslandActionView>()
             : scene.Actions
-                .Where(action => action.Kind is not (IslandActionKind.Cancel or IslandActionKind.Dismiss))
+                .Where(action => action.Kind is not (IslandActionKind.Cancel or IslandActionKind.Close))
                 .Take(3)
                 .Select(action => ToActionView(action, content, culture))
                 .ToArray();
@@ -126,7 +125,7 @@ internal static class VoiceIslandProjector
         // Cancel.
         var cancel = recoveryContent is not null
             ? scene.Actions.FirstOrDefault(action => action.Kind is IslandActionKind.Cancel)
-                ?? scene.Actions.FirstOrDefault(action => action.Kind is IslandActionKind.Dismiss)
+                ?? scene.Actions.FirstOrDefault(action => action.Kind is IslandActionKind.Close)
             : null;
         VoiceIslandRecoveryLayout? recoveryLayout = null;
         // Brief results skip the fitted layout, so they keep the minimum height chosen above; a
@@ -150,7 +149,7 @@ internal static class VoiceIslandProjector
         var primary = recoveryContent is null && visibleActions.Length > 1 ? visibleActions[0] : null;
         // MicrophoneRequired ignores the ordering rule: Open Settings is secondary and Close is
         // primary, matched by automation id; either is null when the scene lacks that action.
-        if (content is IslandTerminalContent { State: IslandTerminalState.MicrophoneRequired })
+        if (content is IslandTerminalContent { State: IslandTerminalState.MicrophoneDenied })
         {
             secondary = actions.FirstOrDefault(action =>
                 action.AutomationId == "VoiceIsland.Action.OpenSettings");
@@ -311,13 +310,13 @@ internal static class VoiceIslandProjector
     private static string ResolveRecoveryTitle(VoiceRecoveryTitle title, CultureInfo culture) =>
         title switch
         {
-            VoiceRecoveryTitle.NoSpeech => MivatroStrings.App.Desktop.VoiceIsland.Feedback.EmptyFor(culture),
+            VoiceRecoveryTitle.Empty => MivatroStrings.App.Desktop.VoiceIsland.Feedback.EmptyFor(culture),
             VoiceRecoveryTitle.Interrupted => MivatroStrings.App.Desktop.VoiceIsland.Feedback.InterruptedFor(culture),
-            VoiceRecoveryTitle.MicrophoneMissing => MivatroStrings.App.Desktop.VoiceIsland.Feedback.MicrophoneFor(culture),
-            VoiceRecoveryTitle.CopiedToClipboard or VoiceRecoveryTitle.TooShort => MivatroStrings.App.Desktop.VoiceIsland.CopiedToClipboardFor(culture),
+            VoiceRecoveryTitle.Microphone => MivatroStrings.App.Desktop.VoiceIsland.Feedback.MicrophoneFor(culture),
+            VoiceRecoveryTitle.Copied or VoiceRecoveryTitle.Unverified => MivatroStrings.App.Desktop.VoiceIsland.CopiedToClipboardFor(culture),
             VoiceRecoveryTitle.CopyFailed => MivatroStrings.App.Desktop.VoiceIsland.Feedback.CopyFailedTitleFor(culture),
             VoiceRecoveryTitle.TextReady => MivatroStrings.App.Desktop.VoiceIsland.Feedback.TextReadyFor(culture),
-            VoiceRecoveryTitle.RetryInProgress => MivatroStrings.App.Desktop.VoiceIsland.Feedback.RetryingFor(culture),
+            VoiceRecoveryTitle.Retrying => MivatroStrings.App.Desktop.VoiceIsland.Feedback.RetryingFor(culture),
             _ => MivatroStrings.App.Desktop.VoiceIsland.Feedback.FailedFor(culture),
         };
 
@@ -329,13 +328,13 @@ internal static class VoiceIslandProjector
         IReadOnlyList<IslandActionCapability> actions,
         CultureInfo culture)
     {
-        if (content.Detail == VoiceRecoveryDetail.SavedOffline)
+        if (content.Detail == VoiceRecoveryDetail.SavedRetry)
             return MivatroStrings.App.Desktop.VoiceIsland.Feedback.SavedRetryFor(culture);
 
         return content.Title switch
         {
-            VoiceRecoveryTitle.CopiedToClipboard => WindowsPasteHint(MivatroStrings.App.Desktop.VoiceIsland.Feedback.PasteHintFor(culture)),
-            VoiceRecoveryTitle.TooShort => WindowsPasteHint(MivatroStrings.App.Desktop.VoiceIsland.Feedback.PasteIfMissingFor(culture)),
+            VoiceRecoveryTitle.Copied => WindowsPasteHint(MivatroStrings.App.Desktop.VoiceIsland.Feedback.PasteHintFor(culture)),
+            VoiceRecoveryTitle.Unverified => WindowsPasteHint(MivatroStrings.App.Desktop.VoiceIsland.Feedback.PasteIfMissingFor(culture)),
             VoiceRecoveryTitle.CopyFailed when actions.Any(action => action.Kind is IslandActionKind.ViewText) =>
                 MivatroStrings.App.Desktop.VoiceIsland.Feedback.CopyFailedDetailFor(culture),
             VoiceRecoveryTitle.TextReady => MivatroStrings.App.Desktop.VoiceIsland.Feedback.CopyHintFor(culture),
@@ -354,12 +353,12 @@ internal static class VoiceIslandProjector
         terminal switch
         {
             IslandTerminalState.Cancelled => MivatroStrings.App.Desktop.VoiceIsland.CancelledFor(culture),
-            IslandTerminalState.NotSignedIn => MivatroStrings.App.Desktop.VoiceIsland.NotSignedInFor(culture),
-            IslandTerminalState.AccessibilityRequired => MivatroStrings.App.Desktop.VoiceIsland.AccessibilityRequiredFor(culture),
-            IslandTerminalState.MicrophoneRequired => MivatroStrings.App.Desktop.VoiceIsland.MicrophoneRequiredFor(culture),
-            IslandTerminalState.TranscriptionFailed => MivatroStrings.App.Desktop.VoiceIsland.TranscriptionFailedFor(culture),
+            IslandTerminalState.AuthenticationRequired => MivatroStrings.App.Desktop.VoiceIsland.NotSignedInFor(culture),
+            IslandTerminalState.AccessibilityUnavailable => MivatroStrings.App.Desktop.VoiceIsland.AccessibilityRequiredFor(culture),
+            IslandTerminalState.MicrophoneDenied => MivatroStrings.App.Desktop.VoiceIsland.MicrophoneRequiredFor(culture),
+            IslandTerminalState.StreamFailed => MivatroStrings.App.Desktop.VoiceIsland.TranscriptionFailedFor(culture),
             IslandTerminalState.QuotaExceeded => MivatroStrings.App.Desktop.VoiceIsland.QuotaExceededFor(culture),
-            IslandTerminalState.TimedOut => MivatroStrings.App.Desktop.VoiceIsland.TimedOutFor(culture),
+            IslandTerminalState.TranscriptionTimedOut => MivatroStrings.App.Desktop.VoiceIsland.TimedOutFor(culture),
             IslandTerminalState.TranscriptionServiceTimeout => MivatroStrings.App.Desktop.VoiceIsland.TranscriptionServiceTimeoutFor(culture),
             IslandTerminalState.TranscriptionServiceError => MivatroStrings.App.Desktop.VoiceIsland.TranscriptionServiceErrorFor(culture),
             IslandTerminalState.RewriteServiceError => MivatroStrings.App.Desktop.VoiceIsland.RewriteServiceErrorFor(culture),
@@ -368,7 +367,7 @@ internal static class VoiceIslandProjector
             IslandTerminalState.NoAudioInput => MivatroStrings.App.Desktop.VoiceIsland.NoAudioInputFor(culture),
             IslandTerminalState.Completed => MivatroStrings.App.Desktop.VoiceIsland.CompletedFor(culture),
             IslandTerminalState.CopiedToClipboard => MivatroStrings.App.Desktop.VoiceIsland.CopiedToClipboardFor(culture),
-            IslandTerminalState.CopyFailed => MivatroStrings.App.Desktop.VoiceIsland.CopyFailedFor(culture),
+            IslandTerminalState.CopyToClipboardFailed => MivatroStrings.App.Desktop.VoiceIsland.CopyFailedFor(culture),
             IslandTerminalState.EmptyTranscript => MivatroStrings.App.Desktop.VoiceIsland.EmptyTranscriptFor(culture),
             IslandTerminalState.MicrophoneUnavailable => MivatroStrings.App.Desktop.VoiceIsland.MicrophoneUnavailableFor(culture),
             _ => MivatroStrings.App.Desktop.VoiceIsland.ErrorFor(culture),
@@ -383,17 +382,17 @@ internal static class VoiceIslandProjector
         content switch
         {
             IslandVoiceRecoveryContent { IsProcessing: true } => ImageRoot + "voice-island-rewriting-mascot.png",
-            IslandVoiceRecoveryContent { Title: VoiceRecoveryTitle.MicrophoneMissing } => ImageRoot + "voice-island-permission-microphone.png",
-            IslandVoiceRecoveryContent { Title: VoiceRecoveryTitle.CopiedToClipboard
-                or VoiceRecoveryTitle.TooShort or VoiceRecoveryTitle.TextReady } =>
+            IslandVoiceRecoveryContent { Title: VoiceRecoveryTitle.Microphone } => ImageRoot + "voice-island-permission-microphone.png",
+            IslandVoiceRecoveryContent { Title: VoiceRecoveryTitle.Copied
+                or VoiceRecoveryTitle.Unverified or VoiceRecoveryTitle.TextReady } =>
                 ImageRoot + "voice-island-copied-to-clipboard-figure.png",
             IslandVoiceRecoveryContent => ImageRoot + "voice-island-terminal-figure.png",
             IslandProcessingContent => ImageRoot + "voice-island-rewriting-mascot.png",
             IslandTerminalContent { State: IslandTerminalState.Completed } => ImageRoot + "voice-island-completed-mascot-still.png",
             IslandTerminalContent { State: IslandTerminalState.CopiedToClipboard } => ImageRoot + "voice-island-copied-to-clipboard-figure.png",
             IslandCancellationRecoveryContent => ImageRoot + "voice-island-terminal-figure.png",
-            IslandTerminalContent { State: IslandTerminalState.NotSignedIn } => ImageRoot + "voice-island-completed-mascot-still.png",
-            IslandTerminalContent { State: IslandTerminalState.MicrophoneRequired or IslandTerminalState.MicrophoneUnavailable } => ImageRoot + "voice-island-permission-microphone.png",
+            IslandTerminalContent { State: IslandTerminalState.AuthenticationRequired } => ImageRoot + "voice-island-completed-mascot-still.png",
+            IslandTerminalContent { State: IslandTerminalState.MicrophoneDenied or IslandTerminalState.MicrophoneUnavailable } => ImageRoot + "voice-island-permission-microphone.png",
             IslandUpdateAvailableContent or IslandUpdateReadyContent => ImageRoot + "voice-island-update-figure.png",
             IslandTerminalContent => ImageRoot + "voice-island-terminal-figure.png",
             IslandListeningContent or IslandRecordingTranscriptContent or IslandShortcutReminderContent => ImageRoot + "voice-island-completed-mascot-crop.png",
@@ -441,34 +440,34 @@ internal static class VoiceIslandProjector
             IslandActionKind.Undo => (
                 MivatroStrings.App.Desktop.VoiceIsland.DictionaryAutoAddedUndoFor(culture),
                 "VoiceIsland.Action.Undo"),
-            IslandActionKind.Dismiss when content is IslandVoiceRecoveryContent => (
+            IslandActionKind.Close when content is IslandVoiceRecoveryContent => (
                 MivatroStrings.App.Desktop.VoiceIsland.Feedback.DismissFor(culture),
                 "VoiceIsland.Action.Close"),
-            IslandActionKind.Dismiss when content is IslandTerminalContent
+            IslandActionKind.Close when content is IslandTerminalContent
             {
-                State: IslandTerminalState.MicrophoneRequired,
+                State: IslandTerminalState.MicrophoneDenied,
             } =>
                 (MivatroStrings.App.Desktop.VoiceIsland.Feedback.DismissFor(culture),
                     "VoiceIsland.Action.Close"),
-            IslandActionKind.Dismiss => (
+            IslandActionKind.Close => (
                 MivatroStrings.Common.Action.CloseFor(culture),
                 "VoiceIsland.Action.Close"),
-            IslandActionKind.SkipUpdate => (
+            IslandActionKind.Later => (
                 MivatroStrings.App.Desktop.VoiceIsland.UpdateLaterFor(culture),
                 "VoiceIsland.Action.Later"),
-            IslandActionKind.InstallUpdate => (
+            IslandActionKind.UpdateNow => (
                 MivatroStrings.App.Desktop.VoiceIsland.UpdateActionFor(culture),
                 "VoiceIsland.Action.Update"),
-            IslandActionKind.RestartToUpdate => (
+            IslandActionKind.Restart => (
                 MivatroStrings.App.Desktop.VoiceIsland.UpdateRestartFor(culture),
                 "VoiceIsland.Action.Restart"),
-            IslandActionKind.OpenAccount => (
+            IslandActionKind.GoToLogin => (
                 MivatroStrings.App.Desktop.VoiceIsland.GoToLoginFor(culture),
                 "VoiceIsland.Action.GoToLogin"),
-            IslandActionKind.UpgradePlan => (
+            IslandActionKind.Upgrade => (
                 MivatroStrings.App.Desktop.Account.UpgradeFor(culture),
                 "VoiceIsland.Action.Upgrade"),
-            IslandActionKind.OpenSystemSettings => (
+            IslandActionKind.OpenSettings => (
                 MivatroStrings.App.Desktop.VoiceIsland.OpenSystemSettingsFor(culture),
                 "VoiceIsland.Action.OpenSettings"),
             IslandActionKind.OpenRecovery => (
@@ -487,7 +486,7 @@ internal static class VoiceIslandProjector
                 {
                     // Copy reads as "copy again" only when the text has already been, or was meant
                     // to be, copied.
-                    Title: VoiceRecoveryTitle.CopiedToClipboard or VoiceRecoveryTitle.TooShort or VoiceRecoveryTitle.CopyFailed,
+                    Title: VoiceRecoveryTitle.Copied or VoiceRecoveryTitle.Unverified or VoiceRecoveryTitle.CopyFailed,
                 }
                     ? MivatroStrings.App.Desktop.VoiceIsland.Feedback.CopyAgainFor(culture)
                     : MivatroStrings.App.Desktop.VoiceIsland.Feedback.CopyFor(culture),
@@ -517,7 +516,7 @@ internal static class VoiceIslandProjector
             {
                 IslandActionKind.Cancel when recovery.IsProcessing =>
                     MivatroStrings.App.Desktop.VoiceIsland.Feedback.StopRetryingFor(culture),
-                IslandActionKind.Dismiss =>
+                IslandActionKind.Close =>
                     MivatroStrings.App.Desktop.VoiceIsland.Feedback.CloseFeedbackFor(culture),
                 _ => name,
             }

@@ -23,7 +23,7 @@ internal sealed record VoiceIslandActionView(
     /// </summary>
     public string AutomationName {
         get => field;
-        init => field = value; } = Text;
+        set => field = value; } = Text;
     public bool IsPrimary {
         get => field;
         init => field = value; }

@@ -34,7 +34,7 @@ internal static class VoiceIslandSurfaceGeometry
             monitor,
             host,
             position,
-            canvasHeight - (position == IslandPositionPreference.Floating
+            canvasHeight - (position == IslandPositionPreference.Bottom
                 ? VoiceIslandSurfacePresentationPolicy.FloatingTopInset(canvasHeight)
                 : 0));
     }

@@ -71,8 +71,8 @@ internal static class VoiceIslandTransitionPolicy
         }
 
         // Returning to dictation from processing switches without animation.
-        if (current.Mode == Mivatro.Application.IslandPresentationMode.Dictation
-            && previous.Mode is Mivatro.Application.IslandPresentationMode.LlmProcessing or Mivatro.Application.IslandPresentationMode.RetryProcessing)
+        if (current.Mode == Mivatro.Application.IslandPresentationMode.Listening
+            && previous.Mode is Mivatro.Application.IslandPresentationMode.Processing or Mivatro.Application.IslandPresentationMode.VoiceRecovery)
         {
             return false;
         }

@@ -81,7 +81,7 @@ internal sealed class VoiceIslandViewModel : INotifyPropertyChanged
     /// </summary>
     public bool IsRecoveryMicrophone =>
         this.projection.Scene.Presentation?.Content is IslandVoiceRecoveryContent content &&
-        content.Title == VoiceRecoveryTitle.MicrophoneUnavailable;
+        content.Title == VoiceRecoveryTitle.Microphone;
 
     public bool ShowRecoveryText => this.RecoveryText is not null;
 
@@ -341,7 +341,7 @@ internal sealed class VoiceIslandViewModel : INotifyPropertyChanged
         // The same test as IsRecoveryMicrophone, applied to the previous scene.
         var isRecoveryMicrophone =
             previous.Scene.Presentation?.Content is IslandVoiceRecoveryContent presentationContent &&
-            presentationContent.Title == VoiceRecoveryTitle.MicrophoneUnavailable;
+            presentationContent.Title == VoiceRecoveryTitle.Microphone;
         this.NotifyIfChanged(
             isRecoveryMicrophone,
             this.IsRecoveryMicrophone,

@@ -194,7 +194,7 @@ internal sealed partial class VoiceIslandWindow : Window
 
         // Attached placement does not depend on panel size, so only a floating island or one
         // returning from exit needs a new frame.
-        if (!wasHidden && (wasExiting || (geometryChanged && _positionPreference.Current == IslandPositionPreference.Floating)))
+        if (!wasHidden && (wasExiting || (geometryChanged && _positionPreference.Current == IslandPositionPreference.Bottom)))
             Reposition(forceCursorMonitor: _monitorSelection is null, updateWindowRegion: false);
         // The monitor timer runs only while the island is visible; BeginExit stops it.
         _monitorTimer.Start();
@@ -571,23 +571,23 @@ internal sealed partial class VoiceIslandWindow : Window
     }
 
     private bool IsFloatingPresentation()
-        => _positionPreference.Current != IslandPositionPreference.Attached;
+        => _positionPreference.Current != IslandPositionPreference.Top;
 
     private void SetSurfaceAlignment()
     {
         IslandRoot.HorizontalAlignment = HorizontalAlignment.Stretch;
         // Attached islands hug the top edge, so the root is top aligned; floating islands use the
         // whole hosting height.
-        IslandRoot.VerticalAlignment = _positionPreference.Current == IslandPositionPreference.Attached
+        IslandRoot.VerticalAlignment = _positionPreference.Current == IslandPositionPreference.Top
             ? VerticalAlignment.Top
             : VerticalAlignment.Stretch;
         SurfaceCanvas.HorizontalAlignment = HorizontalAlignment.Center;
         // Floating shells sit at the bottom of the hosting area; other placements anchor to the
         // top.
-        SurfaceCanvas.VerticalAlignment = _positionPreference.Current == IslandPositionPreference.Floating
+        SurfaceCanvas.VerticalAlignment = _positionPreference.Current == IslandPositionPreference.Bottom
             ? VerticalAlignment.Bottom
             : VerticalAlignment.Top;
-        bool isFloating = _positionPreference.Current != IslandPositionPreference.Attached;
+        bool isFloating = _positionPreference.Current != IslandPositionPreference.Top;
         IslandSurface.IsFloating = isFloating;
         SetRecordingLayoutMetrics(isFloating);
         UpdateSurfaceAnchor();

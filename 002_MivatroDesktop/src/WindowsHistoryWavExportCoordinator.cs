@@ -1,5 +1,6 @@
 using System.Buffers.Binary;
 using System.Security.Cryptography;
+using System.IO;
 using Mivatro.Application;
 
 namespace Mivatro.Desktop;
@@ -60,7 +61,7 @@ internal sealed class WindowsHistoryWavExportCoordinator :
         cancellationToken.ThrowIfCancellationRequested();
         lock (_lifecycleSync) {
             if (_disposed || _quiescing) {
-                return Task.FromResult(Result(HistoryCommandStatus.ShuttingDown));
+                return Task.FromResult(Result(HistoryCommandStatus.Shutdown));
             }
 
             // The first active export creates the idle signal, and the last one completes it in
@@ -158,7 +159,7 @@ internal sealed class WindowsHistoryWavExportCoordinator :
         CancellationToken cancellationToken) {
         var matchingAccount = GetMatchingAccount(account);
         if (matchingAccount is null) {
-            return Result(HistoryCommandStatus.NoAccount);
+            return Result(HistoryCommandStatus.AccountChanged);
         }
 
         using var combinedCancellation = CancellationTokenSource.CreateLinkedTokenSource(
@@ -202,17 +203,17 @@ internal sealed class WindowsHistoryWavExportCoordinator :
                 lease.Purpose != HistoryAudioReadPurpose.UserExport ||
                 audio.RecordId != target.RecordId ||
                 audio.RecordRowVersion != target.ExpectedRowVersion) {
-                return Result(HistoryCommandStatus.Conflict);
+                return Result(HistoryCommandStatus.RecordChanged);
             }
-            if (audio.Format != HistoryAudioFormat.OggOpus ||
+            if (audio.Format != HistoryAudioFormat.PcmS16Le16000MonoV1 ||
                 !IsManagedSourcePath(audio.RelativePath)) {
                 return await MarkAudioUnavailableAsync(
                     lease,
-                    HistoryAudioUnavailableReason.ContainerValidationFailed,
+                    HistoryAudioUnavailableReason.ContainerInvalid,
                     combinedCancellation.Token).ConfigureAwait(false);
             }
             if (audio.VerifiedByteLength > MaximumPcmByteLength) {
-                return Result(HistoryCommandStatus.TooLarge);
+                return Result(HistoryCommandStatus.ExportTooLarge);
             }
 
             var suggestedFileName = SuggestedFileName(audio.RelativePath);
@@ -221,7 +222,7 @@ internal sealed class WindowsHistoryWavExportCoordinator :
                     suggestedFileName,
                     operationToken).ConfigureAwait(false);
             if (selectedDestination is null) {
-                return Result(HistoryCommandStatus.Canceled);
+                return Result(HistoryCommandStatus.Cancelled);
             }
 
             // The dialog can stay open indefinitely, so cancellation and the account binding are
@@ -229,14 +230,14 @@ internal sealed class WindowsHistoryWavExportCoordinator :
             // again inside the permit, because each await can outlast a sign-out.
             operationToken.ThrowIfCancellationRequested();
             if (GetMatchingAccount(account) is null) {
-                return Result(HistoryCommandStatus.NoAccount);
+                return Result(HistoryCommandStatus.AccountChanged);
             }
 
             var destinationPath = NormalizeDestination(selectedDestination);
             // The destination may not lie inside the managed History store. It reports NotFound
             // rather than explaining the refusal.
             if (IsPathWithin(_managedHistoryRoot, destinationPath)) {
-                return Result(HistoryCommandStatus.NotFound);
+                return Result(HistoryCommandStatus.Rejected);
             }
 
             var directory = Path.GetDirectoryName(destinationPath);
@@ -255,7 +256,7 @@ internal sealed class WindowsHistoryWavExportCoordinator :
                 operationToken).ConfigureAwait(false);
             if (audioReader.Status is not HistoryAudioOpenReadStatus.Success ||
                 audioReader.Reader is null) {
-                if (audioReader.Status is HistoryAudioOpenReadStatus.StoreUnavailable) {
+                if (audioReader.Status is HistoryAudioOpenReadStatus.Unavailable) {
                     return await MarkAudioUnavailableAsync(
                         lease,
                         HistoryAudioUnavailableReason.StoreUnavailable,
@@ -263,11 +264,11 @@ internal sealed class WindowsHistoryWavExportCoordinator :
                 }
 
                 // A Success status with a null reader is treated the same as an invalid container.
-                if (audioReader.Status is HistoryAudioOpenReadStatus.InvalidContainer ||
+                if (audioReader.Status is HistoryAudioOpenReadStatus.Rejected ||
                     audioReader.Status is HistoryAudioOpenReadStatus.Success) {
                     return await MarkAudioUnavailableAsync(
                         lease,
-                        HistoryAudioUnavailableReason.ContainerValidationFailed,
+                        HistoryAudioUnavailableReason.ContainerInvalid,
                         combinedCancellation.Token).ConfigureAwait(false);
                 }
 
@@ -303,7 +304,7 @@ internal sealed class WindowsHistoryWavExportCoordinator :
 
             operationToken.ThrowIfCancellationRequested();
             if (GetMatchingAccount(account) is null) {
-                return Result(HistoryCommandStatus.NoAccount);
+                return Result(HistoryCommandStatus.AccountChanged);
             }
 
             var permit = await lease.AcquireCommitPermitAsync(
@@ -317,7 +318,7 @@ internal sealed class WindowsHistoryWavExportCoordinator :
             try {
                 operationToken.ThrowIfCancellationRequested();
                 if (GetMatchingAccount(account) is null) {
-                    publishResult = Result(HistoryCommandStatus.NoAccount);
+                    publishResult = Result(HistoryCommandStatus.AccountChanged);
                     return publishResult;
                 }
 
@@ -329,7 +330,7 @@ internal sealed class WindowsHistoryWavExportCoordinator :
                 // and content hash. Any difference returns DependencyUnavailable and leaves the
                 // destination untouched.
                 if (!destinationBefore.Matches(destinationBeforePublish)) {
-                    publishResult = Result(HistoryCommandStatus.DependencyUnavailable);
+                    publishResult = Result(HistoryCommandStatus.Unavailable);
                 }
                 else {
                     // Replace is used only when the file existed at the first snapshot, and Move
@@ -342,7 +343,7 @@ internal sealed class WindowsHistoryWavExportCoordinator :
                     // Clearing the path hands ownership of the temporary file to the destination,
                     // so the outer finally does not delete the published WAV.
                     temporaryPath = null;
-                    publishResult = Result(HistoryCommandStatus.Success);
+                    publishResult = Result(HistoryCommandStatus.Completed);
                 }
             }
             finally {
@@ -359,7 +360,7 @@ internal sealed class WindowsHistoryWavExportCoordinator :
         catch (Exception exception) when (exception is IOException ||
             exception is UnauthorizedAccessException ||
             exception is System.Security.SecurityException) {
-            return Result(HistoryCommandStatus.DependencyUnavailable);
+            return Result(HistoryCommandStatus.Unavailable);
         }
         finally {
             if (temporaryPath is not null) {
@@ -385,11 +386,11 @@ internal sealed class WindowsHistoryWavExportCoordinator :
             reason,
             cancellationToken).ConfigureAwait(false);
         return marked.Status switch {
-            HistoryCommandStatus.ConfirmationRequired => marked,
-            HistoryCommandStatus.NoAccount => marked,
-            HistoryCommandStatus.Conflict => marked,
-            HistoryCommandStatus.ShuttingDown => marked,
-            _ => Result(HistoryCommandStatus.DependencyUnavailable)
+            HistoryCommandStatus.ReadOnly => marked,
+            HistoryCommandStatus.AccountChanged => marked,
+            HistoryCommandStatus.RecordChanged => marked,
+            HistoryCommandStatus.Shutdown => marked,
+            _ => Result(HistoryCommandStatus.Unavailable)
         };
     }
 
@@ -416,7 +417,7 @@ internal sealed class WindowsHistoryWavExportCoordinator :
             // would never shrink.
             if (read == 0) {
                 throw new WavIntegrityException(
-                    HistoryAudioUnavailableReason.StoreReadFailure);
+                    HistoryAudioUnavailableReason.TerminalReadFailure);
             }
 
             hash.AppendData(buffer, offset: 0, count: read);
@@ -434,7 +435,7 @@ internal sealed class WindowsHistoryWavExportCoordinator :
             cancellationToken).ConfigureAwait(false);
         if (extraByte != 0) {
             throw new WavIntegrityException(
-                HistoryAudioUnavailableReason.StoreReadFailure);
+                HistoryAudioUnavailableReason.TerminalReadFailure);
         }
         // The SHA-256 is compared in fixed time and only after the length checks, so a short or
         // long stream is reported as a read failure rather than an integrity mismatch.
@@ -442,7 +443,7 @@ internal sealed class WindowsHistoryWavExportCoordinator :
             hash.GetHashAndReset(),
             audio.ContentSha256.Span)) {
             throw new WavIntegrityException(
-                HistoryAudioUnavailableReason.IntegrityMismatch);
+                HistoryAudioUnavailableReason.HashMismatch);
         }
     }
 
@@ -626,64 +627,61 @@ internal sealed class WindowsHistoryWavExportCoordinator :
         IHistoryAudioReadLease? lease,
         CancellationToken callerCancellation) {
         if (_shutdown.IsCancellationRequested) {
-            return HistoryCommandStatus.ShuttingDown;
+            return HistoryCommandStatus.Shutdown;
         }
         if (GetMatchingAccount(account) is null) {
-            return HistoryCommandStatus.NoAccount;
+            return HistoryCommandStatus.AccountChanged;
         }
         if (lease?.Revocation.IsCancellationRequested == true) {
-            return HistoryCommandStatus.Conflict;
+            return HistoryCommandStatus.RecordChanged;
         }
 
         return callerCancellation.IsCancellationRequested
-            ? HistoryCommandStatus.Canceled
-            : HistoryCommandStatus.DependencyUnavailable;
+            ? HistoryCommandStatus.Cancelled
+            : HistoryCommandStatus.Unavailable;
     }
 
     private static HistoryCommandStatus MapDetailStatus(HistoryReadResultKind status) =>
         status switch {
-            HistoryReadResultKind.IntegrityFailure =>
-                HistoryCommandStatus.ConfirmationRequired,
-            HistoryReadResultKind.NoAccount => HistoryCommandStatus.NoAccount,
-            HistoryReadResultKind.AccountMismatch => HistoryCommandStatus.Conflict,
-            HistoryReadResultKind.DependencyUnavailable =>
-                HistoryCommandStatus.DependencyUnavailable,
-            _ => HistoryCommandStatus.NotFound
+            HistoryReadResultKind.ReadOnly =>
+                HistoryCommandStatus.ReadOnly,
+            HistoryReadResultKind.AccountChanged => HistoryCommandStatus.AccountChanged,
+            HistoryReadResultKind.Unavailable =>
+                HistoryCommandStatus.Unavailable,
+            _ => HistoryCommandStatus.Rejected
         };
 
     private static HistoryCommandStatus MapLeaseStatus(
         HistoryAudioReadLeaseStatus status) =>
         status switch {
-            HistoryAudioReadLeaseStatus.ConfirmationRequired =>
-                HistoryCommandStatus.ConfirmationRequired,
-            HistoryAudioReadLeaseStatus.NoAccount => HistoryCommandStatus.NoAccount,
-            HistoryAudioReadLeaseStatus.AccountMismatch => HistoryCommandStatus.Conflict,
-            HistoryAudioReadLeaseStatus.DependencyUnavailable =>
-                HistoryCommandStatus.DependencyUnavailable,
-            _ => HistoryCommandStatus.NotFound
+            HistoryAudioReadLeaseStatus.ReadOnly =>
+                HistoryCommandStatus.ReadOnly,
+            HistoryAudioReadLeaseStatus.AccountChanged => HistoryCommandStatus.AccountChanged,
+            HistoryAudioReadLeaseStatus.Unavailable =>
+                HistoryCommandStatus.Unavailable,
+            _ => HistoryCommandStatus.Rejected
         };
 
     private static HistoryCommandStatus MapOpenStatus(
         HistoryAudioOpenReadStatus status) =>
         status switch {
-            HistoryAudioOpenReadStatus.StoreUnavailable => HistoryCommandStatus.DependencyUnavailable,
-            HistoryAudioOpenReadStatus.Denied => HistoryCommandStatus.DependencyUnavailable,
-            _ => HistoryCommandStatus.Conflict
+            HistoryAudioOpenReadStatus.Unavailable => HistoryCommandStatus.Unavailable,
+            _ => HistoryCommandStatus.RecordChanged
         };
 
     private static HistoryCommandStatus MapPermitStatus(
         HistoryAudioReadCommitPermitStatus status) =>
         status switch {
-            HistoryAudioReadCommitPermitStatus.NoAccount => HistoryCommandStatus.NoAccount,
-            HistoryAudioReadCommitPermitStatus.ConfirmationRequired =>
-                HistoryCommandStatus.ConfirmationRequired,
-            HistoryAudioReadCommitPermitStatus.DependencyUnavailable =>
-                HistoryCommandStatus.DependencyUnavailable,
-            _ => HistoryCommandStatus.Conflict
+            HistoryAudioReadCommitPermitStatus.AccountChanged => HistoryCommandStatus.AccountChanged,
+            HistoryAudioReadCommitPermitStatus.ReadOnly =>
+                HistoryCommandStatus.ReadOnly,
+            HistoryAudioReadCommitPermitStatus.Unavailable =>
+                HistoryCommandStatus.Unavailable,
+            _ => HistoryCommandStatus.RecordChanged
         };
 
     private static HistoryCommandResult Result(HistoryCommandStatus status) =>
-        new(status, Record: null);
+        new(status);
 
     private static void TryDelete(string path) {
         try {

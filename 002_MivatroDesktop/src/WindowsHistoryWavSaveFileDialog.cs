@@ -1,7 +1,6 @@
 using System.IO;
 using System.Windows;
 using Microsoft.Win32;
-using Mivatro.Application.Dictionary;
 
 namespace Mivatro.Desktop;
 

@@ -7,6 +7,6 @@ public enum HistoryOperationAbandonReason
 {
     DeliveryObserverUnavailable,
     DoNotSave,
-    ForgetRequested,
+    ForgetRequested = DoNotSave,
     Timeout
 }

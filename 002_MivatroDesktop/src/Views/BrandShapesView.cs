@@ -20,8 +20,3 @@ internal enum SidebarButtonKind
     DarkPill,
     Account
 }
-
-internal interface ISelectionMotion
-{
-    void RefreshMotion();
-}

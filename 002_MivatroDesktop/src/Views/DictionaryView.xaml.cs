@@ -6,7 +6,6 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Threading;
-using Mivatro.Desktop.Services.Interop;
 
 namespace Mivatro.Desktop.Views;
 

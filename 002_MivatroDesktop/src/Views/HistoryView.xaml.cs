@@ -9,7 +9,6 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
 using System.Windows.Threading;
-using Mivatro.Desktop.Services;
 
 namespace Mivatro.Desktop.Views;
 /// <summary>History screen. Owns only view mechanics; state and actions stay in the ViewModel.</summary>

@@ -1,9 +1,7 @@
 namespace Mivatro.Desktop.Views;
 
 using CommunityToolkit.Mvvm.ComponentModel;
-using Mivatro.Application.Presentation;
 using Mivatro.Desktop.Localization.Generated;
-using Mivatro.Infrastructure.Services.Stats;
 using System.ComponentModel;
 using System.Diagnostics;
 using System.Windows;

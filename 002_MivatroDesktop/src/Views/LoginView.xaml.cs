@@ -237,7 +237,7 @@ internal partial class LoginView : UserControl
     {
         // Passing reduced: true halts the mascot whatever ReduceMotion holds; callers that want it
         // running again call SetMotion afterwards.
-        Mascot.SetMotion(false, reduced: true);
+        Mascot.SetMotion(false, reduceMotion: true);
         foreach (var element in EntranceLayers)
         {
             // Clearing with null drops the animation so each layer falls back to its base value,

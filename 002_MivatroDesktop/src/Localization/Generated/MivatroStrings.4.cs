@@ -1,7 +1,6 @@
 #pragma warning disable CS1591
 namespace Mivatro.Desktop.Localization.Generated
 {
-    [global::System.CodeDom.Compiler.GeneratedCode("mivatro-i18n", "1")]
     internal static partial class MivatroStrings
     {
         internal static partial class Common

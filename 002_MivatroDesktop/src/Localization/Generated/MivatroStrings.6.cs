@@ -5,7 +5,6 @@ using System.Globalization;
 
 namespace Mivatro.Desktop.Localization.Generated;
 
-[GeneratedCode("mivatro-i18n", "1")]
 internal static partial class MivatroStrings
 {
     internal static partial class Keyboard

@@ -12,7 +12,7 @@ internal static partial class MivatroStrings
                 internal static string RewriteServiceErrorFor(global::System.Globalization.CultureInfo culture) => MivatroStrings.Get("app.desktop.voiceIsland.rewriteServiceError", culture);
                 internal static string Rewriting => MivatroStrings.Get("app.desktop.voiceIsland.rewriting");
                 internal static string RewritingFor(global::System.Globalization.CultureInfo culture) => MivatroStrings.Get("app.desktop.voiceIsland.rewriting", culture);
-                internal static string ShortcutReminder(string value1, global::System.Globalization.CultureInfo? culture = null) => MivatroStrings.Format("app.desktop.voiceIsland.shortcutReminder", culture, value1);
+                internal static string ShortcutReminder(string value1, global::System.Globalization.CultureInfo? culture = null) => MivatroStrings.Format("app.desktop.voiceIsland.shortcutReminder", culture, new object[] { value1 });
                 internal static string Starting => MivatroStrings.Get("app.desktop.voiceIsland.starting");
                 internal static string StartingFor(global::System.Globalization.CultureInfo culture) => MivatroStrings.Get("app.desktop.voiceIsland.starting", culture);
                 internal static string TextInserted => MivatroStrings.Get("app.desktop.voiceIsland.textInserted");
@@ -153,7 +153,7 @@ internal static partial class MivatroStrings
             internal static string AppleLinkSubtitleFor(global::System.Globalization.CultureInfo culture) => MivatroStrings.Get("common.auth.apple_link_subtitle", culture);
             internal static string AppleLinkTitle => MivatroStrings.Get("common.auth.apple_link_title");
             internal static string AppleLinkTitleFor(global::System.Globalization.CultureInfo culture) => MivatroStrings.Get("common.auth.apple_link_title", culture);
-            internal static string CodeResentMessage(string value1, global::System.Globalization.CultureInfo? culture = null) => MivatroStrings.Format("common.auth.code_resent_message", culture, value1);
+            internal static string CodeResentMessage(string value1, global::System.Globalization.CultureInfo? culture = null) => MivatroStrings.Format("common.auth.code_resent_message", culture, new object[] { value1 });
             internal static string CodeResentTitle => MivatroStrings.Get("common.auth.code_resent_title");
             internal static string CodeResentTitleFor(global::System.Globalization.CultureInfo culture) => MivatroStrings.Get("common.auth.code_resent_title", culture);
             internal static string Email => MivatroStrings.Get("common.auth.email");
@@ -172,7 +172,7 @@ internal static partial class MivatroStrings
             internal static string OrFor(global::System.Globalization.CultureInfo culture) => MivatroStrings.Get("common.auth.or", culture);
             internal static string ResendCode => MivatroStrings.Get("common.auth.resend_code");
             internal static string ResendCodeFor(global::System.Globalization.CultureInfo culture) => MivatroStrings.Get("common.auth.resend_code", culture);
-            internal static string ResendCodeCountdown(string value1, global::System.Globalization.CultureInfo? culture = null) => MivatroStrings.Format("common.auth.resend_code_countdown", culture, value1);
+            internal static string ResendCodeCountdown(string value1, global::System.Globalization.CultureInfo? culture = null) => MivatroStrings.Format("common.auth.resend_code_countdown", culture, new object[] { value1 });
             internal static string SignedIn => MivatroStrings.Get("common.auth.signed_in");
             internal static string SignedInFor(global::System.Globalization.CultureInfo culture) => MivatroStrings.Get("common.auth.signed_in", culture);
             internal static string SignedOut => MivatroStrings.Get("common.auth.signed_out");

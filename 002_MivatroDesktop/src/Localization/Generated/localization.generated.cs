@@ -1,6 +1,5 @@
 using System.Collections.Concurrent;
 using System.Globalization;
-using Mivatro.Desktop.Localization;
 
 namespace Mivatro.Desktop.Localization.Generated;
 

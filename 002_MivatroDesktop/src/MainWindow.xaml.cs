@@ -1,0 +1,39 @@
+using System.ComponentModel;
+using System.Windows;
+
+namespace Mivatro.Desktop;
+
+/// <summary>
+/// The app's main window: it shows the root surface MainWindowViewModel projects, with the shell's
+/// overlays, toast and transition above it. Closing it only hides it unless an exit was asked for.
+/// </summary>
+internal partial class MainWindow : Window
+{
+    private readonly MainWindowViewModel _viewModel;
+    private readonly IDesktopWindowController _windowController;
+
+    public MainWindow(
+        MainWindowViewModel viewModel,
+        IDesktopWindowController windowController,
+        IMainWindowTaskbarVisibilityController taskbarVisibility)
+    {
+        _viewModel = viewModel ?? throw new ArgumentNullException(nameof(viewModel));
+        _windowController = windowController ?? throw new ArgumentNullException(nameof(windowController));
+        InitializeComponent();
+        DataContext = viewModel;
+        taskbarVisibility.Attach(this);
+    }
+
+    private void OnContentRendered(object? sender, EventArgs e) => _viewModel.MarkInitialSurfaceShown();
+
+    private void OnClosing(object? sender, CancelEventArgs e)
+    {
+        if (_windowController.IsExplicitExitRequested)
+            return;
+
+        e.Cancel = true;
+        _windowController.HideMainWindow();
+    }
+
+    private async void OnLogoClick(object sender, RoutedEventArgs e) => await _viewModel.RegisterDiagnosticLogoTapAsync();
+}

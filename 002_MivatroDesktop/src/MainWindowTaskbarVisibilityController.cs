@@ -1,0 +1,42 @@
+namespace Mivatro.Desktop;
+
+/// <summary>
+/// Keeps the main window's taskbar button in line with the stored preference. A value applied
+/// before the window is attached is kept and set on it when it attaches.
+/// </summary>
+internal sealed class MainWindowTaskbarVisibilityController : IMainWindowTaskbarVisibilityController
+{
+    private MainWindow? _window;
+
+    public bool ShowInTaskbar { get; private set; } = true;
+
+    public void Apply(bool showInTaskbar)
+    {
+        ShowInTaskbar = showInTaskbar;
+        Update();
+    }
+
+    public void Attach(MainWindow mainWindow)
+    {
+        _window = mainWindow ?? throw new ArgumentNullException(nameof(mainWindow));
+        Update();
+    }
+
+    private void Update()
+    {
+        if (_window is not { } window)
+        {
+            return;
+        }
+
+        var show = ShowInTaskbar;
+        if (window.Dispatcher.CheckAccess())
+        {
+            window.ShowInTaskbar = show;
+        }
+        else
+        {
+            _ = window.Dispatcher.InvokeAsync(() => window.ShowInTaskbar = show);
+        }
+    }
+}

@@ -1,0 +1,222 @@
+using Microsoft.Extensions.Hosting;
+using Mivatro.Application;
+
+namespace Mivatro.Desktop;
+
+/// <summary>
+/// Joins the voice-attempt runtime (stage 6) to the island: at start it binds the three
+/// Application bridges, then turns each published attempt snapshot into the voice presentation
+/// and routes the island's Finish, Cancel and Undo buttons back to the attempt.
+/// </summary>
+internal sealed class VoiceIslandStageSixAdapter : IVoiceAttemptSnapshotPublisher, IIslandActionHandler, IHostedService
+{
+    private readonly IslandPresentationCoordinator _presentations;
+    private readonly IVoiceAttemptCommands _commands;
+    private readonly VoiceAttemptSnapshotPublisherBridge _snapshots;
+    private readonly VoiceDeliveryResultReporterBridge _deliveryResults;
+    private readonly IVoiceDeliveryResultSink _deliveryResultSink;
+    private readonly VoiceDeliveryPresentationBridge _deliveryPresentations;
+    private readonly VoiceDeliveryPresentationAdapter _deliveryPresentation;
+    private readonly object _sync = new();
+    private readonly Dictionary<IslandActionKind, Guid> _capabilities = [];
+    private IslandPresentationIdentity? _identity;
+    private IslandActionRegistrationLease? _registration;
+    private VoiceAttemptId _attemptId;
+    private long _revision;
+
+    public VoiceIslandStageSixAdapter(
+        IslandPresentationCoordinator presentations,
+        IVoiceAttemptCommands commands,
+        VoiceAttemptSnapshotPublisherBridge snapshots,
+        VoiceDeliveryResultReporterBridge deliveryResults,
+        IVoiceDeliveryResultSink deliveryResultSink,
+        VoiceDeliveryPresentationBridge deliveryPresentations,
+        VoiceDeliveryPresentationAdapter deliveryPresentation)
+    {
+        _presentations = presentations ?? throw new ArgumentNullException(nameof(presentations));
+        _commands = commands ?? throw new ArgumentNullException(nameof(commands));
+        _snapshots = snapshots ?? throw new ArgumentNullException(nameof(snapshots));
+        _deliveryResults = deliveryResults ?? throw new ArgumentNullException(nameof(deliveryResults));
+        _deliveryResultSink = deliveryResultSink ?? throw new ArgumentNullException(nameof(deliveryResultSink));
+        _deliveryPresentations = deliveryPresentations ?? throw new ArgumentNullException(nameof(deliveryPresentations));
+        _deliveryPresentation = deliveryPresentation ?? throw new ArgumentNullException(nameof(deliveryPresentation));
+    }
+
+    /// <summary>
+    /// Binds before the voice runtime starts (it is registered ahead of it), so no snapshot or
+    /// delivery result is dropped by an unbound bridge.
+    /// </summary>
+    public Task StartAsync(CancellationToken cancellationToken)
+    {
+        _snapshots.Bind(this);
+        _deliveryResults.Bind(_deliveryResultSink);
+        _deliveryPresentations.Bind(_deliveryPresentation);
+        return Task.CompletedTask;
+    }
+
+    public Task StopAsync(CancellationToken cancellationToken)
+    {
+        lock (_sync)
+            ReleaseLocked();
+        return Task.CompletedTask;
+    }
+
+    public bool TryPublish(VoiceAttemptSnapshot snapshot)
+    {
+        ArgumentNullException.ThrowIfNull(snapshot);
+        lock (_sync)
+        {
+            var identity = new IslandPresentationIdentity(
+                IslandPresentationOwnerKind.Voice, snapshot.AttemptId.Value, snapshot.OwnerGeneration);
+            if (_identity != identity)
+            {
+                ReleaseLocked();
+                _identity = identity;
+                _attemptId = snapshot.AttemptId;
+            }
+
+            // Snapshots may arrive out of order; an older revision changes nothing.
+            if (snapshot.Revision < _revision)
+                return false;
+            _revision = snapshot.Revision;
+            var content = snapshot.PresentationDismissed ? null : ContentFor(snapshot);
+            if (content is null)
+            {
+                if (snapshot.Phase is VoiceAttemptPhase.Terminal || snapshot.PresentationDismissed)
+                    _presentations.Withdraw(identity, snapshot.Revision);
+                return true;
+            }
+
+            var actions = ActionsFor(snapshot, content);
+            if (actions.Count > 0 && _registration is null)
+            {
+                var registration = _presentations.RegisterActionHandler(identity, this);
+                _registration = registration.Lease;
+                if (registration.Lease is null)
+                    actions.Clear();
+            }
+
+            var result = _presentations.Submit(new IslandPresentationRequest(
+                identity,
+                snapshot.Revision,
+                snapshot.AccountBinding,
+                IslandPresentationPriority.Voice,
+                content,
+                AutoHideFor(content),
+                actions));
+            return result.Kind is IslandSubmissionKind.Accepted or IslandSubmissionKind.Updated
+                or IslandSubmissionKind.Duplicate or IslandSubmissionKind.Replaced;
+        }
+    }
+
+    public async ValueTask HandleAsync(IslandActionInvocation invocation, CancellationToken registrationLifetimeCancellation)
+    {
+        VoiceAttemptId attemptId;
+        lock (_sync)
+        {
+            if (_identity != invocation.PresentationIdentity ||
+                !_capabilities.TryGetValue(invocation.Kind, out var capability) || capability != invocation.CapabilityId)
+                return;
+            attemptId = _attemptId;
+        }
+
+        _ = invocation.Kind switch
+        {
+            IslandActionKind.Finish => await _commands.RequestFinishAsync(attemptId, registrationLifetimeCancellation).ConfigureAwait(false),
+            IslandActionKind.Cancel => await _commands.RequestCancelAsync(attemptId, registrationLifetimeCancellation).ConfigureAwait(false),
+            IslandActionKind.Undo => await _commands.RequestUndoAsync(attemptId, registrationLifetimeCancellation).ConfigureAwait(false),
+            _ => false
+        };
+    }
+
+    private List<IslandActionRequest> ActionsFor(VoiceAttemptSnapshot snapshot, IslandPresentationContent content)
+    {
+        var actions = new List<IslandActionRequest>();
+        void Add(IslandActionKind kind, bool allowed)
+        {
+            if (!allowed)
+                return;
+            if (!_capabilities.TryGetValue(kind, out var capability))
+                _capabilities[kind] = capability = Guid.NewGuid();
+            actions.Add(new IslandActionRequest(capability, kind));
+        }
+
+        if (content is IslandListeningContent or IslandRecordingTranscriptContent)
+        {
+            Add(IslandActionKind.Cancel, snapshot.CanCancel);
+            Add(IslandActionKind.Finish, snapshot.CanFinish);
+        }
+        else if (content is IslandCancellationRecoveryContent)
+        {
+            Add(IslandActionKind.Undo, snapshot.CanUndo);
+        }
+
+        return actions;
+    }
+
+    private static IslandPresentationContent? ContentFor(VoiceAttemptSnapshot snapshot)
+    {
+        var level = double.IsFinite(snapshot.NormalizedVoiceLevel) ? Math.Clamp(snapshot.NormalizedVoiceLevel, 0, 1) : 0;
+        return snapshot.Phase switch
+        {
+            VoiceAttemptPhase.Starting or VoiceAttemptPhase.Listening or VoiceAttemptPhase.Priming or
+                VoiceAttemptPhase.Recording or VoiceAttemptPhase.RecordingCandidate or VoiceAttemptPhase.RecordingHold =>
+                string.IsNullOrWhiteSpace(snapshot.PreviewText)
+                    ? new IslandListeningContent(level, snapshot.CanFinish)
+                    : new IslandRecordingTranscriptContent(snapshot.PreviewText, level, snapshot.CanFinish),
+            VoiceAttemptPhase.Processing or VoiceAttemptPhase.Finishing or VoiceAttemptPhase.Stopping or
+                VoiceAttemptPhase.EndingCapture or VoiceAttemptPhase.EndingActionCapture =>
+                new IslandProcessingContent(snapshot.DeliveryPending ? IslandProcessingStage.Delivering : IslandProcessingStage.Rewriting),
+            VoiceAttemptPhase.CancellationRecovery when !string.IsNullOrWhiteSpace(snapshot.PreviewText) =>
+                new IslandCancellationRecoveryContent(snapshot.PreviewText),
+            VoiceAttemptPhase.Terminal => TerminalContentFor(snapshot),
+            _ => null
+        };
+    }
+
+    /// <summary>
+    /// A completed attempt stays in processing while its text is delivered; the coordinator
+    /// finalizes it from the delivery outcome. Cancelled or superseded attempts leave the island.
+    /// </summary>
+    private static IslandPresentationContent? TerminalContentFor(VoiceAttemptSnapshot snapshot) => snapshot.Outcome switch
+    {
+        VoiceAttemptCompleted when snapshot.DeliveryPending => new IslandProcessingContent(IslandProcessingStage.Delivering),
+        VoiceAttemptCompleted => null,
+        VoiceAttemptCancelled => null,
+        VoiceAttemptMicrophoneUnavailable => new IslandTerminalContent(IslandTerminalState.MicrophoneUnavailable),
+        VoiceAttemptFailed failed => failed.Reason switch
+        {
+            VoiceAttemptFailureReason.AuthenticationRequired => new IslandTerminalContent(IslandTerminalState.AuthenticationRequired),
+            VoiceAttemptFailureReason.MembershipQuotaExceeded => new IslandTerminalContent(IslandTerminalState.QuotaExceeded),
+            VoiceAttemptFailureReason.StreamFailed => new IslandTerminalContent(IslandTerminalState.StreamFailed),
+            VoiceAttemptFailureReason.TranscriptionFinishTimeout => new IslandTerminalContent(IslandTerminalState.TranscriptionTimedOut),
+            VoiceAttemptFailureReason.TranscriptionRewriteFailed => new IslandTerminalContent(IslandTerminalState.RewriteServiceError),
+            VoiceAttemptFailureReason.NoAudioBuffersProducedDuringStartup => new IslandTerminalContent(IslandTerminalState.NoAudioInput),
+            VoiceAttemptFailureReason.NoAccurateSpeechStarted or VoiceAttemptFailureReason.NoSpeech =>
+                new IslandTerminalContent(IslandTerminalState.EmptyTranscript),
+            VoiceAttemptFailureReason.AudioChanged => new IslandTerminalContent(IslandTerminalState.MicrophoneUnavailable),
+            VoiceAttemptFailureReason.TranscriptionCancelled or VoiceAttemptFailureReason.SessionSuperseded => null,
+            _ => new IslandTerminalContent(IslandTerminalState.Error)
+        },
+        _ => null
+    };
+
+    /// <summary>The auto-hide policy the coordinator expects for each kind of voice content.</summary>
+    private static IslandAutoHidePolicy AutoHideFor(IslandPresentationContent content) => content switch
+    {
+        IslandCompletedContent => IslandAutoHidePolicy.Completed,
+        IslandTerminalContent { State: IslandTerminalState.EmptyTranscript or IslandTerminalState.ActivationRaceSuppressed
+            or IslandTerminalState.CopiedToClipboard or IslandTerminalState.QuotaExceeded } => IslandAutoHidePolicy.None,
+        IslandTerminalContent => IslandAutoHidePolicy.OrdinaryTerminal,
+        _ => IslandAutoHidePolicy.None
+    };
+
+    private void ReleaseLocked()
+    {
+        _registration?.Dispose();
+        _registration = null;
+        _identity = null;
+        _capabilities.Clear();
+        _revision = 0;
+    }
+}
