@@ -10,7 +10,7 @@ public class AnalyticsEventRegistryTests
             .Set("operation", AnalyticsValue.Text(operation))), out _);
 
     [Fact]
-    public void Operation_events_accept_only_their_family_operations_and_known_names()
+    public void OperationEventsAcceptOnlyTheirFamilyOperationsAndKnownNames()
     {
         Assert.True(Accepts("mivatro.history.operation_started", AnalyticsOperations.Copy));
         Assert.False(Accepts("mivatro.dictionary.operation_started", AnalyticsOperations.Copy));

@@ -16,7 +16,7 @@ public class ContextUploadTests
             ContextSelectionState.Empty, ContextValue.Read("", 30003, Origin)));
 
     [Fact]
-    public void Accepted_material_uploads_the_app_and_clears_the_empty_cursor_keys()
+    public void AcceptedMaterialUploadsTheAppAndClearsTheEmptyCursorKeys()
     {
         using var session = NewSession();
         Assert.True(session.Accept(Result(ContextCaptureStage.C1)));
@@ -32,7 +32,7 @@ public class ContextUploadTests
     }
 
     [Fact]
-    public void Results_of_another_stage_and_suppressed_sessions_upload_nothing()
+    public void ResultsOfAnotherStageAndSuppressedSessionsUploadNothing()
     {
         using var session = NewSession();
         Assert.False(session.Accept(Result(ContextCaptureStage.C2)));
