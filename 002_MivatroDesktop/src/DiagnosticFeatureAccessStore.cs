@@ -9,14 +9,14 @@ namespace Mivatro.Desktop;
 /// </summary>
 internal sealed class DiagnosticFeatureAccessStore(ISettingsStore settings, TimeProvider timeProvider)
 {
-    internal const int RequiredTaps = 7;
+    private const int RequiredTaps = 7;
     private static readonly TimeSpan MaximumTapGap = TimeSpan.FromSeconds(2);
     private const string UnlockedKey = "diagnostics_unlocked";
     private readonly object _sync = new();
     private int _taps;
     private DateTimeOffset _lastTap;
 
-    public async Task<bool> IsUnlockedAsync()
+    private async Task<bool> IsUnlockedAsync()
     {
         JsonObject document = (await settings.LoadAsync().ConfigureAwait(false)).CreateDocumentCopy();
         return document[UnlockedKey] is JsonValue value && value.TryGetValue(out bool unlocked) && unlocked;

@@ -6,8 +6,8 @@ using Mivatro.Application;
 namespace Mivatro.Desktop;
 
 /// <summary>
-/// Dictionary screen state: pages of manual or automatically learned entries, search, the add,
-/// edit and delete dialogs and the Typeless import.
+/// Dictionary screen state: pages of the manual entries, search, the add, edit and delete dialogs
+/// and the Typeless import.
 /// </summary>
 internal sealed partial class DictionaryViewModel : ObservableObject
 {
@@ -20,7 +20,6 @@ internal sealed partial class DictionaryViewModel : ObservableObject
     private DictionaryItemViewModel? _editedEntry;
     private DictionaryItemViewModel? _pendingDelete;
 
-    [ObservableProperty] private DictionaryEntrySource _source = DictionaryEntrySource.Manual;
     [ObservableProperty] private bool _isSearchOpen;
     [ObservableProperty] private string _searchText = string.Empty;
     [ObservableProperty] private bool _isMoreMenuOpen;
@@ -37,7 +36,6 @@ internal sealed partial class DictionaryViewModel : ObservableObject
     private bool _isTypelessImportDialogOpen;
     [ObservableProperty] private bool _isTypelessImportRunning;
     [ObservableProperty] private bool _isTypelessImportFailed;
-    [ObservableProperty] private TypelessDictionaryImportSummary? _typelessImportSummary;
 
     public DictionaryViewModel(
         IDictionaryService dictionary,
@@ -56,8 +54,6 @@ internal sealed partial class DictionaryViewModel : ObservableObject
 
     public bool IsOverlayOpen => IsEditDialogOpen || IsDeleteDialogOpen || IsTypelessImportDialogOpen;
 
-    public bool IsEditing => _editedEntry is not null;
-
     public bool CanLoadMore => _page.CanLoadMore;
 
     public bool IsInitialLoading => _page.IsInitialLoading;
@@ -75,8 +71,6 @@ internal sealed partial class DictionaryViewModel : ObservableObject
     }
 
     internal void RefreshLocalization() => OnPropertyChanged(string.Empty);
-
-    partial void OnSourceChanged(DictionaryEntrySource value) => _ = ReloadAsync();
 
     partial void OnSearchTextChanged(string value) => _ = ReloadAsync();
 
@@ -99,7 +93,7 @@ internal sealed partial class DictionaryViewModel : ObservableObject
         RaisePageState();
         try
         {
-            var page = await _dictionary.GetPageAsync(Source, Query(), PageSize, _page.NextCursor, CancellationToken.None);
+            var page = await _dictionary.GetPageAsync(DictionaryEntrySource.Manual, Query(), PageSize, _page.NextCursor, CancellationToken.None);
             if (generation == _loadGeneration)
                 Append(page);
         }
@@ -126,7 +120,6 @@ internal sealed partial class DictionaryViewModel : ObservableObject
         IsMoreMenuOpen = false;
         _editedEntry = null;
         DialogText = string.Empty;
-        OnPropertyChanged(nameof(IsEditing));
         IsEditDialogOpen = true;
     }
 
@@ -137,7 +130,6 @@ internal sealed partial class DictionaryViewModel : ObservableObject
             return;
         _editedEntry = entry;
         DialogText = entry.Term;
-        OnPropertyChanged(nameof(IsEditing));
         IsEditDialogOpen = true;
     }
 
@@ -194,7 +186,6 @@ internal sealed partial class DictionaryViewModel : ObservableObject
     {
         IsMoreMenuOpen = false;
         IsTypelessImportFailed = false;
-        TypelessImportSummary = null;
         IsTypelessImportDialogOpen = true;
     }
 
@@ -209,7 +200,6 @@ internal sealed partial class DictionaryViewModel : ObservableObject
         try
         {
             var summary = await _typelessImport.ImportAsync(null, CancellationToken.None);
-            TypelessImportSummary = summary;
             IsTypelessImportFailed = summary.Failed > 0;
         }
         catch (Exception exception) when (exception is not OperationCanceledException)
@@ -237,7 +227,7 @@ internal sealed partial class DictionaryViewModel : ObservableObject
         RaisePageState();
         try
         {
-            var page = await _dictionary.GetPageAsync(Source, Query(), PageSize, null, CancellationToken.None);
+            var page = await _dictionary.GetPageAsync(DictionaryEntrySource.Manual, Query(), PageSize, null, CancellationToken.None);
             if (generation != _loadGeneration)
                 return;
             _page.HasLoaded = true;
@@ -281,7 +271,6 @@ internal sealed partial class DictionaryViewModel : ObservableObject
         IsEditDialogOpen = false;
         IsDeleteDialogOpen = false;
         IsTypelessImportDialogOpen = false;
-        OnPropertyChanged(nameof(IsEditing));
     }
 
     private void RaisePageState()

@@ -8,7 +8,7 @@ namespace Mivatro.Desktop;
 
 /// <summary>
 /// History screen state: pages of the signed-in account's records, search, the retention policy,
-/// the per-entry More menu and the delete and retention-change confirmations.
+/// the per-entry More menu and the confirmation dialogs.
 /// </summary>
 internal sealed partial class HistoryViewModel : ObservableObject
 {
@@ -20,8 +20,6 @@ internal sealed partial class HistoryViewModel : ObservableObject
     private long _policyGeneration;
     private long _loadVersion;
     private Task? _watchTask;
-    private HistoryItemViewModel? _pendingDelete;
-    private HistoryRetentionPolicy? _pendingRetention;
 
     [ObservableProperty] private HistoryRetentionPolicy _retentionPolicy = HistoryRetentionPolicy.Forever;
     [ObservableProperty] private bool _isSearchOpen;
@@ -121,16 +119,6 @@ internal sealed partial class HistoryViewModel : ObservableObject
     }
 
     [RelayCommand]
-    private void Delete(HistoryItemViewModel? entry)
-    {
-        if (entry is null || !entry.CanDelete)
-            return;
-        DismissEntryMenus();
-        _pendingDelete = entry;
-        IsDeleteDialogOpen = true;
-    }
-
-    [RelayCommand]
     private async Task SelectRetentionAsync(HistoryRetentionOption? option)
     {
         if (option is null || option.Policy == RetentionPolicy)
@@ -139,35 +127,11 @@ internal sealed partial class HistoryViewModel : ObservableObject
         // A shorter policy deletes records, so it waits for confirmation.
         if (option.Policy < RetentionPolicy)
         {
-            _pendingRetention = option.Policy;
             IsRetentionDialogOpen = true;
             return;
         }
 
-        await ApplyRetentionAsync(option.Policy, confirmDestructive: false);
-    }
-
-    [RelayCommand]
-    private async Task ConfirmOverlayAsync()
-    {
-        var entry = _pendingDelete;
-        var retention = _pendingRetention;
-        CloseOverlays();
-        if (entry is not null && Scope() is { } account)
-        {
-            var result = await _history.DeleteAsync(account, entry.Target, CancellationToken.None);
-            var deleted = result.Status == HistoryCommandStatus.Completed;
-            if (deleted)
-                Entries.Remove(entry);
-            _toasts?.Show(
-                deleted ? MivatroStrings.App.Desktop.History.DeleteSucceeded : MivatroStrings.App.Desktop.History.DeleteFailed,
-                deleted ? AppToastKind.Success : AppToastKind.Error);
-            ApplySectionTitles();
-        }
-        else if (retention is { } policy)
-        {
-            await ApplyRetentionAsync(policy, confirmDestructive: true);
-        }
+        await ApplyRetentionAsync(option.Policy);
     }
 
     [RelayCommand]
@@ -255,12 +219,12 @@ internal sealed partial class HistoryViewModel : ObservableObject
         RetentionPolicy = policy;
     }
 
-    private async Task ApplyRetentionAsync(HistoryRetentionPolicy policy, bool confirmDestructive)
+    private async Task ApplyRetentionAsync(HistoryRetentionPolicy policy)
     {
         if (Scope() is not { } account)
             return;
         var result = await _history.SetRetentionPolicyAsync(
-            new HistoryRetentionChange(account, policy, confirmDestructive, _policyGeneration),
+            new HistoryRetentionChange(account, policy, ConfirmDestructiveChange: false, _policyGeneration),
             CancellationToken.None);
         if (result.Status != HistoryCommandStatus.Completed)
         {
@@ -307,8 +271,6 @@ internal sealed partial class HistoryViewModel : ObservableObject
 
     private void CloseOverlays()
     {
-        _pendingDelete = null;
-        _pendingRetention = null;
         IsDeleteDialogOpen = false;
         IsRetentionDialogOpen = false;
     }

@@ -147,7 +147,7 @@ internal static class VoiceIslandProjector
         // null.
         var secondary = recoveryContent is null && visibleActions.Length > 0 ? visibleActions[^1] : null;
         var primary = recoveryContent is null && visibleActions.Length > 1 ? visibleActions[0] : null;
-        // MicrophoneRequired ignores the ordering rule: Open Settings is secondary and Close is
+        // MicrophoneDenied ignores the ordering rule: Open Settings is secondary and Close is
         // primary, matched by automation id; either is null when the scene lacks that action.
         if (content is IslandTerminalContent { State: IslandTerminalState.MicrophoneDenied })
         {

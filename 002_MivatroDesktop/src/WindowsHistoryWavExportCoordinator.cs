@@ -15,7 +15,7 @@ internal sealed class WindowsHistoryWavExportCoordinator :
     /// <summary>
     /// RIFF chunk size is 36 + data length and must fit in a uint. For example, a data length of
     /// uint.MaxValue - 36 gives a chunk size of exactly uint.MaxValue; anything larger is rejected
-    /// as TooLarge before the dialog opens.
+    /// as ExportTooLarge before the dialog opens.
     /// </summary>
     private const long MaximumPcmByteLength = uint.MaxValue - 36L;
     private readonly IHistoryRepository _repository;
@@ -197,7 +197,7 @@ internal sealed class WindowsHistoryWavExportCoordinator :
                     lease.Revocation);
             var operationToken = operationCancellation.Token;
             // The lease must match the caller's exact account, purpose, record and row version. A
-            // record edited since the caller read it gives Conflict instead of exporting different
+            // record edited since the caller read it gives RecordChanged instead of exporting different
             // audio.
             if (lease.Account != account ||
                 lease.Purpose != HistoryAudioReadPurpose.UserExport ||
@@ -327,7 +327,7 @@ internal sealed class WindowsHistoryWavExportCoordinator :
                         destinationPath,
                         operationToken).ConfigureAwait(false);
                 // Matches compares existence and, for an existing file, length, last write time
-                // and content hash. Any difference returns DependencyUnavailable and leaves the
+                // and content hash. Any difference returns Unavailable and leaves the
                 // destination untouched.
                 if (!destinationBefore.Matches(destinationBeforePublish)) {
                     publishResult = Result(HistoryCommandStatus.Unavailable);
@@ -347,7 +347,7 @@ internal sealed class WindowsHistoryWavExportCoordinator :
                 }
             }
             finally {
-                // The permit is released on every path, including the early NoAccount return,
+                // The permit is released on every path, including the early AccountChanged return,
                 // before the lease is disposed in the outer finally.
                 await permit.Permit.DisposeAsync();
             }
@@ -375,7 +375,7 @@ internal sealed class WindowsHistoryWavExportCoordinator :
 
     /// <summary>
     /// Only the listed repository statuses are passed through. Every other status, including
-    /// success, reports DependencyUnavailable, because the export itself did not produce a file.
+    /// success, reports Unavailable, because the export itself did not produce a file.
     /// </summary>
     private async Task<HistoryCommandResult> MarkAudioUnavailableAsync(
         IHistoryAudioReadLease lease,
@@ -620,7 +620,7 @@ internal sealed class WindowsHistoryWavExportCoordinator :
     /// <summary>
     /// Causes are checked in priority order: shutdown, then account change, then lease revocation,
     /// then the caller's own cancel. A cancellation with none of these set is reported as
-    /// DependencyUnavailable.
+    /// Unavailable.
     /// </summary>
     private HistoryCommandStatus CancellationStatus(
         HistoryAccountScope account,

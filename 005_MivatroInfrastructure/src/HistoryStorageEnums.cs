@@ -97,14 +97,13 @@ public enum HistoryStorageCanonicalOutcome
     EmptyTranscript
 }
 
-/// <summary>Names match history_deletion_jobs.DeletionScope; Attempt is the record scope.</summary>
+/// <summary>Names match history_deletion_jobs.DeletionScope.</summary>
 public enum HistoryStorageDeletionScope
 {
     RecordAndAudio,
     AudioOnly,
     OrphanAudio,
-    RetentionSweep,
-    Attempt = RecordAndAudio
+    RetentionSweep
 }
 
 public enum HistoryStorageDeletionFailureCode
@@ -130,8 +129,7 @@ public enum HistoryStorageWriteResultKind
     Applied,
     Rejected,
     Stale,
-    Conflict,
-    Success = Committed
+    Conflict
 }
 
 /// <summary>Writer queue priorities; a lower value is written first.</summary>

@@ -53,7 +53,7 @@ public sealed class JsonCommunityWelcomeStateStore(ISettingsStore settingsStore)
                     cancellationToken)
                 .ConfigureAwait(false);
             // Any kind other than Updated is treated as failure and reported with that kind.
-            if (result.Kind is not SettingsWriteResultKind.Updated)
+            if (result.Kind is not SettingsWriteResultKind.Committed)
                 throw new InvalidOperationException($"Unable to persist the community welcome state: {result.Kind}.");
         }
         finally

@@ -76,7 +76,7 @@ public sealed class JsonKeyboardConfigurationStore : IKeyboardConfigurationStore
             return new KeyboardConfigurationResetRequired(snapshot.DocumentRevision);
         }
 
-        if (storeResult.Kind == SettingsWriteResultKind.Success)
+        if (storeResult.Kind == SettingsWriteResultKind.Committed)
         {
             // The repaired set is reported only when a repair was needed and the store reports a
             // change. Otherwise the known safe set is projected without reparsing.

@@ -100,7 +100,7 @@ public sealed class JsonMicrophonePreferenceStore : IMicrophonePreferenceStore
                 cancellationToken)
             .ConfigureAwait(false);
 
-        return result.Kind == SettingsWriteResultKind.Written
+        return result.Kind == SettingsWriteResultKind.Committed
             ? MicrophonePreferenceWriteResult.Written()
             : MicrophonePreferenceWriteResult.Failed(MapFailure(result));
     }

@@ -27,8 +27,5 @@ public enum SettingsWriteResultKind
     ValidationFailed,
     Failed,
     UnsupportedDocumentSchema,
-    Updated = Committed,
-    Succeeded = Committed,
-    Success = Committed,
-    Written = Committed
+    Succeeded = Committed
 }

@@ -39,7 +39,7 @@ public sealed partial class SqliteHistoryStore : IHistoryRepository, IHistoryAud
                 await deleteJob.ExecuteNonQueryAsync(token).ConfigureAwait(false);
             }
             // Any other scope, or no AttemptId, removes only the job and still reports success.
-            if (attemptIdentity.Scope == HistoryStorageDeletionScope.Attempt && attemptIdentity.AttemptId.HasValue)
+            if (attemptIdentity.Scope == HistoryStorageDeletionScope.RecordAndAudio && attemptIdentity.AttemptId.HasValue)
             {
                 await using var deleteRecord = connection.CreateCommand();
                 deleteRecord.Transaction = transaction;
@@ -68,11 +68,11 @@ public sealed partial class SqliteHistoryStore : IHistoryRepository, IHistoryAud
             await transaction.CommitAsync(token).ConfigureAwait(false);
             // This runs only after the commit succeeds, so it never fires for a rolled-back
             // change.
-            if (attemptIdentity.Scope == HistoryStorageDeletionScope.Attempt && attemptIdentity.AttemptId.HasValue)
+            if (attemptIdentity.Scope == HistoryStorageDeletionScope.RecordAndAudio && attemptIdentity.AttemptId.HasValue)
             {
                 cej.CompletePendingDeletion(attemptIdentity.AttemptId.Value);
             }
-            return new HistoryStorageWriteResult(HistoryStorageWriteResultKind.Success);
+            return new HistoryStorageWriteResult(HistoryStorageWriteResultKind.Committed);
         }
     }
     private sealed class io

@@ -57,7 +57,7 @@ public sealed partial class SqliteHistoryStore : IHistoryRepository, IHistoryAud
 
                 await transaction.CommitAsync(token).ConfigureAwait(false);
                 return new HistoryStorageWriteResult(
-                    HistoryStorageWriteResultKind.Success,
+                    HistoryStorageWriteResultKind.Committed,
                     PolicyGeneration: policy.PolicyGeneration,
                     QueryRevision: policy.QueryRevision);
             }
@@ -132,7 +132,7 @@ public sealed partial class SqliteHistoryStore : IHistoryRepository, IHistoryAud
 
             await transaction.CommitAsync(token).ConfigureAwait(false);
             return new HistoryStorageWriteResult(
-                HistoryStorageWriteResultKind.Success,
+                HistoryStorageWriteResultKind.Committed,
                 PolicyGeneration: nextGeneration,
                 QueryRevision: nextRevision);
         }

@@ -3,14 +3,12 @@ using Mivatro.Application;
 namespace Mivatro.Infrastructure;
 
 /// <summary>
-/// Reads the personal dictionary of the Typeless app for import. Neither the Typeless local store
-/// nor its service address is described anywhere in this project, so no store is recognised and
-/// every read reports that no Typeless data was found (TypelessDictionaryImportFailure.DataNotFound).
+/// Plain stand-in for the Typeless dictionary import: neither the Typeless local store nor its
+/// service is described anywhere in this project, so nothing is read and every call fails with
+/// TypelessDictionaryImportFailure.DataNotFound (the exception's default failure).
 /// </summary>
 public sealed class TypelessDictionaryImportSource(HttpClient httpClient) : ITypelessDictionarySource
 {
-    private readonly HttpClient _httpClient = httpClient ?? throw new ArgumentNullException(nameof(httpClient));
-
     public Task<IReadOnlyList<string>> GetTermsAsync(CancellationToken cancellationToken)
     {
         cancellationToken.ThrowIfCancellationRequested();

@@ -12,6 +12,4 @@ internal enum ContextIpcKind
     ReadEnded = 4,
     Exit = 8,
     StageEnded = 11,
-    Start = Read,
-    Cancel = CancelRead,
 }

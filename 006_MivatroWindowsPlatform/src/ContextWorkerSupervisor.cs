@@ -395,7 +395,7 @@ internal sealed class ContextWorkerSupervisor : IAsyncDisposable
                     dispatchTimestamp + (long)(Stopwatch.Frequency * (timeout / 1000d)))
                 { SelfProcessId = Environment.ProcessId };
                 message = new ContextIpcMessage(
-                    ContextIpcKind.Start,
+                    ContextIpcKind.Read,
                     generation,
                     4,
                     "context",
@@ -410,7 +410,7 @@ internal sealed class ContextWorkerSupervisor : IAsyncDisposable
             {
                 timeout = Math.Max(1, (int)(_phaseDeadline - Now));
                 message = new ContextIpcMessage(
-                    ContextIpcKind.Cancel,
+                    ContextIpcKind.CancelRead,
                     generation,
                     4,
                     "context",

@@ -12,6 +12,5 @@ public enum HistoryReadResultKind
     ReadOnly,
     Unavailable,
     AccountChanged,
-    Succeeded = Success,
     Found = Success
 }

@@ -5,16 +5,15 @@ using System.Threading.Tasks;
 
 /// <summary>
 /// Serialized events observed by the single voice-engine owner loop.
-/// Capture and transcription events carry their stale-detection connection
-/// generation.
+/// Transcription events carry their stale-detection connection generation.
 /// </summary>
 internal abstract record VoiceEngineEvent(
     VoiceOperationIdentity? Identity = null,
     long ConnectionGeneration = 0);
 
 /// <summary>
-/// Wraps a capture event, taking its identity and connection generation so stale captures can be
-/// recognized.
+/// Wraps a capture event, taking its operation identity; a capture has no connection generation,
+/// so it carries 0.
 /// </summary>
 internal sealed record VoiceEngineCaptureEvent(
     VoiceCaptureEvent Capture) : VoiceEngineEvent(

@@ -243,9 +243,7 @@ public enum RootRecoveryAction
 {
     RetryRootResolution,
     Logout,
-    CloseApplication,
-    Retry = RetryRootResolution,
-    Exit = CloseApplication
+    CloseApplication
 }
 
 public enum RootResolutionFailureCode

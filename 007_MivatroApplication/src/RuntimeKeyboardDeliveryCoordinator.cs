@@ -13,7 +13,7 @@ public sealed class RuntimeKeyboardDeliveryCoordinator :
     IRuntimeKeyboardCommandQueue,
     IAsyncDisposable
 {
-    public static readonly TimeSpan AcknowledgementTimeout = TimeSpan.FromSeconds(2);
+    private static readonly TimeSpan AcknowledgementTimeout = TimeSpan.FromSeconds(2);
     private const int QueueCapacity = 64;
 
     private sealed record Consumer(RuntimeKeyboardConsumerLease Lease, IRuntimeKeyboardIntentSink Sink, CancellationTokenSource Lifetime);

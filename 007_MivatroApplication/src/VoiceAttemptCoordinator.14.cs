@@ -50,8 +50,7 @@ public sealed partial class VoiceAttemptCoordinator
         internal DictionaryLearningSource LearningSource { get; init; } = learningSource;
         internal AuthenticationAccountBinding AccountBinding => Identity.AccountBinding;
         /// <summary>
-        /// A capture identity exists up front only if capture was already ready at creation.
-        /// Otherwise it stays null until set later.
+        /// Null until the capture of the promoted candidate is handed over.
         /// </summary>
         internal VoiceCaptureIdentity? CaptureIdentity { get; set; }
         internal IVoiceCaptureSession? CaptureSession { get; set; }

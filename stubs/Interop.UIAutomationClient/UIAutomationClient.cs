@@ -9,13 +9,9 @@ namespace Interop.UIAutomationClient;
 
 public enum TextPatternRangeEndpoint { TextPatternRangeEndpoint_Start = 0, TextPatternRangeEndpoint_End = 1 }
 
-public enum TextUnit
-{
-    TextUnit_Character = 0, TextUnit_Format = 1, TextUnit_Word = 2, TextUnit_Line = 3,
-    TextUnit_Paragraph = 4, TextUnit_Page = 5, TextUnit_Document = 6,
-}
+public enum TextUnit { TextUnit_Character = 0 }
 
-public enum TreeScope { TreeScope_Element = 1, TreeScope_Children = 2, TreeScope_Descendants = 4, TreeScope_Subtree = 7 }
+public enum TreeScope { TreeScope_Element = 1 }
 
 public abstract class UIA_ControlTypeIds
 {
@@ -143,11 +139,7 @@ public interface IUIAutomation2 : IUIAutomation
 
 public interface IUIAutomation3 : IUIAutomation2 { }
 
-public interface IUIAutomation4 : IUIAutomation3 { }
-
-public interface IUIAutomation5 : IUIAutomation4 { }
-
-public interface IUIAutomation6 : IUIAutomation5 { }
+public interface IUIAutomation6 : IUIAutomation3 { }
 
 /// <summary>The CUIAutomation8 coclass; without the Windows host it is not registered.</summary>
 public class CUIAutomation8Class
