@@ -76,8 +76,9 @@ internal partial class App : System.Windows.Application
         window.Show();
         await services.GetRequiredService<MainWindowViewModel>().InitializeAsync(
             callback is null ? OnboardingEntrypoint.Startup : OnboardingEntrypoint.ExternalActivation);
-        if (callback is not null)
-            await services.GetRequiredService<IAuthenticationCallbackHandler>().HandleAsync(callback, CancellationToken.None);
+        if (callback is not null &&
+            await services.GetRequiredService<IAuthenticationCallbackHandler>().HandleAsync(callback, CancellationToken.None))
+            await services.GetRequiredService<IOnboardingCoordinator>().NotifyAuthenticationCompletedAsync(callback.Session);
     }
 
     /// <summary>
@@ -102,6 +103,7 @@ internal partial class App : System.Windows.Application
             return;
 
         _analytics?.BeginShutdown("user_exit");
+        await _host!.Services.GetRequiredService<IOnboardingCoordinator>().NotifyLifecycleAsync(OnboardingLifecycleEvent.ExitRequested);
         MainWindow?.Hide();
         var result = await _lifetime.StopAsync(report =>
             _analytics?.ShutdownPrepared(report.Succeeded ? "success"

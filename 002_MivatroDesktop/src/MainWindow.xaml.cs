@@ -1,5 +1,6 @@
 using System.ComponentModel;
 using System.Windows;
+using Mivatro.Application;
 
 namespace Mivatro.Desktop;
 
@@ -15,13 +16,20 @@ internal partial class MainWindow : Window
     public MainWindow(
         MainWindowViewModel viewModel,
         IDesktopWindowController windowController,
-        IMainWindowTaskbarVisibilityController taskbarVisibility)
+        IMainWindowTaskbarVisibilityController taskbarVisibility,
+        IOnboardingCoordinator coordinator)
     {
         _viewModel = viewModel ?? throw new ArgumentNullException(nameof(viewModel));
         _windowController = windowController ?? throw new ArgumentNullException(nameof(windowController));
         InitializeComponent();
         DataContext = viewModel;
         taskbarVisibility.Attach(this);
+        // The window and app lifecycle is forwarded into onboarding (focus loss, settings return).
+        System.Windows.Application.Current.Activated += (_, _) => coordinator.NotifyLifecycleAsync(OnboardingLifecycleEvent.ApplicationActivated);
+        Activated += (_, _) => coordinator.NotifyLifecycleAsync(OnboardingLifecycleEvent.WindowShownAndActivated);
+        Deactivated += (_, _) => coordinator.NotifyLifecycleAsync(OnboardingLifecycleEvent.WindowDeactivated);
+        StateChanged += (_, _) => { if (WindowState == WindowState.Minimized) coordinator.NotifyLifecycleAsync(OnboardingLifecycleEvent.WindowMinimized); };
+        IsVisibleChanged += (_, e) => { if (e.NewValue is false) coordinator.NotifyLifecycleAsync(OnboardingLifecycleEvent.WindowHidden); };
     }
 
     private void OnContentRendered(object? sender, EventArgs e) => _viewModel.MarkInitialSurfaceShown();

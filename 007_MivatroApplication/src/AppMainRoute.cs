@@ -4,7 +4,6 @@ namespace Mivatro.Application;
 public enum AppMainRoute
 {
     Home,
-    Dictation,
     History,
     Dictionary,
     Settings

@@ -607,7 +607,7 @@ public sealed partial class OnboardingCoordinator : IOnboardingCoordinator, IAsy
         _runtimeEligibility?.SetDeviceOnboardingCompleted(true);
         // A route requested before main was reachable is used once and then cleared; without one
         // the main screen opens on dictation.
-        var route = _pendingRoute ?? AppMainRoute.Dictation;
+        var route = _pendingRoute ?? AppMainRoute.Home;
         _pendingRoute = null;
         Publish(new Main(_rootGeneration, _session.User, route));
     }
