@@ -1,0 +1,97 @@
+using System.Globalization;
+using Mivatro.Application;
+using Mivatro.HostStandIns;
+using Mivatro.Infrastructure;
+using Mivatro.Tests.Cloud;
+
+namespace Mivatro.Tests.Dictation;
+
+public sealed class DictationTests
+{
+    private const string Transcript = "1.5 seconds of audio received.";
+    private static readonly byte[] Speech = MicrophoneStandIn.Tone(TimeSpan.FromSeconds(1.5));
+
+    [Fact]
+    public async Task ATappedShortcutTypesTheTranscriptIntoTheFieldAndRecordsTheAttemptWithItsAudio()
+    {
+        await using var app = await DictationFixture.StartAsync();
+
+        var attempt = await app.DictateAsync(Speech);
+
+        Assert.Equal(Transcript, Assert.IsType<VoiceAttemptCompleted>(attempt.Outcome).FinalText);
+        await DictationFixture.WaitAsync(() => app.TextField.Text.Length > 0);
+        Assert.Equal(Transcript, app.TextField.Text);
+        // A recording is exported and retried only once its audio is saved.
+        await DictationFixture.WaitAsync(() => app.HistoryAsync().Result is [{ CanExportWav: true }]);
+        Assert.Equal(Transcript, Assert.Single(await app.HistoryAsync()).EffectiveText);
+    }
+
+    [Fact]
+    public async Task WhenTheFieldRefusesTheTextItIsLeftOnTheClipboardAndInHistory()
+    {
+        await using var app = await DictationFixture.StartAsync();
+        app.TextField.Refuses = true;
+
+        await app.DictateAsync(Speech);
+
+        Assert.Equal(("", Transcript), (app.TextField.Text, app.TextField.Clipboard));
+        await DictationFixture.WaitAsync(() => app.HistoryAsync().Result is [{ CanExportWav: true }]);
+        Assert.Equal(Transcript, Assert.Single(await app.HistoryAsync()).EffectiveText);
+    }
+
+    [Fact]
+    public async Task HistoryListsSearchesRetriesAndDeletesWhatTheAttemptRecorded()
+    {
+        await using var app = await DictationFixture.StartAsync();
+        await app.DictateAsync(Speech);
+        await DictationFixture.WaitAsync(() => app.HistoryAsync().Result is [{ CanRetry: true }]);
+        var record = Assert.Single(await app.HistoryAsync());
+
+        Assert.Single(await app.HistoryAsync("seconds of audio"));
+        Assert.Empty(await app.HistoryAsync("no such words"));
+        var retried = await app.History.RetryAsync(app.Scope, new HistoryOperationTarget(record.RecordId, record.RowVersion), true, CancellationToken.None);
+        Assert.NotEqual(HistoryCommandStatus.Rejected, retried.Status);
+        await DictationFixture.WaitAsync(() => app.HistoryAsync().Result is [{ } again] && again.RowVersion > record.RowVersion && again.CanDelete);
+        record = Assert.Single(await app.HistoryAsync());
+        Assert.Equal((HistoryPresentationStatus.Success, 2), (record.Status, await ServedSessionsTodayAsync(app)));
+        var deleted = await app.History.DeleteAsync(app.Scope, new HistoryOperationTarget(record.RecordId, record.RowVersion), CancellationToken.None);
+        Assert.Equal(HistoryCommandStatus.Completed, deleted.Status);
+        Assert.Empty(await app.HistoryAsync());
+    }
+
+    /// <summary>The transcription sessions the cloud served the account today (usage records).</summary>
+    private static async Task<long> ServedSessionsTodayAsync(DictationFixture app)
+    {
+        var today = DateTime.UtcNow.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
+        var usage = await new HomeUsageRecordsClient(app.Cloud.Client(), app.Cloud.Sessions, CloudFixture.Language)
+            .GetAsync(today, today, CancellationToken.None);
+        return usage.Records.Single().UsageCount;
+    }
+
+    [Fact]
+    public async Task WithoutAMicrophoneTheAttemptEndsWithoutTextOrHistory()
+    {
+        await using var app = await DictationFixture.StartAsync();
+        app.Microphone.Available = false;
+
+        await app.TapAsync();
+        await DictationFixture.WaitAsync(() => app.Island is { Phase: VoiceAttemptPhase.Terminal });
+        Assert.IsType<VoiceAttemptMicrophoneUnavailable>(app.Island!.Outcome);
+        Assert.Equal("", app.TextField.Text);
+        Assert.Empty(await app.HistoryAsync());
+    }
+
+    [Fact]
+    public async Task OnceTheMonthsQuotaIsSpentTheNextAttemptIsRefused()
+    {
+        await using var app = await DictationFixture.StartAsync("--FreeQuotaSeconds", "1");
+        await app.DictateAsync(Speech);
+        await app.Membership.GetAsync(CancellationToken.None);
+
+        await app.TapAsync();
+
+        await DictationFixture.WaitAsync(() => app.Island is { Outcome: VoiceAttemptFailed });
+        Assert.Equal(VoiceAttemptFailureReason.MembershipQuotaExceeded, ((VoiceAttemptFailed)app.Island!.Outcome).Reason);
+        Assert.Equal(Transcript, app.TextField.Text);
+    }
+}
