@@ -64,6 +64,10 @@ internal sealed class DictationFixture : IAsyncDisposable
     public async Task<IReadOnlyList<HistoryRecordSummary>> HistoryAsync(string? query = null) =>
         (await History.GetPageAsync(new HistoryPageRequest(Scope, query), CancellationToken.None)).Page?.Records ?? [];
 
+    public async Task<HistoryDeliveryOutcome?> DeliveryOutcomeAsync(HistoryRecordSummary record) =>
+        (await History.GetDetailAsync(Scope, new HistoryOperationTarget(record.RecordId, record.RowVersion), CancellationToken.None))
+        .Detail?.DeliveryOutcome;
+
     public static async Task WaitAsync(Func<bool> condition)
     {
         for (var deadline = DateTime.UtcNow.AddSeconds(20); !condition(); await Task.Delay(20))

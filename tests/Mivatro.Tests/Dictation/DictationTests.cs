@@ -23,7 +23,8 @@ public sealed class DictationTests
         Assert.Equal(Transcript, app.TextField.Text);
         // A recording is exported and retried only once its audio is saved.
         await DictationFixture.WaitAsync(() => app.HistoryAsync().Result is [{ CanExportWav: true }]);
-        Assert.Equal(Transcript, Assert.Single(await app.HistoryAsync()).EffectiveText);
+        var record = Assert.Single(await app.HistoryAsync());
+        Assert.Equal((Transcript, HistoryDeliveryOutcome.InsertedConfirmed), (record.EffectiveText, await app.DeliveryOutcomeAsync(record)));
     }
 
     [Fact]
@@ -36,7 +37,8 @@ public sealed class DictationTests
 
         Assert.Equal(("", Transcript), (app.TextField.Text, app.TextField.Clipboard));
         await DictationFixture.WaitAsync(() => app.HistoryAsync().Result is [{ CanExportWav: true }]);
-        Assert.Equal(Transcript, Assert.Single(await app.HistoryAsync()).EffectiveText);
+        var record = Assert.Single(await app.HistoryAsync());
+        Assert.Equal((Transcript, HistoryDeliveryOutcome.CopiedToClipboard), (record.EffectiveText, await app.DeliveryOutcomeAsync(record)));
     }
 
     [Fact]
@@ -53,7 +55,8 @@ public sealed class DictationTests
         Assert.NotEqual(HistoryCommandStatus.Rejected, retried.Status);
         await DictationFixture.WaitAsync(() => app.HistoryAsync().Result is [{ } again] && again.RowVersion > record.RowVersion && again.CanDelete);
         record = Assert.Single(await app.HistoryAsync());
-        Assert.Equal((HistoryPresentationStatus.Success, 2), (record.Status, await ServedSessionsTodayAsync(app)));
+        // The saved recording was transcribed again: 1.5 s of it.
+        Assert.Equal((Transcript, HistoryPresentationStatus.Success, 2L), (record.EffectiveText, record.Status, await ServedSessionsTodayAsync(app)));
         var deleted = await app.History.DeleteAsync(app.Scope, new HistoryOperationTarget(record.RecordId, record.RowVersion), CancellationToken.None);
         Assert.Equal(HistoryCommandStatus.Completed, deleted.Status);
         Assert.Empty(await app.HistoryAsync());
