@@ -106,9 +106,8 @@ public sealed class KeyboardHelperStandIn : IKeyboardPlatformListener, IKeyboard
                 now, now + TimeSpan.FromMilliseconds(250), gate.ConsumerId, gate.ConsumerGeneration, gate.RuntimeRevision,
                 HelperInstanceGeneration, _lastAppliedCommandSequence, commandId, sequence);
         }
-        if (sink is not IKeyboardRuntimeCommandResultSink results)
-            return sink.TryWriteRuntimeCommand(in command) ? RuntimeKeyboardAcknowledgementOutcome.Applied : null;
-        var acknowledgement = await results.HandleRuntimeCommandAsync(command, CancellationToken.None).ConfigureAwait(false);
+        var acknowledgement = await ((IKeyboardRuntimeCommandResultSink)sink).HandleRuntimeCommandAsync(command, CancellationToken.None)
+            .ConfigureAwait(false);
         if (acknowledgement is null) return null;
         lock (_sync) _lastAppliedCommandSequence = Math.Max(_lastAppliedCommandSequence, acknowledgement.LastAppliedCommandSequence);
         acknowledgement.DeferredSideEffects?.Invoke();

@@ -5,7 +5,7 @@ using Mivatro.Application;
 
 namespace Mivatro.HostStandIns;
 
-public sealed class TextFieldStandIn : ITextDeliveryPlatform, IVoiceRecoveryClipboard
+public sealed class TextFieldStandIn : ITextDeliveryPlatform
 {
     private readonly object _gate = new();
     private Guid _target;
@@ -80,14 +80,11 @@ public sealed class TextFieldStandIn : ITextDeliveryPlatform, IVoiceRecoveryClip
         }
     }
 
-    public Task<bool> CopyCanonicalTextAsync(TextDeliveryOperationContext context, CancellationToken cancellationToken) =>
-        CopyAsync(context.CanonicalText, cancellationToken);
-
-    public Task<bool> CopyAsync(string text, CancellationToken cancellationToken)
+    public Task<bool> CopyCanonicalTextAsync(TextDeliveryOperationContext context, CancellationToken cancellationToken)
     {
         lock (_gate)
         {
-            Clipboard = text;
+            Clipboard = context.CanonicalText;
             _saved = null;
             return Task.FromResult(true);
         }

@@ -87,7 +87,6 @@ internal sealed class DictationFixture : IAsyncDisposable
         services.AddSingleton<IVoiceCaptureFactory>(provider => provider.GetRequiredService<MicrophoneStandIn>());
         services.AddSingleton<TextFieldStandIn>();
         services.AddSingleton<ITextDeliveryPlatform>(provider => provider.GetRequiredService<TextFieldStandIn>());
-        services.AddSingleton<IVoiceRecoveryClipboard>(provider => provider.GetRequiredService<TextFieldStandIn>());
         services.AddSingleton<KeyboardHelperStandIn>();
         services.AddSingleton<IKeyboardPlatformListener>(provider => provider.GetRequiredService<KeyboardHelperStandIn>());
         services.AddSingleton<IDictionaryKeyboardActivitySource>(provider => provider.GetRequiredService<KeyboardHelperStandIn>());
