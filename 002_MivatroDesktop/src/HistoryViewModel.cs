@@ -8,7 +8,8 @@ namespace Mivatro.Desktop;
 
 /// <summary>
 /// History screen state: pages of the signed-in account's records, search, the retention policy,
-/// the per-entry More menu and the confirmation dialogs.
+/// the row actions (copy, retry, audio download, delete), the per-entry More menu and the
+/// confirmation dialogs.
 /// </summary>
 internal sealed partial class HistoryViewModel : ObservableObject
 {
@@ -20,12 +21,16 @@ internal sealed partial class HistoryViewModel : ObservableObject
     private long _policyGeneration;
     private long _loadVersion;
     private Task? _watchTask;
+    private HistoryItemViewModel? _deleteEntry;
+    private HistoryItemViewModel? _retryEntry;
+    private HistoryRetentionPolicy? _pendingRetention;
 
     [ObservableProperty] private HistoryRetentionPolicy _retentionPolicy = HistoryRetentionPolicy.Forever;
     [ObservableProperty] private bool _isSearchOpen;
     [ObservableProperty] private string _searchText = string.Empty;
     [ObservableProperty] private bool _isDeleteDialogOpen;
     [ObservableProperty] private bool _isRetentionDialogOpen;
+    [ObservableProperty] private bool _isRetryConfirmDialogOpen;
     [ObservableProperty] private bool _hasMore;
     [ObservableProperty] private bool _isLoadingMore;
     [ObservableProperty]
@@ -54,6 +59,20 @@ internal sealed partial class HistoryViewModel : ObservableObject
     public bool IsEntryMoreMenuOpen => OpenMoreMenuEntry is not null;
 
     public bool IsHistoryVisible => !IsInitialLoading && Entries.Count > 0;
+
+    public string CopyText => MivatroStrings.App.Desktop.History.Copy;
+    public string RetryText => MivatroStrings.App.Desktop.History.Retry;
+    public string RetryingText => MivatroStrings.App.Desktop.History.Retrying;
+    public string DownloadAudioText => MivatroStrings.App.Desktop.History.DownloadAudio;
+    public string DeleteText => MivatroStrings.App.Desktop.History.Delete;
+    public string DeleteTitleText => MivatroStrings.App.Desktop.History.DeleteTitle;
+    public string DeleteWarningText => MivatroStrings.App.Desktop.History.DeleteWarning;
+    public string RetentionChangeTitleText => MivatroStrings.App.Desktop.History.RetentionChangeTitle;
+    public string RetentionChangeWarningText => MivatroStrings.App.Desktop.History.RetentionChangeWarning;
+    public string RetentionSaveAndDeleteText => MivatroStrings.App.Desktop.History.RetentionSaveAndDelete;
+    public string RetryConfirmTitleText => MivatroStrings.App.Desktop.History.RetryConfirmTitle;
+    public string RetryConfirmWarningText => MivatroStrings.App.Desktop.History.RetryConfirmWarning;
+    public string RetryConfirmActionText => MivatroStrings.App.Desktop.History.RetryConfirmAction;
 
     /// <summary>
     /// Loads the retention policy and the first page, and starts following history changes once.
@@ -95,6 +114,7 @@ internal sealed partial class HistoryViewModel : ObservableObject
         foreach (var entry in Entries)
             entry.RefreshLocalization();
         ApplySectionTitles();
+        OnPropertyChanged(string.Empty);
     }
 
     [RelayCommand]
@@ -127,11 +147,81 @@ internal sealed partial class HistoryViewModel : ObservableObject
         // A shorter policy deletes records, so it waits for confirmation.
         if (option.Policy < RetentionPolicy)
         {
+            _pendingRetention = option.Policy;
             IsRetentionDialogOpen = true;
             return;
         }
 
-        await ApplyRetentionAsync(option.Policy);
+        await ApplyRetentionAsync(option.Policy, confirmDestructiveChange: false);
+    }
+
+    [RelayCommand]
+    private async Task ConfirmRetentionAsync()
+    {
+        CloseOverlays();
+        if (_pendingRetention is { } policy)
+            await ApplyRetentionAsync(policy, confirmDestructiveChange: true);
+    }
+
+    [RelayCommand]
+    private async Task CopyAsync(HistoryItemViewModel? entry)
+    {
+        DismissEntryMenus();
+        if (entry is null || Scope() is not { } account)
+            return;
+        var result = await _history.CopyAsync(account, entry.Target, CancellationToken.None);
+        if (result.Status == HistoryCommandStatus.Completed)
+            _toasts?.Show(MivatroStrings.App.Desktop.History.Copied, AppToastKind.Success);
+    }
+
+    [RelayCommand(AllowConcurrentExecutions = true)]
+    private async Task RetryAsync(HistoryItemViewModel? entry)
+    {
+        DismissEntryMenus();
+        if (entry is not null)
+            await RetryEntryAsync(entry, confirmTextReplacement: false);
+    }
+
+    [RelayCommand(AllowConcurrentExecutions = true)]
+    private async Task ConfirmRetryAsync()
+    {
+        CloseOverlays();
+        if (_retryEntry is { } entry)
+            await RetryEntryAsync(entry, confirmTextReplacement: true);
+    }
+
+    [RelayCommand]
+    private async Task DownloadAudioAsync(HistoryItemViewModel? entry)
+    {
+        DismissEntryMenus();
+        if (entry is null || Scope() is not { } account)
+            return;
+        var result = await _history.ExportWavAsync(account, entry.Target, CancellationToken.None);
+        // Closing the save dialog without choosing a file is no failure.
+        if (result.Status != HistoryCommandStatus.Cancelled)
+            ShowResult(result, MivatroStrings.App.Desktop.History.DownloadAudioSucceeded, MivatroStrings.App.Desktop.History.DownloadAudioFailed);
+    }
+
+    [RelayCommand]
+    private void RequestDelete(HistoryItemViewModel? entry)
+    {
+        DismissEntryMenus();
+        if (entry is null)
+            return;
+        _deleteEntry = entry;
+        IsDeleteDialogOpen = true;
+    }
+
+    [RelayCommand]
+    private async Task ConfirmDeleteAsync()
+    {
+        CloseOverlays();
+        if (_deleteEntry is not { } entry || Scope() is not { } account)
+            return;
+        var result = await _history.DeleteAsync(account, entry.Target, CancellationToken.None);
+        if (result.Status == HistoryCommandStatus.Completed)
+            Entries.Remove(entry);
+        ShowResult(result, MivatroStrings.App.Desktop.History.DeleteSucceeded, MivatroStrings.App.Desktop.History.DeleteFailed);
     }
 
     [RelayCommand]
@@ -219,12 +309,12 @@ internal sealed partial class HistoryViewModel : ObservableObject
         RetentionPolicy = policy;
     }
 
-    private async Task ApplyRetentionAsync(HistoryRetentionPolicy policy)
+    private async Task ApplyRetentionAsync(HistoryRetentionPolicy policy, bool confirmDestructiveChange)
     {
         if (Scope() is not { } account)
             return;
         var result = await _history.SetRetentionPolicyAsync(
-            new HistoryRetentionChange(account, policy, ConfirmDestructiveChange: false, _policyGeneration),
+            new HistoryRetentionChange(account, policy, confirmDestructiveChange, _policyGeneration),
             CancellationToken.None);
         if (result.Status != HistoryCommandStatus.Completed)
         {
@@ -235,6 +325,43 @@ internal sealed partial class HistoryViewModel : ObservableObject
         await LoadRetentionAsync();
         RetentionPolicy = policy;
         await ReloadAsync();
+    }
+
+    /// <summary>
+    /// The retry coordinator refuses to replace an entry's text unless the user confirmed it; that
+    /// refusal asks with the confirmation dialog, whose action retries with confirmation.
+    /// </summary>
+    private async Task RetryEntryAsync(HistoryItemViewModel entry, bool confirmTextReplacement)
+    {
+        if (Scope() is not { } account)
+            return;
+        entry.IsRetrying = true;
+        HistoryCommandResult result;
+        try
+        {
+            result = await _history.RetryAsync(account, entry.Target, confirmTextReplacement, CancellationToken.None);
+        }
+        finally
+        {
+            entry.IsRetrying = false;
+        }
+
+        if (result.Status == HistoryCommandStatus.Rejected && !confirmTextReplacement)
+        {
+            _retryEntry = entry;
+            IsRetryConfirmDialogOpen = true;
+            return;
+        }
+
+        if (result.UpdatedRecord is { } updated)
+            entry.ReplaceSummary(updated);
+        ShowResult(result, MivatroStrings.App.Desktop.History.RetrySucceeded, MivatroStrings.App.Desktop.History.RetryFailed);
+    }
+
+    private void ShowResult(HistoryCommandResult result, string succeeded, string failed)
+    {
+        var completed = result.Status == HistoryCommandStatus.Completed;
+        _toasts?.Show(completed ? succeeded : failed, completed ? AppToastKind.Success : AppToastKind.Error);
     }
 
     /// <summary>
@@ -273,6 +400,7 @@ internal sealed partial class HistoryViewModel : ObservableObject
     {
         IsDeleteDialogOpen = false;
         IsRetentionDialogOpen = false;
+        IsRetryConfirmDialogOpen = false;
     }
 
     private void ApplySectionTitles()

@@ -239,7 +239,7 @@ private void OnPreviewKeyDown(object sender, KeyEventArgs e)
     {
         return;
     }
-    if (viewModel.IsDeleteDialogOpen || viewModel.IsRetentionDialogOpen)
+    if (viewModel.IsDeleteDialogOpen || viewModel.IsRetentionDialogOpen || viewModel.IsRetryConfirmDialogOpen)
     {
         viewModel.CancelOverlayCommand.Execute(null);
         RestoreOverlayFocus();
@@ -281,8 +281,8 @@ private void OnViewModelPropertyChanged(object? sender, PropertyChangedEventArgs
     }
     // Any dialog opening moves focus to Close once it is laid out. Deferral is needed because the
     // modal is collapsed until its trigger runs.
-    if (e.PropertyName is nameof(HistoryViewModel.IsDeleteDialogOpen) or nameof(HistoryViewModel.IsRetentionDialogOpen) &&
-        (_viewModel.IsDeleteDialogOpen || _viewModel.IsRetentionDialogOpen))
+    if (e.PropertyName is nameof(HistoryViewModel.IsDeleteDialogOpen) or nameof(HistoryViewModel.IsRetentionDialogOpen) or nameof(HistoryViewModel.IsRetryConfirmDialogOpen) &&
+        (_viewModel.IsDeleteDialogOpen || _viewModel.IsRetentionDialogOpen || _viewModel.IsRetryConfirmDialogOpen))
     {
         _ = Dispatcher.InvokeAsync(() =>
         {
@@ -296,9 +296,10 @@ private void OnViewModelPropertyChanged(object? sender, PropertyChangedEventArgs
     {
         FocusSearchInput();
     }
-    else if (e.PropertyName is nameof(HistoryViewModel.IsDeleteDialogOpen) or nameof(HistoryViewModel.IsRetentionDialogOpen) &&
+    else if (e.PropertyName is nameof(HistoryViewModel.IsDeleteDialogOpen) or nameof(HistoryViewModel.IsRetentionDialogOpen) or nameof(HistoryViewModel.IsRetryConfirmDialogOpen) &&
         !_viewModel.IsDeleteDialogOpen &&
-        !_viewModel.IsRetentionDialogOpen)
+        !_viewModel.IsRetentionDialogOpen &&
+        !_viewModel.IsRetryConfirmDialogOpen)
     {
         RestoreOverlayFocus();
     }

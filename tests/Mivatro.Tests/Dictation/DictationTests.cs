@@ -51,6 +51,9 @@ public sealed class DictationTests
 
         Assert.Single(await app.HistoryAsync("seconds of audio"));
         Assert.Empty(await app.HistoryAsync("no such words"));
+        // Replacing the recorded text waits for the user's confirmation.
+        var unconfirmed = await app.History.RetryAsync(app.Scope, new HistoryOperationTarget(record.RecordId, record.RowVersion), false, CancellationToken.None);
+        Assert.Equal(HistoryCommandStatus.Rejected, unconfirmed.Status);
         var retried = await app.History.RetryAsync(app.Scope, new HistoryOperationTarget(record.RecordId, record.RowVersion), true, CancellationToken.None);
         Assert.NotEqual(HistoryCommandStatus.Rejected, retried.Status);
         await DictationFixture.WaitAsync(() => app.HistoryAsync().Result is [{ } again] && again.RowVersion > record.RowVersion && again.CanDelete);

@@ -79,9 +79,9 @@ public sealed class SqliteHistoryStoreTests : IDisposable
         var recording = Path.Combine(_directory, SqliteHistoryStore.ReadyRelativePath(old.Value));
         Assert.True(File.Exists(recording));
 
-        var changed = await store.SetRetentionPolicyAsync(
-            new HistoryRetentionChange(Scope, HistoryRetentionPolicy.TwentyFourHours, ConfirmDestructiveChange: true, ExpectedPolicyGeneration: 1),
-            CancellationToken.None);
+        var shorter = new HistoryRetentionChange(Scope, HistoryRetentionPolicy.TwentyFourHours, ConfirmDestructiveChange: false, ExpectedPolicyGeneration: 1);
+        Assert.Equal(HistoryCommandStatus.Rejected, (await store.SetRetentionPolicyAsync(shorter, CancellationToken.None)).Status);
+        var changed = await store.SetRetentionPolicyAsync(shorter with { ConfirmDestructiveChange = true }, CancellationToken.None);
         Assert.Equal(HistoryCommandStatus.Completed, changed.Status);
         var maintenance = new SqliteHistoryMaintenanceCoordinator(store, TimeProvider.System);
         await maintenance.QuiesceAsync();
