@@ -584,7 +584,9 @@ internal static class DesktopServiceCollectionExtensions
             provider.GetRequiredService<ISystemBrowserLauncher>(),
             new Uri(authenticationConfiguration.WebBaseUri, "/use-cases/"),
             provider.GetRequiredService<ICommunityWelcomeStateStore>(),
-            provider.GetService<ILocalDiagnostics>()));
+            provider.GetService<ILocalDiagnostics>(),
+            provider.GetRequiredService<IKeyboardCapabilityStateSource>(),
+            provider.GetRequiredService<IKeyboardBindingDisplayService>()));
         services.AddSingleton<ShellExperienceViewModel>();
         services.AddSingleton<VoiceIslandViewModel>();
         services.AddSingleton<MainWindowViewModel>();

@@ -17,6 +17,8 @@ internal sealed partial class HomeViewModel : ObservableObject, IAsyncDisposable
     private readonly ILocalDiagnostics _diagnostics;
     private readonly ISystemBrowserLauncher? _browserLauncher;
     private readonly ICommunityWelcomeStateStore? _communityWelcomeState;
+    private readonly IKeyboardCapabilityStateSource? _keyboard;
+    private readonly IKeyboardBindingDisplayService? _bindingDisplay;
     private readonly SemaphoreSlim _communityWelcomeGate = new(1, 1);
     private readonly Uri? _useCasesUri;
     private CultureInfo? _calendarCulture;
@@ -33,7 +35,9 @@ internal sealed partial class HomeViewModel : ObservableObject, IAsyncDisposable
         ISystemBrowserLauncher? browserLauncher = null,
         Uri? useCasesUri = null,
         ICommunityWelcomeStateStore? communityWelcomeState = null,
-        ILocalDiagnostics? diagnostics = null)
+        ILocalDiagnostics? diagnostics = null,
+        IKeyboardCapabilityStateSource? keyboard = null,
+        IKeyboardBindingDisplayService? bindingDisplay = null)
     {
         _usageRecords = usageRecords;
         // Diagnostics fall back to a no-op sink, so the rest of the class can always record
@@ -42,6 +46,9 @@ internal sealed partial class HomeViewModel : ObservableObject, IAsyncDisposable
         _browserLauncher = browserLauncher;
         _useCasesUri = useCasesUri;
         _communityWelcomeState = communityWelcomeState;
+        _keyboard = keyboard;
+        _bindingDisplay = bindingDisplay;
+        if (_keyboard is not null) _ = WatchShortcutAsync(_keyboard);
         MonthLabels = new ReadOnlyCollection<HomeCalendarMonthLabel>([]);
         // An empty calendar is built at once, so the grid has its cells and layout before the
         // first load finishes.
@@ -91,6 +98,17 @@ internal sealed partial class HomeViewModel : ObservableObject, IAsyncDisposable
     public string HomeShortcutDescription => MivatroStrings.App.Desktop.Home.ShortcutInstruction;
     public string ShortcutInstructionText => MivatroStrings.App.Desktop.Home.ShortcutInstruction;
     public string ShortcutOrText => MivatroStrings.App.Desktop.Home.ShortcutOr;
+    /// <summary>
+    /// The trusted voice shortcut as the keycap shows it, with modifier names in the UI culture;
+    /// empty while no binding set is trusted.
+    /// </summary>
+    public string ShortcutKeycapText =>
+        _keyboard?.Current.Configuration.TrustedBindingSet is { } bindingSet && _bindingDisplay is not null
+            ? OnboardingShortcutDisplayLocalizer.Localize(
+                bindingSet.Binding,
+                _bindingDisplay.Project(bindingSet.Binding),
+                UiCultureState.CurrentUICulture).DisplayName
+            : string.Empty;
     public string TimeSavedLabelText => MivatroStrings.App.Desktop.Home.TimeSaved;
     public string TotalDictationTimeText => MivatroStrings.App.Desktop.Home.TotalDictationTime;
     public string WednesdayText => UiCultureState.CurrentCulture.DateTimeFormat.AbbreviatedDayNames[3];
@@ -433,6 +451,22 @@ internal sealed partial class HomeViewModel : ObservableObject, IAsyncDisposable
         finally
         {
             _communityWelcomeGate.Release();
+        }
+    }
+
+    /// <summary>
+    /// Each capability snapshot re-reads the keycap, so a shortcut changed in onboarding or
+    /// settings shows on Home. The watch ends with the view model's lifetime.
+    /// </summary>
+    private async Task WatchShortcutAsync(IKeyboardCapabilityStateSource keyboard)
+    {
+        try
+        {
+            await foreach (var _ in keyboard.WatchAsync(_lifetime.Token).ConfigureAwait(true))
+                OnPropertyChanged(nameof(ShortcutKeycapText));
+        }
+        catch (OperationCanceledException) when (_lifetime.IsCancellationRequested)
+        {
         }
     }
 

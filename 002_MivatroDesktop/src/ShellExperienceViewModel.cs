@@ -592,6 +592,7 @@ internal sealed partial class ShellExperienceViewModel : ObservableObject {
         _overlayService.Show(AppOverlay.Upgrade, entrypoint switch {
             "account" => AppOverlayEntrypoint.Account,
             "home" => AppOverlayEntrypoint.Home,
+            "quota" => AppOverlayEntrypoint.Quota,
             _ => AppOverlayEntrypoint.Unknown,
         });
         await LoadUpgradePlansAsync();
