@@ -1,4 +1,7 @@
+using System.IO.Pipes;
+using System.Text.Json;
 using System.Windows;
+using System.Windows.Threading;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
@@ -11,11 +14,13 @@ namespace Mivatro.Desktop;
 
 /// <summary>
 /// The app's start. The same exe also runs as the context worker, so its arguments go to
-/// ContextWorkerHost first. Closing the main window only hides it; the app ends when
-/// IDesktopWindowController asks for an exit.
+/// ContextWorkerHost first. One app runs per user: a later start (the browser's sign-in link
+/// among them) hands its command line to the running app and ends. Closing the main window only
+/// hides it; the app ends when IDesktopWindowController asks for an exit.
 /// </summary>
 internal partial class App : System.Windows.Application
 {
+    private static readonly string InstanceName = "Mivatro.App." + Environment.UserName;
     private IHost? _host;
     private DesktopHostLifetime? _lifetime;
     private DesktopAnalyticsLifecycle? _analytics;
@@ -29,6 +34,15 @@ internal partial class App : System.Windows.Application
 
         // Velopack's install, update and uninstall hooks run here and may end the process.
         VelopackApp.Build().Run();
+        using var instance = new Mutex(true, InstanceName, out var first);
+        if (!first)
+        {
+            using var running = new NamedPipeClientStream(".", InstanceName, PipeDirection.Out, PipeOptions.CurrentUserOnly);
+            running.Connect(TimeSpan.FromSeconds(30));
+            JsonSerializer.Serialize(running, Environment.GetCommandLineArgs());
+            return 0;
+        }
+
         var app = new App();
         app.InitializeComponent();
         return app.Run();
@@ -50,7 +64,7 @@ internal partial class App : System.Windows.Application
 
         var services = _host.Services;
         _analytics = services.GetRequiredService<DesktopAnalyticsLifecycle>();
-        var callback = ReadProtocolActivation(e.Args, services);
+        var callback = ReadProtocolActivation(Environment.GetCommandLineArgs(), services);
         _analytics.Open(callback is not null);
         _lifetime = new DesktopHostLifetime(
             _host,
@@ -76,26 +90,57 @@ internal partial class App : System.Windows.Application
         window.Show();
         await services.GetRequiredService<MainWindowViewModel>().InitializeAsync(
             callback is null ? OnboardingEntrypoint.Startup : OnboardingEntrypoint.ExternalActivation);
+        ListenForLaterStarts(services);
+        await HandleCallbackAsync(callback, services);
+    }
+
+    private static async Task HandleCallbackAsync(AuthenticationCallback? callback, IServiceProvider services)
+    {
         if (callback is not null &&
             await services.GetRequiredService<IAuthenticationCallbackHandler>().HandleAsync(callback, CancellationToken.None))
             await services.GetRequiredService<IOnboardingCoordinator>().NotifyAuthenticationCompletedAsync(callback.Session);
     }
 
     /// <summary>
-    /// An OS protocol activation is the exe path and the callback URI. The development form names
-    /// its scheme, which must be the configured callback scheme.
+    /// Each later start sends its command line; it shows the main window and, as at start, hands a
+    /// sign-in callback on. The awaits resume on the UI thread.
     /// </summary>
-    private static AuthenticationCallback? ReadProtocolActivation(string[] args, IServiceProvider services)
+    private static async void ListenForLaterStarts(IServiceProvider services)
+    {
+        while (true)
+        {
+            string[] commandLine;
+            await using (var pipe = new NamedPipeServerStream(InstanceName, PipeDirection.In, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous | PipeOptions.CurrentUserOnly))
+            {
+                await pipe.WaitForConnectionAsync();
+                commandLine = await JsonSerializer.DeserializeAsync<string[]>(pipe) ?? [];
+            }
+
+            services.GetRequiredService<IDesktopWindowController>().ShowMainWindow();
+            await HandleCallbackAsync(ReadProtocolActivation(commandLine, services), services);
+        }
+    }
+
+    /// <summary>
+    /// An OS protocol activation is the exe path and the callback URI. The development form names
+    /// its scheme, which must be the configured callback scheme. The command line is this start's
+    /// or a later start's.
+    /// </summary>
+    private static AuthenticationCallback? ReadProtocolActivation(string[] commandLine, IServiceProvider services)
     {
         var parser = services.GetRequiredService<IAuthenticationDeepLinkParser>();
         var scheme = DesktopAuthenticationConfiguration.From(services.GetRequiredService<Microsoft.Extensions.Configuration.IConfiguration>()).CallbackScheme;
-        if (DevelopmentProtocolActivation.TryExtract(args, out var developmentScheme, out var value))
+        if (DevelopmentProtocolActivation.TryExtract(commandLine[1..], out var developmentScheme, out var value))
             return string.Equals(developmentScheme, scheme, StringComparison.OrdinalIgnoreCase) &&
                    parser.TryParse(value, out var developmentCallback) ? developmentCallback : null;
-        return AuthenticationProtocolActivation.TryParse(Environment.GetCommandLineArgs(), parser, out var callback)
+        return AuthenticationProtocolActivation.TryParse(commandLine, parser, out var callback)
             ? callback
             : null;
     }
+
+    private void OnDispatcherUnhandledException(object sender, DispatcherUnhandledExceptionEventArgs e) =>
+        _host?.Services.GetRequiredService<ILogger<App>>().LogError(
+            e.Exception, "A dispatcher exception was not handled. ExceptionType: {ExceptionType}", e.Exception.GetType().FullName);
 
     private async void OnExitRequested(object? sender, EventArgs e)
     {

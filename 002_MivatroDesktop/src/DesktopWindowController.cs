@@ -28,10 +28,11 @@ internal sealed class DesktopWindowController(IAppNavigationService navigation) 
 
     public void RequestExit()
     {
-        // Only the first request raises the event; later ones find the exit already under way.
+        // Only the first request raises the event; later ones find the exit already under way. It is
+        // raised on the app's dispatcher, since its handler hides the main window.
         if (Interlocked.Exchange(ref _exitRequested, 1) == 0)
         {
-            ExitRequested?.Invoke(this, EventArgs.Empty);
+            _ = System.Windows.Application.Current?.Dispatcher.InvokeAsync(() => ExitRequested?.Invoke(this, EventArgs.Empty));
         }
     }
 

@@ -1,6 +1,7 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Mivatro.Application;
+using Mivatro.Desktop.Localization.Generated;
 
 namespace Mivatro.Desktop;
 
@@ -15,13 +16,29 @@ internal sealed partial class LoginViewModel(IOnboardingCoordinator coordinator,
     private bool _welcomePresented;
 
     [ObservableProperty]
-    [NotifyCanExecuteChangedFor(nameof(SignInCommand))]
+    [NotifyPropertyChangedFor(nameof(FlowText))]
     private LoginFlowSnapshot _flow = new();
 
-    [RelayCommand(CanExecute = nameof(CanSignIn))]
-    private Task SignInAsync(AuthenticationProvider provider) => _coordinator.AuthenticateAsync(provider);
+    public string GoogleText => MivatroStrings.App.Desktop.Login.Google;
 
-    private bool CanSignIn() => Flow.State != LoginOperationState.Authenticating;
+    public string AppleText => MivatroStrings.App.Desktop.Login.Apple;
+
+    public string EmailText => MivatroStrings.App.Desktop.Login.Email;
+
+    /// <summary>
+    /// The pending sign-in or its failure; null while idle.
+    /// </summary>
+    public string? FlowText => Flow switch
+    {
+        { State: LoginOperationState.Authenticating } => MivatroStrings.App.Desktop.Login.SigningIn,
+        { State: LoginOperationState.Failed, Failure: LoginFailureCode.UnableToOpenSignIn } => MivatroStrings.App.Desktop.Login.UnableToOpenSignIn,
+        { State: LoginOperationState.Failed } => MivatroStrings.App.Desktop.Login.LoginFailed,
+        _ => null
+    };
+
+    // A new sign-in may start while one is pending; it supersedes the pending one.
+    [RelayCommand]
+    private Task SignInAsync(AuthenticationProvider provider) => _coordinator.AuthenticateAsync(provider);
 
     internal void ApplySnapshot(LoginFlowSnapshot snapshot) => Flow = snapshot ?? throw new ArgumentNullException(nameof(snapshot));
 

@@ -41,7 +41,8 @@ internal sealed class VelopackUpdateClient(Uri feedUri) : IVelopackUpdateClient
             return Task.FromResult(UpdateOperationResult.Failure("update_not_ready"));
         }
 
-        _manager.ApplyUpdatesAndRestart(pending);
+        // The updater waits for this process to exit, so the app's own shutdown runs first.
+        _manager.WaitExitThenApplyUpdates(pending, silent: false, restart: true);
         return Task.FromResult(UpdateOperationResult.Success());
     }
 }
