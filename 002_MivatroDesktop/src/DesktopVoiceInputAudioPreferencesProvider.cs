@@ -1,15 +1,17 @@
 using Mivatro.Application;
+using Mivatro.Infrastructure;
 
 namespace Mivatro.Desktop;
 
 /// <summary>
-/// Hands each new voice attempt its input audio preferences.
+/// Hands each new voice attempt its input audio preferences, read from the stored settings.
 /// </summary>
-internal sealed class DesktopVoiceInputAudioPreferencesProvider : IVoiceInputAudioPreferencesProvider
+internal sealed class DesktopVoiceInputAudioPreferencesProvider(ISettingsPreferencesStore preferencesStore) : IVoiceInputAudioPreferencesProvider
 {
-    public Task<VoiceInputAudioPreferences> GetForNewAttemptAsync(CancellationToken cancellationToken)
+    public async Task<VoiceInputAudioPreferences> GetForNewAttemptAsync(CancellationToken cancellationToken)
     {
         cancellationToken.ThrowIfCancellationRequested();
-        return Task.FromResult(new VoiceInputAudioPreferences());
+        var preferences = (await preferencesStore.LoadAsync(cancellationToken).ConfigureAwait(false)).Preferences;
+        return new VoiceInputAudioPreferences(preferences.InteractionSoundsEnabled, preferences.MuteDuringVoiceInput);
     }
 }

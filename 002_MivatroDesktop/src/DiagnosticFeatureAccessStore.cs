@@ -1,26 +1,21 @@
-using System.Text.Json.Nodes;
 using Mivatro.Infrastructure;
 
 namespace Mivatro.Desktop;
 
 /// <summary>
 /// Unlocks the diagnostics tools after a run of taps on the logo and remembers the unlock in the
-/// settings document. Any other interaction resets the run.
+/// settings preferences (DiagnosticsUnlocked). Any other interaction resets the run.
 /// </summary>
-internal sealed class DiagnosticFeatureAccessStore(ISettingsStore settings, TimeProvider timeProvider)
+internal sealed class DiagnosticFeatureAccessStore(ISettingsPreferencesStore preferences, TimeProvider timeProvider)
 {
     private const int RequiredTaps = 7;
     private static readonly TimeSpan MaximumTapGap = TimeSpan.FromSeconds(2);
-    private const string UnlockedKey = "diagnostics_unlocked";
     private readonly object _sync = new();
     private int _taps;
     private DateTimeOffset _lastTap;
 
-    private async Task<bool> IsUnlockedAsync()
-    {
-        JsonObject document = (await settings.LoadAsync().ConfigureAwait(false)).CreateDocumentCopy();
-        return document[UnlockedKey] is JsonValue value && value.TryGetValue(out bool unlocked) && unlocked;
-    }
+    internal async Task<bool> IsUnlockedAsync() =>
+        (await preferences.LoadAsync(CancellationToken.None).ConfigureAwait(false)).Preferences.DiagnosticsUnlocked;
 
     /// <summary>
     /// True only for the tap that completes the run on a store that was still locked.
@@ -45,15 +40,10 @@ internal sealed class DiagnosticFeatureAccessStore(ISettingsStore settings, Time
             return false;
         }
 
-        SettingsWriteResult result = await settings.UpdateAsync(
-            null,
-            SettingsSection.Settings,
-            document =>
-            {
-                document[UnlockedKey] = true;
-                return false;
-            }).ConfigureAwait(false);
-        return result.Kind is SettingsWriteResultKind.Succeeded;
+        SettingsPreferencesWriteResult result = await preferences.UpdateAsync(
+            current => current with { DiagnosticsUnlocked = true },
+            CancellationToken.None).ConfigureAwait(false);
+        return result.Succeeded;
     }
 
     public void ResetTapSequence()

@@ -1,10 +1,13 @@
+using Mivatro.Infrastructure;
+
 namespace Mivatro.Desktop;
 
 /// <summary>
 /// Keeps the main window's taskbar button in line with the stored preference. A value applied
-/// before the window is attached is kept and set on it when it attaches.
+/// before the window is attached is kept and set on it when it attaches; attaching also applies
+/// the stored value, so the window starts as the preference says.
 /// </summary>
-internal sealed class MainWindowTaskbarVisibilityController : IMainWindowTaskbarVisibilityController
+internal sealed class MainWindowTaskbarVisibilityController(ISettingsPreferencesStore preferencesStore) : IMainWindowTaskbarVisibilityController
 {
     private MainWindow? _window;
 
@@ -20,7 +23,11 @@ internal sealed class MainWindowTaskbarVisibilityController : IMainWindowTaskbar
     {
         _window = mainWindow ?? throw new ArgumentNullException(nameof(mainWindow));
         Update();
+        _ = ApplyStoredAsync();
     }
+
+    private async Task ApplyStoredAsync() =>
+        Apply((await preferencesStore.LoadAsync(CancellationToken.None)).Preferences.ShowInTaskbar);
 
     private void Update()
     {

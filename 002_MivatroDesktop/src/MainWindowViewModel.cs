@@ -253,6 +253,7 @@ internal sealed partial class MainWindowViewModel : ObservableObject, IAsyncDisp
         _toastService?.Show(
             MivatroStrings.App.Desktop.Settings.DiagnosticsUnlockedToast,
             AppToastKind.Success);
+        Settings.IsDiagnosticsUnlocked = true;
     }
 
     internal void ResetDiagnosticLogoTapSequence()

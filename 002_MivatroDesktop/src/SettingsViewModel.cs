@@ -10,8 +10,8 @@ namespace Mivatro.Desktop;
 
 /// <summary>
 /// Settings screen state over ISettingsService: languages and their variants, microphone picker
-/// with live levels, voice input mode and shortcut capture, indicator position and diagnostics
-/// export. Every choice is written through the service and then re-read.
+/// with live levels, voice input mode and shortcut capture, indicator position, the on/off
+/// settings and diagnostics export. Every choice is written through the service and then re-read.
 /// </summary>
 internal sealed partial class SettingsViewModel : ObservableObject
 {
@@ -22,13 +22,16 @@ internal sealed partial class SettingsViewModel : ObservableObject
     private readonly IKeyboardInteractionSessionService _keyboardSessions;
     private readonly IKeyboardConfigurationActions _keyboardActions;
     private readonly ILocalDiagnosticExportService _diagnosticsExport;
+    private readonly DiagnosticFeatureAccessStore _diagnosticFeatureAccess;
     private readonly IUiCultureController? _uiCulture;
     private readonly IAppToastService? _toasts;
     private readonly Guid _keyboardContextId = Guid.NewGuid();
     private KeyboardSessionHandle? _captureHandle;
     private bool _microphonePreviewVisible;
 
-    [ObservableProperty] private SettingsSnapshot? _snapshot;
+    [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(SelectedRecordingIndicatorPositionId))]
+    private SettingsSnapshot? _snapshot;
     [ObservableProperty] private IReadOnlyList<LanguageVariantGroupViewModel> _languageVariantGroups = [];
     [ObservableProperty] private string _voiceShortcutText = string.Empty;
     [ObservableProperty]
@@ -39,6 +42,7 @@ internal sealed partial class SettingsViewModel : ObservableObject
     private bool _isLanguageVariantDialogOpen;
     [ObservableProperty] private bool _isVoiceShortcutCapturing;
     [ObservableProperty] private bool _isDiagnosticExportRunning;
+    [ObservableProperty] private bool _isDiagnosticsUnlocked;
 
     public SettingsViewModel(
         ISettingsService settings,
@@ -48,6 +52,7 @@ internal sealed partial class SettingsViewModel : ObservableObject
         IKeyboardInteractionSessionService keyboardSessions,
         IKeyboardConfigurationActions keyboardActions,
         ILocalDiagnosticExportService diagnosticsExport,
+        DiagnosticFeatureAccessStore diagnosticFeatureAccess,
         IUiCultureController? uiCulture = null,
         IAppToastService? toasts = null)
     {
@@ -58,6 +63,7 @@ internal sealed partial class SettingsViewModel : ObservableObject
         _keyboardSessions = keyboardSessions ?? throw new ArgumentNullException(nameof(keyboardSessions));
         _keyboardActions = keyboardActions ?? throw new ArgumentNullException(nameof(keyboardActions));
         _diagnosticsExport = diagnosticsExport ?? throw new ArgumentNullException(nameof(diagnosticsExport));
+        _diagnosticFeatureAccess = diagnosticFeatureAccess ?? throw new ArgumentNullException(nameof(diagnosticFeatureAccess));
         _uiCulture = uiCulture;
         _toasts = toasts;
     }
@@ -84,6 +90,22 @@ internal sealed partial class SettingsViewModel : ObservableObject
         new(nameof(RecordingIndicatorPosition.Bottom), MivatroStrings.App.Desktop.Settings.RecordingIndicatorPositionBottom)
     ];
 
+    public string? SelectedRecordingIndicatorPositionId => Snapshot?.RecordingIndicatorPosition.ToString();
+
+    public string AudioText => MivatroStrings.App.Desktop.Settings.Audio;
+    public string InteractionSoundsText => MivatroStrings.App.Desktop.Settings.InteractionSounds;
+    public string InteractionSoundsDescriptionText => MivatroStrings.App.Desktop.Settings.InteractionSoundsDescription;
+    public string MuteDuringVoiceInputText => MivatroStrings.App.Desktop.Settings.MuteDuringVoiceInput;
+    public string MuteDuringVoiceInputDescriptionText => MivatroStrings.App.Desktop.Settings.MuteDuringVoiceInputDescription;
+    public string AppBehaviorText => MivatroStrings.App.Desktop.Settings.AppBehavior;
+    public string LaunchAtLoginText => MivatroStrings.App.Desktop.Settings.LaunchAtLogin;
+    public string LaunchAtLoginDescriptionText => MivatroStrings.App.Desktop.Settings.LaunchAtLoginDescription;
+    public string ShowInTaskbarText => MivatroStrings.App.Desktop.Settings.ShowInTaskbar;
+    public string ShowInTaskbarDescriptionText => MivatroStrings.App.Desktop.Settings.ShowInTaskbarDescription;
+    public string OnText => MivatroStrings.App.Desktop.Settings.On;
+    public string OffText => MivatroStrings.App.Desktop.Settings.Off;
+    public string LocalDiagnosticsOpenFolderText => MivatroStrings.App.Desktop.Settings.LocalDiagnosticsOpenFolder;
+
     public IReadOnlyList<DiagnosticWindowOption> DiagnosticWindows =>
     [
         new("last24Hours", MivatroStrings.App.Desktop.Settings.DiagnosticLast24Hours),
@@ -93,6 +115,7 @@ internal sealed partial class SettingsViewModel : ObservableObject
     internal async Task InitializeAsync()
     {
         await ReloadAsync();
+        IsDiagnosticsUnlocked = await _diagnosticFeatureAccess.IsUnlockedAsync();
         RefreshShortcut();
     }
 
@@ -144,6 +167,28 @@ internal sealed partial class SettingsViewModel : ObservableObject
         UpdateAsync(option, SettingsPreference.RecordingIndicatorPosition);
 
     [RelayCommand]
+    private Task SetInteractionSoundsAsync(bool? enabled) =>
+        ApplyAsync(new SettingsUpdate(SettingsPreference.InteractionSounds, IsEnabled: enabled));
+
+    [RelayCommand]
+    private Task SetMuteDuringVoiceInputAsync(bool? enabled) =>
+        ApplyAsync(new SettingsUpdate(SettingsPreference.MuteDuringVoiceInput, IsEnabled: enabled));
+
+    [RelayCommand]
+    private Task SetLaunchAtLoginAsync(bool? enabled) =>
+        ApplyAsync(new SettingsUpdate(SettingsPreference.LaunchAtLogin, IsEnabled: enabled), failure: enabled == true
+            ? MivatroStrings.App.Desktop.Settings.EnableLaunchAtLoginFailed
+            : MivatroStrings.App.Desktop.Settings.DisableLaunchAtLoginFailed);
+
+    [RelayCommand]
+    private Task SetShowInTaskbarAsync(bool? enabled) =>
+        ApplyAsync(new SettingsUpdate(SettingsPreference.ShowInTaskbar, IsEnabled: enabled));
+
+    [RelayCommand]
+    private Task SetDevelopmentVoiceShortcutListeningAsync(bool? enabled) =>
+        ApplyAsync(new SettingsUpdate(SettingsPreference.DevelopmentVoiceShortcutListening, IsEnabled: enabled));
+
+    [RelayCommand]
     private async Task SelectVoiceInputModeAsync(SettingsOption? option)
     {
         if (option is null ||
@@ -163,13 +208,29 @@ internal sealed partial class SettingsViewModel : ObservableObject
         try
         {
             var result = await _diagnosticsExport.ExportAsync(option.Id, CancellationToken.None);
-            if (result.Status == LocalDiagnosticExportStatus.Failed)
-                _toasts?.Show(MivatroStrings.App.Desktop.Settings.DiagnosticFailed, AppToastKind.Error);
+            // A cancelled export (the save dialog closed) shows nothing.
+            var message = result.Status switch
+            {
+                LocalDiagnosticExportStatus.SavedComplete => MivatroStrings.App.Desktop.Settings.LocalDiagnosticsSavedComplete,
+                LocalDiagnosticExportStatus.SavedPartial => MivatroStrings.App.Desktop.Settings.LocalDiagnosticsSavedPartial,
+                LocalDiagnosticExportStatus.SavedUnknown => MivatroStrings.App.Desktop.Settings.LocalDiagnosticsSavedUnknown,
+                LocalDiagnosticExportStatus.Failed => MivatroStrings.App.Desktop.Settings.LocalDiagnosticsFailed,
+                _ => null
+            };
+            if (message is not null)
+                _toasts?.Show(message, result.Status == LocalDiagnosticExportStatus.Failed ? AppToastKind.Error : AppToastKind.Success);
         }
         finally
         {
             IsDiagnosticExportRunning = false;
         }
+    }
+
+    [RelayCommand]
+    private void OpenDiagnosticsFolder()
+    {
+        if (!_diagnosticsExport.OpenDirectory())
+            _toasts?.Show(MivatroStrings.App.Desktop.Settings.LocalDiagnosticsFailed, AppToastKind.Error);
     }
 
     [RelayCommand]
@@ -249,12 +310,15 @@ internal sealed partial class SettingsViewModel : ObservableObject
     private Task UpdateAsync(SettingsOption? option, SettingsPreference preference, Action<SettingsOption>? applied = null) =>
         option is null ? Task.CompletedTask : ApplyAsync(new SettingsUpdate(preference, option.Id), () => applied?.Invoke(option));
 
-    private async Task ApplyAsync(SettingsUpdate update, Action? applied = null)
+    private async Task ApplyAsync(SettingsUpdate update, Action? applied = null, string? failure = null)
     {
         var result = await _settings.UpdateAsync(update, CancellationToken.None);
-        // A refused write is shown by re-reading the saved state.
+        // A refused write is shown by re-reading the saved state, and by its failure text where
+        // one is given.
         if (result.Succeeded)
             applied?.Invoke();
+        else if (failure is not null)
+            _toasts?.Show(failure, AppToastKind.Error);
         await ReloadAsync();
     }
 

@@ -6,15 +6,16 @@ namespace Mivatro.Windows.Platform;
 
 /// <summary>
 /// Adds the audio effects around dictation capture: once interaction feedback is activated, a
-/// start cue plays and the default output is muted so playback does not bleed into the
-/// microphone; stopping restores the output and plays the stop cue.
+/// start cue plays when interaction sounds are on and the default output is muted when muting
+/// during voice input is on, so playback does not bleed into the microphone; stopping restores
+/// the output and plays the stop cue.
 /// </summary>
 public static class WindowsVoiceInputAudioEffectsFactory
 {
     public static IVoiceCaptureFactory Create(IVoiceCaptureFactory capture, IVoiceInputAudioPreferencesProvider preferences) =>
         new EffectsCaptureFactory(capture, preferences, new NAudioInteractionSoundPlayer(), new NAudioOutputAudioMuter());
 
-    private sealed class EffectsCaptureFactory(
+    internal sealed class EffectsCaptureFactory(
         IVoiceCaptureFactory capture,
         IVoiceInputAudioPreferencesProvider preferences,
         IInteractionSoundPlayer sounds,
@@ -25,13 +26,13 @@ public static class WindowsVoiceInputAudioEffectsFactory
             Func<VoiceCaptureEvent, CancellationToken, ValueTask> publishEventAsync,
             CancellationToken cancellationToken)
         {
-            await preferences.GetForNewAttemptAsync(cancellationToken).ConfigureAwait(false);
+            var audio = await preferences.GetForNewAttemptAsync(cancellationToken).ConfigureAwait(false);
             var result = await capture.OpenAsync(request, publishEventAsync, cancellationToken).ConfigureAwait(false);
-            return result.Session is { } session ? VoiceCaptureOpenResult.Success(new Session(session, sounds, muter)) : result;
+            return result.Session is { } session ? VoiceCaptureOpenResult.Success(new Session(session, sounds, muter, audio)) : result;
         }
     }
 
-    private sealed class Session(IVoiceCaptureSession inner, IInteractionSoundPlayer sounds, IOutputAudioMuter muter) : IVoiceCaptureSession
+    private sealed class Session(IVoiceCaptureSession inner, IInteractionSoundPlayer sounds, IOutputAudioMuter muter, VoiceInputAudioPreferences audio) : IVoiceCaptureSession
     {
         private Task<IOutputAudioMuteLease?>? _mute;
         private int _ended;
@@ -58,7 +59,8 @@ public static class WindowsVoiceInputAudioEffectsFactory
 
         private async Task<IOutputAudioMuteLease?> StartAsync()
         {
-            await Quietly(() => sounds.PlayAsync(VoiceInputInteractionSound.CaptureStarted)).ConfigureAwait(false);
+            if (audio.InteractionSoundsEnabled) await Quietly(() => sounds.PlayAsync(VoiceInputInteractionSound.CaptureStarted)).ConfigureAwait(false);
+            if (!audio.MuteDuringVoiceInput) return null;
             try { return await muter.BeginMuteDefaultOutputAsync().ConfigureAwait(false); }
             catch (Exception ex) when (ex is System.Runtime.InteropServices.COMException or InvalidOperationException) { return null; }
         }
@@ -67,7 +69,7 @@ public static class WindowsVoiceInputAudioEffectsFactory
         {
             if (Interlocked.Exchange(ref _ended, 1) != 0 || Volatile.Read(ref _mute) is not { } mute) return;
             if (await mute.ConfigureAwait(false) is { } lease) await Quietly(lease.RestoreAsync).ConfigureAwait(false);
-            await Quietly(() => sounds.PlayAsync(VoiceInputInteractionSound.CaptureStopped)).ConfigureAwait(false);
+            if (audio.InteractionSoundsEnabled) await Quietly(() => sounds.PlayAsync(VoiceInputInteractionSound.CaptureStopped)).ConfigureAwait(false);
         }
 
         private static async Task Quietly(Func<Task> effect)

@@ -148,10 +148,13 @@ internal partial class SettingsView : UserControl
         if (!IsLoaded || !TryAcceptUserSelection(sender))
             return;
 
-        if (sender is ComboBox { SelectedItem: DiagnosticWindowOption option } &&
+        if (sender is ComboBox { SelectedItem: DiagnosticWindowOption option } combo &&
             DataContext is SettingsViewModel viewModel)
         {
             viewModel.SelectDiagnosticWindowCommand.Execute(option);
+            // The choice is an action, not a setting: clearing it lets the same window be chosen
+            // again. The change this raises is dropped by TryAcceptUserSelection.
+            combo.SelectedIndex = -1;
         }
     }
 
