@@ -577,6 +577,7 @@ internal static class DesktopServiceCollectionExtensions
         services.AddSingleton<LoginViewModel>();
         services.AddSingleton<OnboardingViewModel>();
         services.AddSingleton<HistoryViewModel>();
+        services.AddSingleton<DictionaryLearningDisclosureViewModel>();
         services.AddSingleton<DictionaryViewModel>();
         services.AddSingleton<SettingsViewModel>();
         services.AddSingleton(provider => new HomeViewModel(

@@ -140,11 +140,11 @@ internal sealed class DictionaryLearningPresentationAdapter : IDictionaryLearnin
             var content = result.AllRemoved
                 ? (IslandPresentationContent)new IslandDictionaryUndoSucceededContent()
                 : new IslandDictionaryAutoAddedContent(_terms[0], _terms, result);
-            // Reuses the same identity with a higher revision so the coordinator updates the
-            // existing notice instead of adding another.
+            // Pressing Undo consumed the notice, so the result is a new presentation: the same
+            // request under a higher owner generation.
             _presentations.Submit(new IslandPresentationRequest(
-                identity,
-                ++_revision,
+                identity with { OwnerGeneration = ++_revision },
+                _revision,
                 account,
                 IslandPresentationPriority.Standard,
                 content,

@@ -2,21 +2,27 @@ using System.Collections.ObjectModel;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Mivatro.Application;
+using Mivatro.Desktop.Localization.Generated;
 
 namespace Mivatro.Desktop;
 
 /// <summary>
-/// Dictionary screen state: pages of the manual entries, search, the add, edit and delete dialogs
-/// and the Typeless import.
+/// Dictionary screen state: pages of the manual or learned (auto) entries, search, the add, edit
+/// and delete dialogs, the Typeless import and the learning notice.
 /// </summary>
 internal sealed partial class DictionaryViewModel : ObservableObject
 {
     private const int PageSize = 60;
     private readonly IDictionaryService _dictionary;
     private readonly TypelessDictionaryImportCoordinator _typelessImport;
+    private readonly IAuthenticationSessionService _authentication;
+    private readonly DictionaryChanges _changes;
     private readonly IAppToastService? _toasts;
     private readonly DictionarySourcePageCache _page = new();
     private long _loadGeneration;
+    private long _loadedRevision;
+    private AuthenticationAccountBinding? _account;
+    private Task? _watchTask;
     private DictionaryItemViewModel? _editedEntry;
     private DictionaryItemViewModel? _pendingDelete;
 
@@ -36,14 +42,25 @@ internal sealed partial class DictionaryViewModel : ObservableObject
     private bool _isTypelessImportDialogOpen;
     [ObservableProperty] private bool _isTypelessImportRunning;
     [ObservableProperty] private bool _isTypelessImportFailed;
+    [ObservableProperty] private string _typelessImportStatus = string.Empty;
+    [ObservableProperty] private TypelessDictionaryImportSummary? _typelessImportSummary;
+    [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(IsManualSource))]
+    private DictionaryEntrySource _source = DictionaryEntrySource.Manual;
 
     public DictionaryViewModel(
         IDictionaryService dictionary,
         TypelessDictionaryImportCoordinator typelessImport,
+        IAuthenticationSessionService authentication,
+        DictionaryChanges changes,
+        DictionaryLearningDisclosureViewModel learningDisclosure,
         IAppToastService? toasts = null)
     {
         _dictionary = dictionary ?? throw new ArgumentNullException(nameof(dictionary));
         _typelessImport = typelessImport ?? throw new ArgumentNullException(nameof(typelessImport));
+        _authentication = authentication ?? throw new ArgumentNullException(nameof(authentication));
+        _changes = changes ?? throw new ArgumentNullException(nameof(changes));
+        LearningDisclosure = learningDisclosure ?? throw new ArgumentNullException(nameof(learningDisclosure));
         _toasts = toasts;
     }
 
@@ -51,6 +68,19 @@ internal sealed partial class DictionaryViewModel : ObservableObject
     internal event EventHandler? NavigationEntryPrepared;
 
     public ObservableCollection<DictionaryItemViewModel> Entries { get; } = [];
+
+    public DictionaryLearningDisclosureViewModel LearningDisclosure { get; }
+
+    /// <summary>The source selector's position: manual entries, or the words learned automatically.</summary>
+    public bool IsManualSource => Source == DictionaryEntrySource.Manual;
+
+    public string AutoModeText => MivatroStrings.App.Desktop.Dictionary.AutoMode;
+
+    public string ManualModeText => MivatroStrings.App.Desktop.Dictionary.ManualMode;
+
+    public string TypelessAddedText => MivatroStrings.App.Desktop.Dictionary.TypelessAdded;
+
+    public string TypelessSkippedText => MivatroStrings.App.Desktop.Dictionary.TypelessSkipped;
 
     public bool IsOverlayOpen => IsEditDialogOpen || IsDeleteDialogOpen || IsTypelessImportDialogOpen;
 
@@ -62,7 +92,22 @@ internal sealed partial class DictionaryViewModel : ObservableObject
 
     public bool IsError => _page.IsError;
 
-    internal Task InitializeAsync() => _page.HasLoaded || _page.IsInitialLoading ? Task.CompletedTask : ReloadAsync();
+    /// <summary>
+    /// Loads the first page and the learning notice, and starts following account and dictionary
+    /// changes once.
+    /// </summary>
+    internal async Task InitializeAsync()
+    {
+        if (_watchTask is null)
+        {
+            _account = _authentication.CurrentAccount.AuthenticatedAccount;
+            _watchTask = Task.WhenAll(WatchAccountAsync(), WatchChangesAsync());
+        }
+
+        await LearningDisclosure.LoadAsync();
+        if (!_page.HasLoaded && !_page.IsInitialLoading)
+            await ReloadAsync();
+    }
 
     internal void PrepareForNavigationEntry()
     {
@@ -70,9 +115,18 @@ internal sealed partial class DictionaryViewModel : ObservableObject
         NavigationEntryPrepared?.Invoke(this, EventArgs.Empty);
     }
 
-    internal void RefreshLocalization() => OnPropertyChanged(string.Empty);
+    internal void RefreshLocalization()
+    {
+        LearningDisclosure.RefreshLocalization();
+        OnPropertyChanged(string.Empty);
+    }
 
     partial void OnSearchTextChanged(string value) => _ = ReloadAsync();
+
+    partial void OnSourceChanged(DictionaryEntrySource value) => _ = ReloadAsync();
+
+    [RelayCommand]
+    private void SelectSource(DictionaryEntrySource source) => Source = source;
 
     [RelayCommand]
     private void ToggleSearch()
@@ -93,7 +147,7 @@ internal sealed partial class DictionaryViewModel : ObservableObject
         RaisePageState();
         try
         {
-            var page = await _dictionary.GetPageAsync(DictionaryEntrySource.Manual, Query(), PageSize, _page.NextCursor, CancellationToken.None);
+            var page = await _dictionary.GetPageAsync(Source, Query(), PageSize, _page.NextCursor, CancellationToken.None);
             if (generation == _loadGeneration)
                 Append(page);
         }
@@ -148,14 +202,17 @@ internal sealed partial class DictionaryViewModel : ObservableObject
     {
         var term = DialogText.Trim();
         if (term.Length == 0)
+        {
+            _toasts?.Show(MivatroStrings.App.Desktop.Dictionary.EmptyEntry, AppToastKind.Error);
             return;
+        }
         var edited = _editedEntry;
         var result = edited is null
             ? await _dictionary.AddAsync(term, CancellationToken.None)
             : await _dictionary.UpdateAsync(edited.Id, term, CancellationToken.None);
         if (!result.Succeeded)
         {
-            _toasts?.Show(result.ErrorCode ?? term, AppToastKind.Error);
+            _toasts?.Show(FailureText(result.ErrorCode), AppToastKind.Error);
             return;
         }
 
@@ -173,7 +230,7 @@ internal sealed partial class DictionaryViewModel : ObservableObject
         var result = await _dictionary.DeleteAsync(entry.Id, CancellationToken.None);
         if (!result.Succeeded)
         {
-            _toasts?.Show(result.ErrorCode ?? entry.Term, AppToastKind.Error);
+            _toasts?.Show(FailureText(result.ErrorCode), AppToastKind.Error);
             return;
         }
 
@@ -186,10 +243,15 @@ internal sealed partial class DictionaryViewModel : ObservableObject
     {
         IsMoreMenuOpen = false;
         IsTypelessImportFailed = false;
+        TypelessImportStatus = string.Empty;
+        TypelessImportSummary = null;
         IsTypelessImportDialogOpen = true;
     }
 
-    /// <summary>Imports the Typeless dictionary; a failed run can be started again.</summary>
+    /// <summary>
+    /// Imports the Typeless dictionary, showing its progress, the added and skipped counts and why
+    /// a run failed; a failed run can be started again.
+    /// </summary>
     [RelayCommand]
     private async Task ImportTypelessAsync()
     {
@@ -197,14 +259,31 @@ internal sealed partial class DictionaryViewModel : ObservableObject
             return;
         IsTypelessImportRunning = true;
         IsTypelessImportFailed = false;
+        TypelessImportSummary = null;
+        TypelessImportStatus = MivatroStrings.App.Desktop.Dictionary.TypelessReading;
         try
         {
-            var summary = await _typelessImport.ImportAsync(null, CancellationToken.None);
+            var summary = await _typelessImport.ImportAsync(
+                new Progress<TypelessDictionaryImportProgress>(progress => TypelessImportStatus =
+                    MivatroStrings.App.Desktop.Dictionary.TypelessProgress(progress.Processed, progress.Total)),
+                CancellationToken.None);
             IsTypelessImportFailed = summary.Failed > 0;
+            TypelessImportSummary = summary;
+            TypelessImportStatus = IsTypelessImportFailed
+                ? MivatroStrings.App.Desktop.Dictionary.TypelessFailed
+                : MivatroStrings.App.Desktop.Dictionary.TypelessComplete;
         }
         catch (Exception exception) when (exception is not OperationCanceledException)
         {
             IsTypelessImportFailed = true;
+            TypelessImportStatus = (exception as TypelessDictionaryImportException)?.Failure switch
+            {
+                TypelessDictionaryImportFailure.DataNotFound => MivatroStrings.App.Desktop.Dictionary.TypelessDataNotFound,
+                TypelessDictionaryImportFailure.UnsupportedStore => MivatroStrings.App.Desktop.Dictionary.TypelessUnsupportedStore,
+                TypelessDictionaryImportFailure.LoginExpired => MivatroStrings.App.Desktop.Dictionary.TypelessLoginExpired,
+                TypelessDictionaryImportFailure.NetworkFailed => MivatroStrings.App.Desktop.Dictionary.TypelessNetworkFailed,
+                _ => MivatroStrings.App.Desktop.Dictionary.TypelessFailed
+            };
         }
         finally
         {
@@ -220,6 +299,7 @@ internal sealed partial class DictionaryViewModel : ObservableObject
     private async Task ReloadAsync()
     {
         var generation = ++_loadGeneration;
+        _loadedRevision = _changes.Revision;
         _page.Reset();
         _page.IsInitialLoading = true;
         _page.ActiveLoadGeneration = generation;
@@ -227,7 +307,7 @@ internal sealed partial class DictionaryViewModel : ObservableObject
         RaisePageState();
         try
         {
-            var page = await _dictionary.GetPageAsync(DictionaryEntrySource.Manual, Query(), PageSize, null, CancellationToken.None);
+            var page = await _dictionary.GetPageAsync(Source, Query(), PageSize, null, CancellationToken.None);
             if (generation != _loadGeneration)
                 return;
             _page.HasLoaded = true;
@@ -245,6 +325,37 @@ internal sealed partial class DictionaryViewModel : ObservableObject
                 _page.ActiveLoadGeneration = null;
                 RaisePageState();
             }
+        }
+    }
+
+    /// <summary>
+    /// Another signed-in account reloads the page and its learning notice; the loop ends with the
+    /// app.
+    /// </summary>
+    private async Task WatchAccountAsync()
+    {
+        await foreach (var snapshot in _authentication.WatchAccountAsync(CancellationToken.None))
+        {
+            if (snapshot.AuthenticatedAccount == _account)
+                continue;
+            _account = snapshot.AuthenticatedAccount;
+            await LearningDisclosure.LoadAsync();
+            await ReloadAsync();
+        }
+    }
+
+    /// <summary>
+    /// A change to the shown source of the signed-in account (a learned word, an undo, an edit
+    /// elsewhere) reloads the page, unless a reload started after it; a running import reloads
+    /// once it ends.
+    /// </summary>
+    private async Task WatchChangesAsync()
+    {
+        await foreach (var change in _changes.WatchAsync(CancellationToken.None))
+        {
+            if (change.Source == Source && change.Account == _account &&
+                change.Revision > _loadedRevision && !IsTypelessImportRunning)
+                await ReloadAsync();
         }
     }
 
@@ -280,6 +391,13 @@ internal sealed partial class DictionaryViewModel : ObservableObject
         OnPropertyChanged(nameof(IsLoadingMore));
         OnPropertyChanged(nameof(IsError));
     }
+
+    private static string FailureText(string? errorCode) => errorCode switch
+    {
+        "duplicate" => MivatroStrings.App.Desktop.Dictionary.EntryAlreadyExists,
+        "stale_entry" or "not_found" => MivatroStrings.App.Desktop.Dictionary.EntryNotFound,
+        _ => MivatroStrings.App.Desktop.Dictionary.RequestFailed
+    };
 
     private string? Query() => IsSearchOpen && !string.IsNullOrWhiteSpace(SearchText) ? SearchText.Trim() : null;
 }

@@ -48,6 +48,7 @@ internal sealed partial class SettingsViewModel : ObservableObject
         IKeyboardInteractionSessionService keyboardSessions,
         IKeyboardConfigurationActions keyboardActions,
         ILocalDiagnosticExportService diagnosticsExport,
+        DictionaryLearningDisclosureViewModel learningDisclosure,
         IUiCultureController? uiCulture = null,
         IAppToastService? toasts = null)
     {
@@ -58,6 +59,7 @@ internal sealed partial class SettingsViewModel : ObservableObject
         _keyboardSessions = keyboardSessions ?? throw new ArgumentNullException(nameof(keyboardSessions));
         _keyboardActions = keyboardActions ?? throw new ArgumentNullException(nameof(keyboardActions));
         _diagnosticsExport = diagnosticsExport ?? throw new ArgumentNullException(nameof(diagnosticsExport));
+        LearningDisclosure = learningDisclosure ?? throw new ArgumentNullException(nameof(learningDisclosure));
         _uiCulture = uiCulture;
         _toasts = toasts;
     }
@@ -94,6 +96,7 @@ internal sealed partial class SettingsViewModel : ObservableObject
     {
         await ReloadAsync();
         RefreshShortcut();
+        await LearningDisclosure.LoadAsync();
     }
 
     /// <summary>The live microphone levels run only while the settings page is on screen.</summary>
@@ -245,6 +248,12 @@ internal sealed partial class SettingsViewModel : ObservableObject
         IsVoiceShortcutCapturing = false;
         _keyboardSessions.CancelSession(handle);
     }
+
+    /// <summary>
+    /// Automatic dictionary learning: the row shows the signed-in account's answer to the learning
+    /// notice and, unless learning is allowed, opens the notice (LearningDisclosure.OpenCommand).
+    /// </summary>
+    public DictionaryLearningDisclosureViewModel LearningDisclosure { get; }
 
     private Task UpdateAsync(SettingsOption? option, SettingsPreference preference, Action<SettingsOption>? applied = null) =>
         option is null ? Task.CompletedTask : ApplyAsync(new SettingsUpdate(preference, option.Id), () => applied?.Invoke(option));
