@@ -90,6 +90,16 @@ public sealed class TextFieldStandIn : ITextDeliveryPlatform
         }
     }
 
+    /// <summary>The field as the platform reads it through UI Automation right after a confirmed paste.</summary>
+    public DictionaryLearningDeliveryEvidence? TakeLearningEvidence(TextDeliveryIdentity identity)
+    {
+        lock (_gate)
+            return new(
+                new DictionaryLearningTarget(Environment.ProcessId, 0, 0, _target.ToString("N"), "uia-value",
+                    DictionaryKnownState.Yes, DictionaryKnownState.Yes),
+                new DictionaryLearningBaseline(Text, DictionaryTextCompleteness.Complete, true, TimeSpan.Zero, TimeSpan.Zero));
+    }
+
     public Task ReleaseOperationAsync(TextDeliveryOperationContext context, CancellationToken cancellationToken) => Task.CompletedTask;
 
     public Task QuiesceAsync(CancellationToken cancellationToken) => Task.CompletedTask;

@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using Microsoft.Extensions.DependencyInjection;
 using Mivatro.Application;
 using Mivatro.HostStandIns;
@@ -18,6 +19,7 @@ internal sealed class DictationFixture : IAsyncDisposable
 {
     private readonly string _directory = Directory.CreateTempSubdirectory("mivatro-dictation-").FullName;
     private readonly IslandSnapshots _island = new();
+    private readonly LearningObservations _learning = new();
     private ServiceProvider _services = null!;
 
     private DictationFixture(CloudFixture cloud) => Cloud = cloud;
@@ -31,6 +33,9 @@ internal sealed class DictationFixture : IAsyncDisposable
     public IHistoryUserService History => _services.GetRequiredService<IHistoryUserService>();
     public IVoiceAttemptStateSource Attempts => _services.GetRequiredService<IVoiceAttemptStateSource>();
     public MembershipApiClient Membership => _services.GetRequiredService<MembershipApiClient>();
+    public IDictionaryLearningDisclosureStore LearningDisclosures => _services.GetRequiredService<IDictionaryLearningDisclosureStore>();
+    /// <summary>The observations of the typed-into field that dictionary learning opened.</summary>
+    public IReadOnlyCollection<DictionaryObservationIdentity> LearningObserved => _learning.Opened;
     /// <summary>The last attempt snapshot the voice runtime handed to the island.</summary>
     public VoiceAttemptSnapshot? Island => _island.Last;
 
@@ -105,9 +110,7 @@ internal sealed class DictationFixture : IAsyncDisposable
         services.AddSingleton(provider => Cloud.Dictionary());
         services.AddSingleton<IDictionaryLearningDisclosureStore>(provider =>
             new DictionaryLearningDisclosureStore(provider.GetRequiredService<ISettingsStore>()));
-        // The observer budgets of the desktop's DictionaryLearningValidationProfile.
-        services.AddSingleton(new WindowsDictionaryObserverBudgets(TimeSpan.FromSeconds(3), TimeSpan.FromSeconds(5), TimeSpan.FromMilliseconds(500)));
-        services.AddSingleton<IDictionaryLearningObserverFactory, WindowsDictionaryObserverFactory>();
+        services.AddSingleton<IDictionaryLearningObserverFactory>(_learning);
         services.AddSingleton<IDictionaryLearningSubmissionService>(provider => provider.GetRequiredService<DictionaryApiClient>());
         services.AddSingleton<IDictionaryReceiptDeletionService>(provider => provider.GetRequiredService<DictionaryApiClient>());
         services.AddSingleton<IDictionaryLearningPresentationSink, NoLearningPresentation>();
@@ -208,6 +211,22 @@ internal sealed class DictationFixture : IAsyncDisposable
         {
             Last = snapshot;
             return true;
+        }
+    }
+
+    /// <summary>
+    /// The learning observer is a Windows process reading the field through UI Automation; this records the
+    /// observations learning opens and opens none.
+    /// </summary>
+    private sealed class LearningObservations : IDictionaryLearningObserverFactory
+    {
+        public ConcurrentQueue<DictionaryObservationIdentity> Opened { get; } = new();
+
+        public Task<IDictionaryLearningObserver> OpenAsync(DictionaryObservationIdentity identity, DictionaryLearningTarget target,
+            CancellationToken cancellationToken)
+        {
+            Opened.Enqueue(identity);
+            return Task.FromException<IDictionaryLearningObserver>(new NotSupportedException());
         }
     }
 

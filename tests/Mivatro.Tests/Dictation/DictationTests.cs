@@ -62,6 +62,24 @@ public sealed class DictationTests
         Assert.Empty(await app.HistoryAsync());
     }
 
+    [Fact]
+    public async Task DictionaryLearningStartsForTheAccountOnlyOnceItConfirmedTheLearningNotice()
+    {
+        await using var app = await DictationFixture.StartAsync();
+        await app.DictateAsync(Speech);
+        // Delivery offers the insertion for learning before it records its outcome in history.
+        await DictationFixture.WaitAsync(() => app.HistoryAsync().Result is [{ } record] &&
+            app.DeliveryOutcomeAsync(record).Result == HistoryDeliveryOutcome.InsertedConfirmed);
+
+        Assert.True(await app.LearningDisclosures.SaveDecisionAsync(
+            app.Account, DictionaryLearningPolicy.Revision, DictionaryLearningDisclosureDecision.Confirmed, CancellationToken.None));
+        await app.DictateAsync(Speech);
+
+        // Only the second dictation's insertion (learning generation 2) was observed.
+        await DictationFixture.WaitAsync(() => app.LearningObserved.Count > 0);
+        Assert.Equal([2L], app.LearningObserved.Select(identity => identity.Generation));
+    }
+
     /// <summary>The transcription sessions the cloud served the account today (usage records).</summary>
     private static async Task<long> ServedSessionsTodayAsync(DictationFixture app)
     {
