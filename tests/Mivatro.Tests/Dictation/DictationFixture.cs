@@ -12,8 +12,8 @@ namespace Mivatro.Tests.Dictation;
 /// <summary>
 /// The dictation graph registered as DesktopServiceCollectionExtensions registers it, against the cloud
 /// stand-in, with the Windows host's microphone, text field and keyboard helper replaced by the stand-ins
-/// of stubs/Mivatro.HostStandIns. It is started as the desktop host starts it: keyboard subsystem, then the
-/// voice runtime, then a signed-in, onboarded main window.
+/// of stubs/Mivatro.HostStandIns and its learning observer process by a recorder. It is started as the
+/// desktop host starts it: keyboard subsystem, then the voice runtime, then a signed-in, onboarded main window.
 /// </summary>
 internal sealed class DictationFixture : IAsyncDisposable
 {
