@@ -53,6 +53,7 @@ internal sealed partial class SettingsViewModel : ObservableObject
         IKeyboardConfigurationActions keyboardActions,
         ILocalDiagnosticExportService diagnosticsExport,
         DiagnosticFeatureAccessStore diagnosticFeatureAccess,
+        DictionaryLearningDisclosureViewModel learningDisclosure,
         IUiCultureController? uiCulture = null,
         IAppToastService? toasts = null)
     {
@@ -64,6 +65,7 @@ internal sealed partial class SettingsViewModel : ObservableObject
         _keyboardActions = keyboardActions ?? throw new ArgumentNullException(nameof(keyboardActions));
         _diagnosticsExport = diagnosticsExport ?? throw new ArgumentNullException(nameof(diagnosticsExport));
         _diagnosticFeatureAccess = diagnosticFeatureAccess ?? throw new ArgumentNullException(nameof(diagnosticFeatureAccess));
+        LearningDisclosure = learningDisclosure ?? throw new ArgumentNullException(nameof(learningDisclosure));
         _uiCulture = uiCulture;
         _toasts = toasts;
     }
@@ -117,6 +119,7 @@ internal sealed partial class SettingsViewModel : ObservableObject
         await ReloadAsync();
         IsDiagnosticsUnlocked = await _diagnosticFeatureAccess.IsUnlockedAsync();
         RefreshShortcut();
+        await LearningDisclosure.LoadAsync();
     }
 
     /// <summary>The live microphone levels run only while the settings page is on screen.</summary>
@@ -306,6 +309,12 @@ internal sealed partial class SettingsViewModel : ObservableObject
         IsVoiceShortcutCapturing = false;
         _keyboardSessions.CancelSession(handle);
     }
+
+    /// <summary>
+    /// Automatic dictionary learning: the row shows the signed-in account's answer to the learning
+    /// notice and, unless learning is allowed, opens the notice (LearningDisclosure.OpenCommand).
+    /// </summary>
+    public DictionaryLearningDisclosureViewModel LearningDisclosure { get; }
 
     private Task UpdateAsync(SettingsOption? option, SettingsPreference preference, Action<SettingsOption>? applied = null) =>
         option is null ? Task.CompletedTask : ApplyAsync(new SettingsUpdate(preference, option.Id), () => applied?.Invoke(option));
