@@ -39,6 +39,7 @@ internal sealed partial class VoiceIslandWindow
         ExpandedContent = panel.ExpandedContent;
         ListeningMascot = panel.ListeningMascot;
         ListeningRecordingActions = panel.ListeningRecordingActions;
+        ListeningWaveform = panel.ListeningWaveform;
         RecordingTranscriptMascot = panel.RecordingTranscriptMascot;
         RecordingTranscript = panel.RecordingTranscript;
         RecordingTranscriptActions = panel.RecordingTranscriptActions;

@@ -72,6 +72,7 @@ internal sealed partial class VoiceIslandWindow : Window
     internal Grid ExpandedContent;
     internal Grid ListeningMascot;
     internal StackPanel ListeningRecordingActions;
+    internal VoiceIslandWaveform ListeningWaveform;
     internal Grid RecordingTranscriptMascot;
     internal VoiceIslandTranscriptMarquee RecordingTranscript;
     internal StackPanel RecordingTranscriptActions;
@@ -622,6 +623,7 @@ internal sealed partial class VoiceIslandWindow : Window
             : actionsMargin;
         ListeningMascot.Margin = mascotMargin;
         ListeningRecordingActions.Margin = retryMargin;
+        ListeningWaveform.Margin = textMargin;
         RecordingTranscriptMascot.Margin = mascotMargin;
         RecordingTranscript.Margin = _viewModel.ShowsFinishControl
             ? new Thickness(textLeft, RecordingTextTop, trailingInset, 0)
