@@ -293,12 +293,19 @@ internal sealed partial class HomepageShortcutReminder(
     }
 
     /// <summary>
-    /// The island's activate action needs no handling here; registration only keeps the reminder's
-    /// island actions owned.
+    /// The island's Close dismisses the reminder as the card's confirmation does. The island's
+    /// button calls it on the UI thread.
     /// </summary>
     public ValueTask HandleAsync(
         IslandActionInvocation invocation,
-        CancellationToken registrationLifetimeCancellation) => ValueTask.CompletedTask;
+        CancellationToken registrationLifetimeCancellation)
+    {
+        if (invocation.PresentationIdentity == _identity && invocation.Kind is IslandActionKind.Close)
+        {
+            Dismiss();
+        }
+        return ValueTask.CompletedTask;
+    }
 
     public void Dispose()
     {

@@ -4,6 +4,25 @@ namespace Mivatro.Desktop;
 
 internal sealed partial class VoiceIslandWindow
 {
+    private readonly CancellationTokenSource _positionPreferenceWatch = new();
+
+    /// <summary>
+    /// A changed island position takes effect at once: a shown island is placed again, a hidden
+    /// one is placed at its next show. Runs on the UI thread from the native window's creation
+    /// until the window closes for shutdown.
+    /// </summary>
+    private async Task FollowPositionPreferenceAsync()
+    {
+        try
+        {
+            await foreach (var _ in _positionPreference.WatchAsync(_positionPreferenceWatch.Token))
+                Reposition();
+        }
+        catch (OperationCanceledException) when (_positionPreferenceWatch.IsCancellationRequested)
+        {
+        }
+    }
+
     /// <summary>
     /// Sizes the hidden window in one step: the shell takes the panel size and the window the
     /// hosting size worked out from it, with no animation running.

@@ -927,6 +927,7 @@ internal sealed partial class VoiceIslandWindow : Window
         _interactionEnabled = false;
         ClearWindowRegion();
         _monitorTimer.Stop();
+        _positionPreferenceWatch.Cancel();
         MouseEnter -= OnMouseEnter;
         MouseLeave -= OnMouseLeave;
         SurfaceCanvas.SizeChanged -= OnSurfaceCanvasSizeChanged;
@@ -950,6 +951,7 @@ internal sealed partial class VoiceIslandWindow : Window
         // app being dictated into.
         _displayService.TryConfigureNonActivatingToolWindow(_source.Handle);
         UpdateWindowRegion();
+        _ = FollowPositionPreferenceAsync();
     }
 
     private void EnsureNativeWindow()
