@@ -19,6 +19,17 @@ internal sealed class VoiceDeliveryPresentationAdapter : IVoiceDeliveryPresentat
     public IslandSubmissionResult RegisterPendingDelivery(VoiceDeliveryResult identity) =>
         _presentations.RegisterPendingDelivery(identity);
 
-    public IslandSubmissionResult PublishDeliveryOutcome(VoiceDeliveryPresentationResult result) =>
-        _presentations.PublishDeliveryOutcome(result);
+    /// <summary>
+    /// Raised once the coordinator has turned the voice presentation into the delivery's result
+    /// notice, with the revision it took; from then on the coordinator owns that notice.
+    /// </summary>
+    public event Action<VoiceDeliveryPresentationResult, long>? Finalized;
+
+    public IslandSubmissionResult PublishDeliveryOutcome(VoiceDeliveryPresentationResult result)
+    {
+        var submitted = _presentations.PublishDeliveryOutcome(result);
+        if (submitted.FinalizedRevision is { } revision)
+            Finalized?.Invoke(result, revision);
+        return submitted;
+    }
 }

@@ -6,9 +6,10 @@ namespace Mivatro.Desktop;
 /// <summary>
 /// Joins the voice-attempt runtime (stage 6) to the island: at start it binds the three
 /// Application bridges, then turns each published attempt snapshot into the voice presentation
-/// and routes the island's Finish, Cancel and Undo buttons back to the attempt.
+/// and routes the island's Finish, Cancel and Undo buttons back to the attempt, and the terminal
+/// notices' sign-in, upgrade and microphone-settings buttons to the app.
 /// </summary>
-internal sealed class VoiceIslandStageSixAdapter : IVoiceAttemptSnapshotPublisher, IIslandActionHandler, IHostedService
+internal sealed partial class VoiceIslandStageSixAdapter : IVoiceAttemptSnapshotPublisher, IIslandActionHandler, IIslandVoiceRecoveryDeadlineHandler, IHostedService
 {
     private readonly IslandPresentationCoordinator _presentations;
     private readonly IVoiceAttemptCommands _commands;
@@ -17,12 +18,24 @@ internal sealed class VoiceIslandStageSixAdapter : IVoiceAttemptSnapshotPublishe
     private readonly IVoiceDeliveryResultSink _deliveryResultSink;
     private readonly VoiceDeliveryPresentationBridge _deliveryPresentations;
     private readonly VoiceDeliveryPresentationAdapter _deliveryPresentation;
+    private readonly IDesktopWindowController _windows;
+    private readonly IAppNavigationService _navigation;
+    private readonly IAppOverlayService _overlays;
+    private readonly ISystemSettingsLauncher _systemSettings;
+    private readonly IVoiceRecoveryHistoryReader _historyReader;
+    private readonly IHistoryUserService _history;
+    private readonly IVoiceRecoveryClipboard _clipboard;
+    private readonly TimeProvider _timeProvider;
     private readonly object _sync = new();
     private readonly Dictionary<IslandActionKind, Guid> _capabilities = [];
     private IslandPresentationIdentity? _identity;
     private IslandActionRegistrationLease? _registration;
     private VoiceAttemptId _attemptId;
     private long _revision;
+    private AuthenticationAccountBinding? _account;
+    private IslandPresentationContent? _content;
+    // Set once the coordinator has turned this attempt's presentation into its delivery result.
+    private bool _deliveryFinalized;
 
     public VoiceIslandStageSixAdapter(
         IslandPresentationCoordinator presentations,
@@ -31,7 +44,15 @@ internal sealed class VoiceIslandStageSixAdapter : IVoiceAttemptSnapshotPublishe
         VoiceDeliveryResultReporterBridge deliveryResults,
         IVoiceDeliveryResultSink deliveryResultSink,
         VoiceDeliveryPresentationBridge deliveryPresentations,
-        VoiceDeliveryPresentationAdapter deliveryPresentation)
+        VoiceDeliveryPresentationAdapter deliveryPresentation,
+        IDesktopWindowController windows,
+        IAppNavigationService navigation,
+        IAppOverlayService overlays,
+        ISystemSettingsLauncher systemSettings,
+        IVoiceRecoveryHistoryReader historyReader,
+        IHistoryUserService history,
+        IVoiceRecoveryClipboard clipboard,
+        TimeProvider timeProvider)
     {
         _presentations = presentations ?? throw new ArgumentNullException(nameof(presentations));
         _commands = commands ?? throw new ArgumentNullException(nameof(commands));
@@ -40,6 +61,14 @@ internal sealed class VoiceIslandStageSixAdapter : IVoiceAttemptSnapshotPublishe
         _deliveryResultSink = deliveryResultSink ?? throw new ArgumentNullException(nameof(deliveryResultSink));
         _deliveryPresentations = deliveryPresentations ?? throw new ArgumentNullException(nameof(deliveryPresentations));
         _deliveryPresentation = deliveryPresentation ?? throw new ArgumentNullException(nameof(deliveryPresentation));
+        _windows = windows ?? throw new ArgumentNullException(nameof(windows));
+        _navigation = navigation ?? throw new ArgumentNullException(nameof(navigation));
+        _overlays = overlays ?? throw new ArgumentNullException(nameof(overlays));
+        _systemSettings = systemSettings ?? throw new ArgumentNullException(nameof(systemSettings));
+        _historyReader = historyReader ?? throw new ArgumentNullException(nameof(historyReader));
+        _history = history ?? throw new ArgumentNullException(nameof(history));
+        _clipboard = clipboard ?? throw new ArgumentNullException(nameof(clipboard));
+        _timeProvider = timeProvider ?? throw new ArgumentNullException(nameof(timeProvider));
     }
 
     /// <summary>
@@ -51,11 +80,13 @@ internal sealed class VoiceIslandStageSixAdapter : IVoiceAttemptSnapshotPublishe
         _snapshots.Bind(this);
         _deliveryResults.Bind(_deliveryResultSink);
         _deliveryPresentations.Bind(_deliveryPresentation);
+        _deliveryPresentation.Finalized += OnDeliveryFinalized;
         return Task.CompletedTask;
     }
 
     public Task StopAsync(CancellationToken cancellationToken)
     {
+        _deliveryPresentation.Finalized -= OnDeliveryFinalized;
         lock (_sync)
             ReleaseLocked();
         return Task.CompletedTask;
@@ -75,6 +106,13 @@ internal sealed class VoiceIslandStageSixAdapter : IVoiceAttemptSnapshotPublishe
                 _attemptId = snapshot.AttemptId;
             }
 
+            _account = snapshot.AccountBinding;
+            if (snapshot.Outcome is VoiceAttemptCompleted completed)
+                _finalText = completed.FinalText;
+            // The coordinator owns the delivered notice and its auto-hide; later snapshots leave it.
+            if (_deliveryFinalized)
+                return true;
+
             // Snapshots may arrive out of order; an older revision changes nothing.
             if (snapshot.Revision < _revision)
                 return false;
@@ -88,14 +126,10 @@ internal sealed class VoiceIslandStageSixAdapter : IVoiceAttemptSnapshotPublishe
             }
 
             var actions = ActionsFor(snapshot, content);
-            if (actions.Count > 0 && _registration is null)
-            {
-                var registration = _presentations.RegisterActionHandler(identity, this);
-                _registration = registration.Lease;
-                if (registration.Lease is null)
-                    actions.Clear();
-            }
+            if (actions.Count > 0 && !EnsureRegisteredLocked(identity))
+                actions.Clear();
 
+            _content = content;
             var result = _presentations.Submit(new IslandPresentationRequest(
                 identity,
                 snapshot.Revision,
@@ -112,12 +146,28 @@ internal sealed class VoiceIslandStageSixAdapter : IVoiceAttemptSnapshotPublishe
     public async ValueTask HandleAsync(IslandActionInvocation invocation, CancellationToken registrationLifetimeCancellation)
     {
         VoiceAttemptId attemptId;
+        VoiceRecoveryPresenter? recovery;
+        bool terminal;
         lock (_sync)
         {
             if (_identity != invocation.PresentationIdentity ||
                 !_capabilities.TryGetValue(invocation.Kind, out var capability) || capability != invocation.CapabilityId)
                 return;
             attemptId = _attemptId;
+            recovery = _recovery;
+            terminal = _content is IslandTerminalContent;
+        }
+
+        if (recovery is not null)
+        {
+            await HandleRecoveryAsync(recovery, invocation.Kind, registrationLifetimeCancellation).ConfigureAwait(false);
+            return;
+        }
+
+        if (terminal)
+        {
+            await HandleTerminalAsync(invocation.Kind, registrationLifetimeCancellation).ConfigureAwait(false);
+            return;
         }
 
         _ = invocation.Kind switch
@@ -129,16 +179,61 @@ internal sealed class VoiceIslandStageSixAdapter : IVoiceAttemptSnapshotPublishe
         };
     }
 
+    /// <summary>
+    /// Sign-in shows the main window, Upgrade its upgrade surface, Open Settings the microphone
+    /// privacy settings; the island's button calls these on the UI thread, before any await. Close
+    /// withdraws the notice; the quota notice's Cancel was dismissed by the coordinator already.
+    /// </summary>
+    private async Task HandleTerminalAsync(IslandActionKind kind, CancellationToken cancellationToken)
+    {
+        switch (kind)
+        {
+            case IslandActionKind.GoToLogin:
+                _windows.ShowMainWindow();
+                break;
+            case IslandActionKind.Upgrade:
+                _windows.ShowMainWindow();
+                _overlays.Show(AppOverlay.Upgrade, AppOverlayEntrypoint.Quota);
+                break;
+            case IslandActionKind.OpenSettings:
+                await _systemSettings.OpenAsync(SettingsDestination.MicrophonePrivacy, cancellationToken).ConfigureAwait(false);
+                break;
+            case IslandActionKind.Close:
+                Withdraw();
+                break;
+        }
+    }
+
+    private void Withdraw()
+    {
+        lock (_sync)
+        {
+            if (_identity is { } identity)
+                _presentations.Withdraw(identity, Math.Max(_revision, _recoveryRevision));
+        }
+    }
+
+    private bool EnsureRegisteredLocked(IslandPresentationIdentity identity)
+    {
+        if (_registration is null)
+            _registration = _presentations.RegisterActionHandler(identity, this).Lease;
+        return _registration is not null;
+    }
+
+    private IslandActionRequest ActionRequest(IslandActionKind kind)
+    {
+        if (!_capabilities.TryGetValue(kind, out var capability))
+            _capabilities[kind] = capability = Guid.NewGuid();
+        return new IslandActionRequest(capability, kind);
+    }
+
     private List<IslandActionRequest> ActionsFor(VoiceAttemptSnapshot snapshot, IslandPresentationContent content)
     {
         var actions = new List<IslandActionRequest>();
         void Add(IslandActionKind kind, bool allowed)
         {
-            if (!allowed)
-                return;
-            if (!_capabilities.TryGetValue(kind, out var capability))
-                _capabilities[kind] = capability = Guid.NewGuid();
-            actions.Add(new IslandActionRequest(capability, kind));
+            if (allowed)
+                actions.Add(ActionRequest(kind));
         }
 
         if (content is IslandListeningContent or IslandRecordingTranscriptContent)
@@ -149,6 +244,14 @@ internal sealed class VoiceIslandStageSixAdapter : IVoiceAttemptSnapshotPublishe
         else if (content is IslandCancellationRecoveryContent)
         {
             Add(IslandActionKind.Undo, snapshot.CanUndo);
+        }
+        else if (content is IslandTerminalContent { State: var state })
+        {
+            Add(IslandActionKind.GoToLogin, state is IslandTerminalState.AuthenticationRequired);
+            Add(IslandActionKind.Cancel, state is IslandTerminalState.QuotaExceeded);
+            Add(IslandActionKind.Upgrade, state is IslandTerminalState.QuotaExceeded);
+            Add(IslandActionKind.Close, state is IslandTerminalState.MicrophoneDenied);
+            Add(IslandActionKind.OpenSettings, state is IslandTerminalState.MicrophoneDenied);
         }
 
         return actions;
@@ -183,7 +286,12 @@ internal sealed class VoiceIslandStageSixAdapter : IVoiceAttemptSnapshotPublishe
         VoiceAttemptCompleted when snapshot.DeliveryPending => new IslandProcessingContent(IslandProcessingStage.Delivering),
         VoiceAttemptCompleted => null,
         VoiceAttemptCancelled => null,
-        VoiceAttemptMicrophoneUnavailable => new IslandTerminalContent(IslandTerminalState.MicrophoneUnavailable),
+        VoiceAttemptMicrophoneUnavailable microphone => new IslandTerminalContent(microphone.Reason switch
+        {
+            VoiceMicrophoneUnavailableReason.AccessDenied => IslandTerminalState.MicrophoneDenied,
+            VoiceMicrophoneUnavailableReason.NoDevice => IslandTerminalState.NoMicrophoneDetected,
+            _ => IslandTerminalState.MicrophoneUnavailable
+        }),
         VoiceAttemptFailed failed => failed.Reason switch
         {
             VoiceAttemptFailureReason.AuthenticationRequired => new IslandTerminalContent(IslandTerminalState.AuthenticationRequired),
@@ -218,5 +326,9 @@ internal sealed class VoiceIslandStageSixAdapter : IVoiceAttemptSnapshotPublishe
         _identity = null;
         _capabilities.Clear();
         _revision = 0;
+        _content = null;
+        _deliveryFinalized = false;
+        _finalText = null;
+        ReleaseRecoveryLocked();
     }
 }
