@@ -896,7 +896,8 @@ public sealed class IslandPresentationCoordinator(TimeProvider? timeProvider = n
             IslandPresentationOwnerKind.Voice =>
                 mode is IslandPresentationMode.Listening or IslandPresentationMode.RecordingTranscript or
                     IslandPresentationMode.Processing or IslandPresentationMode.CancellationRecovery or
-                    IslandPresentationMode.Completed or IslandPresentationMode.Terminal,
+                    IslandPresentationMode.Completed or IslandPresentationMode.Terminal or
+                    IslandPresentationMode.VoiceRecovery,
             IslandPresentationOwnerKind.ShortcutReminder => mode == IslandPresentationMode.ShortcutReminder,
             IslandPresentationOwnerKind.Dictionary => mode is IslandPresentationMode.DictionaryAutoAdded or
                 IslandPresentationMode.DictionaryUndoSucceeded,

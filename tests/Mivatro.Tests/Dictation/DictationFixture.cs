@@ -17,7 +17,7 @@ namespace Mivatro.Tests.Dictation;
 internal sealed class DictationFixture : IAsyncDisposable
 {
     private readonly string _directory = Directory.CreateTempSubdirectory("mivatro-dictation-").FullName;
-    private readonly IslandSnapshots _island = new();
+    private IslandSnapshots _island = null!;
     private ServiceProvider _services = null!;
 
     private DictationFixture(CloudFixture cloud) => Cloud = cloud;
@@ -33,6 +33,9 @@ internal sealed class DictationFixture : IAsyncDisposable
     public MembershipApiClient Membership => _services.GetRequiredService<MembershipApiClient>();
     /// <summary>The last attempt snapshot the voice runtime handed to the island.</summary>
     public VoiceAttemptSnapshot? Island => _island.Last;
+    public IslandPresentationCoordinator Presentations => _services.GetRequiredService<IslandPresentationCoordinator>();
+    /// <summary>What the coordinator answered to the last delivery outcome.</summary>
+    public IslandSubmissionResult? DeliveredNotice => _island.Delivered;
 
     public static async Task<DictationFixture> StartAsync(params string[] cloudSettings)
     {
@@ -144,6 +147,7 @@ internal sealed class DictationFixture : IAsyncDisposable
         services.AddSingleton<IHistoryWavExportCoordinator, HostOnlyHistoryCommands>();
         services.AddSingleton<IHistoryUserService, HistoryUserService>();
 
+        services.AddSingleton(provider => new IslandPresentationCoordinator(provider.GetRequiredService<TimeProvider>()));
         services.AddSingleton<VoiceDeliveryPresentationBridge>();
         services.AddSingleton<IVoiceDeliveryPresentationSink>(provider => provider.GetRequiredService<VoiceDeliveryPresentationBridge>());
         services.AddSingleton<VoiceDeliveryResultReporterBridge>();
@@ -172,7 +176,9 @@ internal sealed class DictationFixture : IAsyncDisposable
     private async Task StartHostAsync()
     {
         var voice = _services.GetRequiredService<VoiceAttemptCoordinator>();
+        _island = new IslandSnapshots(Presentations);
         _services.GetRequiredService<VoiceAttemptSnapshotPublisherBridge>().Bind(_island);
+        _services.GetRequiredService<VoiceDeliveryPresentationBridge>().Bind(_island);
         _services.GetRequiredService<VoiceDeliveryResultReporterBridge>().Bind(voice);
         var eligibility = _services.GetRequiredService<KeyboardRuntimeEligibilityCoordinator>();
         eligibility.EvaluateInitial(authenticated: false, deviceOnboardingCompleted: false, applicationRunning: true);
@@ -181,6 +187,7 @@ internal sealed class DictationFixture : IAsyncDisposable
         Account = await Cloud.SignInAsync();
         eligibility.SetAuthenticated(true);
         eligibility.SetDeviceOnboardingCompleted(true);
+        Presentations.SetRootContext(true, Account);
         // VoiceRootLifecycleComposite: the first activation of the main root is main generation 1.
         _services.GetRequiredService<TextDeliveryCoordinator>().SetMainState(true, 1);
         voice.SetMainActive(true);
@@ -199,16 +206,33 @@ internal sealed class DictationFixture : IAsyncDisposable
         Directory.Delete(_directory, true);
     }
 
-    /// <summary>Stands for the island, which the desktop binds to the attempt snapshots.</summary>
-    private sealed class IslandSnapshots : IVoiceAttemptSnapshotPublisher
+    /// <summary>
+    /// Stands for the island, which the desktop binds to the attempt snapshots and the delivery
+    /// presentation: the running attempt is shown on the coordinator, which turns it into the
+    /// delivery's result notice.
+    /// </summary>
+    private sealed class IslandSnapshots(IslandPresentationCoordinator presentations)
+        : IVoiceAttemptSnapshotPublisher, IVoiceDeliveryPresentationSink
     {
         public VoiceAttemptSnapshot? Last { get; private set; }
+        public IslandSubmissionResult? Delivered { get; private set; }
 
         public bool TryPublish(VoiceAttemptSnapshot snapshot)
         {
             Last = snapshot;
+            if (snapshot.Phase is not VoiceAttemptPhase.Terminal || snapshot.DeliveryPending)
+                presentations.Submit(new IslandPresentationRequest(
+                    new(IslandPresentationOwnerKind.Voice, snapshot.AttemptId.Value, snapshot.OwnerGeneration),
+                    snapshot.Revision, snapshot.AccountBinding, IslandPresentationPriority.Voice,
+                    new IslandProcessingContent(IslandProcessingStage.Delivering), IslandAutoHidePolicy.None));
             return true;
         }
+
+        public IslandSubmissionResult RegisterPendingDelivery(VoiceDeliveryResult identity) =>
+            presentations.RegisterPendingDelivery(identity);
+
+        public IslandSubmissionResult PublishDeliveryOutcome(VoiceDeliveryPresentationResult result) =>
+            Delivered = presentations.PublishDeliveryOutcome(result);
     }
 
     /// <summary>The desktop shows auto-added entries on the island; nothing here shows them.</summary>

@@ -42,6 +42,28 @@ public sealed class DictationTests
     }
 
     [Fact]
+    public async Task TheClipboardNoticeIsRefreshedByTheAttemptsRecoveryWithWhatHistoryHolds()
+    {
+        await using var app = await DictationFixture.StartAsync();
+        app.TextField.Refuses = true;
+        var attempt = await app.DictateAsync(Speech);
+        await DictationFixture.WaitAsync(() => app.HistoryAsync().Result is [{ CanExportWav: true }]);
+        var notice = app.Presentations.CurrentScene.Presentation!;
+        Assert.Equal(new IslandTerminalContent(IslandTerminalState.CopiedToClipboard), notice.Content);
+
+        // As the desktop's island does after a delivery other than inserted and confirmed.
+        using var recovery = new VoiceRecoveryPresenter(VoiceDeliveryPresentationOutcome.CopiedToClipboard, Transcript);
+        var read = await new VoiceRecoveryHistoryReader(app.History).ReadAsync(app.Scope, attempt.AttemptId, CancellationToken.None);
+        var card = Assert.IsType<VoiceRecoveryDesiredPresentation>(recovery.ApplyHistorySnapshot(read.Snapshot, read.HistorySettled));
+        var refreshed = app.Presentations.Submit(new IslandPresentationRequest(notice.Identity, app.DeliveredNotice!.FinalizedRevision!.Value + 1,
+            app.Account, IslandPresentationPriority.Voice, card.Content, IslandAutoHidePolicy.VoiceRecovery));
+
+        Assert.Equal(IslandSubmissionKind.Updated, refreshed.Kind);
+        Assert.Equal(card.Content, app.Presentations.CurrentScene.Presentation!.Content);
+        Assert.Equal((true, Transcript), (read.Snapshot.HasRecord, read.Snapshot.CopyableText));
+    }
+
+    [Fact]
     public async Task HistoryListsSearchesRetriesAndDeletesWhatTheAttemptRecorded()
     {
         await using var app = await DictationFixture.StartAsync();
