@@ -72,6 +72,7 @@ internal sealed partial class VoiceIslandWindow : Window
     internal Grid ExpandedContent;
     internal Grid ListeningMascot;
     internal StackPanel ListeningRecordingActions;
+    internal VoiceIslandWaveform ListeningWaveform;
     internal Grid RecordingTranscriptMascot;
     internal VoiceIslandTranscriptMarquee RecordingTranscript;
     internal StackPanel RecordingTranscriptActions;
@@ -622,6 +623,7 @@ internal sealed partial class VoiceIslandWindow : Window
             : actionsMargin;
         ListeningMascot.Margin = mascotMargin;
         ListeningRecordingActions.Margin = retryMargin;
+        ListeningWaveform.Margin = textMargin;
         RecordingTranscriptMascot.Margin = mascotMargin;
         RecordingTranscript.Margin = _viewModel.ShowsFinishControl
             ? new Thickness(textLeft, RecordingTextTop, trailingInset, 0)
@@ -925,6 +927,7 @@ internal sealed partial class VoiceIslandWindow : Window
         _interactionEnabled = false;
         ClearWindowRegion();
         _monitorTimer.Stop();
+        _positionPreferenceWatch.Cancel();
         MouseEnter -= OnMouseEnter;
         MouseLeave -= OnMouseLeave;
         SurfaceCanvas.SizeChanged -= OnSurfaceCanvasSizeChanged;
@@ -948,6 +951,7 @@ internal sealed partial class VoiceIslandWindow : Window
         // app being dictated into.
         _displayService.TryConfigureNonActivatingToolWindow(_source.Handle);
         UpdateWindowRegion();
+        _ = FollowPositionPreferenceAsync();
     }
 
     private void EnsureNativeWindow()
