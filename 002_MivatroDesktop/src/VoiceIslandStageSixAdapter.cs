@@ -20,7 +20,7 @@ internal sealed partial class VoiceIslandStageSixAdapter : IVoiceAttemptSnapshot
     private readonly VoiceDeliveryPresentationAdapter _deliveryPresentation;
     private readonly IDesktopWindowController _windows;
     private readonly IAppNavigationService _navigation;
-    private readonly IAppOverlayService _overlays;
+    private readonly ShellExperienceViewModel _shell;
     private readonly ISystemSettingsLauncher _systemSettings;
     private readonly IVoiceRecoveryHistoryReader _historyReader;
     private readonly IHistoryUserService _history;
@@ -47,7 +47,7 @@ internal sealed partial class VoiceIslandStageSixAdapter : IVoiceAttemptSnapshot
         VoiceDeliveryPresentationAdapter deliveryPresentation,
         IDesktopWindowController windows,
         IAppNavigationService navigation,
-        IAppOverlayService overlays,
+        ShellExperienceViewModel shell,
         ISystemSettingsLauncher systemSettings,
         IVoiceRecoveryHistoryReader historyReader,
         IHistoryUserService history,
@@ -63,7 +63,7 @@ internal sealed partial class VoiceIslandStageSixAdapter : IVoiceAttemptSnapshot
         _deliveryPresentation = deliveryPresentation ?? throw new ArgumentNullException(nameof(deliveryPresentation));
         _windows = windows ?? throw new ArgumentNullException(nameof(windows));
         _navigation = navigation ?? throw new ArgumentNullException(nameof(navigation));
-        _overlays = overlays ?? throw new ArgumentNullException(nameof(overlays));
+        _shell = shell ?? throw new ArgumentNullException(nameof(shell));
         _systemSettings = systemSettings ?? throw new ArgumentNullException(nameof(systemSettings));
         _historyReader = historyReader ?? throw new ArgumentNullException(nameof(historyReader));
         _history = history ?? throw new ArgumentNullException(nameof(history));
@@ -193,7 +193,7 @@ internal sealed partial class VoiceIslandStageSixAdapter : IVoiceAttemptSnapshot
                 break;
             case IslandActionKind.Upgrade:
                 _windows.ShowMainWindow();
-                _overlays.Show(AppOverlay.Upgrade, AppOverlayEntrypoint.Quota);
+                await _shell.OpenUpgradeCommand.ExecuteAsync("quota");
                 break;
             case IslandActionKind.OpenSettings:
                 await _systemSettings.OpenAsync(SettingsDestination.MicrophonePrivacy, cancellationToken).ConfigureAwait(false);
