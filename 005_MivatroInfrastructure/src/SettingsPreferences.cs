@@ -28,7 +28,7 @@ public sealed record SettingsPreferences(
         LaunchAtLogin: true,
         ShowInTaskbar: true,
         RecordingIndicatorPosition.Automatic,
-        DevelopmentVoiceShortcutListeningEnabled: false,
+        DevelopmentVoiceShortcutListeningEnabled: true,
         DevelopmentVoiceShortcutListeningInitialized: true,
         LaunchAtLoginInitialized: false,
         DiagnosticsUnlocked: false);

@@ -25,6 +25,13 @@ public sealed class SettingsStoreTests : IDisposable
     }
 
     [Fact]
+    public async Task AFreshInstallListensToTheVoiceShortcut()
+    {
+        var loaded = await new JsonSettingsPreferencesStore(new JsonSettingsStore(SettingsPath)).LoadAsync(CancellationToken.None);
+        Assert.True(loaded.Preferences.DevelopmentVoiceShortcutListeningEnabled);
+    }
+
+    [Fact]
     public async Task DamagedFileIsSetAsideAndDefaultsAreUsedUntilTheNextWrite()
     {
         await File.WriteAllTextAsync(SettingsPath, "{ \"settings\": { broken");
