@@ -5,6 +5,7 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Mivatro.Application;
 using Mivatro.Desktop.Localization.Generated;
+using Mivatro.Domain.Keyboard;
 using Mivatro.Windows.Platform;
 
 namespace Mivatro.Desktop;
@@ -94,8 +95,14 @@ internal sealed partial class HomeViewModel : ObservableObject, IAsyncDisposable
     public string PopularUseCasesText => MivatroStrings.App.Desktop.Home.PopularUseCases;
     public string PrivacyMessageText => MivatroStrings.App.Desktop.Home.PrivacyMessage;
     public string ShortcutHoldText => MivatroStrings.App.Desktop.Settings.VoiceInputHold;
-    public string HomeVoiceShortcutText => MivatroStrings.App.Desktop.Home.ShortcutHold;
-    public string HomeShortcutDescription => MivatroStrings.App.Desktop.Home.ShortcutInstruction;
+    public string HomeVoiceShortcutText => IsPressToggleShortcut
+        ? MivatroStrings.App.Desktop.Home.ShortcutPressToggleTitle
+        : MivatroStrings.App.Desktop.Home.ShortcutHold;
+    public string HomeShortcutDescription => IsPressToggleShortcut
+        ? MivatroStrings.App.Desktop.Home.ShortcutPressToggleInstruction
+        : MivatroStrings.App.Desktop.Home.ShortcutInstruction;
+    private bool IsPressToggleShortcut =>
+        _keyboard?.Current.Configuration.TrustedBindingSet?.TriggerMode == VoiceShortcutTriggerMode.PressToggle;
     public string ShortcutInstructionText => MivatroStrings.App.Desktop.Home.ShortcutInstruction;
     public string ShortcutOrText => MivatroStrings.App.Desktop.Home.ShortcutOr;
     /// <summary>
@@ -455,15 +462,19 @@ internal sealed partial class HomeViewModel : ObservableObject, IAsyncDisposable
     }
 
     /// <summary>
-    /// Each capability snapshot re-reads the keycap, so a shortcut changed in onboarding or
-    /// settings shows on Home. The watch ends with the view model's lifetime.
+    /// Each capability snapshot re-reads the keycap and the trigger mode's texts, so a shortcut
+    /// changed in onboarding or settings shows on Home. The watch ends with the view model's lifetime.
     /// </summary>
     private async Task WatchShortcutAsync(IKeyboardCapabilityStateSource keyboard)
     {
         try
         {
             await foreach (var _ in keyboard.WatchAsync(_lifetime.Token).ConfigureAwait(true))
+            {
                 OnPropertyChanged(nameof(ShortcutKeycapText));
+                OnPropertyChanged(nameof(HomeVoiceShortcutText));
+                OnPropertyChanged(nameof(HomeShortcutDescription));
+            }
         }
         catch (OperationCanceledException) when (_lifetime.IsCancellationRequested)
         {
