@@ -258,8 +258,9 @@ internal sealed partial class SettingsViewModel : ObservableObject
     private void CloseLanguageVariant() => IsLanguageVariantDialogOpen = false;
 
     /// <summary>
-    /// Listens for a new voice shortcut; the first confirmable candidate is committed and the
-    /// capture ends with the session.
+    /// Listens for a new voice shortcut; the button shows the capture prompt, or the invalid prompt
+    /// after a rejected candidate, the first confirmable candidate is committed and the capture
+    /// ends with the session.
     /// </summary>
     [RelayCommand]
     private async Task BeginVoiceShortcutCaptureAsync()
@@ -272,11 +273,14 @@ internal sealed partial class SettingsViewModel : ObservableObject
             return;
         _captureHandle = session.Handle;
         IsVoiceShortcutCapturing = true;
+        VoiceShortcutText = WindowsShortcutPromptLocalizer.CapturePrompt(UiCultureState.CurrentUICulture);
         try
         {
             await foreach (var progress in session.WatchProgressAsync(CancellationToken.None))
             {
-                if (progress.Kind == KeyboardSessionProgressKind.CandidateReady && progress.Candidate is { } candidate)
+                if (progress.Kind == KeyboardSessionProgressKind.CandidateRejected)
+                    VoiceShortcutText = WindowsShortcutPromptLocalizer.InvalidPrompt(UiCultureState.CurrentUICulture);
+                else if (progress.Kind == KeyboardSessionProgressKind.CandidateReady && progress.Candidate is { } candidate)
                 {
                     await session.ConfirmCaptureAsync(candidate, CancellationToken.None);
                     break;
