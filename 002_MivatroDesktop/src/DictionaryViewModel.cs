@@ -304,6 +304,7 @@ internal sealed partial class DictionaryViewModel : ObservableObject
         _page.IsInitialLoading = true;
         _page.ActiveLoadGeneration = generation;
         Entries.Clear();
+        TotalCount = 0;
         RaisePageState();
         try
         {
