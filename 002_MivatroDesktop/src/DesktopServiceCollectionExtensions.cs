@@ -538,7 +538,10 @@ internal static class DesktopServiceCollectionExtensions
         services.AddSingleton<AppToastService>();
         services.AddSingleton<IAppToastService>(provider =>
             provider.GetRequiredService<AppToastService>());
-        services.AddSingleton<ILocalDiagnosticExportService, LocalDiagnosticExportService>();
+        services.AddSingleton<ILocalDiagnosticExportService>(provider =>
+            provider.GetService<FileLocalDiagnostics>() is { } logs
+                ? new LocalDiagnosticExportService(logs)
+                : new UnavailableLocalDiagnosticExportService());
         services.AddSingleton<DiagnosticFeatureAccessStore>();
         services.AddSingleton<AppNavigationService>();
         services.AddSingleton<IAppNavigationService>(provider =>
