@@ -109,8 +109,9 @@ internal sealed partial class VoiceIslandStageSixAdapter : IVoiceAttemptSnapshot
             _account = snapshot.AccountBinding;
             if (snapshot.Outcome is VoiceAttemptCompleted completed)
                 _finalText = completed.FinalText;
-            // The coordinator owns the delivered notice and its auto-hide; later snapshots leave it.
-            if (_deliveryFinalized)
+            // The coordinator owns the delivered notice and its auto-hide, and the presenter the
+            // recovery card; later snapshots leave them.
+            if (_deliveryFinalized || _recovery is not null)
                 return true;
 
             // Snapshots may arrive out of order; an older revision changes nothing.
@@ -126,6 +127,21 @@ internal sealed partial class VoiceIslandStageSixAdapter : IVoiceAttemptSnapshot
             }
 
             var actions = ActionsFor(snapshot, content);
+            // A failure whose notice offers no action of its own shows the presenter's recovery
+            // card instead, following history as after a delivery; outcomes the presenter gives
+            // no card (no speech, cancelled transcription, denied access) keep the notice.
+            if (content is IslandTerminalContent && actions.Count == 0)
+            {
+                var recovery = new VoiceRecoveryPresenter(snapshot.Outcome, timeProvider: _timeProvider);
+                if (recovery.CurrentPresentation is VoiceRecoveryDesiredPresentation)
+                {
+                    StartRecoveryLocked(recovery, snapshot.AccountBinding, snapshot.Revision);
+                    _ = FollowHistoryAsync(recovery);
+                    return true;
+                }
+                recovery.Dispose();
+            }
+
             if (actions.Count > 0 && !EnsureRegisteredLocked(identity))
                 actions.Clear();
 

@@ -978,9 +978,6 @@ public sealed class IslandPresentationCoordinator(TimeProvider? timeProvider = n
         // These actions remove request content before the App callback runs.
         bool handlerDismisses = action is IslandActionKind.Undo or IslandActionKind.Later or
             IslandActionKind.UpdateNow or IslandActionKind.Restart;
-        // Because "and" binds tighter than "or", CloseText dismisses first for any content, not
-        // only voice recovery.
-        handlerDismisses |= content is IslandVoiceRecoveryContent && action is IslandActionKind.ViewText or IslandActionKind.CloseText;
         handlerDismisses |= content is IslandTerminalContent {State: IslandTerminalState.QuotaExceeded} &&
             action == IslandActionKind.Cancel;
         return handlerDismisses;
