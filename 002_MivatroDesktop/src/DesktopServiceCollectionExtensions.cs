@@ -528,6 +528,7 @@ internal static class DesktopServiceCollectionExtensions
                 provider.GetRequiredService<VelopackUpdateService>());
             services.AddSingleton<IUpdateBackgroundCoordinator>(provider =>
                 provider.GetRequiredService<VelopackUpdateService>());
+            services.AddHostedService<VoiceIslandUpdatePresenter>();
             services.AddSingleton<VelopackUpdateBackgroundService>();
             services.AddSingleton<IHostedService>(provider =>
                 provider.GetRequiredService<VelopackUpdateBackgroundService>());
