@@ -208,8 +208,9 @@ public sealed partial class OnboardingCoordinator : IOnboardingCoordinator, IAsy
             return;
         }
         PromoteCompletedShortcutTest();
-        // While a begin is pending, or a voice execution session is active, capability changes
-        // only republish. Restarting the test here would race the in-flight operation.
+        // While a begin is pending, or a busy voice execution or capture session is active (a
+        // capture commit publishes its configuration before it completes), capability changes only
+        // republish. Restarting the test here would race the in-flight operation.
         if (_busy && _keyboardBeginCancellation is not null)
         {
             PublishOnboarding();
@@ -230,7 +231,7 @@ public sealed partial class OnboardingCoordinator : IOnboardingCoordinator, IAsy
             PublishOnboarding();
             return;
         }
-        if (_busy && _keyboardSession is { Handle.Mode: KeyboardInteractionMode.VoiceExecution })
+        if (_busy && _keyboardSession is { Handle.Mode: KeyboardInteractionMode.VoiceExecution or KeyboardInteractionMode.Capture })
         {
             PublishOnboarding();
             return;
