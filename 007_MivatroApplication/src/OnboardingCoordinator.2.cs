@@ -129,12 +129,14 @@ public sealed partial class OnboardingCoordinator : IOnboardingCoordinator, IAsy
     private OnboardingCommandResult OpenSettings(SettingsDestination destination)
     {
         // Settings can only open when nothing else is in flight and no earlier external step is
-        // awaiting return. Privacy settings are offered only on MicrophoneCheck; sound input
-        // settings on MicrophoneCheck or ShortcutCheck.
+        // awaiting return. Privacy settings are offered on MicrophoneCheck, sound input settings
+        // on MicrophoneCheck or ShortcutCheck, and either on any step whose blocker offers it.
         if (_current is not Onboarding || _busy || _exiting || _pendingExternalStep is not null ||
-            destination == SettingsDestination.PrivacyMicrophone && _step != OnboardingStep.MicrophoneCheck ||
+            destination == SettingsDestination.PrivacyMicrophone && _step != OnboardingStep.MicrophoneCheck &&
+            _blocker?.RecoveryAction != OnboardingRecoveryAction.OpenPrivacySettings ||
             destination == SettingsDestination.SoundInput &&
-            _step is not (OnboardingStep.MicrophoneCheck or OnboardingStep.ShortcutCheck))
+            _step is not (OnboardingStep.MicrophoneCheck or OnboardingStep.ShortcutCheck) &&
+            _blocker?.RecoveryAction != OnboardingRecoveryAction.OpenSoundSettings)
             return OnboardingCommandResult.RejectedUnavailable;
 
         _busy = true;
