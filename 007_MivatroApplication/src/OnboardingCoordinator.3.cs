@@ -247,12 +247,14 @@ public sealed partial class OnboardingCoordinator : IOnboardingCoordinator, IAsy
     }
     private OnboardingCommandResult ResetKeyboardSettings()
     {
+        // Onboarding's own test or capture session sets the UI mode that clears CanResetKeyboard,
+        // so it does not block the reset; ApplyKeyboardReset replaces that session.
         if (_current is not Onboarding ||
             _step != OnboardingStep.ShortcutCheck ||
             _busy ||
             _exiting ||
             _keyboardCapability.Configuration.DocumentRevision is not { } revision ||
-            !_keyboardCapability.CanResetKeyboard)
+            !_keyboardCapability.CanResetKeyboard && _keyboardSession is null)
         {
             return OnboardingCommandResult.RejectedUnavailable;
         }
