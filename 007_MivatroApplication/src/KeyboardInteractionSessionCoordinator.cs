@@ -907,8 +907,10 @@ public sealed class KeyboardInteractionSessionCoordinator : IKeyboardInteraction
 
             // The engine state is read outside the lock, because the demand starter awaits
             // listener I/O. When no starter is connected, creation below reports the engine
-            // failure instead.
+            // failure instead; without trusted bindings the listener has no demand, and creation
+            // below reports the configuration failure.
             if (_capabilities.Current.Engine is not KeyboardEngineAvailable &&
+                _capabilities.Current.Configuration.TrustedBindingSet is not null &&
                 demandStarter is not null &&
                 !await demandStarter(cancellationToken).ConfigureAwait(false))
             {
