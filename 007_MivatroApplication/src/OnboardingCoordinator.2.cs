@@ -423,7 +423,7 @@ public sealed partial class OnboardingCoordinator : IOnboardingCoordinator, IAsy
                     OnboardingRecoveryAction.UserRetry));
                 break;
             case KeyboardSessionEngineUnavailable unavailable:
-                SetBlocker(MapEngineBlocker(unavailable.Failure));
+                SetBlocker(MapEngineBlocker(unavailable.Failure, _keyboardCapabilities.Current.Engine));
                 break;
             case KeyboardSessionConfigurationUnavailable unavailable:
                 SetBlocker(MapConfigurationBlocker(unavailable.Configuration));

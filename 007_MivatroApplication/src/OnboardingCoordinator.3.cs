@@ -308,7 +308,7 @@ public sealed partial class OnboardingCoordinator : IOnboardingCoordinator, IAsy
         {
             // The blocker is derived from the engine state seen before the failed restart, since
             // the capability snapshot is not refreshed on failure.
-            SetBlocker(MapEngineBlocker(GetEngineFailure(_keyboardCapability.Engine)));
+            SetBlocker(MapEngineBlocker(GetEngineFailure(_keyboardCapability.Engine), _keyboardCapability.Engine));
             PublishOnboarding();
         }
     }

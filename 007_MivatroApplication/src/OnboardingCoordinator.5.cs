@@ -301,7 +301,9 @@ public sealed partial class OnboardingCoordinator :
 
     private static OnboardingBlocker MapEngineBlocker(
 
-        EngineFailureCode? failure)
+        EngineFailureCode? failure,
+
+        KeyboardEngineState engine)
 
     {
 
@@ -345,8 +347,9 @@ public sealed partial class OnboardingCoordinator :
 
         };
 
-        // Only an exhausted hook rebuild asks for a restart, since retrying cannot help. Every
-        // other engine failure is offered a retry.
+        // Only an exhausted hook rebuild asks for a restart, since retrying cannot help. An engine
+        // whose automatic retries are spent asks for a user retry, which restarts the listener.
+        // Every other engine failure is offered a retry.
         return new OnboardingBlocker(
 
             OnboardingBlockerOwner.Stage4,
@@ -357,7 +360,11 @@ public sealed partial class OnboardingCoordinator :
 
                 ? OnboardingRecoveryAction.RestartApplication
 
-                : OnboardingRecoveryAction.UserRetry);
+                : engine is KeyboardEngineUnavailable { Recovery: KeyboardRecoveryAction.UserRetry }
+
+                    ? OnboardingRecoveryAction.RestartKeyboardListener
+
+                    : OnboardingRecoveryAction.UserRetry);
 
     }
 
