@@ -104,9 +104,9 @@ public enum OnboardingFailureCode
     CompletionCommitFailed,
     StaleCaptureCandidate,
     ConfigurationUnavailable,
-    OpenPrivacySettingsFailed,
-    OpenSoundSettingsFailed,
-    SettingsUnsupported = SettingsLaunchUnsupported
+    SettingsUnsupported = SettingsLaunchUnsupported,
+    OpenPrivacySettingsFailed = SettingsLaunchFailed,
+    OpenSoundSettingsFailed = SettingsLaunchFailed
 }
 
 public enum OnboardingLifecycleEvent
