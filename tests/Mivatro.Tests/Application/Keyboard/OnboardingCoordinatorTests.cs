@@ -59,14 +59,14 @@ public sealed class OnboardingCoordinatorTests
         Assert.Equal(OnboardingStep.Permissions, Assert.IsType<Onboarding>(onboarding.Current).Flow.Step);
     }
 
-    private static async Task<AppRootState> UntilAsync(OnboardingCoordinator coordinator, Func<AppRootState, bool> condition)
+    internal static async Task<AppRootState> UntilAsync(OnboardingCoordinator coordinator, Func<AppRootState, bool> condition)
     {
         using var timeout = new CancellationTokenSource(Wait);
         while (!condition(coordinator.Current)) await Task.Delay(10, timeout.Token);
         return coordinator.Current;
     }
 
-    private sealed class FakeAuthentication : IAuthenticationService
+    internal sealed class FakeAuthentication : IAuthenticationService
     {
         private static readonly AuthenticationSession Session = new(
             new AuthenticatedUser("user-1", "user@example.com", "User", null, "en", "UTC", null, null, UserAuthenticationProvider.Email, true),
@@ -81,7 +81,7 @@ public sealed class OnboardingCoordinatorTests
         public Task SignOutAsync(CancellationToken cancellationToken) => Task.CompletedTask;
     }
 
-    private sealed class FakeCompletionStore : IDeviceOnboardingCompletionStore
+    internal sealed class FakeCompletionStore : IDeviceOnboardingCompletionStore
     {
         private readonly Channel<DeviceOnboardingCompletionState> _changes = Channel.CreateUnbounded<DeviceOnboardingCompletionState>();
 
