@@ -247,12 +247,14 @@ public sealed partial class OnboardingCoordinator : IOnboardingCoordinator, IAsy
     }
     private OnboardingCommandResult ResetKeyboardSettings()
     {
+        // Onboarding's own test or capture session sets the UI mode that clears CanResetKeyboard,
+        // so it does not block the reset; ApplyKeyboardReset replaces that session.
         if (_current is not Onboarding ||
             _step != OnboardingStep.ShortcutCheck ||
             _busy ||
             _exiting ||
             _keyboardCapability.Configuration.DocumentRevision is not { } revision ||
-            !_keyboardCapability.CanResetKeyboard)
+            !_keyboardCapability.CanResetKeyboard && _keyboardSession is null)
         {
             return OnboardingCommandResult.RejectedUnavailable;
         }
@@ -306,7 +308,7 @@ public sealed partial class OnboardingCoordinator : IOnboardingCoordinator, IAsy
         {
             // The blocker is derived from the engine state seen before the failed restart, since
             // the capability snapshot is not refreshed on failure.
-            SetBlocker(MapEngineBlocker(GetEngineFailure(_keyboardCapability.Engine)));
+            SetBlocker(MapEngineBlocker(GetEngineFailure(_keyboardCapability.Engine), _keyboardCapability.Engine));
             PublishOnboarding();
         }
     }
