@@ -287,6 +287,7 @@ internal sealed class BrowserAuthenticationService(IAuthenticationSessionService
                 if (operation is not null)
                 {
                     ClearOperation(operation);
+                    operation.Completion.TrySetResult(AuthenticationResult.Failure(GenericErrorCode));
                 }
                 throw;
             }
