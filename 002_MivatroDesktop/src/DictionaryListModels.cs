@@ -1,3 +1,4 @@
+using System.Globalization;
 using Mivatro.Application;
 
 namespace Mivatro.Desktop;
@@ -46,9 +47,11 @@ internal sealed class DictionaryItemViewModel
         // The query is trimmed, so whitespace-only or null queries highlight nothing and the whole
         // term goes into Prefix.
         var normalized = query?.Trim();
+        var matchLength = 0;
         var index = string.IsNullOrEmpty(normalized)
             ? -1
-            : entry.Term.IndexOf(normalized, StringComparison.CurrentCultureIgnoreCase);
+            : CultureInfo.CurrentCulture.CompareInfo.IndexOf(
+                entry.Term, normalized, CompareOptions.IgnoreCase, out matchLength);
         if (index < 0)
         {
             Prefix = entry.Term;
@@ -57,9 +60,9 @@ internal sealed class DictionaryItemViewModel
             return;
         }
         Prefix = entry.Term[..index];
-        // Slices by the query's length, so Match covers the term's characters at the found index.
-        Match = entry.Term.Substring(index, normalized!.Length);
-        Suffix = entry.Term[(index + normalized.Length)..];
+        // Slices by the matched span's length, so Match covers the term's characters at the found index.
+        Match = entry.Term.Substring(index, matchLength);
+        Suffix = entry.Term[(index + matchLength)..];
     }
 
     internal DictionaryEntry Entry { get; }
