@@ -669,7 +669,8 @@ internal sealed partial class HomeViewModel : ObservableObject, IAsyncDisposable
 
     private static string FormatDurationLeadingValue(int seconds)
     {
-        return (RoundedMinutes(seconds) / 60).ToString(UiCultureState.CurrentCulture);
+        var minutes = RoundedMinutes(seconds);
+        return (minutes < 60 ? minutes : minutes / 60).ToString(UiCultureState.CurrentCulture);
     }
 
     private static string FormatDurationLeadingUnit(int seconds)
