@@ -834,6 +834,10 @@ internal sealed partial class ShellExperienceViewModel : ObservableObject {
                 ShowToast(MivatroStrings.App.Desktop.Account.InviteFailed, AppToastKind.Error);
             }
         } catch (OperationCanceledException) when (!IsCurrent(operation)) {
+        } catch {
+            if (IsCurrent(operation)) {
+                ShowToast(MivatroStrings.App.Desktop.Account.InviteFailed, AppToastKind.Error);
+            }
         }
     }
 
@@ -1085,10 +1089,10 @@ internal sealed partial class ShellExperienceViewModel : ObservableObject {
     }
 
     private static AccountMembershipSnapshot CreateFreeMembership() => new(
-        "8829-X01-MNLTH",
-        "user@account.example",
+        "",
+        "",
         MembershipTier.Free,
-        new MembershipUsage(42, 200),
+        new MembershipUsage(0, 0),
         null);
 
     /// <summary>
