@@ -6,8 +6,8 @@ using System.Windows.Threading;
 namespace Mivatro.Desktop;
 
 /// <summary>
-/// Routed text composition for a TextBox. Reset follows an observed composition/text change
-/// only, so several consecutive composition corrections cannot become separate utterances.
+/// Routed text composition for a TextBox. Reset follows an observed end of composition only,
+/// so several consecutive composition corrections cannot become separate utterances.
 /// </summary>
 public static class TextInputComposition
 {
@@ -75,7 +75,6 @@ public static class TextInputComposition
                 textBox,
                 OnCompositionStarted);
             textBox.PreviewTextInput += OnCompositionCompleted;
-            textBox.TextChanged += OnTextChanged;
             textBox.PreviewKeyDown += OnPreviewKeyDown;
             textBox.LostKeyboardFocus += OnLostKeyboardFocus;
         }
@@ -88,7 +87,6 @@ public static class TextInputComposition
                 textBox,
                 OnCompositionStarted);
             textBox.PreviewTextInput -= OnCompositionCompleted;
-            textBox.TextChanged -= OnTextChanged;
             textBox.PreviewKeyDown -= OnPreviewKeyDown;
             textBox.LostKeyboardFocus -= OnLostKeyboardFocus;
             // Clearing the flag when monitoring is turned off keeps a stale true from outliving
@@ -110,18 +108,6 @@ public static class TextInputComposition
         if (sender is TextBox textBox)
         {
             ResetAfterCurrentInput(textBox);
-        }
-    }
-
-    /// <summary>
-    /// A change that leaves the text empty does not clear the flag. Only non-empty text counts as
-    /// an observed result.
-    /// </summary>
-    private static void OnTextChanged(object sender, TextChangedEventArgs e)
-    {
-        if (sender is TextBox { Text.Length: > 0 } textBox)
-        {
-            SetIsComposing(textBox, false);
         }
     }
 
