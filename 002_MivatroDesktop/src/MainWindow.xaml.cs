@@ -1,5 +1,6 @@
 using System.ComponentModel;
 using System.Windows;
+using System.Windows.Markup;
 using Microsoft.Extensions.Logging;
 using Mivatro.Application;
 
@@ -28,6 +29,8 @@ internal partial class MainWindow : Window
         _windowController = windowController ?? throw new ArgumentNullException(nameof(windowController));
         _readiness = readiness ?? throw new ArgumentNullException(nameof(readiness));
         _logger = logger ?? throw new ArgumentNullException(nameof(logger));
+        // A culture applied before the window was built sets its language before any binding reads it.
+        if (UiCultureState.Selected is { } selected) Language = XmlLanguage.GetLanguage(selected.UICulture.IetfLanguageTag);
         InitializeComponent();
         DataContext = viewModel;
         taskbarVisibility.Attach(this);

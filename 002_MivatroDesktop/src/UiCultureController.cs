@@ -105,9 +105,14 @@ internal sealed class UiCultureController : IUiCultureController
 
         if (System.Windows.Application.Current is { } application)
         {
-            // Sets the application-wide default for FrameworkElement.Language so bindings and
-            // converters format with the chosen culture.
-            application.Resources[FrameworkElement.LanguageProperty] = XmlLanguage.GetLanguage(uiCulture.IetfLanguageTag);
+            // Sets FrameworkElement.Language on every open window, which their elements inherit, so
+            // bindings and converters format with the chosen culture. Windows opened later take it
+            // from UiCultureState when they are built.
+            var language = XmlLanguage.GetLanguage(uiCulture.IetfLanguageTag);
+            foreach (Window window in application.Windows)
+            {
+                window.Language = language;
+            }
         }
 
         // Raised on the UI thread whenever an Application exists, after all culture state is

@@ -1,4 +1,5 @@
 using System.Windows;
+using System.Windows.Markup;
 using System.Windows.Media;
 using System.Windows.Threading;
 using Mivatro.Windows.Platform;
@@ -26,6 +27,8 @@ internal sealed partial class VoiceIslandWindow
         ShowInTaskbar = false;
         ShowActivated = false;
         Topmost = true;
+        // A culture applied before the window was built sets its language before any binding reads it.
+        if (UiCultureState.Selected is { } selected) Language = XmlLanguage.GetLanguage(selected.UICulture.IetfLanguageTag);
         DataContext = viewModel;
 
         var panel = new VoiceIslandPanel();
