@@ -136,6 +136,8 @@ internal sealed class HomeTiltSurface : Decorator
         {
             IsHitTestVisible = false,
             ClipToBounds = false,
+            Width = ActualWidth,
+            Height = ActualHeight,
             RenderTransform = _lift,
             Camera = new PerspectiveCamera(new Point3D(0, 0, half / Math.Tan(17.5 * Math.PI / 180)), new Vector3D(0, 0, -1), new Vector3D(0, 1, 0), 35)
         };
