@@ -89,14 +89,13 @@ static class SelectionMotion
         var snapshot = new DrawingVisual();
         using (var dc = snapshot.RenderOpen())
         {
-            // A VisualBrush viewbox is in parent coordinates, so the element's offset moves the
-            // viewbox back onto the element.
-            var offset = VisualTreeHelper.GetOffset(visual);
+            // A VisualBrush viewbox is in the element's own coordinates, so only the bleed moves
+            // the viewbox outward from the element.
             dc.DrawRectangle(new VisualBrush(visual)
             {
                 Stretch = Stretch.None,
                 ViewboxUnits = BrushMappingMode.Absolute,
-                Viewbox = new Rect(offset.X - bleed, offset.Y - bleed, size.Width, size.Height)
+                Viewbox = new Rect(-bleed, -bleed, size.Width, size.Height)
             }, null, new Rect(size));
         }
         // Rounds up to whole device pixels. For example, 140 DIPs at a scale of 1.25 gives 175
