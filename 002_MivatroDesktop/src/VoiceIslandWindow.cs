@@ -184,6 +184,8 @@ internal sealed partial class VoiceIslandWindow : Window
         else if (wasExiting)
         {
             BeginEnter(projection.Scene.PresentationGeneration, retargetingExit: true);
+            _ = _windowRegion.Bounds;
+            _displayService.UpdateHitTest(_windowRegion, _interactionEnabled);
         }
         else if (geometryChanged || (_sizeAnimationActive && retargetedSizeVisualPresentation))
         {
