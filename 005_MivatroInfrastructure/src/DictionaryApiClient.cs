@@ -579,9 +579,9 @@ public sealed class DictionaryApiClient : IDictionaryService, IAutomaticDictiona
     {
         if (string.IsNullOrWhiteSpace(cursor)) return 1;
         // NumberStyles.None rejects signs, spaces and separators, so "+2" or " 2" is an invalid
-        // cursor. Valid pages run from 1 to 100.
+        // cursor. Valid pages run from 1 to 10,000.
         if (!int.TryParse(cursor, System.Globalization.NumberStyles.None, CultureInfo.InvariantCulture, out var page) ||
-            page is < 1 or > MaximumPages)
+            page is < 1 or > MaximumSearchEntries)
             throw new DictionaryApiException("invalid_cursor", false);
         return page;
     }

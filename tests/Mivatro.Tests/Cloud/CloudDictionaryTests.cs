@@ -45,4 +45,25 @@ public sealed class CloudDictionaryTests
         Assert.Equal(DictionaryUndoStatus.Complete, undone);
         Assert.Empty((await dictionary.GetPageAsync(DictionaryEntrySource.Auto, null, 10, null, CancellationToken.None)).Entries);
     }
+
+    [Fact]
+    public async Task PlainPagingReachesEntriesPastTheHundredthPage()
+    {
+        await using var cloud = await CloudFixture.StartAsync();
+        await cloud.SignInAsync();
+        var dictionary = cloud.Dictionary();
+        for (var i = 0; i < 101; i++)
+            Assert.True((await dictionary.AddAsync($"Term{i}", CancellationToken.None)).Succeeded);
+
+        var terms = new List<string>();
+        string? cursor = null;
+        do
+        {
+            var page = await dictionary.GetPageAsync(DictionaryEntrySource.Manual, null, 1, cursor, CancellationToken.None);
+            terms.AddRange(page.Entries.Select(entry => entry.Term));
+            cursor = page.NextCursor;
+        } while (cursor is not null);
+
+        Assert.Equal(101, terms.Distinct().Count());
+    }
 }
