@@ -236,7 +236,7 @@ public sealed class FileLocalDiagnostics : ILocalDiagnostics, IDisposable, IAsyn
                     // records still in OS buffers.
                     lock (_gate) _health = _health with { Flushed = _written, UpdatedAt = DateTimeOffset.UtcNow };
                     // Pruning runs after each rotation and otherwise at most once a minute.
-                    if (_rolled || DateTimeOffset.UtcNow - _lastPrune > TimeSpan.FromMinutes(1)) { Prune(); _rolled = false; _lastPrune = DateTimeOffset.UtcNow; }
+                    if (_rolled || DateTimeOffset.UtcNow - _lastPrune > TimeSpan.FromMinutes(1)) { try { Prune(); } catch (Exception) { } _rolled = false; _lastPrune = DateTimeOffset.UtcNow; }
                     bool drained;
                     // Shutdown completes only when sealed, empty and with no retried record
                     // pending; Closed is then written to the health file.

@@ -38,4 +38,25 @@ public sealed class FileLocalDiagnosticsTests : IDisposable
         using var zip = System.IO.Compression.ZipFile.OpenRead(archive);
         Assert.Equal(["manifest.json", "records.jsonl"], zip.Entries.Select(entry => entry.FullName).Order());
     }
+
+    [Fact]
+    public async Task AnUnreadableOldHealthFileLeavesTheWriterOnItsPart()
+    {
+        var other = Guid.NewGuid();
+        var old = Path.Combine(_directory, $"diagnostic-{other:N}-000001.jsonl");
+        File.WriteAllText(old, "");
+        File.SetLastWriteTimeUtc(old, DateTime.UtcNow.AddDays(-30));
+        File.WriteAllText(Path.Combine(_directory, $"health-{other:N}.json"), "{");
+        await using var logs = new FileLocalDiagnostics(new LocalDiagnosticOptions { DirectoryPath = _directory, AppVersion = "1.2.3", FlushBudget = TimeSpan.FromSeconds(20) });
+
+        foreach (var feature in new[] { DiagnosticFeature.History, DiagnosticFeature.Dictionary })
+        {
+            using (var operation = new LocalDiagnosticOperation(logs, feature, DiagnosticStage.Write))
+                operation.Finish(DiagnosticKind.Completed);
+            Assert.True(await logs.FlushAsync());
+        }
+
+        Assert.False(logs.Health.WriteFailed);
+        Assert.Single(Directory.GetFiles(_directory, $"diagnostic-{logs.SessionId:N}-*.jsonl"));
+    }
 }
