@@ -9,11 +9,11 @@ public sealed record SqliteHistoryMaintenanceOptions(
     int MaxOrphanFilesPerProcess = 10_000)
 {
     /// <summary>
-    /// Fixed at construction: a null budget means 250 ms, a null grace period 24 hours.
+    /// Derived from the current values: a null budget means 250 ms, a null grace period 24 hours.
     /// </summary>
-    public TimeSpan EffectiveSliceTimeBudget { get; } =
+    public TimeSpan EffectiveSliceTimeBudget =>
         SliceTimeBudget ?? TimeSpan.FromMilliseconds(250);
 
-    public TimeSpan EffectiveOrphanGracePeriod { get; } =
+    public TimeSpan EffectiveOrphanGracePeriod =>
         OrphanGracePeriod ?? TimeSpan.FromHours(24);
 }
