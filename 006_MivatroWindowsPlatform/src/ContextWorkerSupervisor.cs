@@ -271,7 +271,7 @@ internal sealed class ContextWorkerSupervisor : IAsyncDisposable
         }
         if (_state == ContextWorkerState.Terminating && _recovery is null)
             return ActionKind.Recover;
-        if (_state == ContextWorkerState.Quarantined && _recovery?.IsCompletedSuccessfully == true)
+        if (_state == ContextWorkerState.Quarantined && _recovery?.IsCompleted == true)
             return ActionKind.Reap;
         if (_cancelWanted && _active is not null && _state == ContextWorkerState.Draining)
         {
@@ -577,11 +577,17 @@ internal sealed class ContextWorkerSupervisor : IAsyncDisposable
 
     private async Task CompleteRecoveryAsync(IContextWorkerProcess process)
     {
-        process.Terminate();
-        await process.WaitForExitAsync().ConfigureAwait(false);
-        // The exit code is recorded before disposal, while the process object is still valid.
-        lock (_sync) { _exitCode = process.ExitCode; RecordStateLocked(); }
-        await process.DisposeAsync().ConfigureAwait(false);
+        try
+        {
+            process.Terminate();
+            await process.WaitForExitAsync().ConfigureAwait(false);
+            // The exit code is recorded before disposal, while the process object is still valid.
+            lock (_sync) { _exitCode = process.ExitCode; RecordStateLocked(); }
+        }
+        finally
+        {
+            await process.DisposeAsync().ConfigureAwait(false);
+        }
     }
 
     /// <summary>
@@ -593,7 +599,7 @@ internal sealed class ContextWorkerSupervisor : IAsyncDisposable
         ContextRequestIdentity? latest;
         lock (_sync)
         {
-            if (generation != _generation || _recovery?.IsCompletedSuccessfully != true) return;
+            if (generation != _generation || _recovery?.IsCompleted != true) return;
             latest = _latest?.Request.Identity;
             _process = null;
             _recovery = null;
