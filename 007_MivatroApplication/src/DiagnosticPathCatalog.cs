@@ -197,9 +197,12 @@ public static class DiagnosticPathCatalog
 
     public static bool CanSkip(DiagnosticFeature feature, DiagnosticStage stage, DiagnosticReason reason)
     {
-        // Skipping is allowed only for these three reasons. Any other reason returns false before
-        // the per-stage table is consulted.
-        var skip = reason is DiagnosticReason.Disabled or DiagnosticReason.Undeclared or DiagnosticReason.NotApplicable;
+        // Skipping is allowed for these three reasons, and for Empty only on the stages the table
+        // below accepts it for. Any other reason returns false before the per-stage table is consulted.
+        var skip = reason is DiagnosticReason.Disabled or DiagnosticReason.Undeclared or DiagnosticReason.NotApplicable ||
+                   reason == DiagnosticReason.Empty && (feature, stage) is
+                       (DiagnosticFeature.Voice, DiagnosticStage.FirstPcm or DiagnosticStage.AudioQueued or DiagnosticStage.AudioSent) or
+                       (DiagnosticFeature.Update, DiagnosticStage.Download);
         // Operation is skippable for every feature. Other stages need an entry in the table below,
         // and unlisted pairs are never skippable.
         return skip && (stage == DiagnosticStage.Operation || (feature, stage) switch
