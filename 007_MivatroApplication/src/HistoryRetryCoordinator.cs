@@ -551,7 +551,12 @@ public sealed class HistoryRetryCoordinator : IHistoryRetryCoordinator, IHistory
         internal TaskCompletionSource<HistoryCommandResult> Completion { get; }
         internal bool Cancelling { get; set; }
 
-        internal void Cancel() => _cancellation.Cancel();
+        internal void Cancel()
+        {
+            // The retry may have finished and disposed its source after a caller copied it.
+            try { _cancellation.Cancel(); }
+            catch (ObjectDisposedException) { }
+        }
 
         public void Dispose() => _cancellation.Dispose();
     }
