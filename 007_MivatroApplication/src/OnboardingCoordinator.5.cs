@@ -889,8 +889,8 @@ public sealed partial class OnboardingCoordinator :
 
 
 
-        // The queued item only starts the command on the thread pool and returns at once, so the
-        // command itself is not serialized with other queued events. If the write is rejected, the
+        // The queued item runs the command on the thread pool and the event loop waits for it to
+        // end, so the command is serialized with other queued events. If the write is rejected, the
         // registration is released and the caller's task faults with ObjectDisposedException
         // rather than hanging.
         if (!_events.Writer.TryWrite(() =>
@@ -899,7 +899,7 @@ public sealed partial class OnboardingCoordinator :
 
             // Passing CancellationToken.None makes sure the body always runs, so the completion is
             // always settled and the diagnostic always finished, even after the caller cancels.
-            _ = Task.Run(async () =>
+            var run = Task.Run(async () =>
 
             {
 
@@ -959,7 +959,7 @@ public sealed partial class OnboardingCoordinator :
 
             }, CancellationToken.None);
 
-            return ValueTask.CompletedTask;
+            return new ValueTask(run);
 
         }))
 
