@@ -133,13 +133,19 @@ public sealed class OnboardingVoiceTutorialCoordinator
                 VoiceAttemptPhase.Terminal => MapTerminalPresentation(snapshot),
                 _ => null as TutorialPresentation?
             };
+            var text = mapped is { Phase: OnboardingVoiceTutorialPhase.Processing } &&
+                       snapshot.Outcome is VoiceAttemptCompleted completed
+                ? completed.FinalText
+                : _current.Text;
             // Publishing only on a real change keeps repeated progress snapshots from flooding
             // watchers with identical states.
             if (mapped is { } presentation &&
-                (_current.Phase != presentation.Phase || _current.Failure != presentation.Failure)) {
+                (_current.Phase != presentation.Phase || _current.Failure != presentation.Failure ||
+                 _current.Text != text)) {
                 PublishLocked(_current with {
                     Phase = presentation.Phase,
-                    Failure = presentation.Failure
+                    Failure = presentation.Failure,
+                    Text = text
                 });
             }
         }

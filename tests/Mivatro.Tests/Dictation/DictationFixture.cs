@@ -39,6 +39,7 @@ internal sealed class DictationFixture : IAsyncDisposable
     /// <summary>The last attempt snapshot the voice runtime handed to the island.</summary>
     public VoiceAttemptSnapshot? Island => _island.Last;
     public IslandPresentationCoordinator Presentations => _services.GetRequiredService<IslandPresentationCoordinator>();
+    public OnboardingVoiceTutorialCoordinator Tutorial => _services.GetRequiredService<OnboardingVoiceTutorialCoordinator>();
     /// <summary>What the coordinator answered to the last delivery outcome.</summary>
     public IslandSubmissionResult? DeliveredNotice => _island.Delivered;
 
@@ -164,6 +165,8 @@ internal sealed class DictationFixture : IAsyncDisposable
         services.AddSingleton(provider => new MembershipApiClient(
             Cloud.Client(), Cloud.Sessions, provider.GetRequiredService<IMembershipSnapshotCache>(), CloudFixture.Language));
         services.AddSingleton<IMembershipQuotaStateSource>(provider => provider.GetRequiredService<MembershipApiClient>());
+        services.AddSingleton<OnboardingVoiceTutorialCoordinator>();
+        services.AddSingleton<IVoiceAttemptTutorialObserver>(provider => provider.GetRequiredService<OnboardingVoiceTutorialCoordinator>());
         services.AddSingleton<VoiceAttemptCoordinator>();
         services.AddSingleton<IVoiceAttemptStateSource>(provider => provider.GetRequiredService<VoiceAttemptCoordinator>());
         return services;

@@ -28,6 +28,20 @@ public sealed class DictationTests
     }
 
     [Fact]
+    public async Task TheGuidedFirstDictationShowsTheInsertedTranscript()
+    {
+        await using var app = await DictationFixture.StartAsync();
+        var session = Guid.NewGuid();
+        app.Tutorial.Activate(session);
+
+        var attempt = await app.DictateAsync(Speech);
+
+        await DictationFixture.WaitAsync(() => app.Tutorial.Current.Phase == OnboardingVoiceTutorialPhase.Success);
+        Assert.Equal(new OnboardingVoiceTutorialSnapshot(session, attempt.AttemptId, OnboardingVoiceTutorialPhase.Success, Transcript),
+            app.Tutorial.Current);
+    }
+
+    [Fact]
     public async Task WhenTheFieldRefusesTheTextItIsLeftOnTheClipboardAndInHistory()
     {
         await using var app = await DictationFixture.StartAsync();
