@@ -288,7 +288,7 @@ public sealed class TextDeliveryCoordinator : IVoiceFinalTextPublisher, IVoiceFi
                     rejection = new InvalidOperationException("Another clipboard fallback still owns the delivery side effect.");
                 }
             }
-            else if (_lastAcceptedIdentity is { } lastIdentity && lastIdentity == identity && _lastResult is { } lastResult)
+            else if (_lastAcceptedIdentity is { } lastIdentity && lastIdentity == identity && _lastResult is { } lastResult && lastResult.Identity == identity)
             {
                 if (_lastCommitFingerprint is not null &&
                     CryptographicOperations.FixedTimeEquals(_lastCommitFingerprint, fingerprint))
@@ -780,9 +780,9 @@ public sealed class TextDeliveryCoordinator : IVoiceFinalTextPublisher, IVoiceFi
             {
                 // Disposal comes before clearing _active and before Complete. Cleanup waiting on
                 // Completion therefore observes a fully released operation.
-                operation.Dispose();
                 lock (_sync)
                 {
+                    operation.Dispose();
                     if (ReferenceEquals(_active, operation))
                     {
                         _active = null;
@@ -1220,10 +1220,18 @@ public sealed class TextDeliveryCoordinator : IVoiceFinalTextPublisher, IVoiceFi
 
             operation.TerminalCommitted = true;
             operation.Result = result;
-            _lastResult = result;
             // The operation's fingerprint becomes the last one, so repeat publishes of the settled
             // identity can be matched as duplicates.
-            _lastCommitFingerprint = operation.DetachFingerprint();
+            var fingerprint = operation.DetachFingerprint();
+            if (_lastAcceptedIdentity is { } lastIdentity && lastIdentity == operation.Identity)
+            {
+                _lastResult = result;
+                _lastCommitFingerprint = fingerprint;
+            }
+            else
+            {
+                CryptographicOperations.ZeroMemory(fingerprint);
+            }
             return true;
         }
     }
@@ -1240,7 +1248,15 @@ public sealed class TextDeliveryCoordinator : IVoiceFinalTextPublisher, IVoiceFi
             operation.TerminalCommitted = true;
             // No result is stored for an abandonment. _lastResult keeps its previous value, while
             // the fingerprint still marks the identity as used.
-            _lastCommitFingerprint = operation.DetachFingerprint();
+            var fingerprint = operation.DetachFingerprint();
+            if (_lastAcceptedIdentity is { } lastIdentity && lastIdentity == operation.Identity)
+            {
+                _lastCommitFingerprint = fingerprint;
+            }
+            else
+            {
+                CryptographicOperations.ZeroMemory(fingerprint);
+            }
             return true;
         }
     }
