@@ -1,5 +1,0 @@
-namespace Mivatro.Application;
-
-public sealed partial class OnboardingCoordinator : IOnboardingCoordinator, IAsyncDisposable
-{
-}
