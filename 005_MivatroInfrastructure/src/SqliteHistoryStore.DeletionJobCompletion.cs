@@ -9,7 +9,7 @@ namespace Mivatro.Infrastructure;
 
 public sealed partial class SqliteHistoryStore : IHistoryRepository, IHistoryAudioStore, IAsyncDisposable
 {
-    private sealed partial class im
+    private sealed partial class DeletionJobCompletion
     {
         internal async Task<HistoryStorageWriteResult> CompleteDeletionJobAsync(SqliteConnection connection, CancellationToken token)
         {
@@ -70,22 +70,22 @@ public sealed partial class SqliteHistoryStore : IHistoryRepository, IHistoryAud
             // change.
             if (attemptIdentity.Scope == HistoryStorageDeletionScope.RecordAndAudio && attemptIdentity.AttemptId.HasValue)
             {
-                cej.CompletePendingDeletion(attemptIdentity.AttemptId.Value);
+                store.CompletePendingDeletion(attemptIdentity.AttemptId.Value);
             }
             return new HistoryStorageWriteResult(HistoryStorageWriteResultKind.Committed);
         }
     }
-    private sealed class io
+    private sealed class ExpectedValueMismatch
     {
         public Dictionary<string, string> expected = null!;
-        internal bool cel(KeyValuePair<string, string> pair)
+        internal bool DiffersFromExpected(KeyValuePair<string, string> pair)
             {
                 // Returns true when the key is absent from expected or its value differs
                 // case-sensitively. For example, ("a","X") against {"a":"x"} gives true.
                 return !expected.TryGetValue(pair.Key, out var actual) || !string.Equals(pair.Value, actual, StringComparison.Ordinal);
             }
     }
-    private sealed partial class ir
+    private sealed partial class RecoveredReadyCommit
     {
         public HistoryRecoveryCandidate candidate = null!;
         public byte[] contentSha256 = null!;
