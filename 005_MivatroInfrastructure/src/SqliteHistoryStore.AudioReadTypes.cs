@@ -14,14 +14,14 @@ public sealed partial class SqliteHistoryStore : IHistoryRepository, IHistoryAud
     {
         public long? VerifiedLastChunkSequence
         {
-            get => ccx;
-            init => ccx = value;
+            get => _verifiedLastChunkSequence;
+            init => _verifiedLastChunkSequence = value;
         }
 
         public long AudioRowVersion
         {
-            get => ccy;
-            init => ccy = value;
+            get => _audioRowVersion;
+            init => _audioRowVersion = value;
         }
     }
 
