@@ -16,9 +16,9 @@ public static class AnalyticsFeatureOperation
         var feature = family == AnalyticsFeatures.Dictionary ? DiagnosticFeature.Dictionary : DiagnosticFeature.History;
         // Operation names are snake_case; dropping underscores lets "load_more" match a LoadMore
         // action case-insensitively, and unknown names fall back to Unspecified.
-        var action2 = Enum.TryParse<DiagnosticAction>(operation.Replace("_", "", StringComparison.Ordinal), true, out var parsed) ? parsed : DiagnosticAction.Unspecified;
+        var diagnosticAction = Enum.TryParse<DiagnosticAction>(operation.Replace("_", "", StringComparison.Ordinal), true, out var parsed) ? parsed : DiagnosticAction.Unspecified;
         var localOperation = new LocalDiagnosticOperation(
-            localDiagnostics, feature, LocalDiagnosticRunner.Stage(operation), null, null, action2);
+            localDiagnostics, feature, LocalDiagnosticRunner.Stage(operation), null, null, diagnosticAction);
         var context = AnalyticsTelemetry.Begin(analytics, $"mivatro.{family}.operation_started", AnalyticsProperties.Strings(("operation", operation)).Merge(properties ?? AnalyticsProperties.Empty), userId);
         try
         {
