@@ -335,11 +335,11 @@ public sealed class DictionaryApiClient : IDictionaryService, IAutomaticDictiona
         // In search mode the cursor is an offset into the filtered matches, not a page number. An
         // offset past the end gives an empty page and no next cursor.
         var offset = ParseOffset(cursor);
-        var page2 = all.Skip(offset).Take(pageSize).ToArray();
-        var next = offset + page2.Length < all.Count
-            ? (offset + page2.Length).ToString(CultureInfo.InvariantCulture)
+        var pageEntries = all.Skip(offset).Take(pageSize).ToArray();
+        var next = offset + pageEntries.Length < all.Count
+            ? (offset + pageEntries.Length).ToString(CultureInfo.InvariantCulture)
             : null;
-        return new DictionaryPage(page2, all.Count, next);
+        return new DictionaryPage(pageEntries, all.Count, next);
     }
 
     private async Task<DictionaryOperationResult> CreateAsync(string term, DictionaryEntrySource source,
