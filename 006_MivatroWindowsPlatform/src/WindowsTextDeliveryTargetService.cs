@@ -899,10 +899,10 @@ internal sealed class WindowsTextDeliveryTargetService : IWindowsTextDeliveryTar
     private Interop.UIAutomationClient.IUIAutomationTextRange? TryGetFocusedRange(
         Interop.UIAutomationClient.IUIAutomationElement element)
     {
-        var textPatternObject = element.GetCurrentPattern(10024);
+        var textPattern2Object = element.GetCurrentPattern(10024);
         try
         {
-            if (textPatternObject is Interop.UIAutomationClient.IUIAutomationTextPattern2 textPattern2)
+            if (textPattern2Object is Interop.UIAutomationClient.IUIAutomationTextPattern2 textPattern2)
             {
                 var caret = textPattern2.GetCaretRange(out var active);
                 if (active != 0 && caret is not null)
@@ -914,19 +914,19 @@ internal sealed class WindowsTextDeliveryTargetService : IWindowsTextDeliveryTar
         }
         finally
         {
-            ReleaseComObject(textPatternObject);
+            ReleaseComObject(textPattern2Object);
         }
 
-        var legacyPatternObject = element.GetCurrentPattern(10014);
+        var textPatternObject = element.GetCurrentPattern(10014);
         try
         {
-            return legacyPatternObject is Interop.UIAutomationClient.IUIAutomationTextPattern textPattern
+            return textPatternObject is Interop.UIAutomationClient.IUIAutomationTextPattern textPattern
                 ? FirstSelection(textPattern.GetSelection())
                 : null;
         }
         finally
         {
-            ReleaseComObject(legacyPatternObject);
+            ReleaseComObject(textPatternObject);
         }
     }
 
