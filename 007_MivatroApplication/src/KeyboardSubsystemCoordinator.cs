@@ -1315,7 +1315,7 @@ public sealed class KeyboardSubsystemCoordinator :
         var previous = _lifecycleUnavailableReasons;
         // Locked, Suspended and SessionDisconnected also latch the input-desktop reason. Clearing
         // their own reason alone then still leaves the desktop reason set until a
-        // RemoteDesktopDisconnected event clears it.
+        // DefaultInputDesktopAvailable event clears it.
         var current = lifecycleEvent switch
         {
             KeyboardPlatformLifecycleEventKind.Locked =>
