@@ -185,11 +185,11 @@ internal sealed class MockHistoryService : IHistoryService, IHistoryUserService
                 summary,
                 entry.Status switch
                 {
-                    HistoryEntryStatus.Success => HistoryStage6Outcome.Success,
-                    HistoryEntryStatus.Failed => HistoryStage6Outcome.Failed,
-                    _ => HistoryStage6Outcome.Cancelled
+                    HistoryEntryStatus.Success => HistoryAttemptOutcome.Success,
+                    HistoryEntryStatus.Failed => HistoryAttemptOutcome.Failed,
+                    _ => HistoryAttemptOutcome.Cancelled
                 },
-                entry.Status == HistoryEntryStatus.Failed ? HistoryStage6FailureCode.DiagnosticUnavailable : null,
+                entry.Status == HistoryEntryStatus.Failed ? HistoryAttemptFailureCode.DiagnosticUnavailable : null,
                 RecoveryCode: null,
                 TextOrigin: HistoryTextOrigin.InitialAttempt,
                 TextSource: entry.Status == HistoryEntryStatus.Success ? HistoryTextSource.Rewritten : null,

@@ -53,11 +53,11 @@ public sealed partial class SqliteHistoryStore : IHistoryRepository, IHistoryAud
             var actualText = NullableString(valid, 0);
             // Enum.Parse throws if the stored name is not a member of the enum.
             var previousOutcome = valid.IsDBNull(1)
-                ? (HistoryStage6Outcome?)null
-                : Enum.Parse<HistoryStage6Outcome>(valid.GetString(1));
+                ? (HistoryAttemptOutcome?)null
+                : Enum.Parse<HistoryAttemptOutcome>(valid.GetString(1));
             var previousFailure = valid.IsDBNull(2)
-                ? (HistoryStage6FailureCode?)null
-                : Enum.Parse<HistoryStage6FailureCode>(valid.GetString(2));
+                ? (HistoryAttemptFailureCode?)null
+                : Enum.Parse<HistoryAttemptFailureCode>(valid.GetString(2));
             var previousRecovery = valid.IsDBNull(3)
                 ? (HistoryRecoveryCode?)null
                 : Enum.Parse<HistoryRecoveryCode>(valid.GetString(3));

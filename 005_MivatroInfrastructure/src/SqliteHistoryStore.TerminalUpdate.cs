@@ -72,18 +72,18 @@ public sealed partial class SqliteHistoryStore : IHistoryRepository, IHistoryAud
                 await reader.DisposeAsync().ConfigureAwait(false);
 
                 var now = _timeProvider.GetUtcNow();
-                var changeDelivery = terminal.Outcome == HistoryStage6Outcome.Success
+                var changeDelivery = terminal.Outcome == HistoryAttemptOutcome.Success
                     ? BuildStorageDelivery(
                         delivery,
                         result,
                         terminal.Identity.RecordId.Value,
                         now)
                     : null;
-                if (terminal.Outcome == HistoryStage6Outcome.Success && changeDelivery is null)
+                if (terminal.Outcome == HistoryAttemptOutcome.Success && changeDelivery is null)
                     return HistoryFactWriteResult.StorageFault;
                 // Only a successful outcome may own a delivery row, so a non-success that finds
                 // one is inconsistent.
-                if (terminal.Outcome != HistoryStage6Outcome.Success &&
+                if (terminal.Outcome != HistoryAttemptOutcome.Success &&
                     priorGeneration is not null)
                     return HistoryFactWriteResult.StorageFault;
                 // An existing delivery row must have the generation and registration time rebuilt
@@ -150,7 +150,7 @@ public sealed partial class SqliteHistoryStore : IHistoryRepository, IHistoryAud
                 // Non-success outcomes are shown at once. A success is shown only once a result is
                 // supplied, the delivery is already observed, or its observation is recorded as
                 // unavailable.
-                var visiblePredicate = terminal.Outcome != HistoryStage6Outcome.Success || result is not null;
+                var visiblePredicate = terminal.Outcome != HistoryAttemptOutcome.Success || result is not null;
                 if (!visiblePredicate)
                 {
                     visiblePredicate = priorObservation is "Observed" or "DeliveryObservationUnavailable";
@@ -196,7 +196,7 @@ public sealed partial class SqliteHistoryStore : IHistoryRepository, IHistoryAud
                         AddParameter(
                             update,
                             "$textOrigin",
-                            terminal.Outcome == HistoryStage6Outcome.Success ? "InitialAttempt" : null);
+                            terminal.Outcome == HistoryAttemptOutcome.Success ? "InitialAttempt" : null);
                         AddParameter(update, "$textSource", terminal.TextSource?.ToString());
                         AddParameter(
                             update,

@@ -21,14 +21,14 @@ public sealed record HistoryStage6Terminal
 {
     public HistoryStage6Terminal(
         HistoryOperationIdentity identity,
-        HistoryStage6Outcome outcome,
+        HistoryAttemptOutcome outcome,
         DateTimeOffset terminalAtUtc,
         string? effectiveText = null,
         HistoryTextSource? textSource = null,
-        HistoryStage6FailureCode? failureCode = null)
+        HistoryAttemptFailureCode? failureCode = null)
     {
-        bool success = outcome == HistoryStage6Outcome.Success;
-        bool failed = outcome == HistoryStage6Outcome.Failed;
+        bool success = outcome == HistoryAttemptOutcome.Success;
+        bool failed = outcome == HistoryAttemptOutcome.Failed;
         // Success must carry a text source and nothing else; Failed must carry a failure code and
         // nothing else. Any other outcome must carry neither. A mismatch in either pairing throws.
         if (success != textSource.HasValue || failed != failureCode.HasValue)
@@ -56,7 +56,7 @@ public sealed record HistoryStage6Terminal
     }
 
     public HistoryOperationIdentity Identity { get; }
-    public HistoryStage6Outcome Outcome { get; }
+    public HistoryAttemptOutcome Outcome { get; }
     public DateTimeOffset TerminalAtUtc { get; }
 
     /// <summary>
@@ -65,7 +65,7 @@ public sealed record HistoryStage6Terminal
     /// </summary>
     public string? EffectiveText { get; }
     public HistoryTextSource? TextSource { get; }
-    public HistoryStage6FailureCode? FailureCode { get; }
+    public HistoryAttemptFailureCode? FailureCode { get; }
 }
 
 /// <summary>

@@ -1,7 +1,7 @@
 namespace Mivatro.Application;
 
 /// <summary>
-/// The last five failure names match HistoryStage6FailureCode, but the numbers differ, so map by
+/// The last five failure names match HistoryAttemptFailureCode, but the numbers differ, so map by
 /// name.
 /// </summary>
 public enum HistoryRetryOutcome

@@ -57,7 +57,7 @@ namespace Mivatro.Application
         public static HistoryPresentationStatus ProjectPresentationStatus(
             string? effectiveText,
             HistoryRetryOutcome? lastRetryOutcome,
-            HistoryStage6Outcome? originalOutcome,
+            HistoryAttemptOutcome? originalOutcome,
             HistoryRecoveryCode? recoveryCode)
         {
             // Any non-whitespace text counts as success, whatever earlier attempts reported.
@@ -69,7 +69,7 @@ namespace Mivatro.Application
             // Exact whitespace is part of an empty successful result; never
             // present it under a stale raw-attempt failure.
             if (lastRetryOutcome == HistoryRetryOutcome.EmptyTranscript
-                || originalOutcome == HistoryStage6Outcome.Success)
+                || originalOutcome == HistoryAttemptOutcome.Success)
             {
                 return HistoryPresentationStatus.Success;
             }
@@ -80,9 +80,9 @@ namespace Mivatro.Application
                 ? HistoryPresentationStatus.Failed
                 : originalOutcome switch
                 {
-                    HistoryStage6Outcome.Cancelled
+                    HistoryAttemptOutcome.Cancelled
                         => HistoryPresentationStatus.Cancelled,
-                    HistoryStage6Outcome.Failed
+                    HistoryAttemptOutcome.Failed
                         => HistoryPresentationStatus.Failed,
                     null when recoveryCode
                         == HistoryRecoveryCode.InterruptedBeforeTerminal
@@ -134,7 +134,7 @@ namespace Mivatro.Application
         /// </summary>
         public static IslandTerminalState? ProjectTerminalState(
             HistoryPresentationStatus status,
-            HistoryStage6FailureCode? originalFailure,
+            HistoryAttemptFailureCode? originalFailure,
             HistoryRecoveryCode? recoveryCode,
             HistoryRetryOutcome? lastRetryOutcome,
             HistoryEntryContentState contentState)
@@ -175,15 +175,15 @@ namespace Mivatro.Application
 
             return originalFailure switch
             {
-                HistoryStage6FailureCode.AuthenticationRequired
+                HistoryAttemptFailureCode.AuthenticationRequired
                     => IslandTerminalState.AuthenticationRequired,
-                HistoryStage6FailureCode.MembershipQuotaExceeded
+                HistoryAttemptFailureCode.MembershipQuotaExceeded
                     => IslandTerminalState.QuotaExceeded,
-                HistoryStage6FailureCode.StreamFailed
+                HistoryAttemptFailureCode.StreamFailed
                     => IslandTerminalState.TranscriptionServiceError,
-                HistoryStage6FailureCode.TranscriptionFinishTimeout
+                HistoryAttemptFailureCode.TranscriptionFinishTimeout
                     => IslandTerminalState.TranscriptionServiceTimeout,
-                HistoryStage6FailureCode.TranscriptionRewriteFailed
+                HistoryAttemptFailureCode.TranscriptionRewriteFailed
                     => IslandTerminalState.RewriteServiceError,
                 _ => null
             };
@@ -259,22 +259,22 @@ namespace Mivatro.Application
                 _ => throw new ArgumentOutOfRangeException(nameof(source))
             };
 
-        internal static HistoryStage6FailureCode MapFailure(
+        internal static HistoryAttemptFailureCode MapFailure(
             VoiceAttemptFailureReason reason) => reason switch
             {
                 VoiceAttemptFailureReason.AuthenticationRequired
-                    => HistoryStage6FailureCode.AuthenticationRequired,
+                    => HistoryAttemptFailureCode.AuthenticationRequired,
                 VoiceAttemptFailureReason.MembershipQuotaExceeded
-                    => HistoryStage6FailureCode.MembershipQuotaExceeded,
+                    => HistoryAttemptFailureCode.MembershipQuotaExceeded,
                 VoiceAttemptFailureReason.StreamFailed
-                    => HistoryStage6FailureCode.StreamFailed,
+                    => HistoryAttemptFailureCode.StreamFailed,
                 VoiceAttemptFailureReason.TranscriptionFinishTimeout
-                    => HistoryStage6FailureCode.TranscriptionFinishTimeout,
+                    => HistoryAttemptFailureCode.TranscriptionFinishTimeout,
                 VoiceAttemptFailureReason.TranscriptionRewriteFailed
-                    => HistoryStage6FailureCode.TranscriptionRewriteFailed,
+                    => HistoryAttemptFailureCode.TranscriptionRewriteFailed,
                 VoiceAttemptFailureReason.NoAudioBuffersProducedDuringStartup
                 or VoiceAttemptFailureReason.CaptureStopTimeout
-                    => HistoryStage6FailureCode.StreamFailed,
+                    => HistoryAttemptFailureCode.StreamFailed,
                 _ => throw new ArgumentOutOfRangeException(nameof(reason))
             };
 

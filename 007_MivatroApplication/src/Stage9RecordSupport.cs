@@ -35,8 +35,8 @@ public sealed record HistoryRecordSummary(
 /// </summary>
 public sealed record HistoryRecordDetail(
     HistoryRecordSummary Summary,
-    HistoryStage6Outcome? OriginalOutcome,
-    HistoryStage6FailureCode? OriginalFailure,
+    HistoryAttemptOutcome? OriginalOutcome,
+    HistoryAttemptFailureCode? OriginalFailure,
     HistoryRecoveryCode? RecoveryCode,
     HistoryTextOrigin? TextOrigin,
     HistoryTextSource? TextSource,

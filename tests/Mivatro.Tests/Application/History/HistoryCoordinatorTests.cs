@@ -29,7 +29,7 @@ public sealed class HistoryCoordinatorTests
 
         Assert.Equal(6400, audio.AppendedBytes);
         var terminal = Assert.Single(repository.Facts.OfType<HistoryStage6Terminal>());
-        Assert.Equal((HistoryStage6Outcome.Success, "hello world", HistoryTextSource.Rewritten), (terminal.Outcome, terminal.EffectiveText, terminal.TextSource));
+        Assert.Equal((HistoryAttemptOutcome.Success, "hello world", HistoryTextSource.Rewritten), (terminal.Outcome, terminal.EffectiveText, terminal.TextSource));
         Assert.Equal(HistoryDeliveryOutcome.InsertedConfirmed, Assert.Single(repository.Facts.OfType<HistoryDeliveryResultEnvelope>()).Outcome);
         Assert.Equal(
             [typeof(HistoryAdmission), typeof(HistoryAudioFinalization), typeof(HistoryStage6Terminal), typeof(HistoryDeliveryPending),

@@ -3,7 +3,7 @@ namespace Mivatro.Application;
 /// <summary>
 /// The default is Success, the first member.
 /// </summary>
-public enum HistoryStage6Outcome
+public enum HistoryAttemptOutcome
 {
     Success,
     Cancelled,

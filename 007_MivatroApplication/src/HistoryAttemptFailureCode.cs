@@ -3,7 +3,7 @@ namespace Mivatro.Application;
 /// <summary>
 /// The default is AuthenticationRequired. There is no neutral member.
 /// </summary>
-public enum HistoryStage6FailureCode
+public enum HistoryAttemptFailureCode
 {
     AuthenticationRequired,
     MembershipQuotaExceeded,
