@@ -37,7 +37,7 @@ namespace Mivatro.Infrastructure
         private readonly ConcurrentDictionary<Guid, AdmittedOperation> _admittedOperations = new();
         private readonly ConcurrentDictionary<Guid, ActiveAudioWriter> _audioWriters = new();
         private readonly ConcurrentDictionary<Guid, HistoryAudioFinalization> _pendingFinalizations = new();
-        private readonly ConcurrentDictionary<Guid, HistoryStage6Terminal> _pendingTerminals = new();
+        private readonly ConcurrentDictionary<Guid, HistoryAttemptTerminal> _pendingTerminals = new();
         private readonly ConcurrentDictionary<Guid, HistoryDeliveryPending> _pendingDeliveries = new();
         private readonly ConcurrentDictionary<Guid, HistoryDeliveryResultEnvelope> _deliveryResults = new();
         private readonly ConcurrentDictionary<Guid, byte> _conflictedDeliveries = new();

@@ -19,7 +19,7 @@ public sealed partial class SqliteHistoryStore : IHistoryRepository, IHistoryAud
     /// it to Visible or AwaitingDelivery. All writes are in one transaction.
     /// </summary>
     public async Task<HistoryFactWriteResult> UpdateTerminalAsync(
-        HistoryStage6Terminal terminal,
+        HistoryAttemptTerminal terminal,
         HistoryDeliveryPending? delivery,
         HistoryDeliveryResultEnvelope? result,
         CancellationToken cancellationToken)

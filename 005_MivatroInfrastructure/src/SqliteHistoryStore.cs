@@ -259,7 +259,7 @@ AND NOT EXISTS (
         var terminalResult = await TryPersistTerminalAsync(finalization.Identity.RecordId.Value, cancellationToken).ConfigureAwait(false);
         return MergeFactResults(persisted, terminalResult, duplicate);
     }
-    public async ValueTask<HistoryFactWriteResult> RecordStage6TerminalAsync(HistoryStage6Terminal terminal, CancellationToken cancellationToken)
+    public async ValueTask<HistoryFactWriteResult> RecordAttemptTerminalAsync(HistoryAttemptTerminal terminal, CancellationToken cancellationToken)
     {
         ArgumentNullException.ThrowIfNull(terminal);
         if (!TryGetAdmission(terminal.Identity, out var admitted)) return HistoryFactWriteResult.RejectedInvalidOperation;
@@ -268,7 +268,7 @@ AND NOT EXISTS (
         // A repeated fact that persists is reported as AlreadyPersisted, not Persisted.
         return duplicate && result == HistoryFactWriteResult.Persisted ? HistoryFactWriteResult.AlreadyPersisted : result;
     }
-    public ValueTask<HistoryFactWriteResult> RecordStage6ClosureAsync(HistoryStage6Closure closure, CancellationToken cancellationToken)
+    public ValueTask<HistoryFactWriteResult> RecordAttemptClosureAsync(HistoryAttemptClosure closure, CancellationToken cancellationToken)
     {
         ArgumentNullException.ThrowIfNull(closure);
         // Closure only checks the admission; nothing is stored.

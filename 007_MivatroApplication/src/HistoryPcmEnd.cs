@@ -17,9 +17,9 @@ public sealed record HistoryPcmEnd(
 /// One-shot Stage 6 terminal fact. Success carries recognized effective text
 /// and its durable source; failure carries the public Stage 6 failure code.
 /// </summary>
-public sealed record HistoryStage6Terminal
+public sealed record HistoryAttemptTerminal
 {
-    public HistoryStage6Terminal(
+    public HistoryAttemptTerminal(
         HistoryOperationIdentity identity,
         HistoryAttemptOutcome outcome,
         DateTimeOffset terminalAtUtc,
@@ -73,7 +73,7 @@ public sealed record HistoryStage6Terminal
 /// terminal audio observation is supplied by the coordinator's later-event
 /// queue, not embedded in this fact.
 /// </summary>
-public sealed record HistoryStage6Closure(
+public sealed record HistoryAttemptClosure(
     HistoryOperationIdentity Identity,
     DateTimeOffset CleanupCompletedAtUtc)
 {

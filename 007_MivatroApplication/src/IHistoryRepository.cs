@@ -15,9 +15,9 @@ public interface IHistoryRepository
 
     ValueTask<HistoryFactWriteResult> RecordAudioFinalizationAsync(HistoryAudioFinalization finalization, CancellationToken cancellationToken);
 
-    ValueTask<HistoryFactWriteResult> RecordStage6TerminalAsync(HistoryStage6Terminal terminal, CancellationToken cancellationToken);
+    ValueTask<HistoryFactWriteResult> RecordAttemptTerminalAsync(HistoryAttemptTerminal terminal, CancellationToken cancellationToken);
 
-    ValueTask<HistoryFactWriteResult> RecordStage6ClosureAsync(HistoryStage6Closure closure, CancellationToken cancellationToken);
+    ValueTask<HistoryFactWriteResult> RecordAttemptClosureAsync(HistoryAttemptClosure closure, CancellationToken cancellationToken);
 
     ValueTask<HistoryFactWriteResult> RegisterDeliveryPendingAsync(HistoryDeliveryPending pending, CancellationToken cancellationToken);
 

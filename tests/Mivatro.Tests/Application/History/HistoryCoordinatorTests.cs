@@ -28,14 +28,14 @@ public sealed class HistoryCoordinatorTests
         await coordinator.CleanupAsync();
 
         Assert.Equal(6400, audio.AppendedBytes);
-        var terminal = Assert.Single(repository.Facts.OfType<HistoryStage6Terminal>());
+        var terminal = Assert.Single(repository.Facts.OfType<HistoryAttemptTerminal>());
         Assert.Equal((HistoryAttemptOutcome.Success, "hello world", HistoryTextSource.Rewritten), (terminal.Outcome, terminal.EffectiveText, terminal.TextSource));
         Assert.Equal(HistoryDeliveryOutcome.InsertedConfirmed, Assert.Single(repository.Facts.OfType<HistoryDeliveryResultEnvelope>()).Outcome);
         Assert.Equal(
-            [typeof(HistoryAdmission), typeof(HistoryAudioFinalization), typeof(HistoryStage6Terminal), typeof(HistoryDeliveryPending),
-             typeof(HistoryDeliveryResultEnvelope), typeof(HistoryDeliveryClosure), typeof(HistoryStage6Closure)],
+            [typeof(HistoryAdmission), typeof(HistoryAudioFinalization), typeof(HistoryAttemptTerminal), typeof(HistoryDeliveryPending),
+             typeof(HistoryDeliveryResultEnvelope), typeof(HistoryDeliveryClosure), typeof(HistoryAttemptClosure)],
             repository.Facts.Select(fact => fact.GetType()));
-        Assert.All(repository.Facts.OfType<HistoryStage6Closure>(), closure => Assert.Equal(HistoryRecordId.From(attempt), closure.Identity.RecordId));
+        Assert.All(repository.Facts.OfType<HistoryAttemptClosure>(), closure => Assert.Equal(HistoryRecordId.From(attempt), closure.Identity.RecordId));
     }
 
     [Fact]
@@ -102,8 +102,8 @@ public sealed class HistoryCoordinatorTests
 
         public ValueTask<HistoryFactWriteResult> RecordAudioCheckpointAsync(HistoryAudioCheckpoint checkpoint, CancellationToken cancellationToken) => Keep(checkpoint);
         public ValueTask<HistoryFactWriteResult> RecordAudioFinalizationAsync(HistoryAudioFinalization finalization, CancellationToken cancellationToken) => Keep(finalization);
-        public ValueTask<HistoryFactWriteResult> RecordStage6TerminalAsync(HistoryStage6Terminal terminal, CancellationToken cancellationToken) => Keep(terminal);
-        public ValueTask<HistoryFactWriteResult> RecordStage6ClosureAsync(HistoryStage6Closure closure, CancellationToken cancellationToken) => Keep(closure);
+        public ValueTask<HistoryFactWriteResult> RecordAttemptTerminalAsync(HistoryAttemptTerminal terminal, CancellationToken cancellationToken) => Keep(terminal);
+        public ValueTask<HistoryFactWriteResult> RecordAttemptClosureAsync(HistoryAttemptClosure closure, CancellationToken cancellationToken) => Keep(closure);
         public ValueTask<HistoryFactWriteResult> RegisterDeliveryPendingAsync(HistoryDeliveryPending pending, CancellationToken cancellationToken) => Keep(pending);
         public ValueTask<HistoryFactWriteResult> RecordDeliveryResultAsync(HistoryDeliveryResultEnvelope result, CancellationToken cancellationToken) => Keep(result);
         public ValueTask<HistoryFactWriteResult> CloseDeliveryObservationAsync(HistoryDeliveryClosure closure, CancellationToken cancellationToken) => Keep(closure);
