@@ -10,7 +10,7 @@ public enum HistoryStorageRecordState
 }
 
 /// <summary>Names match the history_records.Stage6Outcome text.</summary>
-public enum HistoryStorageStage6Outcome
+public enum HistoryStorageAttemptOutcome
 {
     Success,
     Cancelled,

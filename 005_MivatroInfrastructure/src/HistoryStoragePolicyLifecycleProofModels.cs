@@ -35,7 +35,7 @@ public sealed record HistoryStoragePageRequest(
 public sealed record HistoryStorageRecordProjection(
     Guid AttemptId,
     string EffectiveText,
-    HistoryStorageStage6Outcome? Stage6Outcome,
+    HistoryStorageAttemptOutcome? Stage6Outcome,
     HistoryStorageFailureCode? Stage6FailureCode,
     HistoryStorageRecoveryCode? RecoveryCode,
     HistoryStorageAudioState AudioState,

@@ -7,7 +7,7 @@ public sealed record HistoryStorageRecord(
     long OwnerGeneration,
     long AdmissionSequence,
     HistoryStorageRecordState State,
-    HistoryStorageStage6Outcome? Stage6Outcome,
+    HistoryStorageAttemptOutcome? Stage6Outcome,
     HistoryStorageFailureCode? Stage6FailureCode,
     HistoryStorageRecoveryCode? RecoveryCode,
     string? EffectiveText,

@@ -213,7 +213,7 @@ public sealed partial class SqliteHistoryStore : IHistoryRepository, IHistoryAud
                 reader.GetString(1),
                 ParseEnum<HistoryStorageRecordState>(reader.GetString(2)),
                 reader.GetInt64(3),
-                reader.IsDBNull(4) ? null : ParseEnum<HistoryStorageStage6Outcome>(reader.GetString(4)),
+                reader.IsDBNull(4) ? null : ParseEnum<HistoryStorageAttemptOutcome>(reader.GetString(4)),
                 ParseEnum<HistoryStorageAudioState>(reader.GetString(5)),
                 reader.IsDBNull(6) ? null : reader.GetString(6),
                 reader.IsDBNull(7) ? null : reader.GetInt64(7),

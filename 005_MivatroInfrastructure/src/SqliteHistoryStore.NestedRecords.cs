@@ -41,7 +41,7 @@ public sealed partial class SqliteHistoryStore : IHistoryRepository, IHistoryAud
         string UserId,
         HistoryStorageRecordState RecordState,
         long RecordRowVersion,
-        HistoryStorageStage6Outcome? Stage6Outcome,
+        HistoryStorageAttemptOutcome? Stage6Outcome,
         HistoryStorageAudioState AudioState,
         string RelativePath,
         long? VerifiedByteLength,
