@@ -3,7 +3,7 @@ using Mivatro.Domain;
 namespace Mivatro.Application;
 
 /// <summary>
-/// Defines a known-schema summary over one existing Stage-6 record. Every would-be column or dimension that the persisted record
+/// Defines a known-schema summary over one existing history record of a voice attempt. Every would-be column or dimension that the persisted record
 /// does not prove stays outside this wire shape rather than becoming a fabricated renderer default.
 /// </summary>
 /// <param name="Actions">An optional explicit action projection; absent means <see cref="ResolvedActions"/> derives the live affordance.</param>
@@ -30,7 +30,7 @@ public sealed record HistoryRecordSummary(
 }
 
 /// <summary>
-/// Extends the summary with exactly the first-class Stage-6 facts a replay needs. Raw original failure prose is deliberately NOT here; only
+/// Extends the summary with exactly the first-class facts of the original attempt a replay needs. Raw original failure prose is deliberately NOT here; only
 /// the bounded enum and the explicit recovery branch are carried forward.
 /// </summary>
 public sealed record HistoryRecordDetail(
