@@ -4,8 +4,8 @@ namespace Mivatro.Application;
 
 /// <summary>
 /// Wire-facing completion marker emitted after the server has flushed every
-/// expected PCM chunk. Control order carries the append state; Stage 6S
-/// translates this into <see cref="HistoryStage6Event.WirePcmCompleted"/>.
+/// expected PCM chunk. Control order carries the append state; the history
+/// coordinator hands this to <see cref="IHistoryAudioStore.CompleteAsync"/>.
 /// </summary>
 public sealed record HistoryPcmEnd(
     HistoryOperationIdentity Identity,
@@ -14,8 +14,8 @@ public sealed record HistoryPcmEnd(
     bool GapObserved);
 
 /// <summary>
-/// One-shot Stage 6 terminal fact. Success carries recognized effective text
-/// and its durable source; failure carries the public Stage 6 failure code.
+/// One-shot voice attempt terminal fact. Success carries recognized effective text
+/// and its durable source; failure carries the public attempt failure code.
 /// </summary>
 public sealed record HistoryAttemptTerminal
 {
@@ -34,7 +34,7 @@ public sealed record HistoryAttemptTerminal
         if (success != textSource.HasValue || failed != failureCode.HasValue)
         {
             throw new ArgumentException(
-                "The terminal payload does not match its Stage 6 outcome.");
+                "The terminal payload does not match its attempt outcome.");
         }
         // Text is checked apart from the source because effectiveText is optional even on success.
         // A successful terminal may still have null text, but a non-success one may never have
@@ -42,7 +42,7 @@ public sealed record HistoryAttemptTerminal
         if (!success && effectiveText is not null)
         {
             throw new ArgumentException(
-                "Only a successful Stage 6 terminal may carry text.");
+                "Only a successful attempt terminal may carry text.");
         }
 
         Identity = identity;
@@ -60,8 +60,8 @@ public sealed record HistoryAttemptTerminal
     public DateTimeOffset TerminalAtUtc { get; }
 
     /// <summary>
-    /// Recognized terminal text, when successful. It can still be rejected by
-    /// the Stage 4 sanitizer before a durable Ready history record exists.
+    /// Recognized terminal text, when successful. It can still be rejected
+    /// before a durable Ready history record exists.
     /// </summary>
     public string? EffectiveText { get; }
     public HistoryTextSource? TextSource { get; }
@@ -86,7 +86,7 @@ public sealed record HistoryAttemptClosure(
 }
 
 /// <summary>
-/// Stage 6S delivery metadata attached by the coordinator. It is intentionally
+/// Delivery metadata attached by the history coordinator. It is intentionally
 /// separate from every external recognition/client metadata family.
 /// </summary>
 public readonly record struct HistoryDeliveryMetadata
