@@ -146,8 +146,8 @@ public sealed partial class SqliteHistoryStore : IHistoryRepository, IHistoryAud
                 throw new HistoryStorageValidationException("AccountMissing");
             }
             await transaction.CommitAsync(token).ConfigureAwait(false);
-            // The Stage6 and recovery fields are not touched by the UPDATE, so the values read
-            // during validation are still current.
+            // The attempt outcome, failure and recovery fields are not touched by the UPDATE, so
+            // the values read during validation are still current.
             var updated = BuildSummary(
                 state.Audio.RecordId.Value, updatedRevision, text,
                 previousOutcome, previousFailure, previousRecovery,

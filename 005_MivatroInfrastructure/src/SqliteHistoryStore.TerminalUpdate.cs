@@ -15,7 +15,7 @@ namespace Mivatro.Infrastructure;
 public sealed partial class SqliteHistoryStore : IHistoryRepository, IHistoryAudioStore, IAsyncDisposable
 {
     /// <summary>
-    /// Records the Stage6 outcome for one owned entry, registers or observes its delivery, and sets
+    /// Records the attempt outcome for one owned entry, registers or observes its delivery, and sets
     /// it to Visible or AwaitingDelivery. All writes are in one transaction.
     /// </summary>
     public async Task<HistoryFactWriteResult> UpdateTerminalAsync(

@@ -2,7 +2,7 @@ namespace Mivatro.Application;
 
 /// <summary>
 /// Durable history storage. The write side takes the facts of one dictation (admission, audio,
-/// Stage 6 terminal, delivery, closure) in any order and makes the record visible once they agree;
+/// attempt terminal, delivery, closure) in any order and makes the record visible once they agree;
 /// the read side serves pages, details, leases on saved audio and user commands.
 /// </summary>
 public interface IHistoryRepository
