@@ -454,7 +454,7 @@ internal static class DesktopServiceCollectionExtensions
         services.AddSingleton<IHostShutdownParticipant>(provider =>
             provider.GetRequiredService<ContextShutdownParticipant>());
         services.AddSingleton<VoiceIslandActionDispatcher>();
-        services.AddSingleton<VoiceIslandStageSixAdapter>();
+        services.AddSingleton<VoiceIslandAttemptAdapter>();
         services.AddSingleton<VoiceIslandPresenter>();
         services.AddSingleton<VoiceIslandShutdownParticipant>();
         services.AddSingleton<IHostShutdownParticipant>(provider =>
@@ -558,7 +558,7 @@ internal static class DesktopServiceCollectionExtensions
         // The generic host starts hosted services in registration order and by default stops them
         // in reverse. Moving these lines changes startup and shutdown order.
         services.AddSingleton<IHostedService>(provider => provider.GetRequiredService<TrayIconService>());
-        services.AddSingleton<IHostedService>(provider => provider.GetRequiredService<VoiceIslandStageSixAdapter>());
+        services.AddSingleton<IHostedService>(provider => provider.GetRequiredService<VoiceIslandAttemptAdapter>());
         services.AddSingleton<EnvironmentReadinessMonitor>();
         services.AddSingleton<IHostedService>(provider => provider.GetRequiredService<EnvironmentReadinessMonitor>());
         services.AddSingleton<KeyboardSubsystemHostedService>();

@@ -4,7 +4,7 @@ namespace Mivatro.Desktop;
 
 /// <summary>
 /// Receives text-delivery presentation through VoiceDeliveryPresentationBridge (bound by
-/// VoiceIslandStageSixAdapter) and hands it to the island coordinator, which owns the voice
+/// VoiceIslandAttemptAdapter) and hands it to the island coordinator, which owns the voice
 /// presentation.
 /// </summary>
 internal sealed class VoiceDeliveryPresentationAdapter : IVoiceDeliveryPresentationSink

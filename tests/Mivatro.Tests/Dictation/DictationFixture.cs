@@ -173,7 +173,7 @@ internal sealed class DictationFixture : IAsyncDisposable
     }
 
     /// <summary>
-    /// What the desktop's hosted services and onboarding do at start: VoiceIslandStageSixAdapter binds the
+    /// What the desktop's hosted services and onboarding do at start: VoiceIslandAttemptAdapter binds the
     /// attempt snapshots to the island and the delivery results to the voice runtime,
     /// KeyboardSubsystemHostedService starts the keyboard subsystem, VoiceAttemptHostedService the voice
     /// runtime; sign-in and completed onboarding make the shortcut eligible, and the shown main window

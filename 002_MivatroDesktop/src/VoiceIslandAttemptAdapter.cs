@@ -4,12 +4,12 @@ using Mivatro.Application;
 namespace Mivatro.Desktop;
 
 /// <summary>
-/// Joins the voice-attempt runtime (stage 6) to the island: at start it binds the three
+/// Joins the voice-attempt runtime to the island: at start it binds the three
 /// Application bridges, then turns each published attempt snapshot into the voice presentation
 /// and routes the island's Finish, Cancel and Undo buttons back to the attempt, and the terminal
 /// notices' sign-in, upgrade and microphone-settings buttons to the app.
 /// </summary>
-internal sealed partial class VoiceIslandStageSixAdapter : IVoiceAttemptSnapshotPublisher, IIslandActionHandler, IIslandVoiceRecoveryDeadlineHandler, IHostedService
+internal sealed partial class VoiceIslandAttemptAdapter : IVoiceAttemptSnapshotPublisher, IIslandActionHandler, IIslandVoiceRecoveryDeadlineHandler, IHostedService
 {
     private readonly IslandPresentationCoordinator _presentations;
     private readonly IVoiceAttemptCommands _commands;
@@ -37,7 +37,7 @@ internal sealed partial class VoiceIslandStageSixAdapter : IVoiceAttemptSnapshot
     // Set once the coordinator has turned this attempt's presentation into its delivery result.
     private bool _deliveryFinalized;
 
-    public VoiceIslandStageSixAdapter(
+    public VoiceIslandAttemptAdapter(
         IslandPresentationCoordinator presentations,
         IVoiceAttemptCommands commands,
         VoiceAttemptSnapshotPublisherBridge snapshots,
