@@ -4,8 +4,8 @@ namespace Mivatro.Application;
 
 /// <summary>
 /// Wire-facing completion marker emitted after the server has flushed every
-/// expected PCM chunk. Control order carries the append state; Stage 6S
-/// translates this into <see cref="HistoryStage6Event.WirePcmCompleted"/>.
+/// expected PCM chunk. Control order carries the append state; the history
+/// coordinator hands this to <see cref="IHistoryAudioStore.CompleteAsync"/>.
 /// </summary>
 public sealed record HistoryPcmEnd(
     HistoryOperationIdentity Identity,
@@ -14,27 +14,27 @@ public sealed record HistoryPcmEnd(
     bool GapObserved);
 
 /// <summary>
-/// One-shot Stage 6 terminal fact. Success carries recognized effective text
-/// and its durable source; failure carries the public Stage 6 failure code.
+/// One-shot voice attempt terminal fact. Success carries recognized effective text
+/// and its durable source; failure carries the public attempt failure code.
 /// </summary>
-public sealed record HistoryStage6Terminal
+public sealed record HistoryAttemptTerminal
 {
-    public HistoryStage6Terminal(
+    public HistoryAttemptTerminal(
         HistoryOperationIdentity identity,
-        HistoryStage6Outcome outcome,
+        HistoryAttemptOutcome outcome,
         DateTimeOffset terminalAtUtc,
         string? effectiveText = null,
         HistoryTextSource? textSource = null,
-        HistoryStage6FailureCode? failureCode = null)
+        HistoryAttemptFailureCode? failureCode = null)
     {
-        bool success = outcome == HistoryStage6Outcome.Success;
-        bool failed = outcome == HistoryStage6Outcome.Failed;
+        bool success = outcome == HistoryAttemptOutcome.Success;
+        bool failed = outcome == HistoryAttemptOutcome.Failed;
         // Success must carry a text source and nothing else; Failed must carry a failure code and
         // nothing else. Any other outcome must carry neither. A mismatch in either pairing throws.
         if (success != textSource.HasValue || failed != failureCode.HasValue)
         {
             throw new ArgumentException(
-                "The terminal payload does not match its Stage 6 outcome.");
+                "The terminal payload does not match its attempt outcome.");
         }
         // Text is checked apart from the source because effectiveText is optional even on success.
         // A successful terminal may still have null text, but a non-success one may never have
@@ -42,7 +42,7 @@ public sealed record HistoryStage6Terminal
         if (!success && effectiveText is not null)
         {
             throw new ArgumentException(
-                "Only a successful Stage 6 terminal may carry text.");
+                "Only a successful attempt terminal may carry text.");
         }
 
         Identity = identity;
@@ -56,16 +56,16 @@ public sealed record HistoryStage6Terminal
     }
 
     public HistoryOperationIdentity Identity { get; }
-    public HistoryStage6Outcome Outcome { get; }
+    public HistoryAttemptOutcome Outcome { get; }
     public DateTimeOffset TerminalAtUtc { get; }
 
     /// <summary>
-    /// Recognized terminal text, when successful. It can still be rejected by
-    /// the Stage 4 sanitizer before a durable Ready history record exists.
+    /// Recognized terminal text, when successful. It can still be rejected
+    /// before a durable Ready history record exists.
     /// </summary>
     public string? EffectiveText { get; }
     public HistoryTextSource? TextSource { get; }
-    public HistoryStage6FailureCode? FailureCode { get; }
+    public HistoryAttemptFailureCode? FailureCode { get; }
 }
 
 /// <summary>
@@ -73,7 +73,7 @@ public sealed record HistoryStage6Terminal
 /// terminal audio observation is supplied by the coordinator's later-event
 /// queue, not embedded in this fact.
 /// </summary>
-public sealed record HistoryStage6Closure(
+public sealed record HistoryAttemptClosure(
     HistoryOperationIdentity Identity,
     DateTimeOffset CleanupCompletedAtUtc)
 {
@@ -86,7 +86,7 @@ public sealed record HistoryStage6Closure(
 }
 
 /// <summary>
-/// Stage 6S delivery metadata attached by the coordinator. It is intentionally
+/// Delivery metadata attached by the history coordinator. It is intentionally
 /// separate from every external recognition/client metadata family.
 /// </summary>
 public readonly record struct HistoryDeliveryMetadata

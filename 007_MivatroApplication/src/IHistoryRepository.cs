@@ -2,7 +2,7 @@ namespace Mivatro.Application;
 
 /// <summary>
 /// Durable history storage. The write side takes the facts of one dictation (admission, audio,
-/// Stage 6 terminal, delivery, closure) in any order and makes the record visible once they agree;
+/// attempt terminal, delivery, closure) in any order and makes the record visible once they agree;
 /// the read side serves pages, details, leases on saved audio and user commands.
 /// </summary>
 public interface IHistoryRepository
@@ -15,9 +15,9 @@ public interface IHistoryRepository
 
     ValueTask<HistoryFactWriteResult> RecordAudioFinalizationAsync(HistoryAudioFinalization finalization, CancellationToken cancellationToken);
 
-    ValueTask<HistoryFactWriteResult> RecordStage6TerminalAsync(HistoryStage6Terminal terminal, CancellationToken cancellationToken);
+    ValueTask<HistoryFactWriteResult> RecordAttemptTerminalAsync(HistoryAttemptTerminal terminal, CancellationToken cancellationToken);
 
-    ValueTask<HistoryFactWriteResult> RecordStage6ClosureAsync(HistoryStage6Closure closure, CancellationToken cancellationToken);
+    ValueTask<HistoryFactWriteResult> RecordAttemptClosureAsync(HistoryAttemptClosure closure, CancellationToken cancellationToken);
 
     ValueTask<HistoryFactWriteResult> RegisterDeliveryPendingAsync(HistoryDeliveryPending pending, CancellationToken cancellationToken);
 
