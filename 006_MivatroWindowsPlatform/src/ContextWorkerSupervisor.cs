@@ -132,7 +132,7 @@ internal sealed class ContextWorkerSupervisor : IAsyncDisposable
             return;
         }
         _state = ContextWorkerState.Draining;
-        _phaseDeadline = Now + 150;
+        _phaseDeadline = Now + ContextBudgets.CooperativeCleanupMilliseconds;
         _cancelWanted = true;
         _readWanted = false;
     }
@@ -199,7 +199,7 @@ internal sealed class ContextWorkerSupervisor : IAsyncDisposable
                         _state = ContextWorkerState.Absent;
                     // Idle shutdown after 300 seconds does not count as abnormal, so it restarts
                     // without backoff.
-                    if (_state == ContextWorkerState.IdleClean && now - _idleSince >= 300_000 &&
+                    if (_state == ContextWorkerState.IdleClean && now - _idleSince >= ContextBudgets.IdleExitMilliseconds &&
                         _latest is null)
                         TerminateLocked(false, ContextWorkerStopReason.IdleShutdown);
                     action = ChooseActionLocked();
@@ -262,7 +262,7 @@ internal sealed class ContextWorkerSupervisor : IAsyncDisposable
         if (_state == ContextWorkerState.Absent && _latest is not null)
         {
             _state = ContextWorkerState.Starting;
-            _phaseDeadline = Now + 1_000;
+            _phaseDeadline = Now + ContextBudgets.WorkerStartupMilliseconds;
             _faultReported = false;
             _abnormalTermination = false;
             _stopReason = null;
@@ -451,7 +451,7 @@ internal sealed class ContextWorkerSupervisor : IAsyncDisposable
                         // Sequences must strictly increase and stay at or below 16. A repeat, a
                         // step backwards or an overflow past 16 is a protocol fault, not something
                         // to ignore.
-                        if (observed.Sequence <= active!.LastSequence || observed.Sequence > 16)
+                        if (observed.Sequence <= active!.LastSequence || observed.Sequence > ContextBudgets.MaxResultsPerRequest)
                             fault = ContextWorkerStopReason.InvalidSequence;
                         else if (observed.Materials is null || observed.Materials.Stage !=
                                  (active.Request.Identity.Purpose == ContextRequestPurpose.Permission
@@ -556,7 +556,7 @@ internal sealed class ContextWorkerSupervisor : IAsyncDisposable
         lock (_sync) _recovery = recovery;
         try
         {
-            await recovery.WaitAsync(TimeSpan.FromMilliseconds(500), _time)
+            await recovery.WaitAsync(TimeSpan.FromMilliseconds(ContextBudgets.ExitConfirmationMilliseconds), _time)
                 .ConfigureAwait(false);
             Reap(generation);
         }
@@ -626,7 +626,7 @@ internal sealed class ContextWorkerSupervisor : IAsyncDisposable
         if (_state is ContextWorkerState.Starting or ContextWorkerState.Draining or ContextWorkerState.Backoff)
             deadline = Minimum(deadline, _phaseDeadline);
         if (_state == ContextWorkerState.IdleClean)
-            deadline = Minimum(deadline, _idleSince + 300_000);
+            deadline = Minimum(deadline, _idleSince + ContextBudgets.IdleExitMilliseconds);
         _timer.Change(deadline is { } at ? TimeSpan.FromMilliseconds(Math.Max(1, at - now)) : Timeout.InfiniteTimeSpan,
             Timeout.InfiniteTimeSpan);
     }
