@@ -342,7 +342,7 @@ internal sealed class WindowsContextStageReader : IDisposable
 			before.MoveEndpointByUnit(
 				UIA.TextPatternRangeEndpoint.TextPatternRangeEndpoint_Start,
 				UIA.TextUnit.TextUnit_Character,
-				-1024);
+				-ContextBudgets.NativeBeforeUnits);
 			if (before.CompareEndpoints(
 					UIA.TextPatternRangeEndpoint.TextPatternRangeEndpoint_Start,
 					field,
@@ -361,7 +361,7 @@ internal sealed class WindowsContextStageReader : IDisposable
 			after.MoveEndpointByUnit(
 				UIA.TextPatternRangeEndpoint.TextPatternRangeEndpoint_End,
 				UIA.TextUnit.TextUnit_Character,
-				512);
+				ContextBudgets.NativeAfterUnits);
 			if (after.CompareEndpoints(
 					UIA.TextPatternRangeEndpoint.TextPatternRangeEndpoint_End,
 					field,
@@ -397,7 +397,7 @@ internal sealed class WindowsContextStageReader : IDisposable
 					maximum,
 					generated,
 					issue => leftIssue = issue),
-				1024,
+				ContextBudgets.NativeBeforeUnits,
 				true,
 				before.CompareEndpoints(
 					UIA.TextPatternRangeEndpoint.TextPatternRangeEndpoint_Start,
@@ -416,7 +416,7 @@ internal sealed class WindowsContextStageReader : IDisposable
 					maximum,
 					generated,
 					issue => rightIssue = issue),
-				512,
+				ContextBudgets.NativeAfterUnits,
 				false,
 				after.CompareEndpoints(
 					UIA.TextPatternRangeEndpoint.TextPatternRangeEndpoint_End,
@@ -471,8 +471,8 @@ internal sealed class WindowsContextStageReader : IDisposable
 			}
 			return new ContextCursorMaterial(
 				origin,
-				Cursor(left.Slice, 1024, origin),
-				Cursor(right.Slice, 512, origin),
+				Cursor(left.Slice, ContextBudgets.NativeBeforeUnits, origin),
+				Cursor(right.Slice, ContextBudgets.NativeAfterUnits, origin),
 				isEmpty
 					? ContextSelectionState.Empty
 					: ContextSelectionState.Nonempty,
