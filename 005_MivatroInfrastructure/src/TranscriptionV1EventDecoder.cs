@@ -242,7 +242,7 @@ internal sealed class TranscriptionV1EventDecoder
                 "A completed last_segment_id must match the last final segment.");
         }
 
-        var requestId = OptionalToken(root, "request_id", 128);
+        var requestId = OptionalToken(root, "request_id", TranscriptionV1Protocol.MaxCorrelationIdLength);
         // An absent request_id passes even with validation on. When the expected id is null, any
         // present request_id is rejected.
         if (_validateFinishRequestId &&
@@ -265,7 +265,7 @@ internal sealed class TranscriptionV1EventDecoder
     private static TranscriptionV1ErrorEvent DecodeError(JsonElement root)
     {
         return new TranscriptionV1ErrorEvent(
-            RequiredToken(root, "code", 128),
+            RequiredToken(root, "code", TranscriptionV1Protocol.MaxProtocolCodeLength),
             RequiredBoundedString(root, "message", 4096));
     }
 
@@ -328,7 +328,7 @@ internal sealed class TranscriptionV1EventDecoder
         var text = RequiredString(root, "text", allowEmpty: true);
         var isBlank = string.IsNullOrWhiteSpace(text);
         // This 2 MiB cap is fixed and independent of the configured limits.
-        if (TranscriptionV1Protocol.Utf8ByteCount(text) > 2 * 1024 * 1024)
+        if (TranscriptionV1Protocol.Utf8ByteCount(text) > TranscriptionV1Protocol.MaxRewriteOutputTextBytes)
         {
             throw Failure(
                 TranscriptionV1ProtocolFailureKind.EventTextCapacityExceeded,
@@ -380,10 +380,10 @@ internal sealed class TranscriptionV1EventDecoder
                 "ignored");
         }
 
-        var code = RequiredToken(root, "code", 128);
-        RequiredBoundedString(root, "message", 4096);
+        var code = RequiredToken(root, "code", TranscriptionV1Protocol.MaxProtocolCodeLength);
+        RequiredBoundedString(root, "message", TranscriptionV1Protocol.MaxRewriteErrorMessageBytes);
         RequiredToken(root, "failure_phase", 128);
-        var failureCode = RequiredToken(root, "failure_code", 128);
+        var failureCode = RequiredToken(root, "failure_code", TranscriptionV1Protocol.MaxProtocolCodeLength);
         RequiredBoolean(root, "retryable");
         RequiredNonNegativeInt64(root, "duration_ms");
         RequireLiteral(root, "transcription_outcome", "success");
@@ -405,7 +405,7 @@ internal sealed class TranscriptionV1EventDecoder
 
     private TranscriptionV1SessionFinishedEvent DecodeSessionFinished(JsonElement root)
     {
-        var sessionId = RequiredToken(root, "session_id", 64);
+        var sessionId = RequiredToken(root, "session_id", TranscriptionV1Protocol.MaxSessionIdLength);
         var result = new TranscriptionV1SessionFinishedEvent(sessionId);
         // Only the session id is compared here. The cached correlation is neither checked nor set,
         // and a skipped outcome cannot follow a started rewrite.
@@ -450,9 +450,9 @@ internal sealed class TranscriptionV1EventDecoder
     private static (string sessionId, string rewriteRequestId, string serverRequestId)
         ReadRewriteCorrelation(JsonElement root)
     {
-        var sessionId = RequiredToken(root, "session_id", 64);
-        var rewriteRequestId = RequiredToken(root, "rewrite_request_id", 128);
-        var serverRequestId = RequiredToken(root, "server_request_id", 128);
+        var sessionId = RequiredToken(root, "session_id", TranscriptionV1Protocol.MaxSessionIdLength);
+        var rewriteRequestId = RequiredToken(root, "rewrite_request_id", TranscriptionV1Protocol.MaxCorrelationIdLength);
+        var serverRequestId = RequiredToken(root, "server_request_id", TranscriptionV1Protocol.MaxCorrelationIdLength);
         // Ids are compared pairwise with ordinal comparison, so a session id equal to either
         // request id is rejected.
         if (!AreDistinct(sessionId, rewriteRequestId, serverRequestId))
@@ -718,9 +718,9 @@ internal sealed record TranscriptionV1ProtocolLimits(
     /// 163,840 bytes is 160 KiB. The message cap is 16 MiB and the audio frame cap is 32 KiB.
     /// </summary>
     public static TranscriptionV1ProtocolLimits Default { get; } = new(
-        MaxEventTextBytes: 163_840,
-        MaxCumulativeFinalTextBytes: 163_840,
-        MaxPartialAndFinalEvents: 65_536,
-        MaxServerEventMessageBytes: 16 * 1024 * 1024,
-        MaxAudioFrameBytes: 32 * 1024);
+        MaxEventTextBytes: TranscriptionV1Protocol.MaxEventTextBytes,
+        MaxCumulativeFinalTextBytes: TranscriptionV1Protocol.MaxCumulativeFinalTextBytes,
+        MaxPartialAndFinalEvents: TranscriptionV1Protocol.MaxPartialAndFinalEvents,
+        MaxServerEventMessageBytes: TranscriptionV1Protocol.MaxServerEventMessageBytes,
+        MaxAudioFrameBytes: TranscriptionV1Protocol.MaxAudioFrameBytes);
 }

@@ -325,7 +325,7 @@ internal sealed class TranscriptionV1WebSocketSession : ITranscriptionConnection
     {
         ObjectDisposedException.ThrowIf(Volatile.Read(ref _disposeStarted) != 0, this);
         // Control payloads above 33792 bytes (33 KiB) are refused before the send gate is taken.
-        if (payload.Length > 33792)
+        if (payload.Length > TranscriptionV1Protocol.MaxClientMessageBytes)
         {
             throw new TranscriptionV1ProtocolException(TranscriptionV1ProtocolFailureKind.MessageCapacityExceeded,
                 "The transcription client message exceeds capacity.");
