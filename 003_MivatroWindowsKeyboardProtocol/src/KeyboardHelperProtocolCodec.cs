@@ -29,7 +29,7 @@ public static class KeyboardHelperProtocolCodec
         byte[] payload = JsonSerializer.SerializeToUtf8Bytes(message, JsonOptions);
         // This is the same bound the reader enforces, so a message that is too large fails here
         // rather than being rejected by the peer.
-        if (payload.Length is <= 0 or > 65536)
+        if (payload.Length is <= 0 or > KeyboardHelperProtocolVersion.MaxMessageLength)
         {
             throw new InvalidDataException("Keyboard helper message length is invalid.");
         }
@@ -61,7 +61,7 @@ public static class KeyboardHelperProtocolCodec
         int length = System.Buffers.Binary.BinaryPrimitives.ReadInt32LittleEndian(header);
         // The length is checked before allocating, so a corrupt or negative prefix cannot cause a
         // huge or invalid allocation.
-        if (length is <= 0 or > 65536)
+        if (length is <= 0 or > KeyboardHelperProtocolVersion.MaxMessageLength)
         {
             throw new InvalidDataException("Keyboard helper message length is invalid.");
         }
@@ -78,7 +78,7 @@ public static class KeyboardHelperProtocolCodec
         // A null message, a version other than 8, an unknown type or a missing payload all throw
         // the same version error.
         if (message is null ||
-            message.ProtocolVersion != 8 ||
+            message.ProtocolVersion != KeyboardHelperProtocolVersion.Current ||
             !Enum.IsDefined(message.Type) ||
             message.Payload is null)
         {
@@ -115,7 +115,7 @@ public static class KeyboardHelperProtocolCodec
     public static KeyboardHelperMessage Create(
         KeyboardHelperMessageType type,
         object payload) =>
-        new(8, type, payload);
+        new(KeyboardHelperProtocolVersion.Current, type, payload);
 
     /// <summary>
     /// Loops because ReadAsync may return fewer bytes than requested. Returns false only if the
