@@ -29,7 +29,7 @@ public sealed record HistoryStoragePageRequest(
     string UserId,
     long AccountGeneration,
     string? Query = null,
-    int PageSize = 80,
+    int PageSize = HistoryStateMachine.DefaultPageSize,
     string? Cursor = null);
 
 public sealed record HistoryStorageRecordProjection(

@@ -363,7 +363,7 @@ namespace Mivatro.Infrastructure
                 return UnavailablePage();
             // Account generation must be positive and page size from 1 to 100. Invalid requests
             // are rejected, not clamped.
-            if (request.AccountGeneration <= 0 || request.PageSize is < 1 or > 100)
+            if (request.AccountGeneration <= 0 || request.PageSize is < 1 or > HistoryStateMachine.MaximumPageSize)
                 return RejectedPage("InvalidRequest");
             string normalizedQuery;
             try

@@ -74,12 +74,12 @@ public sealed record HistoryPageRequest
     public HistoryPageRequest(
         HistoryAccountScope account,
         string? query = null,
-        int pageSize = 80,
+        int pageSize = HistoryStateMachine.DefaultPageSize,
         HistoryCursor? cursor = null)
     {
         // Both bounds are inclusive, so 1 and 100 are accepted while 0, negatives and 101 throw
         // before any field is assigned; no request object ever carries an out-of-range size.
-        if (pageSize is < 1 or > 100) throw new ArgumentOutOfRangeException(nameof(pageSize));
+        if (pageSize is < 1 or > HistoryStateMachine.MaximumPageSize) throw new ArgumentOutOfRangeException(nameof(pageSize));
         Account = account;
         // The query is stored as given, so null, empty and whitespace strings all reach the
         // service unchanged.
