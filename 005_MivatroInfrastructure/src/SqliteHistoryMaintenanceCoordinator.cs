@@ -95,7 +95,7 @@ public sealed class SqliteHistoryMaintenanceCoordinator : IHistoryLifecycle, IAs
             byte[]? hash = null;
             try
             {
-                if (candidate.VerifiedByteLength is >= 6_400 and var length && File.Exists(part) && new FileInfo(part).Length >= length)
+                if (candidate.VerifiedByteLength is >= HistoryStateMachine.MinimumReadyAudioBytes and var length && File.Exists(part) && new FileInfo(part).Length >= length)
                 {
                     await using (var stream = new FileStream(part, FileMode.Open, FileAccess.ReadWrite, FileShare.None))
                     {

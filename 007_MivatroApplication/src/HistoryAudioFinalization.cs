@@ -76,7 +76,7 @@ public sealed record HistoryAudioReadDescriptor
         }
         // Rejects lengths below 6400 bytes and any odd length; both bounds are checked before any
         // field is assigned, so a rejected descriptor is never partly built.
-        if (verifiedByteLength < 6400L
+        if (verifiedByteLength < HistoryStateMachine.MinimumReadyAudioBytes
             || (verifiedByteLength & 1L) != 0L)
         {
             throw new ArgumentOutOfRangeException(
