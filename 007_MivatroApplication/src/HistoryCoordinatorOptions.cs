@@ -8,7 +8,7 @@ public sealed class HistoryCoordinatorOptions {
 
     public HistoryCoordinatorOptions(int pcmQueueCapacityBytes, int activeOperationCapacity) {
         // The queue must hold at least 6400 bytes; smaller capacities are rejected.
-        if (pcmQueueCapacityBytes < 6400) {
+        if (pcmQueueCapacityBytes < VoiceAttemptOptions.StreamingAudioFrameBytes) {
             throw new ArgumentOutOfRangeException(nameof(pcmQueueCapacityBytes));
         }
         // At least one operation must be allowed to run at a time.

@@ -30,7 +30,7 @@ public sealed class HistoryRetryClientOptions
     /// Default gives 6400 bytes, a 20-second finish limit and a 15-second rewrite limit.
     /// </summary>
     public static HistoryRetryClientOptions Default { get; } = new(
-        6400,
+        VoiceAttemptOptions.StreamingAudioFrameBytes,
         TimeSpan.FromSeconds(20),
         TimeSpan.FromSeconds(15));
 }
