@@ -411,7 +411,7 @@ public sealed partial class VoiceAttemptCoordinator :
         // Accepted chunks must be non-empty, at most 32768 bytes, and whole 16-bit samples (even
         // length); for example, 3200 bytes passes and 3201 bytes is rejected as a contract
         // violation.
-        if (pcm.Length is > 0 and <= 32768 && (pcm.Length & 1) == 0)
+        if (pcm.Length is > 0 and <= VoiceAttemptOptions.ProtocolAudioFrameBytes && (pcm.Length & 1) == 0)
         {
             return true;
         }
