@@ -468,7 +468,7 @@ internal sealed class WindowsHistoryWavExportCoordinator :
         BinaryPrimitives.WriteUInt32LittleEndian(header.AsSpan(24), 16_000);
         // Byte rate is sample rate × channels × bytes per sample, 16000 × 1 × 2 = 32000, so
         // 3,200,000 data bytes play for 100 seconds.
-        BinaryPrimitives.WriteUInt32LittleEndian(header.AsSpan(28), 32_000);
+        BinaryPrimitives.WriteUInt32LittleEndian(header.AsSpan(28), VoiceAttemptOptions.CanonicalAudioBytesPerSecond);
         // Block align is channels × bytes per sample, 1 × 2 = 2.
         BinaryPrimitives.WriteUInt16LittleEndian(header.AsSpan(32), 2);
         BinaryPrimitives.WriteUInt16LittleEndian(header.AsSpan(34), 16);
