@@ -140,7 +140,7 @@ internal sealed class WindowsTextDeliveryPolicy
             || !profile.IsGenericCapability
             || profile.AllowedControlTypes.Count < 2
             || !profile.AllowedControlTypes.Contains(50004)
-            || !profile.AllowedControlTypes.Contains(50030))
+            || !profile.AllowedControlTypes.Contains(Interop.UIAutomationClient.UIA_ControlTypeIds.UIA_DocumentControlTypeId))
         {
             throw new ArgumentException(
                 "The generic text delivery policy must be a non-mutating editable capability fallback.",
@@ -156,7 +156,7 @@ internal sealed class WindowsTextDeliveryPolicy
     {
         HashSet<int> controlTypes = new();
         controlTypes.Add(50004);
-        controlTypes.Add(50030);
+        controlTypes.Add(Interop.UIAutomationClient.UIA_ControlTypeIds.UIA_DocumentControlTypeId);
         return new WindowsTextDeliveryPolicyProfile(
             ProfileId: "generic-capability-editable-r3",
             ProcessName: "generic-capability",

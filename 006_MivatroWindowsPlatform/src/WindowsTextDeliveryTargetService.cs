@@ -173,7 +173,7 @@ internal sealed class WindowsTextDeliveryTargetService : IWindowsTextDeliveryTar
                 : _policy.GenericCapabilityProfile;
             // 10002 is the UIA ValuePattern id. If the pattern is present and writable, that
             // settles editability without a text range.
-            var valuePatternObject = element.GetCurrentPattern(10002);
+            var valuePatternObject = element.GetCurrentPattern(Interop.UIAutomationClient.UIA_PatternIds.UIA_ValuePatternId);
             var hasEditableValuePattern = false;
             if (valuePatternObject is Interop.UIAutomationClient.IUIAutomationValuePattern valuePattern)
             {
@@ -850,7 +850,7 @@ internal sealed class WindowsTextDeliveryTargetService : IWindowsTextDeliveryTar
         patternObject = null;
         try
         {
-            patternObject = element.GetCurrentPattern(10014);
+            patternObject = element.GetCurrentPattern(Interop.UIAutomationClient.UIA_PatternIds.UIA_TextPatternId);
             return patternObject is Interop.UIAutomationClient.IUIAutomationTextPattern textPattern
                 ? FirstSelection(textPattern.GetSelection())
                 : null;
@@ -917,7 +917,7 @@ internal sealed class WindowsTextDeliveryTargetService : IWindowsTextDeliveryTar
             ReleaseComObject(textPattern2Object);
         }
 
-        var textPatternObject = element.GetCurrentPattern(10014);
+        var textPatternObject = element.GetCurrentPattern(Interop.UIAutomationClient.UIA_PatternIds.UIA_TextPatternId);
         try
         {
             return textPatternObject is Interop.UIAutomationClient.IUIAutomationTextPattern textPattern
@@ -957,7 +957,7 @@ internal sealed class WindowsTextDeliveryTargetService : IWindowsTextDeliveryTar
         Interop.UIAutomationClient.IUIAutomationTextRange? end = null;
         try
         {
-            patternObject = element.GetCurrentPattern(10014);
+            patternObject = element.GetCurrentPattern(Interop.UIAutomationClient.UIA_PatternIds.UIA_TextPatternId);
             if (patternObject is not Interop.UIAutomationClient.IUIAutomationTextPattern textPattern ||
                 (before = textPattern.DocumentRange) is null)
                 return null;
@@ -1033,7 +1033,7 @@ internal sealed class WindowsTextDeliveryTargetService : IWindowsTextDeliveryTar
     /// </summary>
     private bool? ElementConfirmsEditable(Interop.UIAutomationClient.IUIAutomationElement element)
     {
-        var valuePatternObject = element.GetCurrentPattern(10002);
+        var valuePatternObject = element.GetCurrentPattern(Interop.UIAutomationClient.UIA_PatternIds.UIA_ValuePatternId);
         try
         {
             if (valuePatternObject is
@@ -1161,22 +1161,22 @@ internal sealed class WindowsTextDeliveryTargetService : IWindowsTextDeliveryTar
     /// goes through the editability checks instead.
     /// </summary>
     internal static bool IsDefinitelyNonInputControl(int controlType)
-        => controlType is 50000 or // Button
+        => controlType is Interop.UIAutomationClient.UIA_ControlTypeIds.UIA_ButtonControlTypeId or // Button
             50002 or // CheckBox
             50005 or // Hyperlink
             50006 or // Image
             50009 or // Menu
             50010 or // MenuBar
-            50011 or // MenuItem
+            Interop.UIAutomationClient.UIA_ControlTypeIds.UIA_MenuItemControlTypeId or // MenuItem
             50012 or // ProgressBar
             50013 or // RadioButton
-            50014 or // ScrollBar
+            Interop.UIAutomationClient.UIA_ControlTypeIds.UIA_ScrollBarControlTypeId or // ScrollBar
             50015 or // Slider
             50016 or // Spinner
             50017 or // StatusBar
             50018 or // Tab
             50019 or // TabItem
-            50021 or // ToolBar
+            Interop.UIAutomationClient.UIA_ControlTypeIds.UIA_ToolBarControlTypeId or // ToolBar
             50022 or // ToolTip
             50023 or // Tree
             50024 or // TreeItem
