@@ -38,8 +38,8 @@ public sealed class AnalyticsAutomaticDictionaryService(IAutomaticDictionaryServ
             var result = await AnalyticsFeatureOperation.RunAsync(analytics, AnalyticsFeatures.Dictionary
                 , AnalyticsOperations.AutoCapture
                 , submit
-                , output => (AnalyticsOutcomes.Success, AnalyticsProperties.Empty.Set(AnalyticsKeys.SucceededCount, (long)output.CreatedEntries.Count)
-                    .Set(AnalyticsKeys.SkippedCount, (long)output.DuplicateTerms.Count))
+                , output => (AnalyticsOutcomes.Success, AnalyticsProperties.Empty.Set(AnalyticsKeys.SucceededCount, output.CreatedEntries.Count)
+                    .Set(AnalyticsKeys.SkippedCount, output.DuplicateTerms.Count))
                 , account.UserId, cancellationToken: cancellation, localDiagnostics: localDiagnostics).ConfigureAwait(false);
             telemetry.Finish("mivatro.dictionary.auto_capture_submission", AnalyticsOutcomes.Success
                 , AnalyticsProperties.Empty.Set("matched", AnalyticsValue.Boolean(result.Matched))

@@ -25,7 +25,7 @@ public sealed class AnalyticsDictionaryService(IDictionaryService inner, IAnalyt
     public Task<DictionaryPage> GetPageAsync(DictionaryEntrySource source, string? query, int pageSize, string? cursor, CancellationToken cancellationToken) =>
         AnalyticsFeatureOperation.RunAsync(analytics, AnalyticsFeatures.Dictionary, cursor is not null ? AnalyticsOperations.LoadMore : string.IsNullOrWhiteSpace(query) ? AnalyticsOperations.Load : AnalyticsOperations.Search,
             () => inner.GetPageAsync(source, query, pageSize, cursor, cancellationToken),
-            page => (AnalyticsOutcomes.Success, AnalyticsProperties.Empty.Set(AnalyticsKeys.ResultCount, (long)page.Entries.Count)), UserId, cancellationToken: cancellationToken, localDiagnostics: localDiagnostics);
+            page => (AnalyticsOutcomes.Success, AnalyticsProperties.Empty.Set(AnalyticsKeys.ResultCount, page.Entries.Count)), UserId, cancellationToken: cancellationToken, localDiagnostics: localDiagnostics);
     public Task<DictionaryOperationResult> AddAsync(string term, CancellationToken cancellationToken) =>
         Run(AnalyticsOperations.Create, () => inner.AddAsync(term, cancellationToken), cancellationToken);
     public Task<DictionaryOperationResult> UpdateAsync(Guid entryId, string term, CancellationToken cancellationToken) =>

@@ -21,7 +21,7 @@ public sealed class AnalyticsHistoryUserService(IHistoryUserService inner, IAnal
             , () => inner.GetPageAsync(request, cancellationToken)
             , result => (result.Kind == HistoryReadResultKind.Success ? AnalyticsOutcomes.Success
                     : result.Kind == HistoryReadResultKind.AccountChanged ? AnalyticsOutcomes.Cancelled : AnalyticsOutcomes.Failed
-                , AnalyticsProperties.Empty.Set(AnalyticsKeys.ResultCount, (long)(result.Page?.Records.Count ?? 0))
+                , AnalyticsProperties.Empty.Set(AnalyticsKeys.ResultCount, result.Page?.Records.Count ?? 0)
                     .Merge(result.Kind == HistoryReadResultKind.Success || result.Kind == HistoryReadResultKind.AccountChanged
                         ? AnalyticsProperties.Empty : AnalyticsTelemetry.Failure(result.Kind.ToString(), AnalyticsFeatures.History)))
             , request.Account.UserId, cancellationToken: cancellationToken

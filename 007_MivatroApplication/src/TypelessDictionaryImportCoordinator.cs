@@ -61,10 +61,10 @@ public sealed class TypelessDictionaryImportCoordinator
             summary => (
                 summary.Failed == 0 ? "success" : "failed",
                 AnalyticsProperties.Empty
-                    .Set(AnalyticsKeys.RequestedCount, (long)summary.Total)
-                    .Set(AnalyticsKeys.SucceededCount, (long)summary.Added)
-                    .Set(AnalyticsKeys.SkippedCount, (long)summary.Skipped)
-                    .Set(AnalyticsKeys.FailedCount, (long)summary.Failed)
+                    .Set(AnalyticsKeys.RequestedCount, summary.Total)
+                    .Set(AnalyticsKeys.SucceededCount, summary.Added)
+                    .Set(AnalyticsKeys.SkippedCount, summary.Skipped)
+                    .Set(AnalyticsKeys.FailedCount, summary.Failed)
                     .Merge(summary.Failed == 0
                         ? AnalyticsProperties.Empty
                         : AnalyticsTelemetry.Failure("service_rejected", "dictionary"))
