@@ -130,7 +130,7 @@ internal readonly record struct WindowsTextDeliveryNativeTarget(
     /// </summary>
     private static bool MatchesIfKnown<T>(T expected, T candidate)
         where T : IEquatable<T> =>
-        expected.Equals(default(T)!)
-        || candidate.Equals(default(T)!)
+        expected.Equals(default!)
+        || candidate.Equals(default!)
         || expected.Equals(candidate);
 }

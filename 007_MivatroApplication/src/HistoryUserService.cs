@@ -65,8 +65,8 @@ public sealed class HistoryUserService : IHistoryUserService
             token => _repository.GetRetentionPolicyAsync(account, token),
             new HistoryRetentionResult(
                 HistoryReadResultKind.Unavailable,
-                default(HistoryRetentionPolicy?),
-                default(long?)),
+                default,
+                default),
             cancellationToken);
 
     public Task<HistoryDetailResult> GetDetailByIdAsync(

@@ -56,7 +56,7 @@ public sealed class VoiceRecoveryHistoryReader : IVoiceRecoveryHistoryReader
                 /// </summary>
                 VoiceRecoveryHistoryReadResult positiveResult = new(
                     snapshot,
-                    record.AudioState != default(HistoryAudioState),
+                    record.AudioState != default,
                     target);
                 /// <summary>
                 /// The cancellation check comes after building the result, so a read that finishes

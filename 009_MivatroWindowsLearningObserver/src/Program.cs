@@ -46,7 +46,7 @@ internal static class Program
             // the helper it launched.
             pipe.SendAsync(new DictionaryObserverMessage("Ready", 1, nonce,
                 Environment.ProcessId,
-                default(DictionaryObservationIdentity), null, null, null, null, true),
+                default, null, null, null, null, true),
                 CancellationToken.None).GetAwaiter().GetResult();
             var open = pipe.ReadAsync(CancellationToken.None).GetAwaiter().GetResult();
             // Open must echo the same nonce and name a target, or the session is dropped before
