@@ -1061,7 +1061,7 @@ internal sealed class KeyboardHelperHost
     /// </summary>
     private static int[] GetPressedVirtualKeys(KeyboardHelperControlUpdate update)
     {
-        const int keyDownMask = unchecked((int)0x8000);
+        const int keyDownMask = 0x8000;
         var keys = new HashSet<int>();
 
         var binding = update.Binding;
@@ -1081,7 +1081,7 @@ internal sealed class KeyboardHelperHost
 
     private static KeyboardKey[] GetPressedKeyboardKeys(KeyboardHelperControlUpdate update)
     {
-        const int keyDownMask = unchecked((int)0x8000);
+        const int keyDownMask = 0x8000;
         var bindingKeys = new HashSet<int>(update.Binding.PrimaryVirtualKey is { } primary
             ? new[] { primary }
             : Array.Empty<int>());

@@ -723,7 +723,7 @@ public sealed class MembershipApiClient(
         };
         // UnitAmount is in minor units, and "0.##" drops trailing zeros: 999 gives "$9.99" and
         // 1000 gives "$10". Unlisted currencies print their code, for example "SEK 9.99".
-        var amount = (decimal)price.UnitAmount / 100m;
+        var amount = price.UnitAmount / 100m;
         var price0 = string.Format(CultureInfo.CurrentCulture, "{0}{1:0.##}", symbol, amount);
         var unit = price.IntervalUnit?.ToLowerInvariant() switch
         {

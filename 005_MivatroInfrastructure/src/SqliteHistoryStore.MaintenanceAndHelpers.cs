@@ -415,7 +415,7 @@ public sealed partial class SqliteHistoryStore : IHistoryRepository, IHistoryAud
     private static long ToUnixMilliseconds(DateTimeOffset value) => value.ToUniversalTime().ToUnixTimeMilliseconds();
 
     private static object? NullableUnixMilliseconds(DateTimeOffset? value) =>
-        value is null ? null : (object)ToUnixMilliseconds(value.Value);
+        value is null ? null : ToUnixMilliseconds(value.Value);
 
     private static DateTimeOffset FromUnixMilliseconds(long value) =>
         DateTimeOffset.FromUnixTimeMilliseconds(value);

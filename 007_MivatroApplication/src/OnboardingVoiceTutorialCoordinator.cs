@@ -131,7 +131,7 @@ public sealed class OnboardingVoiceTutorialCoordinator
                 VoiceAttemptPhase.Processing or VoiceAttemptPhase.CancellationRecovery =>
                     new TutorialPresentation(OnboardingVoiceTutorialPhase.Processing, null),
                 VoiceAttemptPhase.Terminal => MapTerminalPresentation(snapshot),
-                _ => null as TutorialPresentation?
+                _ => null
             };
             var text = mapped is { Phase: OnboardingVoiceTutorialPhase.Processing } &&
                        snapshot.Outcome is VoiceAttemptCompleted completed

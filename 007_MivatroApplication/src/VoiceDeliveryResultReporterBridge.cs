@@ -51,7 +51,7 @@ public sealed class VoiceDeliveryResultReporterBridge : ITextDeliveryResultRepor
                         VoiceDeliveryOutcomeKind.CopyFailed,
                     TextDeliveryOutcomeKind.EmptyTranscript =>
                         VoiceDeliveryOutcomeKind.Empty,
-                    _ => (VoiceDeliveryOutcomeKind?)null
+                    _ => null
                 })
             {
                 Telemetry = result.Telemetry

@@ -20,7 +20,7 @@ public sealed class CloudDictionaryTests
         var deleted = await dictionary.DeleteAsync(entries["Kubernetes"].Id, CancellationToken.None);
         var duplicate = await dictionary.AddAsync("postgresql", CancellationToken.None);
 
-        Assert.Equal((3, 2, 1, (string?)null), (first.TotalCount, first.Entries.Count, second.Entries.Count, second.NextCursor));
+        Assert.Equal((3, 2, 1, null), (first.TotalCount, first.Entries.Count, second.Entries.Count, second.NextCursor));
         Assert.True(edited.Succeeded && deleted.Succeeded);
         Assert.Equal("duplicate", duplicate.ErrorCode);
         var terms = (await dictionary.GetPageAsync(DictionaryEntrySource.Manual, null, 100, null, CancellationToken.None)).Entries.Select(entry => entry.Term);
