@@ -18,21 +18,21 @@ public sealed partial class VoiceAttemptCoordinator : IRuntimeKeyboardIntentSink
     /// hold lease that was opened and a pending-restart hold that the caller should close. Returns
     /// PreconditionFail whenever the command does not match any current state.
     /// </summary>
-    private RuntimeKeyboardAcknowledgementOutcome ApplyExplicitRuntimeCommandLocked(RuntimeKeyboardCommandEnvelope envelope, RuntimeKeyboardAction action, RuntimeKeyboardGestureKind gestureKind, CancellationToken generationLifetimeCancellation, ref VoiceAttemptCoordinator.AttemptRuntime? admitted, ref VoiceAttemptCoordinator.AttemptRuntime? finish, ref bool holdLeaseEstablished, ref VoiceAttemptCoordinator.AttemptRuntime? deferredCancel, ref VoiceAttemptCoordinator.SpeculativeCaptureRuntime? deferredPromotion, ref Guid? pendingHoldToClose)
+    private RuntimeKeyboardAcknowledgementOutcome ApplyExplicitRuntimeCommandLocked(RuntimeKeyboardCommandEnvelope envelope, RuntimeKeyboardAction action, RuntimeKeyboardGestureKind gestureKind, CancellationToken generationLifetimeCancellation, ref AttemptRuntime? admitted, ref AttemptRuntime? finish, ref bool holdLeaseEstablished, ref AttemptRuntime? deferredCancel, ref SpeculativeCaptureRuntime? deferredPromotion, ref Guid? pendingHoldToClose)
     {
-        VoiceAttemptCoordinator.AttemptRuntime? attempt = _activeAttempt;
+        AttemptRuntime? attempt = _activeAttempt;
         // Only non-start commands aimed at an existing attempt are logged here. A start command
         // may be creating a new attempt, so it has no attempt identity to log against.
         if (attempt != null && action != RuntimeKeyboardAction.DictationStart)
         {
-            ILocalDiagnostics localDiagnostics = this._localDiagnostics;
+            ILocalDiagnostics localDiagnostics = _localDiagnostics;
             var diagnosticSubject = new DiagnosticContext(attempt.Identity.AttemptId.Value, default(Guid?), new Guid?(envelope.GestureId), new Guid?(envelope.CommandId), new long?(attempt.Identity.OwnerGeneration), new long?(envelope.HelperInstanceGeneration), new long?(envelope.CommandSequence), default(DiagnosticStage?), DiagnosticAction.Unspecified, default(SettingsPreference?), default(OnboardingStep?));
             var reason = DiagnosticReason.None;
             LocalDiagnosticEvent diagnosticEvent = new LocalDiagnosticEvent(DiagnosticFeature.Voice, DiagnosticStage.KeyboardCommand, DiagnosticKind.CommandReceived, diagnosticSubject, reason, new long?(), new long?(), default(int?), DiagnosticCode.None, default(uint?), default(uint?), default(uint?), default(uint?), (string)null, null, default(DiagnosticFeature?), (string)null, LocalDiagnosticLevel.Information, DiagnosticExceptionKind.None, DiagnosticComponent.None, default(EngineFailureCode?), default(DiagnosticDeliveryStep?), default(DiagnosticDeliveryResult?), default(MembershipFailure?), default(DictionaryLearningEndReason?), default(DictionaryCandidateDecision?), default(DictionaryCompositionState?), default(DictionaryTargetMatch?), default(DictionaryTextCompleteness?), (KeyboardDiagnosticDetails)null, (ContextDiagnosticDetails)null, (ContextDiagnosticContent)null);
             LocalDiagnosticExtensions.TryRecord(localDiagnostics, diagnosticEvent);
         }
-        VoiceAttemptCoordinator.SpeculativeCaptureRuntime? runtime;
-        VoiceAttemptCoordinator.PendingStart? pendingStart;
+        SpeculativeCaptureRuntime? runtime;
+        PendingStart? pendingStart;
         switch (action)
         {
             case RuntimeKeyboardAction.DictationStart:
@@ -45,7 +45,7 @@ public sealed partial class VoiceAttemptCoordinator : IRuntimeKeyboardIntentSink
                             // restart. That needs a restart to be allowed for the current attempt
                             // and no restart already pending, and TryConfirmPendingRestartLocked
                             // must succeed. Every other case fails the precondition.
-                            if (!(!this.CanQueueRestartLocked(this._activeAttempt) || this._pendingRestart != null) || !(this.CanQueueRestartLocked(this._activeAttempt) && this.TryConfirmPendingRestartLocked(this._activeAttempt, envelope, new Guid?(), false)))
+                            if (!(!CanQueueRestartLocked(_activeAttempt) || _pendingRestart != null) || !(CanQueueRestartLocked(_activeAttempt) && TryConfirmPendingRestartLocked(_activeAttempt, envelope, new Guid?(), false)))
                             {
                                 return RuntimeKeyboardAcknowledgementOutcome.PreconditionFail;
                             }
@@ -54,7 +54,7 @@ public sealed partial class VoiceAttemptCoordinator : IRuntimeKeyboardIntentSink
                         // With no active attempt, a press can only confirm a speculative capture
                         // that was keyed by this gesture. A press for an unknown gesture never
                         // starts a new attempt here.
-                        if (!this._speculativeCandidates.TryGetValue(envelope.GestureId, out runtime) || !this.CanConfirmCandidateLocked(runtime))
+                        if (!_speculativeCandidates.TryGetValue(envelope.GestureId, out runtime) || !CanConfirmCandidateLocked(runtime))
                         {
                             return RuntimeKeyboardAcknowledgementOutcome.PreconditionFail;
                         }
@@ -70,8 +70,8 @@ public sealed partial class VoiceAttemptCoordinator : IRuntimeKeyboardIntentSink
                         // The indexer is used rather than TryGetValue, so every confirmable
                         // candidate must already have an analytics flow. A missing entry throws
                         // while the lock is held.
-                        this._analyticsFlows[runtime.Operation.AttemptId].Confirm();
-                        this.RefreshRuntimeGateLocked();
+                        _analyticsFlows[runtime.Operation.AttemptId].Confirm();
+                        RefreshRuntimeGateLocked();
                         // Promotion is deferred to the caller so that it runs after the lock is
                         // released.
                         deferredPromotion = runtime;
@@ -80,7 +80,7 @@ public sealed partial class VoiceAttemptCoordinator : IRuntimeKeyboardIntentSink
                     case RuntimeKeyboardGestureKind.Held:
                         if (_activeAttempt == null)
                         {
-                            if (!this._speculativeCandidates.TryGetValue(envelope.GestureId, out runtime) || !this.CanConfirmCandidateLocked(runtime))
+                            if (!_speculativeCandidates.TryGetValue(envelope.GestureId, out runtime) || !CanConfirmCandidateLocked(runtime))
                             {
                                 return RuntimeKeyboardAcknowledgementOutcome.PreconditionFail;
                             }
@@ -90,16 +90,16 @@ public sealed partial class VoiceAttemptCoordinator : IRuntimeKeyboardIntentSink
                             runtime.PromotionFinishRequested = false;
                             runtime.GestureConfirmed = true;
                             runtime.GestureSettled.TrySetResult();
-                            this._analyticsFlows[runtime.Operation.AttemptId].Confirm();
+                            _analyticsFlows[runtime.Operation.AttemptId].Confirm();
                             holdLeaseEstablished = true;
-                            this.RefreshRuntimeGateLocked();
+                            RefreshRuntimeGateLocked();
                             deferredPromotion = runtime;
                             return RuntimeKeyboardAcknowledgementOutcome.Success;
                         }
                         // When an attempt is active, a held start becomes a pending restart that
                         // owns this gesture's hold. A hold lease is reported only if that restart
                         // is confirmed.
-                        if (this.CanQueueRestartLocked(this._activeAttempt) && this.TryConfirmPendingRestartLocked(this._activeAttempt, envelope, new Guid?(envelope.GestureId), false))
+                        if (CanQueueRestartLocked(_activeAttempt) && TryConfirmPendingRestartLocked(_activeAttempt, envelope, new Guid?(envelope.GestureId), false))
                         {
                             holdLeaseEstablished = true;
                             return RuntimeKeyboardAcknowledgementOutcome.Success;
@@ -115,7 +115,7 @@ public sealed partial class VoiceAttemptCoordinator : IRuntimeKeyboardIntentSink
                         attempt = _activeAttempt;
                         if (attempt != null && CanRequestFinishLocked(attempt))
                         {
-                            this.MarkFinishRequestedLocked(attempt);
+                            MarkFinishRequestedLocked(attempt);
                             finish = attempt;
                             return RuntimeKeyboardAcknowledgementOutcome.Success;
                         }
@@ -126,16 +126,16 @@ public sealed partial class VoiceAttemptCoordinator : IRuntimeKeyboardIntentSink
                         // candidate. If the gesture was never confirmed, the candidate is
                         // cancelled. If it was confirmed, the candidate is still promoted, but
                         // with finish already requested and the hold lease dropped.
-                        if (_activeAttempt == null && this._speculativeCandidates.TryGetValue(envelope.GestureId, out runtime))
+                        if (_activeAttempt == null && _speculativeCandidates.TryGetValue(envelope.GestureId, out runtime))
                         {
                             if (!runtime.GestureConfirmed)
                             {
-                                this.ScheduleSpeculativeCancellationLocked(runtime, DiagnosticCode.CandidatePhysicalCancellation, null);
+                                ScheduleSpeculativeCancellationLocked(runtime, DiagnosticCode.CandidatePhysicalCancellation, null);
                                 return RuntimeKeyboardAcknowledgementOutcome.Success;
                             }
                             runtime.PromotionFinishRequested = true;
                             runtime.PromotionHoldLeaseActive = false;
-                            this.RefreshRuntimeGateLocked();
+                            RefreshRuntimeGateLocked();
                             deferredPromotion = runtime;
                             return RuntimeKeyboardAcknowledgementOutcome.Success;
                         }
@@ -144,29 +144,29 @@ public sealed partial class VoiceAttemptCoordinator : IRuntimeKeyboardIntentSink
                         // After those comes the original hold gesture of an attempt that is
                         // already ending, and last the pending restart's hold. Reordering them
                         // would send a release to the wrong target.
-                        if (this._activeAttempt?.ActiveHoldGestureId == envelope.GestureId && CanRequestFinishLocked(this._activeAttempt))
+                        if (_activeAttempt?.ActiveHoldGestureId == envelope.GestureId && CanRequestFinishLocked(_activeAttempt))
                         {
-                            this.MarkFinishRequestedLocked(this._activeAttempt);
-                            this._activeAttempt.ActiveHoldGestureId = new Guid?();
-                            this.RefreshRuntimeGateLocked();
-                            finish = this._activeAttempt;
+                            MarkFinishRequestedLocked(_activeAttempt);
+                            _activeAttempt.ActiveHoldGestureId = new Guid?();
+                            RefreshRuntimeGateLocked();
+                            finish = _activeAttempt;
                             return RuntimeKeyboardAcknowledgementOutcome.Success;
                         }
                         // The attempt cannot accept a finish here, but the hold must still be
                         // released. Otherwise the runtime gate would keep treating the key as
                         // held.
-                        if (this._activeAttempt?.ActiveHoldGestureId == envelope.GestureId)
+                        if (_activeAttempt?.ActiveHoldGestureId == envelope.GestureId)
                         {
-                            this._activeAttempt.ActiveHoldGestureId = new Guid?();
-                            this.RefreshRuntimeGateLocked();
+                            _activeAttempt.ActiveHoldGestureId = new Guid?();
+                            RefreshRuntimeGateLocked();
                             return RuntimeKeyboardAcknowledgementOutcome.Success;
                         }
-                        if (this._activeAttempt?.HoldGestureId == envelope.GestureId)
+                        if (_activeAttempt?.HoldGestureId == envelope.GestureId)
                         {
                             // A late release for an attempt that already has an outcome, or that
                             // is recovering from cancellation, is acknowledged as Success. It is
                             // not sent on as a failure, and nothing changes.
-                            if (this._activeAttempt.Snapshot.Outcome != null || this._activeAttempt.Snapshot.Phase == VoiceAttemptPhase.CancellationRecovery)
+                            if (_activeAttempt.Snapshot.Outcome != null || _activeAttempt.Snapshot.Phase == VoiceAttemptPhase.CancellationRecovery)
                             {
                                 return RuntimeKeyboardAcknowledgementOutcome.Success;
                             }
@@ -174,11 +174,11 @@ public sealed partial class VoiceAttemptCoordinator : IRuntimeKeyboardIntentSink
                         // Releasing the hold of a pending restart does not finish anything yet. It
                         // records that finish is requested, so the restart ends as soon as it
                         // becomes active.
-                        if (this._pendingRestart?.HoldGestureId == envelope.GestureId)
+                        if (_pendingRestart?.HoldGestureId == envelope.GestureId)
                         {
-                            this._pendingRestart.FinishRequested = true;
-                            this._pendingRestart.ActiveHoldGestureId = new Guid?();
-                            this.RefreshRuntimeGateLocked();
+                            _pendingRestart.FinishRequested = true;
+                            _pendingRestart.ActiveHoldGestureId = new Guid?();
+                            RefreshRuntimeGateLocked();
                             return RuntimeKeyboardAcknowledgementOutcome.Success;
                         }
                         return RuntimeKeyboardAcknowledgementOutcome.PreconditionFail;
@@ -197,14 +197,14 @@ public sealed partial class VoiceAttemptCoordinator : IRuntimeKeyboardIntentSink
                         if (pendingStart != null && pendingStart.GestureConfirmed)
                         {
                             pendingHoldToClose = pendingStart.ActiveHoldGestureId;
-                            this.ClearPendingRestartLocked(DiagnosticCode.CandidatePhysicalCancellation);
-                            this.RefreshRuntimeGateLocked();
+                            ClearPendingRestartLocked(DiagnosticCode.CandidatePhysicalCancellation);
+                            RefreshRuntimeGateLocked();
                             return RuntimeKeyboardAcknowledgementOutcome.Success;
                         }
                         attempt = _activeAttempt;
                         if (attempt != null)
                         {
-                            bool cancelled = this.TryCancelLocked(attempt, true);
+                            bool cancelled = TryCancelLocked(attempt, true);
                             if (cancelled)
                             {
                                 deferredCancel = attempt;
@@ -219,27 +219,27 @@ public sealed partial class VoiceAttemptCoordinator : IRuntimeKeyboardIntentSink
                         // first confirmed candidate that has not yet been scheduled for
                         // cancellation. If several are eligible, the choice follows dictionary
                         // enumeration order.
-                        runtime = this._speculativeCandidates.Values.FirstOrDefault((VoiceAttemptCoordinator.SpeculativeCaptureRuntime candidate) => candidate.GestureConfirmed && !candidate.CancellationScheduled);
+                        runtime = _speculativeCandidates.Values.FirstOrDefault((SpeculativeCaptureRuntime candidate) => candidate.GestureConfirmed && !candidate.CancellationScheduled);
                         if (runtime != null)
                         {
-                            this.ScheduleSpeculativeCancellationLocked(runtime, DiagnosticCode.CandidatePhysicalCancellation, null);
+                            ScheduleSpeculativeCancellationLocked(runtime, DiagnosticCode.CandidatePhysicalCancellation, null);
                             return RuntimeKeyboardAcknowledgementOutcome.Success;
                         }
                         return RuntimeKeyboardAcknowledgementOutcome.PreconditionFail;
 
                     case RuntimeKeyboardGestureKind.Held:
-                        if (_activeAttempt == null && this._speculativeCandidates.TryGetValue(envelope.GestureId, out runtime))
+                        if (_activeAttempt == null && _speculativeCandidates.TryGetValue(envelope.GestureId, out runtime))
                         {
-                            this.ScheduleSpeculativeCancellationLocked(runtime, DiagnosticCode.CandidatePhysicalCancellation, null);
+                            ScheduleSpeculativeCancellationLocked(runtime, DiagnosticCode.CandidatePhysicalCancellation, null);
                             return RuntimeKeyboardAcknowledgementOutcome.Success;
                         }
-                        if (this._activeAttempt?.ActiveHoldGestureId == envelope.GestureId && this._activeAttempt.Snapshot.Outcome == null)
+                        if (_activeAttempt?.ActiveHoldGestureId == envelope.GestureId && _activeAttempt.Snapshot.Outcome == null)
                         {
-                            VoiceAttemptCoordinator.AttemptRuntime holdAttempt = this._activeAttempt;
+                            AttemptRuntime holdAttempt = _activeAttempt;
                             // An attempt already in CancellationRecovery counts as cancelled
                             // without a second TryCancelLocked call. Its cancel is still deferred
                             // so the caller handles it in the same way.
-                            bool cancelled = holdAttempt.Snapshot.Phase == VoiceAttemptPhase.CancellationRecovery || this.TryCancelLocked(holdAttempt, true);
+                            bool cancelled = holdAttempt.Snapshot.Phase == VoiceAttemptPhase.CancellationRecovery || TryCancelLocked(holdAttempt, true);
                             if (cancelled)
                             {
                                 deferredCancel = holdAttempt;
@@ -247,24 +247,24 @@ public sealed partial class VoiceAttemptCoordinator : IRuntimeKeyboardIntentSink
                             // The hold is released whether or not the cancel succeeded, so that a
                             // failed cancel does not leave the key latched.
                             holdAttempt.ActiveHoldGestureId = new Guid?();
-                            this.RefreshRuntimeGateLocked();
+                            RefreshRuntimeGateLocked();
                             if (!cancelled)
                             {
                                 return RuntimeKeyboardAcknowledgementOutcome.PreconditionFail;
                             }
                             return RuntimeKeyboardAcknowledgementOutcome.Success;
                         }
-                        if (this._activeAttempt?.HoldGestureId == envelope.GestureId)
+                        if (_activeAttempt?.HoldGestureId == envelope.GestureId)
                         {
-                            if (this._activeAttempt.Snapshot.Outcome != null || this._activeAttempt.Snapshot.Phase == VoiceAttemptPhase.CancellationRecovery)
+                            if (_activeAttempt.Snapshot.Outcome != null || _activeAttempt.Snapshot.Phase == VoiceAttemptPhase.CancellationRecovery)
                             {
                                 return RuntimeKeyboardAcknowledgementOutcome.Success;
                             }
                         }
-                        if (this._pendingRestart?.HoldGestureId == envelope.GestureId)
+                        if (_pendingRestart?.HoldGestureId == envelope.GestureId)
                         {
-                            this.ClearPendingRestartLocked(DiagnosticCode.CandidatePhysicalCancellation);
-                            this.RefreshRuntimeGateLocked();
+                            ClearPendingRestartLocked(DiagnosticCode.CandidatePhysicalCancellation);
+                            RefreshRuntimeGateLocked();
                             return RuntimeKeyboardAcknowledgementOutcome.Success;
                         }
                         return RuntimeKeyboardAcknowledgementOutcome.PreconditionFail;
@@ -289,16 +289,16 @@ public sealed partial class VoiceAttemptCoordinator : IRuntimeKeyboardIntentSink
         bool candidateCancelled = false;
         lock (_sync)
         {
-            VoiceAttemptCoordinator.AttemptRuntime? activeAttempt = _activeAttempt;
+            AttemptRuntime? activeAttempt = _activeAttempt;
             // The identity is captured under the lock. The engine event then carries this exact
             // identity, even if the active attempt changes before the event runs.
             operation = (activeAttempt != null && activeAttempt.Identity.AttemptId == attemptId) ? activeAttempt.Identity : null;
             if (operation == null && kind == VoiceEngineOperationKind.Cancel)
             {
-                VoiceAttemptCoordinator.SpeculativeCaptureRuntime? candidate = _speculativeCandidates.Values.FirstOrDefault((VoiceAttemptCoordinator.SpeculativeCaptureRuntime value) => value.Operation.AttemptId == attemptId);
+                SpeculativeCaptureRuntime? candidate = _speculativeCandidates.Values.FirstOrDefault((SpeculativeCaptureRuntime value) => value.Operation.AttemptId == attemptId);
                 if (candidate != null)
                 {
-                    this.ScheduleSpeculativeCancellationLocked(candidate, DiagnosticCode.CandidatePhysicalCancellation, null);
+                    ScheduleSpeculativeCancellationLocked(candidate, DiagnosticCode.CandidatePhysicalCancellation, null);
                     candidateCancelled = true;
                 }
             }
@@ -326,15 +326,15 @@ public sealed partial class VoiceAttemptCoordinator : IRuntimeKeyboardIntentSink
     {
         lock (_sync)
         {
-            VoiceAttemptCoordinator.AttemptRuntime attempt = this._activeAttempt;
+            AttemptRuntime attempt = _activeAttempt;
             if (attempt == null || attempt.Identity.AttemptId != attemptId || !CanRequestFinishLocked(attempt))
             {
                 return false;
             }
-            this.MarkFinishRequestedLocked(attempt);
+            MarkFinishRequestedLocked(attempt);
             // The finish is marked requested before finishing starts, so that
             // EnsureFinishStartedLocked sees the request.
-            this.EnsureFinishStartedLocked(attempt);
+            EnsureFinishStartedLocked(attempt);
             return true;
         }
     }
@@ -342,8 +342,8 @@ public sealed partial class VoiceAttemptCoordinator : IRuntimeKeyboardIntentSink
     {
         lock (_sync)
         {
-            VoiceAttemptCoordinator.AttemptRuntime attempt = this._activeAttempt;
-            return attempt != null && attempt.Identity.AttemptId == attemptId && this.TryCancelLocked(attempt, false);
+            AttemptRuntime attempt = _activeAttempt;
+            return attempt != null && attempt.Identity.AttemptId == attemptId && TryCancelLocked(attempt, false);
         }
     }
     /// <summary>
@@ -352,13 +352,13 @@ public sealed partial class VoiceAttemptCoordinator : IRuntimeKeyboardIntentSink
     /// </summary>
     private bool RequestUndoCore(VoiceAttemptId attemptId)
     {
-        VoiceAttemptCoordinator.AttemptRuntime? activeFlow = null;
+        AttemptRuntime? activeFlow = null;
         VoiceAttemptFailureReason? recoveryFailure = null;
-        VoiceAttemptCoordinator.AttemptRuntime? activeWork = null;
-        VoiceAttemptCoordinator.AttemptRuntime? attempt;
+        AttemptRuntime? activeWork = null;
+        AttemptRuntime? attempt;
         lock (_sync)
         {
-            attempt = this._activeAttempt;
+            attempt = _activeAttempt;
             if (attempt == null || attempt.Identity.AttemptId != attemptId || attempt.Snapshot.Phase != VoiceAttemptPhase.CancellationRecovery || attempt.UndoAccepted || attempt.Snapshot.Outcome != null)
             {
                 return false;
@@ -368,7 +368,7 @@ public sealed partial class VoiceAttemptCoordinator : IRuntimeKeyboardIntentSink
             // Cancelling the undo token stops the pending cancellation from completing. The
             // attempt then goes back to Processing with its flags reset.
             attempt.UndoCancellation?.Cancel();
-            this.UpdateSnapshotLocked(attempt, new VoiceAttemptPhase?(VoiceAttemptPhase.Processing), null, default(double?), new bool?(false), new bool?(false), new bool?(false));
+            UpdateSnapshotLocked(attempt, new VoiceAttemptPhase?(VoiceAttemptPhase.Processing), null, default(double?), new bool?(false), new bool?(false), new bool?(false));
             recoveryFailure = attempt.RecoveryFailure;
             // If recovery already failed, that failure is claimed. If the attempt completed
             // cleanly while in recovery, completion processing is restarted. If it has not
@@ -407,8 +407,8 @@ public sealed partial class VoiceAttemptCoordinator : IRuntimeKeyboardIntentSink
             }
             else
             {
-                this._deliveryBarrier = null;
-                ILocalDiagnostics localDiagnostics = this._localDiagnostics;
+                _deliveryBarrier = null;
+                ILocalDiagnostics localDiagnostics = _localDiagnostics;
                 var diagnosticSubject = new DiagnosticContext(result.AttemptId.Value, default(Guid?), default(Guid?), default(Guid?), new long?(result.OwnerGeneration), new long?(result.DeliveryGeneration), default(long?), default(DiagnosticStage?), DiagnosticAction.Unspecified, default(SettingsPreference?), default(OnboardingStep?));
                 DiagnosticReason reason;
                 switch (result.Outcome)
@@ -434,16 +434,16 @@ public sealed partial class VoiceAttemptCoordinator : IRuntimeKeyboardIntentSink
                 }
                 LocalDiagnosticEvent diagnosticEvent = new LocalDiagnosticEvent(DiagnosticFeature.Voice, DiagnosticStage.DeliveryResult, DiagnosticKind.Completed, diagnosticSubject, reason, new long?(), new long?(), default(int?), DiagnosticCode.None, default(uint?), default(uint?), default(uint?), default(uint?), (string)null, null, default(DiagnosticFeature?), (string)null, LocalDiagnosticLevel.Information, DiagnosticExceptionKind.None, DiagnosticComponent.None, default(EngineFailureCode?), default(DiagnosticDeliveryStep?), default(DiagnosticDeliveryResult?), default(MembershipFailure?), default(DictionaryLearningEndReason?), default(DictionaryCandidateDecision?), default(DictionaryCompositionState?), default(DictionaryTargetMatch?), default(DictionaryTextCompleteness?), (KeyboardDiagnosticDetails)null, (ContextDiagnosticDetails)null, (ContextDiagnosticContent)null);
                 LocalDiagnosticExtensions.TryRecord(localDiagnostics, diagnosticEvent);
-                ILocalDiagnostics localDiagnostics2 = this._localDiagnostics;
+                ILocalDiagnostics localDiagnostics2 = _localDiagnostics;
                 var diagnosticSubject2 = new DiagnosticContext(result.AttemptId.Value, default(Guid?), default(Guid?), default(Guid?), new long?(result.OwnerGeneration), new long?(result.DeliveryGeneration), default(long?), default(DiagnosticStage?), DiagnosticAction.Unspecified, default(SettingsPreference?), default(OnboardingStep?));
                 var reason2 = DiagnosticReason.None;
                 LocalDiagnosticEvent localDiagnosticEvent = new LocalDiagnosticEvent(DiagnosticFeature.Voice, DiagnosticStage.DeliveryBarrierReleased, DiagnosticKind.Completed, diagnosticSubject2, reason2, new long?(), new long?(), default(int?), DiagnosticCode.None, default(uint?), default(uint?), default(uint?), default(uint?), (string)null, null, default(DiagnosticFeature?), (string)null, LocalDiagnosticLevel.Information, DiagnosticExceptionKind.None, DiagnosticComponent.None, default(EngineFailureCode?), default(DiagnosticDeliveryStep?), default(DiagnosticDeliveryResult?), default(MembershipFailure?), default(DictionaryLearningEndReason?), default(DictionaryCandidateDecision?), default(DictionaryCompositionState?), default(DictionaryTargetMatch?), default(DictionaryTextCompleteness?), (KeyboardDiagnosticDetails)null, (ContextDiagnosticDetails)null, (ContextDiagnosticContent)null);
                 LocalDiagnosticExtensions.TryRecord(localDiagnostics2, localDiagnosticEvent);
-                VoiceAttemptCoordinator.AttemptRuntime? attempt = _activeAttempt;
+                AttemptRuntime? attempt = _activeAttempt;
                 // The attempt may have moved from active to _lastAttempt before delivery reported
                 // back. Both are checked, with the same owner generation, so that analytics and
                 // the snapshot still reach it.
-                VoiceAttemptCoordinator.AttemptRuntime? matchedAttempt = (attempt != null && attempt.Identity.AttemptId == result.AttemptId && attempt.Identity.OwnerGeneration == result.OwnerGeneration) ? attempt : null;
+                AttemptRuntime? matchedAttempt = (attempt != null && attempt.Identity.AttemptId == result.AttemptId && attempt.Identity.OwnerGeneration == result.OwnerGeneration) ? attempt : null;
                 VoiceAttemptId? analyticsAttemptId = matchedAttempt?.Identity.AttemptId;
                 // The barrier's own SessionId is the fallback when the attempt is no longer
                 // active.
@@ -463,28 +463,28 @@ public sealed partial class VoiceAttemptCoordinator : IRuntimeKeyboardIntentSink
                     {
                         TextDeliveryTelemetry telemetry = result.Telemetry;
                         VoiceAnalyticsTimeline? timeline;
-                        if (telemetry != null && this._analyticsFlows.TryGetValue(value, out timeline))
+                        if (telemetry != null && _analyticsFlows.TryGetValue(value, out timeline))
                         {
                             timeline.DeliveryEvidence(telemetry);
                         }
                         // Outcomes map to labels as follows: Inserted gives "success", Empty gives
                         // "empty", Copied and DispatchedUnverified both give "clipboard_fallback",
                         // and everything else gives "failed".
-                        this.RecordDeliveryFinishedAnalytics(value, analyticsSessionId, (result.Outcome == VoiceDeliveryOutcomeKind.Inserted) ? "success" : ((result.Outcome == VoiceDeliveryOutcomeKind.Empty) ? "empty" : ((result.Outcome == VoiceDeliveryOutcomeKind.Copied || result.Outcome == VoiceDeliveryOutcomeKind.DispatchedUnverified) ? "clipboard_fallback" : "failed")));
+                        RecordDeliveryFinishedAnalytics(value, analyticsSessionId, (result.Outcome == VoiceDeliveryOutcomeKind.Inserted) ? "success" : ((result.Outcome == VoiceDeliveryOutcomeKind.Empty) ? "empty" : ((result.Outcome == VoiceDeliveryOutcomeKind.Copied || result.Outcome == VoiceDeliveryOutcomeKind.DispatchedUnverified) ? "clipboard_fallback" : "failed")));
                     }
                 }
-                VoiceAttemptCoordinator.PendingAttemptFinishedAnalytics pendingAttemptFinishedAnalytics = this._pendingAttemptFinishedAnalytics;
+                PendingAttemptFinishedAnalytics pendingAttemptFinishedAnalytics = _pendingAttemptFinishedAnalytics;
                 // The attempt-finished analytics were held back until delivery. They are sent
                 // once, and only for the exact delivery generation.
                 if (pendingAttemptFinishedAnalytics != null && pendingAttemptFinishedAnalytics.AttemptId == result.AttemptId && pendingAttemptFinishedAnalytics.OwnerGeneration == result.OwnerGeneration && pendingAttemptFinishedAnalytics.DeliveryGeneration == result.DeliveryGeneration)
                 {
-                    this._pendingAttemptFinishedAnalytics = null;
-                    this.RecordDeliveredAttemptFinishedAnalytics(pendingAttemptFinishedAnalytics, result.Outcome);
+                    _pendingAttemptFinishedAnalytics = null;
+                    RecordDeliveredAttemptFinishedAnalytics(pendingAttemptFinishedAnalytics, result.Outcome);
                 }
-                VoiceAttemptCoordinator.AttemptRuntime attemptRuntime = _activeAttempt;
+                AttemptRuntime attemptRuntime = _activeAttempt;
                 if (attemptRuntime != null && attemptRuntime.Identity.AttemptId == result.AttemptId && attemptRuntime.Identity.OwnerGeneration == result.OwnerGeneration)
                 {
-                    this.UpdateSnapshotLocked(attemptRuntime, null, null, default(double?), default(bool?), default(bool?), default(bool?), new bool?(false));
+                    UpdateSnapshotLocked(attemptRuntime, null, null, default(double?), default(bool?), default(bool?), default(bool?), new bool?(false));
                     attemptRuntime.DeliveryCompletion?.TrySetResult();
                 }
                 else
@@ -495,22 +495,22 @@ public sealed partial class VoiceAttemptCoordinator : IRuntimeKeyboardIntentSink
                         // A snapshot that is already retired gets a new revision number when
                         // DeliveryPending is cleared. Observers that compare revisions then see
                         // the change.
-                        this._lastAttempt = lastAttempt2 with { Revision = lastAttempt2.Revision + 1, DeliveryPending = false };
-                        this.PublishSnapshotLocked(_lastAttempt);
-                        this.RefreshRuntimeGateLocked();
+                        _lastAttempt = lastAttempt2 with { Revision = lastAttempt2.Revision + 1, DeliveryPending = false };
+                        PublishSnapshotLocked(_lastAttempt);
+                        RefreshRuntimeGateLocked();
                     }
                     else
                     {
                         // The gate is refreshed even when no attempt matches, because clearing the
                         // barrier alone can change it.
-                        this.RefreshRuntimeGateLocked();
+                        RefreshRuntimeGateLocked();
                     }
                 }
                 // The tutorial observer is notified through TryPublish and not called directly
                 // while the lock is held.
                 TryPublish(delegate
                 {
-                    this._tutorialObserver?.ObserveDeliveryResult(result);
+                    _tutorialObserver?.ObserveDeliveryResult(result);
                     return true;
                 });
                 flag = true;
