@@ -26,9 +26,9 @@ public sealed partial class VoiceAttemptCoordinator : IRuntimeKeyboardIntentSink
         if (attempt != null && action != RuntimeKeyboardAction.DictationStart)
         {
             ILocalDiagnostics localDiagnostics = _localDiagnostics;
-            var diagnosticSubject = new DiagnosticContext(attempt.Identity.AttemptId.Value, default(Guid?), new Guid?(envelope.GestureId), new Guid?(envelope.CommandId), new long?(attempt.Identity.OwnerGeneration), new long?(envelope.HelperInstanceGeneration), new long?(envelope.CommandSequence), default(DiagnosticStage?), DiagnosticAction.Unspecified, default(SettingsPreference?), default(OnboardingStep?));
+            var diagnosticSubject = new DiagnosticContext(attempt.Identity.AttemptId.Value, null, envelope.GestureId, envelope.CommandId, attempt.Identity.OwnerGeneration, envelope.HelperInstanceGeneration, envelope.CommandSequence, null, DiagnosticAction.Unspecified, null, null);
             var reason = DiagnosticReason.None;
-            LocalDiagnosticEvent diagnosticEvent = new LocalDiagnosticEvent(DiagnosticFeature.Voice, DiagnosticStage.KeyboardCommand, DiagnosticKind.CommandReceived, diagnosticSubject, reason, new long?(), new long?(), default(int?), DiagnosticCode.None, default(uint?), default(uint?), default(uint?), default(uint?), (string)null, null, default(DiagnosticFeature?), (string)null, LocalDiagnosticLevel.Information, DiagnosticExceptionKind.None, DiagnosticComponent.None, default(EngineFailureCode?), default(DiagnosticDeliveryStep?), default(DiagnosticDeliveryResult?), default(MembershipFailure?), default(DictionaryLearningEndReason?), default(DictionaryCandidateDecision?), default(DictionaryCompositionState?), default(DictionaryTargetMatch?), default(DictionaryTextCompleteness?), (KeyboardDiagnosticDetails)null, (ContextDiagnosticDetails)null, (ContextDiagnosticContent)null);
+            LocalDiagnosticEvent diagnosticEvent = new LocalDiagnosticEvent(DiagnosticFeature.Voice, DiagnosticStage.KeyboardCommand, DiagnosticKind.CommandReceived, diagnosticSubject, reason, null, null, null, DiagnosticCode.None, null, null, null, null, null, null, null, null, LocalDiagnosticLevel.Information, DiagnosticExceptionKind.None, DiagnosticComponent.None, null, null, null, null, null, null, null, null, null, null, null, null);
             LocalDiagnosticExtensions.TryRecord(localDiagnostics, diagnosticEvent);
         }
         SpeculativeCaptureRuntime? runtime;
@@ -45,7 +45,7 @@ public sealed partial class VoiceAttemptCoordinator : IRuntimeKeyboardIntentSink
                             // restart. That needs a restart to be allowed for the current attempt
                             // and no restart already pending, and TryConfirmPendingRestartLocked
                             // must succeed. Every other case fails the precondition.
-                            if (!(!CanQueueRestartLocked(_activeAttempt) || _pendingRestart != null) || !(CanQueueRestartLocked(_activeAttempt) && TryConfirmPendingRestartLocked(_activeAttempt, envelope, new Guid?(), false)))
+                            if (!(!CanQueueRestartLocked(_activeAttempt) || _pendingRestart != null) || !(CanQueueRestartLocked(_activeAttempt) && TryConfirmPendingRestartLocked(_activeAttempt, envelope, null, false)))
                             {
                                 return RuntimeKeyboardAcknowledgementOutcome.PreconditionFail;
                             }
@@ -61,7 +61,7 @@ public sealed partial class VoiceAttemptCoordinator : IRuntimeKeyboardIntentSink
                         // A plain press promotes without a hold, so any earlier hold id or finish
                         // request is cleared before promotion. Otherwise a stale hold or finish
                         // would carry into the new attempt.
-                        runtime.PromotionHoldGestureId = new Guid?();
+                        runtime.PromotionHoldGestureId = null;
                         runtime.PromotionFinishRequested = false;
                         runtime.GestureConfirmed = true;
                         // GestureSettled is completed with TrySetResult, so a second confirmation
@@ -86,7 +86,7 @@ public sealed partial class VoiceAttemptCoordinator : IRuntimeKeyboardIntentSink
                             }
                             // Held records the gesture as the promotion's hold owner. A later
                             // Finish/Held with this same gesture id can then end the hold.
-                            runtime.PromotionHoldGestureId = new Guid?(envelope.GestureId);
+                            runtime.PromotionHoldGestureId = envelope.GestureId;
                             runtime.PromotionFinishRequested = false;
                             runtime.GestureConfirmed = true;
                             runtime.GestureSettled.TrySetResult();
@@ -99,7 +99,7 @@ public sealed partial class VoiceAttemptCoordinator : IRuntimeKeyboardIntentSink
                         // When an attempt is active, a held start becomes a pending restart that
                         // owns this gesture's hold. A hold lease is reported only if that restart
                         // is confirmed.
-                        if (CanQueueRestartLocked(_activeAttempt) && TryConfirmPendingRestartLocked(_activeAttempt, envelope, new Guid?(envelope.GestureId), false))
+                        if (CanQueueRestartLocked(_activeAttempt) && TryConfirmPendingRestartLocked(_activeAttempt, envelope, envelope.GestureId, false))
                         {
                             holdLeaseEstablished = true;
                             return RuntimeKeyboardAcknowledgementOutcome.Success;
@@ -147,7 +147,7 @@ public sealed partial class VoiceAttemptCoordinator : IRuntimeKeyboardIntentSink
                         if (_activeAttempt?.ActiveHoldGestureId == envelope.GestureId && CanRequestFinishLocked(_activeAttempt))
                         {
                             MarkFinishRequestedLocked(_activeAttempt);
-                            _activeAttempt.ActiveHoldGestureId = new Guid?();
+                            _activeAttempt.ActiveHoldGestureId = null;
                             RefreshRuntimeGateLocked();
                             finish = _activeAttempt;
                             return RuntimeKeyboardAcknowledgementOutcome.Success;
@@ -157,7 +157,7 @@ public sealed partial class VoiceAttemptCoordinator : IRuntimeKeyboardIntentSink
                         // held.
                         if (_activeAttempt?.ActiveHoldGestureId == envelope.GestureId)
                         {
-                            _activeAttempt.ActiveHoldGestureId = new Guid?();
+                            _activeAttempt.ActiveHoldGestureId = null;
                             RefreshRuntimeGateLocked();
                             return RuntimeKeyboardAcknowledgementOutcome.Success;
                         }
@@ -177,7 +177,7 @@ public sealed partial class VoiceAttemptCoordinator : IRuntimeKeyboardIntentSink
                         if (_pendingRestart?.HoldGestureId == envelope.GestureId)
                         {
                             _pendingRestart.FinishRequested = true;
-                            _pendingRestart.ActiveHoldGestureId = new Guid?();
+                            _pendingRestart.ActiveHoldGestureId = null;
                             RefreshRuntimeGateLocked();
                             return RuntimeKeyboardAcknowledgementOutcome.Success;
                         }
@@ -246,7 +246,7 @@ public sealed partial class VoiceAttemptCoordinator : IRuntimeKeyboardIntentSink
                             }
                             // The hold is released whether or not the cancel succeeded, so that a
                             // failed cancel does not leave the key latched.
-                            holdAttempt.ActiveHoldGestureId = new Guid?();
+                            holdAttempt.ActiveHoldGestureId = null;
                             RefreshRuntimeGateLocked();
                             if (!cancelled)
                             {
@@ -368,7 +368,7 @@ public sealed partial class VoiceAttemptCoordinator : IRuntimeKeyboardIntentSink
             // Cancelling the undo token stops the pending cancellation from completing. The
             // attempt then goes back to Processing with its flags reset.
             attempt.UndoCancellation?.Cancel();
-            UpdateSnapshotLocked(attempt, new VoiceAttemptPhase?(VoiceAttemptPhase.Processing), null, default(double?), new bool?(false), new bool?(false), new bool?(false));
+            UpdateSnapshotLocked(attempt, VoiceAttemptPhase.Processing, null, null, false, false, false);
             recoveryFailure = attempt.RecoveryFailure;
             // If recovery already failed, that failure is claimed. If the attempt completed
             // cleanly while in recovery, completion processing is restarted. If it has not
@@ -409,7 +409,7 @@ public sealed partial class VoiceAttemptCoordinator : IRuntimeKeyboardIntentSink
             {
                 _deliveryBarrier = null;
                 ILocalDiagnostics localDiagnostics = _localDiagnostics;
-                var diagnosticSubject = new DiagnosticContext(result.AttemptId.Value, default(Guid?), default(Guid?), default(Guid?), new long?(result.OwnerGeneration), new long?(result.DeliveryGeneration), default(long?), default(DiagnosticStage?), DiagnosticAction.Unspecified, default(SettingsPreference?), default(OnboardingStep?));
+                var diagnosticSubject = new DiagnosticContext(result.AttemptId.Value, null, null, null, result.OwnerGeneration, result.DeliveryGeneration, null, null, DiagnosticAction.Unspecified, null, null);
                 DiagnosticReason reason;
                 switch (result.Outcome)
                 {
@@ -432,12 +432,12 @@ public sealed partial class VoiceAttemptCoordinator : IRuntimeKeyboardIntentSink
                         reason = DiagnosticReason.Unknown;
                         break;
                 }
-                LocalDiagnosticEvent diagnosticEvent = new LocalDiagnosticEvent(DiagnosticFeature.Voice, DiagnosticStage.DeliveryResult, DiagnosticKind.Completed, diagnosticSubject, reason, new long?(), new long?(), default(int?), DiagnosticCode.None, default(uint?), default(uint?), default(uint?), default(uint?), (string)null, null, default(DiagnosticFeature?), (string)null, LocalDiagnosticLevel.Information, DiagnosticExceptionKind.None, DiagnosticComponent.None, default(EngineFailureCode?), default(DiagnosticDeliveryStep?), default(DiagnosticDeliveryResult?), default(MembershipFailure?), default(DictionaryLearningEndReason?), default(DictionaryCandidateDecision?), default(DictionaryCompositionState?), default(DictionaryTargetMatch?), default(DictionaryTextCompleteness?), (KeyboardDiagnosticDetails)null, (ContextDiagnosticDetails)null, (ContextDiagnosticContent)null);
+                LocalDiagnosticEvent diagnosticEvent = new LocalDiagnosticEvent(DiagnosticFeature.Voice, DiagnosticStage.DeliveryResult, DiagnosticKind.Completed, diagnosticSubject, reason, null, null, null, DiagnosticCode.None, null, null, null, null, null, null, null, null, LocalDiagnosticLevel.Information, DiagnosticExceptionKind.None, DiagnosticComponent.None, null, null, null, null, null, null, null, null, null, null, null, null);
                 LocalDiagnosticExtensions.TryRecord(localDiagnostics, diagnosticEvent);
                 ILocalDiagnostics localDiagnostics2 = _localDiagnostics;
-                var diagnosticSubject2 = new DiagnosticContext(result.AttemptId.Value, default(Guid?), default(Guid?), default(Guid?), new long?(result.OwnerGeneration), new long?(result.DeliveryGeneration), default(long?), default(DiagnosticStage?), DiagnosticAction.Unspecified, default(SettingsPreference?), default(OnboardingStep?));
+                var diagnosticSubject2 = new DiagnosticContext(result.AttemptId.Value, null, null, null, result.OwnerGeneration, result.DeliveryGeneration, null, null, DiagnosticAction.Unspecified, null, null);
                 var reason2 = DiagnosticReason.None;
-                LocalDiagnosticEvent localDiagnosticEvent = new LocalDiagnosticEvent(DiagnosticFeature.Voice, DiagnosticStage.DeliveryBarrierReleased, DiagnosticKind.Completed, diagnosticSubject2, reason2, new long?(), new long?(), default(int?), DiagnosticCode.None, default(uint?), default(uint?), default(uint?), default(uint?), (string)null, null, default(DiagnosticFeature?), (string)null, LocalDiagnosticLevel.Information, DiagnosticExceptionKind.None, DiagnosticComponent.None, default(EngineFailureCode?), default(DiagnosticDeliveryStep?), default(DiagnosticDeliveryResult?), default(MembershipFailure?), default(DictionaryLearningEndReason?), default(DictionaryCandidateDecision?), default(DictionaryCompositionState?), default(DictionaryTargetMatch?), default(DictionaryTextCompleteness?), (KeyboardDiagnosticDetails)null, (ContextDiagnosticDetails)null, (ContextDiagnosticContent)null);
+                LocalDiagnosticEvent localDiagnosticEvent = new LocalDiagnosticEvent(DiagnosticFeature.Voice, DiagnosticStage.DeliveryBarrierReleased, DiagnosticKind.Completed, diagnosticSubject2, reason2, null, null, null, DiagnosticCode.None, null, null, null, null, null, null, null, null, LocalDiagnosticLevel.Information, DiagnosticExceptionKind.None, DiagnosticComponent.None, null, null, null, null, null, null, null, null, null, null, null, null);
                 LocalDiagnosticExtensions.TryRecord(localDiagnostics2, localDiagnosticEvent);
                 AttemptRuntime? attempt = _activeAttempt;
                 // The attempt may have moved from active to _lastAttempt before delivery reported
@@ -453,7 +453,7 @@ public sealed partial class VoiceAttemptCoordinator : IRuntimeKeyboardIntentSink
                     VoiceAttemptSnapshot? lastAttempt = _lastAttempt;
                     if (lastAttempt != null && lastAttempt.AttemptId == result.AttemptId && lastAttempt.OwnerGeneration == result.OwnerGeneration)
                     {
-                        analyticsAttemptId = new VoiceAttemptId?(lastAttempt.AttemptId);
+                        analyticsAttemptId = lastAttempt.AttemptId;
                     }
                 }
                 if (analyticsAttemptId.HasValue)
@@ -484,7 +484,7 @@ public sealed partial class VoiceAttemptCoordinator : IRuntimeKeyboardIntentSink
                 AttemptRuntime attemptRuntime = _activeAttempt;
                 if (attemptRuntime != null && attemptRuntime.Identity.AttemptId == result.AttemptId && attemptRuntime.Identity.OwnerGeneration == result.OwnerGeneration)
                 {
-                    UpdateSnapshotLocked(attemptRuntime, null, null, default(double?), default(bool?), default(bool?), default(bool?), new bool?(false));
+                    UpdateSnapshotLocked(attemptRuntime, null, null, null, null, null, null, false);
                     attemptRuntime.DeliveryCompletion?.TrySetResult();
                 }
                 else
