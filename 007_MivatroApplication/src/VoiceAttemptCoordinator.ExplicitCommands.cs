@@ -219,7 +219,7 @@ public sealed partial class VoiceAttemptCoordinator : IRuntimeKeyboardIntentSink
                         // first confirmed candidate that has not yet been scheduled for
                         // cancellation. If several are eligible, the choice follows dictionary
                         // enumeration order.
-                        runtime = _speculativeCandidates.Values.FirstOrDefault((SpeculativeCaptureRuntime candidate) => candidate.GestureConfirmed && !candidate.CancellationScheduled);
+                        runtime = _speculativeCandidates.Values.FirstOrDefault(candidate => candidate.GestureConfirmed && !candidate.CancellationScheduled);
                         if (runtime != null)
                         {
                             ScheduleSpeculativeCancellationLocked(runtime, DiagnosticCode.CandidatePhysicalCancellation, null);
@@ -295,7 +295,7 @@ public sealed partial class VoiceAttemptCoordinator : IRuntimeKeyboardIntentSink
             operation = (activeAttempt != null && activeAttempt.Identity.AttemptId == attemptId) ? activeAttempt.Identity : null;
             if (operation == null && kind == VoiceEngineOperationKind.Cancel)
             {
-                SpeculativeCaptureRuntime? candidate = _speculativeCandidates.Values.FirstOrDefault((SpeculativeCaptureRuntime value) => value.Operation.AttemptId == attemptId);
+                SpeculativeCaptureRuntime? candidate = _speculativeCandidates.Values.FirstOrDefault(value => value.Operation.AttemptId == attemptId);
                 if (candidate != null)
                 {
                     ScheduleSpeculativeCancellationLocked(candidate, DiagnosticCode.CandidatePhysicalCancellation, null);
@@ -395,7 +395,7 @@ public sealed partial class VoiceAttemptCoordinator : IRuntimeKeyboardIntentSink
     /// </summary>
     public bool TryReportDeliveryResult(VoiceDeliveryResult result)
     {
-        ArgumentNullException.ThrowIfNull(result, "result");
+        ArgumentNullException.ThrowIfNull(result);
         VoiceDeliveryPendingBarrier pendingBarrier;
         bool flag;
         lock (_sync)
@@ -508,7 +508,7 @@ public sealed partial class VoiceAttemptCoordinator : IRuntimeKeyboardIntentSink
                 }
                 // The tutorial observer is notified through TryPublish and not called directly
                 // while the lock is held.
-                TryPublish(delegate
+                TryPublish(() =>
                 {
                     _tutorialObserver?.ObserveDeliveryResult(result);
                     return true;
