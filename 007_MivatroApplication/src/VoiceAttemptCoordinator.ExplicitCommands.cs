@@ -401,7 +401,7 @@ public sealed partial class VoiceAttemptCoordinator : IRuntimeKeyboardIntentSink
         lock (_sync)
         {
             pendingBarrier = _deliveryBarrier;
-            if (pendingBarrier == null || !(pendingBarrier.AttemptId == result.AttemptId) || pendingBarrier.OwnerGeneration != result.OwnerGeneration || pendingBarrier.DeliveryGeneration != result.DeliveryGeneration)
+            if (pendingBarrier == null || pendingBarrier.AttemptId != result.AttemptId || pendingBarrier.OwnerGeneration != result.OwnerGeneration || pendingBarrier.DeliveryGeneration != result.DeliveryGeneration)
             {
                 flag = false;
             }
@@ -458,7 +458,7 @@ public sealed partial class VoiceAttemptCoordinator : IRuntimeKeyboardIntentSink
                 }
                 if (analyticsAttemptId.HasValue)
                 {
-                    VoiceAttemptId value = analyticsAttemptId.GetValueOrDefault();
+                    VoiceAttemptId value = analyticsAttemptId.Value;
                     if (analyticsSessionId != null)
                     {
                         TextDeliveryTelemetry telemetry = result.Telemetry;
