@@ -25,11 +25,10 @@ public sealed partial class VoiceAttemptCoordinator : IRuntimeKeyboardIntentSink
         // may be creating a new attempt, so it has no attempt identity to log against.
         if (attempt != null && action != RuntimeKeyboardAction.DictationStart)
         {
-            ILocalDiagnostics localDiagnostics = _localDiagnostics;
             var diagnosticSubject = new DiagnosticContext(attempt.Identity.AttemptId.Value, null, envelope.GestureId, envelope.CommandId, attempt.Identity.OwnerGeneration, envelope.HelperInstanceGeneration, envelope.CommandSequence, null, DiagnosticAction.Unspecified, null, null);
             var reason = DiagnosticReason.None;
             LocalDiagnosticEvent diagnosticEvent = new LocalDiagnosticEvent(DiagnosticFeature.Voice, DiagnosticStage.KeyboardCommand, DiagnosticKind.CommandReceived, diagnosticSubject, reason, null, null, null, DiagnosticCode.None, null, null, null, null, null, null, null, null, LocalDiagnosticLevel.Information, DiagnosticExceptionKind.None, DiagnosticComponent.None, null, null, null, null, null, null, null, null, null, null, null, null);
-            LocalDiagnosticExtensions.TryRecord(localDiagnostics, diagnosticEvent);
+            _localDiagnostics.TryRecord(diagnosticEvent);
         }
         SpeculativeCaptureRuntime? runtime;
         PendingStart? pendingStart;
@@ -408,7 +407,6 @@ public sealed partial class VoiceAttemptCoordinator : IRuntimeKeyboardIntentSink
             else
             {
                 _deliveryBarrier = null;
-                ILocalDiagnostics localDiagnostics = _localDiagnostics;
                 var diagnosticSubject = new DiagnosticContext(result.AttemptId.Value, null, null, null, result.OwnerGeneration, result.DeliveryGeneration, null, null, DiagnosticAction.Unspecified, null, null);
                 DiagnosticReason reason;
                 switch (result.Outcome)
@@ -433,12 +431,11 @@ public sealed partial class VoiceAttemptCoordinator : IRuntimeKeyboardIntentSink
                         break;
                 }
                 LocalDiagnosticEvent diagnosticEvent = new LocalDiagnosticEvent(DiagnosticFeature.Voice, DiagnosticStage.DeliveryResult, DiagnosticKind.Completed, diagnosticSubject, reason, null, null, null, DiagnosticCode.None, null, null, null, null, null, null, null, null, LocalDiagnosticLevel.Information, DiagnosticExceptionKind.None, DiagnosticComponent.None, null, null, null, null, null, null, null, null, null, null, null, null);
-                LocalDiagnosticExtensions.TryRecord(localDiagnostics, diagnosticEvent);
-                ILocalDiagnostics localDiagnostics2 = _localDiagnostics;
+                _localDiagnostics.TryRecord(diagnosticEvent);
                 var diagnosticSubject2 = new DiagnosticContext(result.AttemptId.Value, null, null, null, result.OwnerGeneration, result.DeliveryGeneration, null, null, DiagnosticAction.Unspecified, null, null);
                 var reason2 = DiagnosticReason.None;
                 LocalDiagnosticEvent localDiagnosticEvent = new LocalDiagnosticEvent(DiagnosticFeature.Voice, DiagnosticStage.DeliveryBarrierReleased, DiagnosticKind.Completed, diagnosticSubject2, reason2, null, null, null, DiagnosticCode.None, null, null, null, null, null, null, null, null, LocalDiagnosticLevel.Information, DiagnosticExceptionKind.None, DiagnosticComponent.None, null, null, null, null, null, null, null, null, null, null, null, null);
-                LocalDiagnosticExtensions.TryRecord(localDiagnostics2, localDiagnosticEvent);
+                _localDiagnostics.TryRecord(localDiagnosticEvent);
                 AttemptRuntime? attempt = _activeAttempt;
                 // The attempt may have moved from active to _lastAttempt before delivery reported
                 // back. Both are checked, with the same owner generation, so that analytics and
