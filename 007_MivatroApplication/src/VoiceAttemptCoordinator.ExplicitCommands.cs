@@ -396,13 +396,13 @@ public sealed partial class VoiceAttemptCoordinator : IRuntimeKeyboardIntentSink
     {
         ArgumentNullException.ThrowIfNull(result);
         VoiceDeliveryPendingBarrier pendingBarrier;
-        bool flag;
+        bool accepted;
         lock (_sync)
         {
             pendingBarrier = _deliveryBarrier;
             if (pendingBarrier == null || pendingBarrier.AttemptId != result.AttemptId || pendingBarrier.OwnerGeneration != result.OwnerGeneration || pendingBarrier.DeliveryGeneration != result.DeliveryGeneration)
             {
-                flag = false;
+                accepted = false;
             }
             else
             {
@@ -432,10 +432,10 @@ public sealed partial class VoiceAttemptCoordinator : IRuntimeKeyboardIntentSink
                 }
                 LocalDiagnosticEvent diagnosticEvent = new LocalDiagnosticEvent(DiagnosticFeature.Voice, DiagnosticStage.DeliveryResult, DiagnosticKind.Completed, diagnosticSubject, reason, null, null, null, DiagnosticCode.None, null, null, null, null, null, null, null, null, LocalDiagnosticLevel.Information, DiagnosticExceptionKind.None, DiagnosticComponent.None, null, null, null, null, null, null, null, null, null, null, null, null);
                 _localDiagnostics.TryRecord(diagnosticEvent);
-                var diagnosticSubject2 = new DiagnosticContext(result.AttemptId.Value, null, null, null, result.OwnerGeneration, result.DeliveryGeneration, null, null, DiagnosticAction.Unspecified, null, null);
-                var reason2 = DiagnosticReason.None;
-                LocalDiagnosticEvent localDiagnosticEvent = new LocalDiagnosticEvent(DiagnosticFeature.Voice, DiagnosticStage.DeliveryBarrierReleased, DiagnosticKind.Completed, diagnosticSubject2, reason2, null, null, null, DiagnosticCode.None, null, null, null, null, null, null, null, null, LocalDiagnosticLevel.Information, DiagnosticExceptionKind.None, DiagnosticComponent.None, null, null, null, null, null, null, null, null, null, null, null, null);
-                _localDiagnostics.TryRecord(localDiagnosticEvent);
+                var releaseSubject = new DiagnosticContext(result.AttemptId.Value, null, null, null, result.OwnerGeneration, result.DeliveryGeneration, null, null, DiagnosticAction.Unspecified, null, null);
+                var releaseReason = DiagnosticReason.None;
+                LocalDiagnosticEvent releaseEvent = new LocalDiagnosticEvent(DiagnosticFeature.Voice, DiagnosticStage.DeliveryBarrierReleased, DiagnosticKind.Completed, releaseSubject, releaseReason, null, null, null, DiagnosticCode.None, null, null, null, null, null, null, null, null, LocalDiagnosticLevel.Information, DiagnosticExceptionKind.None, DiagnosticComponent.None, null, null, null, null, null, null, null, null, null, null, null, null);
+                _localDiagnostics.TryRecord(releaseEvent);
                 AttemptRuntime? attempt = _activeAttempt;
                 // The attempt may have moved from active to _lastAttempt before delivery reported
                 // back. Both are checked, with the same owner generation, so that analytics and
@@ -486,13 +486,13 @@ public sealed partial class VoiceAttemptCoordinator : IRuntimeKeyboardIntentSink
                 }
                 else
                 {
-                    VoiceAttemptSnapshot? lastAttempt2 = _lastAttempt;
-                    if (lastAttempt2 != null && lastAttempt2.AttemptId == result.AttemptId && lastAttempt2.OwnerGeneration == result.OwnerGeneration)
+                    VoiceAttemptSnapshot? lastAttempt = _lastAttempt;
+                    if (lastAttempt != null && lastAttempt.AttemptId == result.AttemptId && lastAttempt.OwnerGeneration == result.OwnerGeneration)
                     {
                         // A snapshot that is already retired gets a new revision number when
                         // DeliveryPending is cleared. Observers that compare revisions then see
                         // the change.
-                        _lastAttempt = lastAttempt2 with { Revision = lastAttempt2.Revision + 1, DeliveryPending = false };
+                        _lastAttempt = lastAttempt with { Revision = lastAttempt.Revision + 1, DeliveryPending = false };
                         PublishSnapshotLocked(_lastAttempt);
                         RefreshRuntimeGateLocked();
                     }
@@ -510,9 +510,9 @@ public sealed partial class VoiceAttemptCoordinator : IRuntimeKeyboardIntentSink
                     _tutorialObserver?.ObserveDeliveryResult(result);
                     return true;
                 });
-                flag = true;
+                accepted = true;
             }
         }
-        return flag;
+        return accepted;
     }
 }
