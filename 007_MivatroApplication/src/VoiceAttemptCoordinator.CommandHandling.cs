@@ -21,7 +21,7 @@ public sealed partial class VoiceAttemptCoordinator :
     /// coordinator lock, which is what the "Locked" suffix marks. The runtime is always returned,
     /// and is added to the candidate map even when capture does not start.
     /// </summary>
-    private VoiceAttemptCoordinator.SpeculativeCaptureRuntime RegisterSpeculativeCandidateLocked(
+    private SpeculativeCaptureRuntime RegisterSpeculativeCandidateLocked(
         RuntimeKeyboardCandidateEnvelope candidate,
         VoiceOperationIdentity operation,
         CancellationToken generationLifetimeCancellation,
@@ -30,7 +30,7 @@ public sealed partial class VoiceAttemptCoordinator :
         long gestureStartedTimestamp,
         VoiceAttemptStartSource startSource = VoiceAttemptStartSource.Shortcut)
     {
-        var runtime = new VoiceAttemptCoordinator.SpeculativeCaptureRuntime(
+        var runtime = new SpeculativeCaptureRuntime(
             candidate,
             operation,
             generationLifetimeCancellation,
@@ -99,7 +99,7 @@ public sealed partial class VoiceAttemptCoordinator :
     /// equal, so a candidate from a replaced consumer or an older engine never matches.
     /// </summary>
     private static bool MatchesPendingCandidate(
-        VoiceAttemptCoordinator.PendingStart pending,
+        PendingStart pending,
         RuntimeKeyboardCandidateEnvelope candidate) =>
         pending.Candidate.GestureId == candidate.GestureId &&
         pending.Candidate.GestureKind == candidate.GestureKind &&
@@ -141,11 +141,11 @@ public sealed partial class VoiceAttemptCoordinator :
         CancellationToken generationLifetimeCancellation)
     {
         ArgumentNullException.ThrowIfNull(envelope);
-        VoiceAttemptCoordinator.AttemptRuntime? admitted = null;
-        VoiceAttemptCoordinator.AttemptRuntime? finish = null;
-        VoiceAttemptCoordinator.AttemptRuntime? deferredCancel = null;
-        VoiceAttemptCoordinator.SpeculativeCaptureRuntime? deferredPromotion = null;
-        VoiceAttemptCoordinator.PendingStart? pendingToAuthorize = null;
+        AttemptRuntime? admitted = null;
+        AttemptRuntime? finish = null;
+        AttemptRuntime? deferredCancel = null;
+        SpeculativeCaptureRuntime? deferredPromotion = null;
+        PendingStart? pendingToAuthorize = null;
         Guid? pendingHoldToClose = null;
         var handled = false;
         RuntimeKeyboardAcknowledgement response;
@@ -305,7 +305,7 @@ public sealed partial class VoiceAttemptCoordinator :
     {
         Volatile.Write(
             ref _runtimeCommandIdentity,
-            new VoiceAttemptCoordinator.RuntimeCommandIdentity(
+            new RuntimeCommandIdentity(
                 engineEpoch,
                 keyboardRevision,
                 controlRevision,

@@ -41,7 +41,7 @@ public sealed partial class VoiceAttemptCoordinator :
                     // from the anchor. For example, an anchor of 3 s and a watchdog of 1 s give a
                     // deadline 2 s after formal recording begins. If the result is already due, no
                     // delay is awaited.
-                    var deadline = DateTimeOffset.UtcNow + VoiceAttemptCoordinator.FirstCanonicalPcmAnchor - VoiceAttemptCoordinator.FirstCanonicalPcmWatchdog;
+                    var deadline = DateTimeOffset.UtcNow + FirstCanonicalPcmAnchor - FirstCanonicalPcmWatchdog;
                     var cancelled = Task.Delay(Timeout.Infinite, attempt.WorkCancellation.Token);
                     var result = Task.WhenAny(attempt.FirstCanonicalPcm.Task, cancelled);
                     if (deadline > DateTimeOffset.UtcNow) await Task.WhenAny(result, Task.Delay(deadline - DateTimeOffset.UtcNow)).ConfigureAwait(false);

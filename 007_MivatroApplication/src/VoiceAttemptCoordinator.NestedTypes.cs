@@ -161,7 +161,7 @@ public sealed partial class VoiceAttemptCoordinator
         /// </summary>
         internal BoundedPcmQueue SenderQueue { get; } = new(
             VoiceContracts.WsRewriteMaximumPcmBytes +
-            VoiceAttemptCoordinator.VoiceCompletionReplayJournalMaximumBytes);
+            VoiceCompletionReplayJournalMaximumBytes);
         internal Task? SenderTask { get; set; }
         internal VoiceAttemptSnapshot Snapshot { get; set; } = default!;
         internal long StartedTimestamp { get; } = input.StartedTimestamp;

@@ -10,7 +10,7 @@ public sealed partial class VoiceAttemptCoordinator : IRuntimeKeyboardIntentSink
 {
     private static void AddRewriteSummaryAnalyticsProperties(
         List<(string Name, string Value)> properties,
-        VoiceAttemptCoordinator.AttemptRuntime attempt)
+        AttemptRuntime attempt)
     {
         // Rewrite properties are only added when an automatic rewrite was chosen, so manual
         // attempts carry none.
@@ -115,46 +115,46 @@ public sealed partial class VoiceAttemptCoordinator : IRuntimeKeyboardIntentSink
     /// failure event is produced. For StreamFailed, any failure already observed on the attempt is
     /// preferred over "unknown".
     /// </summary>
-    private static VoiceAttemptCoordinator.VoiceAttemptFailureAnalytics? AttemptFailureTaxonomy(
+    private static VoiceAttemptFailureAnalytics? AttemptFailureTaxonomy(
         VoiceAttemptOutcome outcome,
-        VoiceAttemptCoordinator.AttemptRuntime? attempt = null)
+        AttemptRuntime? attempt = null)
         => outcome switch
         {
             VoiceAttemptMicrophoneUnavailable { Reason: VoiceMicrophoneUnavailableReason.AccessDenied } =>
-                new VoiceAttemptCoordinator.VoiceAttemptFailureAnalytics(
+                new VoiceAttemptFailureAnalytics(
                     "permission",
                     "microphone_permission_denied"),
             VoiceAttemptMicrophoneUnavailable =>
-                new VoiceAttemptCoordinator.VoiceAttemptFailureAnalytics(
+                new VoiceAttemptFailureAnalytics(
                     "audio_capture",
                     "microphone_unavailable"),
             VoiceAttemptFailed { Reason: VoiceAttemptFailureReason.AuthenticationRequired } =>
-                new VoiceAttemptCoordinator.VoiceAttemptFailureAnalytics(
+                new VoiceAttemptFailureAnalytics(
                     "auth",
                     "authentication_required"),
             VoiceAttemptFailed { Reason: VoiceAttemptFailureReason.MembershipQuotaExceeded } =>
-                new VoiceAttemptCoordinator.VoiceAttemptFailureAnalytics(
+                new VoiceAttemptFailureAnalytics(
                     "quota",
                     "quota_exhausted"),
             VoiceAttemptFailed { Reason: VoiceAttemptFailureReason.TranscriptionFinishTimeout } =>
-                new VoiceAttemptCoordinator.VoiceAttemptFailureAnalytics(
+                new VoiceAttemptFailureAnalytics(
                     "final_transcript",
                     "final_timeout"),
             VoiceAttemptFailed { Reason: VoiceAttemptFailureReason.TranscriptionRewriteFailed } =>
-                new VoiceAttemptCoordinator.VoiceAttemptFailureAnalytics(
+                new VoiceAttemptFailureAnalytics(
                     "rewrite",
                     "rewrite_ws_error"),
             VoiceAttemptFailed { Reason: VoiceAttemptFailureReason.NoAudioBuffersProducedDuringStartup } =>
-                new VoiceAttemptCoordinator.VoiceAttemptFailureAnalytics(
+                new VoiceAttemptFailureAnalytics(
                     "audio_capture",
                     "first_audio_timeout"),
             VoiceAttemptFailed { Reason: VoiceAttemptFailureReason.CaptureStopTimeout } =>
-                new VoiceAttemptCoordinator.VoiceAttemptFailureAnalytics(
+                new VoiceAttemptFailureAnalytics(
                     "audio_capture",
                     "audio_read_failed"),
             VoiceAttemptFailed { Reason: VoiceAttemptFailureReason.StreamFailed } =>
                 attempt?.AnalyticsObservedFailure ??
-                new VoiceAttemptCoordinator.VoiceAttemptFailureAnalytics(
+                new VoiceAttemptFailureAnalytics(
                     "unknown",
                     "unknown"),
             _ => null
@@ -180,7 +180,7 @@ public sealed partial class VoiceAttemptCoordinator : IRuntimeKeyboardIntentSink
     /// otherwise the fallback reason decides.
     /// </summary>
     private static string RewriteFailureReason(
-        VoiceAttemptCoordinator.AttemptRuntime attempt,
+        AttemptRuntime attempt,
         VoiceRewriteFallbackReason? fallbackReason)
     {
         if (attempt.AutoRewriteSelected &&

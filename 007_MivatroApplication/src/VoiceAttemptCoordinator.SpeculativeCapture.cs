@@ -5,7 +5,7 @@ public sealed partial class VoiceAttemptCoordinator
     private async Task PromoteSpeculativeCandidateAsync(SpeculativeCaptureRuntime candidate)
     {
         Task? pendingToken = null;
-        VoiceAttemptCoordinator.AttemptRuntime? admitted = null;
+        AttemptRuntime? admitted = null;
         lock (_sync)
         {
             // Stale or duplicate promotion requests are dropped here. The candidate must still be

@@ -21,7 +21,7 @@ public sealed partial class VoiceAttemptCoordinator :
     /// published only when the snapshot outcome, not the outcome argument, is Completed, Cancelled
     /// or Failed.
     /// </summary>
-    private void StartTerminalEffectsLocked(VoiceAttemptCoordinator.AttemptRuntime attempt, VoiceAttemptOutcome outcome, bool deliveryPending)
+    private void StartTerminalEffectsLocked(AttemptRuntime attempt, VoiceAttemptOutcome outcome, bool deliveryPending)
     {
         attempt.UndoCancellation?.Cancel();
         RecordLocalRewriteInvalidated(attempt);
@@ -88,7 +88,7 @@ public sealed partial class VoiceAttemptCoordinator :
         // it is recorded now.
         if (deliveryPending && _deliveryBarrier is not null)
         {
-            _pendingAttemptFinishedAnalytics = new VoiceAttemptCoordinator.PendingAttemptFinishedAnalytics(
+            _pendingAttemptFinishedAnalytics = new PendingAttemptFinishedAnalytics(
                 attempt.Identity.AttemptId,
                 attempt.Identity.OwnerGeneration,
                 _deliveryBarrier.DeliveryGeneration,
@@ -121,7 +121,7 @@ public sealed partial class VoiceAttemptCoordinator :
     /// attempt gets a faulted CleanupCompletion. A stale attempt gets a normal result, so waiters
     /// on superseded attempts are not faulted.
     /// </summary>
-    private async Task RunCleanupAttemptGuardedAsync(VoiceAttemptCoordinator.AttemptRuntime attempt)
+    private async Task RunCleanupAttemptGuardedAsync(AttemptRuntime attempt)
     {
         try
         {
@@ -149,7 +149,7 @@ public sealed partial class VoiceAttemptCoordinator :
     /// This returns true only if the close ack arrives before CloseAckTimeout. A lost race leaves
     /// the delay timer to expire on its own.
     /// </summary>
-    private static async Task<bool> WaitForCloseAcknowledgementAsync(VoiceAttemptCoordinator.AttemptRuntime attempt)
+    private static async Task<bool> WaitForCloseAcknowledgementAsync(AttemptRuntime attempt)
     {
         if (attempt.CloseAck.Task.IsCompleted)
         {
@@ -163,7 +163,7 @@ public sealed partial class VoiceAttemptCoordinator :
     /// Both a synchronous throw from CloseAsync and a late one are recorded as diagnostics. Neither
     /// is rethrown, so cleanup continues.
     /// </summary>
-    private async Task CloseConnectionBoundedAsync(VoiceAttemptCoordinator.AttemptRuntime attempt, ITranscriptionConnection connection)
+    private async Task CloseConnectionBoundedAsync(AttemptRuntime attempt, ITranscriptionConnection connection)
     {
         using var cancellation = new CancellationTokenSource();
         Task closeTask;
@@ -201,10 +201,10 @@ public sealed partial class VoiceAttemptCoordinator :
     /// an exact identity match. A confirmed gesture tolerates a ControlRevision change, and a
     /// HelperInstanceGeneration of 0 on the identity accepts any helper generation.
     /// </summary>
-    private bool MatchesPendingRestartIdentityLocked(VoiceAttemptCoordinator.PendingStart pending)
+    private bool MatchesPendingRestartIdentityLocked(PendingStart pending)
     {
         RuntimeKeyboardCandidateEnvelope candidate = pending.Candidate;
-        VoiceAttemptCoordinator.RuntimeCommandIdentity? identity = Volatile.Read(ref _runtimeCommandIdentity);
+        RuntimeCommandIdentity? identity = Volatile.Read(ref _runtimeCommandIdentity);
         if (identity is null)
         {
             return true;
@@ -247,14 +247,14 @@ public sealed partial class VoiceAttemptCoordinator :
         }
     }
 
-    private async Task ReportReadinessFailureAsync(VoiceAttemptCoordinator.SpeculativeCaptureRuntime candidate, RuntimeCapabilityFailure failure)
+    private async Task ReportReadinessFailureAsync(SpeculativeCaptureRuntime candidate, RuntimeCapabilityFailure failure)
     {
         VoiceReadinessLease? lease;
         // The failure is reported only while this exact candidate instance is still registered
         // under its gesture id. A replaced candidate reports nothing.
         lock (_sync)
         {
-            lease = _speculativeCandidates.TryGetValue(candidate.Candidate.GestureId, out VoiceAttemptCoordinator.SpeculativeCaptureRuntime? current) && ReferenceEquals(current, candidate)
+            lease = _speculativeCandidates.TryGetValue(candidate.Candidate.GestureId, out SpeculativeCaptureRuntime? current) && ReferenceEquals(current, candidate)
                 ? candidate.ReadinessLease
                 : null;
         }
@@ -305,12 +305,12 @@ public sealed partial class VoiceAttemptCoordinator :
     /// </summary>
     private void ForceFailure(VoiceOperationIdentity identity, VoiceAttemptFailureReason reason)
     {
-        VoiceAttemptCoordinator.AttemptRuntime? completeAttempt = null;
+        AttemptRuntime? completeAttempt = null;
         long rewriteGeneration = 0;
         string rawText = String.Empty;
         lock (_sync)
         {
-            VoiceAttemptCoordinator.AttemptRuntime? attempt = _activeAttempt;
+            AttemptRuntime? attempt = _activeAttempt;
             if (attempt is not null && attempt.Identity == identity && attempt.Snapshot.Outcome is null)
             {
                 // ClaimFailedLocked is used here because the attempt is still in cancellation
@@ -373,13 +373,13 @@ public sealed partial class VoiceAttemptCoordinator :
     /// </summary>
     private void ForceMicrophoneUnavailable(VoiceOperationIdentity identity)
     {
-        VoiceAttemptCoordinator.AttemptRuntime? completeAttempt = null;
-        VoiceAttemptCoordinator.AttemptRuntime? pendingAttempt = null;
+        AttemptRuntime? completeAttempt = null;
+        AttemptRuntime? pendingAttempt = null;
         long rewriteGeneration = 0;
         string rawText = String.Empty;
         lock (_sync)
         {
-            VoiceAttemptCoordinator.AttemptRuntime? attempt = _activeAttempt;
+            AttemptRuntime? attempt = _activeAttempt;
             if (attempt is not null && attempt.Identity == identity && attempt.Snapshot.Outcome is null)
             {
                 if (attempt.Snapshot.Phase == VoiceAttemptPhase.CancellationRecovery && !attempt.UndoAccepted)
@@ -460,7 +460,7 @@ public sealed partial class VoiceAttemptCoordinator :
     /// cleanup unfinished. It also needs no delivery barrier and the same live account that owns
     /// the attempt.
     /// </summary>
-    private bool CanQueueRestartLocked(VoiceAttemptCoordinator.AttemptRuntime attempt)
+    private bool CanQueueRestartLocked(AttemptRuntime attempt)
     {
         if (!_accepting || !_mainActive || attempt.Snapshot is not
             {
@@ -484,7 +484,7 @@ public sealed partial class VoiceAttemptCoordinator :
     /// would otherwise match.
     /// </summary>
     private bool TryConfirmPendingRestartLocked(
-        VoiceAttemptCoordinator.AttemptRuntime attempt,
+        AttemptRuntime attempt,
         RuntimeKeyboardCommandEnvelope envelope,
         Guid? holdGestureId,
         bool finishRequested)
@@ -526,7 +526,7 @@ public sealed partial class VoiceAttemptCoordinator :
         return true;
     }
 
-    private void FinalizeRecoveryForRestartLocked(VoiceAttemptCoordinator.AttemptRuntime attempt)
+    private void FinalizeRecoveryForRestartLocked(AttemptRuntime attempt)
     {
         if (attempt.Snapshot is { Phase: VoiceAttemptPhase.CancellationRecovery, Outcome: null })
         {
@@ -535,7 +535,7 @@ public sealed partial class VoiceAttemptCoordinator :
     }
 
     private void InvalidatePendingRestart(
-        VoiceAttemptCoordinator.PendingStart pending,
+        PendingStart pending,
         DiagnosticCode terminationCause)
     {
         Guid? closeLease = null;
@@ -563,7 +563,7 @@ public sealed partial class VoiceAttemptCoordinator :
     /// </summary>
     private void ClearPendingRestartLocked(DiagnosticCode terminationCause)
     {
-        VoiceAttemptCoordinator.PendingStart? pending = _pendingRestart;
+        PendingStart? pending = _pendingRestart;
         _pendingRestart = null;
         if (pending is not null)
         {
@@ -591,7 +591,7 @@ public sealed partial class VoiceAttemptCoordinator :
         }
     }
 
-    private void FinishPendingRestartAnalyticsLocked(VoiceAttemptCoordinator.PendingStart pending, DiagnosticCode terminationCause)
+    private void FinishPendingRestartAnalyticsLocked(PendingStart pending, DiagnosticCode terminationCause)
     {
         // Only a confirmed restart has an analytics flow to close. Unconfirmed candidates record
         // no attempt_finished.
@@ -613,7 +613,7 @@ public sealed partial class VoiceAttemptCoordinator :
         };
 
     private void CloseActiveHoldLeaseLocked(
-        VoiceAttemptCoordinator.AttemptRuntime attempt,
+        AttemptRuntime attempt,
         bool confirmRuntime)
     {
         if (attempt.ActiveHoldGestureId is not { } holdGestureId)

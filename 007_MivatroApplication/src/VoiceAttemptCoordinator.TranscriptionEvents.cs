@@ -121,7 +121,7 @@ public sealed partial class VoiceAttemptCoordinator : IRuntimeKeyboardIntentSink
                     // A completion that arrives before the finish send is confirmed is parked. It
                     // is replayed later with replayingPendingCompletion set, which skips this
                     // branch.
-                    if (!replayingPendingCompletion && attempt.FinishSendState == VoiceAttemptCoordinator.VoiceFinishSendState.InFlight)
+                    if (!replayingPendingCompletion && attempt.FinishSendState == VoiceFinishSendState.InFlight)
                     {
                         if (_analyticsFlows.TryGetValue(attempt.Identity.AttemptId, out VoiceAnalyticsTimeline? pendingTimeline))
                             pendingTimeline.Mark("completed");
