@@ -122,7 +122,7 @@ public sealed partial class VoiceAttemptCoordinator :
             && registration.Lifetime is { IsCancellationRequested: false }
             && registration.Capability.PresentationGeneration > registration.ConsumedPresentationGeneration
             && !registration.InFlightPresentationGenerations.ContainsKey(registration.Capability.PresentationGeneration);
-        Mivatro.Windows.KeyboardProtocol.OverlayDismissTarget? dismissTarget = _overlayDismissRegistration is { Capability: { } capability, Lifetime: { IsCancellationRequested: false } } target
+        OverlayDismissTarget? dismissTarget = _overlayDismissRegistration is { Capability: { } capability, Lifetime: { IsCancellationRequested: false } } target
             ? new OverlayDismissTarget(target.Generation, capability.PresentationGeneration)
             : null;
         Guid? eligibleHoldGestureId = _pendingRestart?.GestureConfirmed == true
@@ -159,7 +159,7 @@ public sealed partial class VoiceAttemptCoordinator :
 
         // Any other change produces a new snapshot with the runtime revision increased by one;
         // checked arithmetic throws on overflow instead of wrapping.
-        _currentGate = new Mivatro.Windows.KeyboardProtocol.RuntimeKeyboardGateSnapshot(
+        _currentGate = new RuntimeKeyboardGateSnapshot(
             lease.ConsumerGeneration,
             checked((_currentGate?.RuntimeRevision ?? 0) + 1),
             pressAvailable,
@@ -178,8 +178,8 @@ public sealed partial class VoiceAttemptCoordinator :
     /// <summary>
     /// Before any gate has been published, rejections carry revision 0 with every capability off.
     /// </summary>
-    private Mivatro.Windows.KeyboardProtocol.RuntimeKeyboardGateSnapshot GateForRejectedEnvelopeLocked(RuntimeKeyboardCommandEnvelope envelope) =>
-        _currentGate ?? new Mivatro.Windows.KeyboardProtocol.RuntimeKeyboardGateSnapshot(
+    private RuntimeKeyboardGateSnapshot GateForRejectedEnvelopeLocked(RuntimeKeyboardCommandEnvelope envelope) =>
+        _currentGate ?? new RuntimeKeyboardGateSnapshot(
             envelope.ConsumerGeneration,
             0,
             false,
@@ -244,7 +244,7 @@ public sealed partial class VoiceAttemptCoordinator :
         // snapshot.
         if (TryPublish(() => _snapshotPublisher.TryPublish(snapshot)) && snapshot.Phase == VoiceAttemptPhase.Listening)
         {
-            Mivatro.Windows.KeyboardProtocol.VoiceStartupTrace.Record(
+            VoiceStartupTrace.Record(
                 "presentation_submitted",
                 LocalContext(snapshot.AttemptId).GestureId ?? Guid.Empty,
                 snapshot.AttemptId.Value,
@@ -303,7 +303,7 @@ public sealed partial class VoiceAttemptCoordinator :
         PublishSnapshotLocked(attempt.Snapshot);
     }
 
-    private RuntimeKeyboardAcknowledgement Acknowledge(RuntimeKeyboardCommandEnvelope envelope, Mivatro.Windows.KeyboardProtocol.RuntimeKeyboardGateSnapshot gate, RuntimeKeyboardAcknowledgementOutcome outcome, bool holdLeaseEstablished = false, KeyboardRejectionReason rejectionReason = KeyboardRejectionReason.None)
+    private RuntimeKeyboardAcknowledgement Acknowledge(RuntimeKeyboardCommandEnvelope envelope, RuntimeKeyboardGateSnapshot gate, RuntimeKeyboardAcknowledgementOutcome outcome, bool holdLeaseEstablished = false, KeyboardRejectionReason rejectionReason = KeyboardRejectionReason.None)
     {
         if (rejectionReason == KeyboardRejectionReason.None)
         {
