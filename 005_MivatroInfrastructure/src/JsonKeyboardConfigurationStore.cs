@@ -88,9 +88,9 @@ public sealed class JsonKeyboardConfigurationStore : IKeyboardConfigurationStore
         }
 
         // Any kind other than Failed reaching here is reported as Unknown.
-        Mivatro.Application.SettingsWriteFailureCode failureCode = storeResult.Kind == SettingsWriteResultKind.Failed
+        SettingsWriteFailureCode failureCode = storeResult.Kind == SettingsWriteResultKind.Failed
             ? MapFailure(storeResult.FailureCode)
-            : Mivatro.Application.SettingsWriteFailureCode.Unknown;
+            : SettingsWriteFailureCode.Unknown;
         // The repair was not saved, so the caller gets the safe set at the stored revision.
         // CommitAsync accepts that revision once.
         return new KeyboardConfigurationRepairPending(
@@ -164,7 +164,7 @@ public sealed class JsonKeyboardConfigurationStore : IKeyboardConfigurationStore
             return CommitResult(
                 KeyboardConfigurationCommitKind.SaveFailed,
                 new KeyboardConfigurationUnsupportedDocumentSchema(),
-                Mivatro.Application.SettingsWriteFailureCode.UnsupportedDocumentSchema);
+                SettingsWriteFailureCode.UnsupportedDocumentSchema);
         }
 
         SettingsDocumentSnapshot snapshot = storeResult.Snapshot
@@ -258,7 +258,7 @@ public sealed class JsonKeyboardConfigurationStore : IKeyboardConfigurationStore
             return CommitResult(
                 KeyboardConfigurationCommitKind.SaveFailed,
                 new KeyboardConfigurationUnsupportedDocumentSchema(),
-                Mivatro.Application.SettingsWriteFailureCode.UnsupportedDocumentSchema);
+                SettingsWriteFailureCode.UnsupportedDocumentSchema);
         }
 
         SettingsDocumentSnapshot snapshot = storeResult.Snapshot
@@ -305,7 +305,7 @@ public sealed class JsonKeyboardConfigurationStore : IKeyboardConfigurationStore
     private static KeyboardConfigurationCommitResult CommitResult(
         KeyboardConfigurationCommitKind kind,
         KeyboardConfigurationState configuration,
-        Mivatro.Application.SettingsWriteFailureCode? writeFailure = null,
+        SettingsWriteFailureCode? writeFailure = null,
         BindingRejectionCode? validationFailure = null) =>
         new(kind, configuration, KeyboardConfigurationApplyResult.None, WriteFailure: writeFailure, ValidationFailure: validationFailure);
 
@@ -659,19 +659,19 @@ public sealed class JsonKeyboardConfigurationStore : IKeyboardConfigurationStore
     }
 
     /// <summary>
-    /// Null or unmapped store codes become Unknown. The two enums share a name across namespaces.
+    /// Null or unmapped store codes become Unknown.
     /// </summary>
-    private static Mivatro.Application.SettingsWriteFailureCode MapFailure(SettingsWriteFailureCode? failure) => failure switch
+    private static SettingsWriteFailureCode MapFailure(SettingsWriteFailureCode? failure) => failure switch
     {
-        SettingsWriteFailureCode.LockUnavailable => Mivatro.Application.SettingsWriteFailureCode.LockUnavailable,
-        SettingsWriteFailureCode.SerializationFailed => Mivatro.Application.SettingsWriteFailureCode.SerializationFailed,
-        SettingsWriteFailureCode.TemporaryWriteFailed => Mivatro.Application.SettingsWriteFailureCode.TemporaryWriteFailed,
-        SettingsWriteFailureCode.FlushFailed => Mivatro.Application.SettingsWriteFailureCode.FlushFailed,
-        SettingsWriteFailureCode.AtomicReplaceFailed => Mivatro.Application.SettingsWriteFailureCode.AtomicReplaceFailed,
-        SettingsWriteFailureCode.BackupFailed => Mivatro.Application.SettingsWriteFailureCode.BackupFailed,
-        SettingsWriteFailureCode.StorageUnavailable => Mivatro.Application.SettingsWriteFailureCode.StorageUnavailable,
-        SettingsWriteFailureCode.UnsupportedDocumentSchema => Mivatro.Application.SettingsWriteFailureCode.UnsupportedDocumentSchema,
-        _ => Mivatro.Application.SettingsWriteFailureCode.Unknown,
+        SettingsWriteFailureCode.LockUnavailable => SettingsWriteFailureCode.LockUnavailable,
+        SettingsWriteFailureCode.SerializationFailed => SettingsWriteFailureCode.SerializationFailed,
+        SettingsWriteFailureCode.TemporaryWriteFailed => SettingsWriteFailureCode.TemporaryWriteFailed,
+        SettingsWriteFailureCode.FlushFailed => SettingsWriteFailureCode.FlushFailed,
+        SettingsWriteFailureCode.AtomicReplaceFailed => SettingsWriteFailureCode.AtomicReplaceFailed,
+        SettingsWriteFailureCode.BackupFailed => SettingsWriteFailureCode.BackupFailed,
+        SettingsWriteFailureCode.StorageUnavailable => SettingsWriteFailureCode.StorageUnavailable,
+        SettingsWriteFailureCode.UnsupportedDocumentSchema => SettingsWriteFailureCode.UnsupportedDocumentSchema,
+        _ => SettingsWriteFailureCode.Unknown,
     };
 
     private enum KeyboardProjectionKind
