@@ -42,8 +42,9 @@ public sealed partial class VoiceAttemptCoordinator : IRuntimeKeyboardIntentSink
                         {
                             // Press while an attempt is active is accepted only as a queued
                             // restart. That needs a restart to be allowed for the current attempt
-                            // and no restart already pending, and TryConfirmPendingRestartLocked
-                            // must succeed. Every other case fails the precondition.
+                            // and a restart already pending, which the key's intent queued, and
+                            // TryConfirmPendingRestartLocked must succeed. Every other case fails
+                            // the precondition.
                             if (!(!CanQueueRestartLocked(_activeAttempt) || _pendingRestart != null) || !(CanQueueRestartLocked(_activeAttempt) && TryConfirmPendingRestartLocked(_activeAttempt, envelope, null, false)))
                             {
                                 return RuntimeKeyboardAcknowledgementOutcome.PreconditionFail;
