@@ -1,6 +1,6 @@
 // Stand-in for Interop.UIAutomationClient, the COM interop assembly that Windows generates from the
 // UIAutomationClient type library (a COMReference). UI Automation belongs to the Windows host, so
-// this holds only the declarations Mivatro's platform (004, 006) and learning observer (009) call,
+// this holds only the declarations Mivatro's platform (Mivatro.Windows.Platform) and learning observer (Mivatro.Windows.LearningObserver) call,
 // with the type library's names and ids; it automates nothing. Creating CUIAutomation8Class
 // fails as an unregistered COM class does.
 using System.Runtime.InteropServices;

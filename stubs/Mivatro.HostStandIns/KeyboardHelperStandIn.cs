@@ -1,5 +1,5 @@
-// Stand-in for the keyboard helper process behind 006's KeyboardHelperProcessSupervisor (the low-level
-// keyboard hook of 001), which can't run here. It keeps the control the app sends it, and a test's tap
+// Stand-in for the keyboard helper process behind Mivatro.Windows.Platform's KeyboardHelperProcessSupervisor (the low-level
+// keyboard hook of Mivatro.Windows.KeyboardHelper), which can't run here. It keeps the control the app sends it, and a test's tap
 // of the voice shortcut becomes the runtime candidate and command the helper sends for a press-toggle
 // binding, stamped with that control's identities.
 using Mivatro.Application;

@@ -1,4 +1,4 @@
-// Stand-in for the Windows microphone (WASAPI: 006's NAudioMicrophonePlatform and NAudioVoiceCaptureAdapter),
+// Stand-in for the Windows microphone (WASAPI: Mivatro.Windows.Platform's NAudioMicrophonePlatform and NAudioVoiceCaptureAdapter),
 // which can't run here. Its one device "hears" the given canonical PCM (16 kHz mono 16-bit little-endian) and
 // publishes it as the real capture does: 20 ms chunks, each with its level, and a stop event at the end.
 using System.Buffers.Binary;

@@ -1,4 +1,4 @@
-// Stand-in for the focused app's text field and the clipboard (006's WindowsTextDeliveryPlatform: SendInput,
+// Stand-in for the focused app's text field and the clipboard (Mivatro.Windows.Platform's WindowsTextDeliveryPlatform: SendInput,
 // the clipboard, UI Automation), which can't run here. A paste appends to Text; the clipboard is borrowed for
 // the paste and given back, and recovery copies stay on it.
 using Mivatro.Application;
