@@ -5,7 +5,7 @@ using Mivatro.Application;
 
 namespace Mivatro.Desktop;
 
-/// <summary>Exports one active-account Ogg snapshot to single-user WAV.</summary>
+/// <summary>Exports one active-account PCM snapshot to single-user WAV.</summary>
 internal sealed class WindowsHistoryWavExportCoordinator :
     IHistoryWavExportCoordinator,
     IHistoryLifecycle,
@@ -234,8 +234,8 @@ internal sealed class WindowsHistoryWavExportCoordinator :
             }
 
             var destinationPath = NormalizeDestination(selectedDestination);
-            // The destination may not lie inside the managed History store. It reports NotFound
-            // rather than explaining the refusal.
+            // The destination may not lie inside the managed History store. It reports Rejected
+            // without explaining the refusal.
             if (IsPathWithin(_managedHistoryRoot, destinationPath)) {
                 return Result(HistoryCommandStatus.Rejected);
             }
